@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Common
+{
+    public interface IFunctionBlockMfc
+    {
+        byte Modus { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Common
+{
+    public interface ISizedObject
+    {
+        int Size { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using Lorralor.Assemble.Visualization.UI.GtkSharp.Link;
+
+namespace Lorralor.Assemble.View.Visualization.Grafics.Static
+{
+	public class TemperaturSensorSymbol : VisualizationControl
+	{
+        /// <summary>
+        /// A static symbol that shows no text of its own, which is why it passes the TextKeyNA key.
+        /// </summary>
+        public TemperaturSensorSymbol() : base(VisualizationControl.TextKeyNA)
+        {
+        }
+    }
+}

@@ -2,7 +2,7 @@ namespace Lorralor.Assemble.Model.Common
 {
     public static class Bits
     {
-        public static bool IsBitSet(byte b, int pos) 
+        public static bool IsBitSet(this byte b, int pos) 
         { 
             return ((b >> pos & 1) == 1); 
         }
@@ -12,7 +12,7 @@ namespace Lorralor.Assemble.Model.Common
             return ((b >> pos) & 1); 
         }
 
-        public static bool GetBool(byte b, int pos) 
+        public static bool GetBool(this byte b, int pos) 
         { 
             return (((b >> pos) & 1) == 1); 
         }
@@ -32,7 +32,7 @@ namespace Lorralor.Assemble.Model.Common
             return ((s >> pos & 1) == 1); 
         }
 
-        public static byte SetBit(byte b, int pos, bool bit) 
+        public static byte SetBit(this byte b, int pos, bool bit) 
         {
             if (bit)
                 b |= (byte)(1 << pos); 

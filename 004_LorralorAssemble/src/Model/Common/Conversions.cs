@@ -257,11 +257,11 @@ namespace Lorralor.Assemble.Model.Common {
             return new string(chars);
         }
 
-        public static string ToDecimalString(byte[] data) {
+        public static string ToDecimalString(this byte[] data) {
             return ConvertExt.ToDecimalString(data, 0, data.Length);
         }
 
-        public static string ToDecimalString(byte[] data, int length) {
+        public static string ToDecimalString(this byte[] data, int length) {
             return ConvertExt.ToDecimalString(data, 0, length);
         }
 
@@ -309,7 +309,7 @@ namespace Lorralor.Assemble.Model.Common {
         /// <summary>
         /// convert Base64 string to byte array
         /// </summary>
-        public static byte[] FromBase64(string s) {
+        public static byte[] FromBase64(this string s) {
             // The input length should be a multiple of 4, otherwise the s[pos4 + n] reads run past
             // the end and throw.
             int len = s == null ? 0 : s.Length;
@@ -514,7 +514,7 @@ namespace Lorralor.Assemble.Model.Common {
             return isConvertOK;
         }
 
-        public static bool TryParseHexUInt(string sIn, out uint result) {
+        public static bool TryParseHexUInt(this string sIn, out uint result) {
             var isConvertOK = true;
             // Uppercasing with the invariant culture lets lowercase hex through without
             // culture-specific case rules.

@@ -20,6 +20,10 @@ namespace Lorralor.Assemble.Model.Common
 		/// </summary>
 		public const char cNullPrefix = 'N';
 
+		public static readonly DoubleN Null = new DoubleN(NullReasons.Null);
+
+		public static readonly DoubleN ValueNotFetchable = new DoubleN(NullReasons.ValueNotFetchable);
+
 		#endregion Public Constants
 
 		#region Private Member Variables

@@ -98,17 +98,22 @@ namespace Lorralor.Assemble.Model.Common
 		}
 
 		public ResultInfo(SystemMessageId messageID)
-			: this(messageID, null, false)
+			: this(messageID, (string[])null, false)
 		{
 		}
 
 		public ResultInfo(SystemMessageId messageID, bool sendAsMulti)
-			: this(messageID, null, sendAsMulti)
+			: this(messageID, (string[])null, sendAsMulti)
 		{
 		}
 
-		public ResultInfo(SystemMessageId messageID, string[] info)
+		public ResultInfo(SystemMessageId messageID, params string[] info)
 			: this(messageID, info, false)
+		{
+		}
+
+		public ResultInfo(SystemMessageId messageID, string info, bool sendAsMulti)
+			: this(messageID, new string[] { info }, sendAsMulti)
 		{
 		}
 

@@ -14,6 +14,7 @@ namespace Lorralor.Assemble.Model.Common
         ALARM = 16,
         PORTMESSAGE = 32,
         TRACE = 64,
+        MESSAGES = INFO | WARNING | ERROR | ALARM,
         ALL = 0,
         SUMMARY = 255
     }

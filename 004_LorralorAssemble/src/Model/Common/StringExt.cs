@@ -7,7 +7,7 @@ namespace Lorralor.Assemble.Model.Common
 		/// <summary>
 		/// Treats whitespace-only strings as empty as well, unlike string.IsNullOrEmpty.
 		/// </summary>
-		public static bool IsNullOrEmpty(string strval)
+		public static bool IsNullOrEmpty(this string strval)
 		{
 			if (strval == null)
 			{

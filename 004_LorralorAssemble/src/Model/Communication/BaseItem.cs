@@ -130,6 +130,15 @@ namespace Lorralor.Assemble.Model.Communication
         }
 
         /// <summary>
+        /// (internal) Zeit gleich dem Start und erster Feldbus der Liste
+        /// </summary>
+        internal void SetDefaultMctAndMvt()
+        {
+            _deltaSeconds = 0;
+            _fbID = 0;
+        }
+
+        /// <summary>
         /// (internal) Setzt die Sekunden seit dem Start und den Index des Feldbusses in der Liste
         /// </summary>
         /// <param name="fbList">Liste der Feldbus-Guids, wird bei Bedarf erweitert</param>

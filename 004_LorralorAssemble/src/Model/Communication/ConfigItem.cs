@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Serializer;
 

@@ -221,7 +221,7 @@ namespace Lorralor.Assemble.Model.Communication
 				{
 					// When merging packs (bDrop), an existing entry with a larger amt() than the
 					// incoming one is kept and the incoming item is discarded.
-					if (bDrop && ItemArray[i].amt() > item.amt())
+					if (bDrop && ItemArray[i].GetDeltaSeconds() > item.GetDeltaSeconds())
 					{
 						LogMfc.Debug(
 							"EnqueueCheckExisting | Updating " + item.FBGuid + " - " + item.FBAddress + " - " +

@@ -87,7 +87,7 @@ namespace Lorralor.Assemble.Model.Communication
 
 				foreach (var conn in pt.Connectors)
 				{
-					if (conn.ValueType == (byte) ConnectorValueType.String)
+					if (conn.ValueType == (byte) PortConnectorValueTypes.String)
 					{
 						if (!string.Equals(conn.NewValueString, conn.ValueString))
 							FillCfgPack(cfg, serializer, fb.Guid, pt.FBAddress, conn.ConId, conn.NewValueString);

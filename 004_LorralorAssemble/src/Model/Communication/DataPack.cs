@@ -219,7 +219,7 @@ namespace Lorralor.Assemble.Model.Communication
                         {
                             // An existing item wins only with a strictly newer Mct; on equal Mct
                             // the incoming value replaces it.
-                            if (ItemArray[i].GetMct() > value.GetMct())
+                            if (ItemArray[i].GetDeltaSeconds() > value.GetDeltaSeconds())
                             {
                                 // the last value is newer
                                 return;

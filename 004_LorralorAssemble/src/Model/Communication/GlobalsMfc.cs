@@ -15,6 +15,10 @@ namespace Lorralor.Assemble.Model.Communication
 		/// A single process-wide lock object for controller communication.
 		/// </summary>
 		public static Compatibility.TraceLockObject LockObject = new Compatibility.TraceLockObject("LockObject");
+		/// <summary>
+		/// Points pool left by an older runtime version; read and deleted once at start.
+		/// </summary>
+		public static string PersistenceXMLFile => Compatibility.FlashMfc.VolumeName + "/persistence.xml";
 
 		public static SchemaMfc Schema
 		{

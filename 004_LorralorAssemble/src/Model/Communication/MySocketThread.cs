@@ -427,7 +427,7 @@ public class MySocketThread:ProcessDataClientBase, IProcessDataClient
                             DateTime dt = ModulIO.GetVisualizationDate();
 
                             LogMfc.Debug("ComVersionRequest: " + dt.ToString());
-                            Schema.Packs.SendVisualOffline(new DataItem((ushort)ConfigProperties.VisualizationDate, _serializer.SerializeDateTime(dt), Schema.ControlSystemGuid), true);
+                            Schema.Packs.SendVisualOffline(new DataItem(ConfigProperties.VisualizationDate, _serializer.SerializeDateTime(dt), Schema.ControlSystemGuid), true);
                         }
                     }
                     break;

@@ -7,11 +7,6 @@ using System.Runtime.InteropServices;
 namespace Lorralor.Assemble.Model.Communication
 {
     /// <summary>
-    /// Timed command object.
-    /// </summary>
-    public delegate void DelegateTimedCommand(TimedCommandItem item);
-
-    /// <summary>
     /// Describes a command with delay.
     /// </summary>
     public class TimedCommandItem

@@ -1100,7 +1100,7 @@ public class FunctionBlockMfc : IDisposable, ISerializeMfc
     internal List<PortConnector> CollectConnectors(string value, bool option)
     {
         List<PortConnector> connectors = new List<PortConnector>();
-        connectors.AddRange(PortListMfc.CollectConnectors(value, option));
+        connectors.AddRange(PortListMfc.GetConnectorsForGroup(value, option));
         connectors.AddRange(FunctionBlockList.CollectConnectors(value, option));
         return connectors;
     }

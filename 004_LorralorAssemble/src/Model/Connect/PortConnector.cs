@@ -81,6 +81,16 @@ namespace Lorralor.Assemble.Model.Connect
         private byte FlagScaleLink = 5;
         private const long c1Sec = 10000000L;
 
+        /// <summary>
+        /// Failed reads in a row, kept by the drivers; a value is blanked only above 1.
+        /// </summary>
+        public int ErrorCount, FailCount, TimeoutCount, TimeoutErrorCount;
+
+        /// <summary>
+        /// First connector id of the multi connectors of bus ports (one config item each).
+        /// </summary>
+        public enum IoConnectors : byte { OUT1 = 32 }
+
         #endregion private fields
 
         #region Constructors
@@ -96,16 +106,26 @@ namespace Lorralor.Assemble.Model.Connect
             mFlashSendTicks = LastModifiedTicks;
         }
 
-        public PortConnector(PortBaseMfc pPort, byte iConID, bool bIsInput, bool bIsOutput, PortConnectorValueTypes portValueType)
-            : this(pPort, iConID, bIsInput, bIsOutput, new PortConnectorValues(portValueType))
+        public PortConnector(PortBaseMfc pPort, byte iConID, bool isInput)
+            : this(pPort, iConID, isInput, false)
+        {
+        }
+
+        public PortConnector(PortBaseMfc pPort, byte iConID, bool isInput, bool isOutput)
+            : this(pPort, iConID, isInput, isOutput, PortConnectorValueTypes.Number)
+        {
+        }
+
+        public PortConnector(PortBaseMfc pPort, byte iConID, bool isInput, bool isOutput, PortConnectorValueTypes portValueType)
+            : this(pPort, iConID, isInput, isOutput, new PortConnectorValues(portValueType))
         {
         }
 
         /// <param name="pPort">Port that recieves data from FunctionBlock</param>
-        /// <param name="bIsOutput"></param>
+        /// <param name="isOutput"></param>
         /// <param name="iConID"></param>
-        /// <param name="bIsInput"></param>
-        public PortConnector(PortBaseMfc pPort, byte iConID, bool bIsInput, bool bIsOutput, PortConnectorValues portMode)
+        /// <param name="isInput"></param>
+        public PortConnector(PortBaseMfc pPort, byte iConID, bool isInput, bool isOutput, PortConnectorValues portMode)
         {
             mFlashSendTicks = LastModifiedTicks;
 
@@ -115,10 +135,10 @@ namespace Lorralor.Assemble.Model.Connect
             // The port's own value type is initially the only allowed alternative, so
             // CanChangeValueTypeTo accepts just that type until the list is widened.
             AlternateValueTypes = new PortConnectorValueTypes[] { portMode.ValueType };
-            IsInput = bIsInput;
-            IsOutput = bIsOutput;
-            IsParameter = !(bIsInput || bIsOutput);
-            ShowExternChangeable = (bIsInput || IsParameter) || bIsOutput;
+            IsInput = isInput;
+            IsOutput = isOutput;
+            IsParameter = !(isInput || isOutput);
+            ShowExternChangeable = (isInput || IsParameter) || isOutput;
             //last change in order to connect connectors one index higer
             mPortModeValues = new PortConnectorValuesList();
 
@@ -775,9 +795,9 @@ namespace Lorralor.Assemble.Model.Connect
         }
 
         /// <summary>
-        /// bInitializeLimits is ignored; limits are always forced.
+        /// checkLimits is ignored; limits are always forced.
         /// </summary>
-        public void SetValueTypeAndLimitsLike(PortConnector pc, bool bInitializeLimits)
+        public void SetValueTypeAndLimitsLike(PortConnector pc, bool checkLimits)
         {
             this.SetValueTypeOrLimits(pc.ValueType, pc.Min, pc.Max, pc.DecimalPlaces, true);
         }
@@ -871,6 +891,11 @@ bool bInitializeLimits)
                 // handling, including the logic queue.
                 ChangeValue(value, DateTime.Now.Ticks);
             }
+        }
+
+        public void SetValueFromPin(DoubleN dvalue)
+        {
+            SetValueFromPin(dvalue, false);
         }
 
         public void SetValueFromPin(DoubleN dvalue, bool bReadBeforeWrite)
@@ -1619,6 +1644,15 @@ bool bInitializeLimits)
         internal void SetVisualTicks()
         {
             mVisualTicks = DateTime.Now.Ticks;
+        }
+
+        /// <summary>
+        /// The value goes into a full offline pack now, so the next GetVisualOffline does not send
+        /// it again.
+        /// </summary>
+        public void PrepareOfflineValue()
+        {
+            SetVisualTicks();
         }
 
         private void CreateVisualOffline()

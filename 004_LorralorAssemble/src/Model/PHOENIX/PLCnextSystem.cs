@@ -727,7 +727,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                             }
 
                             byte iAdrStation = (byte)port.MAddress;
-                            buffer = ConnectModbusBase.Request((byte)1, iAdrStation, config.RegisterID, (byte)config.FunctionRead, iQuantity, out bytesToRead);
+                            buffer = ConnectModbusBase.BuildReadMessage((byte)1, iAdrStation, config.RegisterID, (byte)config.FunctionRead, iQuantity, out bytesToRead);
                             if (buffer != null && bytesToRead > 0)
                             {
                                 // Expected Modbus RTU read response: address, function and byte
@@ -744,7 +744,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                                 // length is at least the expected length, the station address and
                                 // function code are echoed, and the CRC is correct. An exception
                                 // response (function | 0x80) fails the function-code check.
-                                if (diag && buffer1 != null && buffer1.Length >= numBytesReceived && buffer1[0] == iAdrStation && buffer1[1] == (byte)config.FunctionRead && ConnectModbusBase.CheckCRC(ref buffer1, numBytesReceived))
+                                if (diag && buffer1 != null && buffer1.Length >= numBytesReceived && buffer1[0] == iAdrStation && buffer1[1] == (byte)config.FunctionRead && CRCHelper.CheckCRC(ref buffer1, numBytesReceived))
                                 {
                                     // An- und Abmeldung aus der Messwertübertragung können in diesem Kommunikationskanal auftreten. Er gibt für die An- und Abmeldung ein spezielles
                                     // 2.3.2 Transparent Transmission Gateway
@@ -1143,7 +1143,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                                 // gives the raw register value.
                                 double iOutportValue = iCommand.Value * config.Divisor;
                                 byte iAdrStation = (byte)port.MAddress;
-                                buffer = ConnectModbusBase.Request((byte)1, iAdrStation, config, iOutportValue, port.Trace, out bytesToRead);
+                                buffer = ConnectModbusBase.BuildWriteMessage((byte)1, iAdrStation, config, iOutportValue, port.Trace, out bytesToRead);
                                 if (buffer != null && bytesToRead > 0)
                                 {
                                     // A write (function 5/6) is answered with an echo of the

@@ -190,9 +190,16 @@ namespace Lorralor.Assemble.Model.Ports
                 AlignTimer();
         }
         /// <summary>
+        /// Schema laeuft: Timer wie nach einer Reparameterierung ausrichten
+        /// </summary>
+        public void SchemaStarted()
+        {
+            ParameterChanged();
+        }
+        /// <summary>
         /// Stoppt beide Timer, wenn das Schema des Ports einen CommandQueue hat
         /// </summary>
-        internal void OnFlagYz()
+        public void SchemaStopping()
         {
             if (m_Active && m_Port != null && m_Port.FunctionBlock != null && m_Port.FunctionBlock.Schema != null && m_Port.FunctionBlock.Schema.CommandQueue != null)
             {

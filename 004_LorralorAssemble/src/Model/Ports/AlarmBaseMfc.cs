@@ -91,7 +91,7 @@ namespace Lorralor.Assemble.Model.Ports
                     //alle Ports
                     brick.ConnectorList.Add(pcQuit);
                     brick.ConnectorList.Add(pcAlarm);
-                    brick.fle(new RssEventHandler(ChannelTypeChanged));
+                    brick.ConfigChanged += new RssEventHandler(ChannelTypeChanged);
                     pcCurrent.ValueTypeChanged += new RssEventHandler(ValueTypeChanged);
                 }
                 else if (valueType == PortConnectorValueTypes.Number)
@@ -214,7 +214,7 @@ namespace Lorralor.Assemble.Model.Ports
                     // Unsubscribing has to happen before Quit is removed, because Quit's presence
                     // is what gates this block.
                     pcCurrent.ValueTypeChanged -= ValueTypeChanged;
-                    brick.flf(new RssEventHandler(ChannelTypeChanged));
+                    brick.ConfigChanged -= new RssEventHandler(ChannelTypeChanged);
                     brick.ConnectorList.Remove(pcAlarm);
                     brick.ConnectorList.Remove(pcQuit);
                     isActive = false;
@@ -319,6 +319,11 @@ namespace Lorralor.Assemble.Model.Ports
             if (isActive) Check();
         }
         internal void SerializeUpdate() { }
+        public void SchemaStarted()
+        {
+            Test();
+        }
+        public void SchemaStopping() { }
         #endregion
         #region ConnectorValueChanged
         public void ConnectorValueChanged(PortConnector connector)

@@ -82,7 +82,7 @@ namespace Lorralor.Assemble.Model.Ports {
             base.SetModul(modul, newMAddress);
             // On a Kombi70 module the mode is fixed, so hardware mode changes are switched off for
             // this port.
-            if ((this.Modul != null) && (this.Modul.ModulType == ModulTypes.Kombi70)) { this.CanChangeKombiMode = false; }
+            if ((this.Modul != null) && (this.Modul.ModulType == (ushort)ModulTypes.Kombi70)) { this.CanChangeKombiMode = false; }
         }
         public override void OnInitializePort() {
             if ((this.Modul != null) && (this.CanChangeKombiMode)) {

@@ -180,7 +180,7 @@ namespace Lorralor.Assemble.Model.Ports
         /// Clears the phase state before InitInput, so InitInput always starts from "no phase
         /// active".
         /// </summary>
-        internal void OnStarting()
+        public void SchemaStarted()
         {
             m_MainInterpreter = true;
             OnResetting();
@@ -191,7 +191,7 @@ namespace Lorralor.Assemble.Model.Ports
             }
         }
 
-        internal void OnStopping()
+        public void SchemaStopping()
         {
             StopTimer();
         }

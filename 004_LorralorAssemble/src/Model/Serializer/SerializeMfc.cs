@@ -180,6 +180,15 @@ namespace Lorralor.Assemble.Model.Serializer
         }
 
         /// <summary>
+        /// Deserializes a 16-bit signed integer (written by SerializeShort) from a stream.
+        /// </summary>
+        /// <param name="stream">The stream from which to read what was serialized.</param>
+        public short DeSerializeInt16(Stream stream)
+        {
+            return (short)DeSerializeValue(stream, 2);
+        }
+
+        /// <summary>
         /// Deserializes a boolean from a stream using the serializer's encoding.
         /// </summary>
         /// <param name="stream">The stream from which to read what was serialized.</param>

@@ -8,5 +8,9 @@ namespace Lorralor.Assemble.Model.Serializer {
     public static void Write(this Stream stream, byte[] buffer) {
       stream.Write(buffer, 0, buffer.Length);
     }
+
+    public static void Write(this Stream stream, System.ReadOnlySpan<byte> buffer) {
+      stream.Write(buffer.ToArray(), 0, buffer.Length);
+    }
   }
 }

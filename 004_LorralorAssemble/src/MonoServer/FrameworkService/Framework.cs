@@ -43,6 +43,10 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
         private static MessageItem RTCMessage = null;
         internal static bool IsLicensing = false;
 
+        public static bool FrameworkLicenseValid => LicenseKey.IsValid();
+
+        private static string app_exe_folder() => AppDomain.CurrentDomain.BaseDirectory;
+
         public static bool Start(IProcessDataClient pdc, Service service)
         {
             LEDReder.SetState(LEDBERT.Runtime, false);
@@ -235,7 +239,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
             }
         }
 
-        public static void Stop(string from)
+        public static void Stop(string from = "RuntimeService")
         {
             try
             {

@@ -12,10 +12,10 @@ using System.Diagnostics;
 using Lorralor.Assemble.Model.IO;
 using Lorralor.Assemble.Model.Points;
 using Lorralor.Assemble.Model.LogicBlocks;
-using Lorralor.Assemble.Model.Math;
 using WC = Lorralor.Assemble.Model.Web.Communication;
 using Lorralor.Assemble.Model.Serializer;
 using Lorralor.Assemble.Model.Communication.Torvonix;
+using Torvonix = Lorralor.Assemble.Model.Communication.Torvonix;
 using Lorralor.Assemble.AdditionalServices;
 using Lorralor.Assemble.MonoServer.FrameworkService;
 namespace Lorralor.Assemble.MonoServer.FrameworkService

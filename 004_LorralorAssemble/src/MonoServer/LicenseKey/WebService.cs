@@ -166,7 +166,7 @@ namespace MonoServer.LicenseKey
         {
             IsValidForInvoke(methodName);
 
-            string message = "";
+            string message = "<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><{0}>{1}</{0}></soap:Body></soap:Envelope>";
         
           // Each call creates a new request. The SOAPAction header carries the quoted form
           // "urn:#name".

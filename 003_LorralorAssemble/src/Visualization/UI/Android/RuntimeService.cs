@@ -11,6 +11,7 @@ using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.MonoServer.FrameworkService;
 using Cache = com.visualisierung.mobil.Cache;
+using Process = System.Diagnostics.Process;
 
 namespace Lorralor.Assemble.Visualization.UI.Android
 {

@@ -90,7 +90,7 @@ public class ConnectDaliTCP : ConnectDaliBase
 			{
 				return NullReasons.ECommunicationDisconnection;
 			}
-			DoubleN[] array = _cmt.ReadMulti(addr, ReadFunctions.ReadHoldingRegisters, 101, 5, trace);
+			DoubleN[] array = _cmt.ReadMulti(addr, ReadFunctions.F3_Read_Holding_Registers, 101, 5, trace);
 			// A reply counts as an answer only if it has five registers, carries marker 18 in its
 			// first register and echoes the current sequence number in the fourth.
 			if (array.Length != 5 || array[0] == NullReasons.ECommunicationDisconnection || BitConverter.GetBytes((ushort)array[0].Value)[1] != 18 || array[3] != (double)_seq)

@@ -82,3 +82,27 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
         EVC_UTI = 212,
     }
 }
+
+namespace Lorralor.Assemble.Model.Communication.EnOcean.Packet
+{
+}
+
+namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Utils.Hardware
+{
+}
+
+namespace Lorralor.Assemble.Model.Communication.EnOcean.EEP
+{
+}
+
+namespace Lorralor.Assemble.Model.Drawing
+{
+}
+
+namespace Lorralor.Assemble.Model.Ports.Values
+{
+}
+
+namespace Lorralor.Assemble.Model.Extensions
+{
+}

@@ -898,7 +898,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             ushort[] values;
             switch (config.FunctionWrite)
             {
-                case WriteFunctions.F5_Force_Single_Coil:
+                case WriteFunctions.F5_Write_Coil:
                 case WriteFunctions.F6_Write_Single_Register:
                     ushort data;
                     // Negative values are written as two's-complement register bits. For example,

@@ -278,7 +278,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 {
                     SendMessageAndDecodeAnswer(trace);
 
-                    if (ModbusCommon.IsGoodCRC(ref _responce_message, _responce_message_length))
+                    if (CRCHelper.CheckCRC(ref _responce_message, _responce_message_length))
                     {
                         // Returns the response without its two CRC bytes.
                         return _responce_message.CopyFromByteArray(0, (int)_responce_message_length - 2); // CRC weg und bereinigen
@@ -1248,7 +1248,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
         public void CalculateCRC(byte[] messageBytes)
         {
             var len = messageBytes.Length - 2;
-            var crc = ModbusCommon.GenerateChecksumVariant1(ref messageBytes, len);
+            var crc = CRCHelper.CreateCRC(ref messageBytes, len);
             messageBytes[len] = crc[0];
             messageBytes[len + 1] = crc[1];
         }
@@ -1474,7 +1474,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             if (answerLength < 5) { return true; }
             // The CRC is checked over exactly answerLength bytes, so the length must match the
             // device's real answer.
-            bool result = ReadBytes(_responce_message, 0, answerLength, WaitForAnswerMS) && ModbusCommon.IsGoodCRC(ref _responce_message, answerLength);
+            bool result = ReadBytes(_responce_message, 0, answerLength, WaitForAnswerMS) && CRCHelper.CheckCRC(ref _responce_message, answerLength);
             if (result)
             {
                 if (_responce_message[0] != deviceAddress)
@@ -1571,7 +1571,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                             {
                                 // responseLength now covers the whole frame including CRC, so the
                                 // CRC is checked over all of it at once.
-                                resOK = ModbusCommon.IsGoodCRC(ref response, responseLength);
+                                resOK = CRCHelper.CheckCRC(ref response, responseLength);
                                 if (resOK)
                                 {
                                     // Decoded with the platform default encoding.
@@ -1609,7 +1609,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 resOK = false;
                 // 0xAB is 0x2B with the exception bit, a 5-byte exception answer. The byte values
                 // also come from a failed or partial read.
-                if (response[1] == 0xab && ModbusCommon.IsGoodCRC(ref response, 5))
+                if (response[1] == 0xab && CRCHelper.CheckCRC(ref response, 5))
                 {
                     errtxt = "MB Exception " + response[2].ToString();
                 }

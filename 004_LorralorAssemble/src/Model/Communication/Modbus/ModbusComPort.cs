@@ -622,6 +622,26 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             }
         }
 
+        public virtual ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+        {
+            throw new NotSupportedException();
+        }
+
+        public virtual ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new NotSupportedException();
+        }
+
+        public virtual ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new NotSupportedException();
+        }
+
+        public virtual ResultInfo ResetModul(ulong iAddress)
+        {
+            throw new NotSupportedException();
+        }
+
         public virtual string[] GetAllModules()
         {
 
@@ -640,7 +660,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                     // This is the watchdog for OblerioRBG ports. It reads one unsigned register at
                     // address 12, XORs it with a fixed key and writes the result to register 38.
                     // The config item fetched above it is not used.
-                    DoubleN temp = _modbus.Read((byte)port.Modul.Address, 12, ReadFunctions.MultipleRegisters, 1, port.Trace, DataTypes.UnsignedInteger);
+                    DoubleN temp = _modbus.Read((byte)port.Modul.Address, 12, ReadFunctions.F3_Read_Holding_Registers, 1, port.Trace, DataTypes.Register, false, ByteOrders.Low_Reg_High_Byte);
 
                     // The XOR is done on an int and then cast to ushort, so only the low 16 bits
                     // reach the device.

@@ -49,3 +49,29 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
         F16_Write_Multiple_Registers = 16,
     }
 }
+namespace Lorralor.Assemble.Model.Communication.Modbus
+{
+    /// <summary>
+    /// Protocol type handed to the Modbus stack: 0 Modbus/TCP, 1 Modbus/RTU, 2 Modbus/ASCII.
+    /// </summary>
+    public enum ModbusTypes : byte
+    {
+        TCP = 0,
+        RTU = 1,
+        ASCII = 2,
+    }
+
+    /// <summary>
+    /// Function code byte of an application layer frame.
+    /// </summary>
+    public enum ModbusApplicationLayerFunctionCode : byte
+    {
+        F1_READ_COIL_STATUS = 1,
+        F2_READ_INPUT_STATUS = 2,
+        F3_READ_HOLDING_REGISTER = 3,
+        F4_READ_INPUT_REGISTER = 4,
+        F5_FORCE_SINGLE_COIL = 5,
+        F6_PRESET_SINGLE_REGISTER = 6,
+        F16_PRESET_MULTIPLE_REGISTERS = 16,
+    }
+}

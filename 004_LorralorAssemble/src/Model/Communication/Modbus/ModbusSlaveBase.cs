@@ -139,7 +139,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       }
       if (!tcpFormat)
       {
-        byte[] numArray2 = CRC.CalculateCRC(ref numArray1, length3 - 2);
+        byte[] numArray2 = CRCHelper.CreateCRC(ref numArray1, length3 - 2);
         numArray1[length3 - 2] = numArray2[0];
         numArray1[length3 - 1] = numArray2[1];
       }
@@ -253,7 +253,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       {
         // The CRC is computed before validation, so an exception path still has the address and
         // function bytes in the buffer.
-        byte[] numArray2 = CRC.CalculateCRC(ref numArray, 6);
+        byte[] numArray2 = CRCHelper.CreateCRC(ref numArray, 6);
         numArray[6] = numArray2[0];
         numArray[7] = numArray2[1];
       }

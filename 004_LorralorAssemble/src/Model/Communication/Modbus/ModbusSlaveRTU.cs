@@ -299,7 +299,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
           {
             // At least 8 bytes are needed before the CRC is checked. A frame is accepted at the
             // first length where its CRC matches.
-            if (this._receivedCount >= 8 && CRC.CheckCRC(ref this._messageBuffer, this._receivedCount))
+            if (this._receivedCount >= 8 && CRCHelper.CheckCRC(ref this._messageBuffer, this._receivedCount))
             {
               if (this.Trace)
                 LogMfc.Debug("Received Msg from slave: " + this._messageBuffer[0].ToString() + " " + this._messageBuffer[1].ToString() + " - rcvCount2: " + this._receivedCount.ToString() + "");
@@ -432,7 +432,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
               str = str + this._messageBuffer[index].ToString() + " ";
             LogMfc.Debug("bytesRead [" + str);
           }
-          if (slaveAddress == this._slaveAddress && CRC.CheckCRC(ref this._messageBuffer, this._receivedCount))
+          if (slaveAddress == this._slaveAddress && CRCHelper.CheckCRC(ref this._messageBuffer, this._receivedCount))
           {
             // The optional AnswerDelay in ms gives the master time to switch to receiving.
             if (this.AnswerDelay > (ushort) 0)
@@ -605,7 +605,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       buffer[0] = Convert.ToByte(msgExceptionSlave);
       buffer[1] = Convert.ToByte(msgExceptioncode + 128);
       buffer[2] = ExceptionCode;
-      byte[] numArray = CRC.CalculateCRC(ref buffer, length - 2);
+      byte[] numArray = CRCHelper.CreateCRC(ref buffer, length - 2);
       buffer[length - 2] = numArray[0];
       buffer[length - 1] = numArray[1];
       if (this._serialPort.BytesToRead > 0)

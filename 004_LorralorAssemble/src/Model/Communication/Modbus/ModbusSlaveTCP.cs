@@ -697,6 +697,22 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                     int bufferSize = tcpClient.ReceiveBufferSize;
                     _data = new byte[bufferSize];
                 }
+
+                public byte[] Data { get { return _data; } }
+
+                public TcpClient GetTcpClient() { return _tcpClient; }
+
+                /// <summary>
+                /// null once the client is closed
+                /// </summary>
+                public NetworkStream GetStream()
+                {
+                    return _tcpClient.Client != null && _tcpClient.Connected ? _tcpClient.GetStream() : null;
+                }
+
+                public long GetTick() { return tick; }
+
+                public void SetTick(long ticks) { tick = ticks; }
             }
         }
     }

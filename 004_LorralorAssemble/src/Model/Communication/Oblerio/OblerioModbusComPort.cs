@@ -165,14 +165,14 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         }
         private void ReadInputsOblerio(ushort start, ushort count)
         {
-            DoubleN[] res = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, start, count, false);
+            DoubleN[] res = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, start, count, false);
             _kbusInput.SetValues(res, start, count);
         }
         private void ReadOutputsOblerio(ushort start, ushort count)
         {
             // Output words live 512 registers above input words in the controller's holding
             // register map. The cache still indexes them from zero.
-            DoubleN[] res = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, (ushort)(start+512), count, false);
+            DoubleN[] res = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, (ushort)(start+512), count, false);
             _kbusOutput.SetValues(res, start, count);
         }
         /// <summary>
@@ -191,7 +191,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         {
             if (_modbus != null)
             {
-                ModbusComPortReconnectResult ocres = ReConnect();
+                ResultInfo ocres = ReConnect();
                 if (ocres.CanContinue)
                 {
                     // Serial module start-up: set output bit 2 (0x04), wait up to about 1 s for
@@ -285,7 +285,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                     int ipStation = Convert.ToInt32(port.Modul.Settings[CustomSettingsType.Info1]);
                     // Reads one input register through the serial mailbox. The module's Info1
                     // setting serves as the timeout here.
-                    DoubleN data = Read(port.Modul, ipStation, (byte)port.MAddress, 0x0C, mspci.RegisterIDOblerioInput, mspci.RegisterIDOblerioOutput, ReadFunctions.ReadInputRegisters, 1, port.Trace, DataTypes.UInt16, false, ByteOrders.BigEndian);
+                    DoubleN data = Read(port.Modul, ipStation, (byte)port.MAddress, 0x0C, mspci.RegisterIDOblerioInput, mspci.RegisterIDOblerioOutput, ReadFunctions.F4_Read_Input_Registers, 1, port.Trace, DataTypes.UInt16, false, ByteOrders.BigEndian);
                     if (data.HasValue)
                     {
                         // The value written back is the value read, XORed with the fixed mask.
@@ -312,7 +312,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                     return new ResultInfo(SystemMessageId.InitializePortError, new string[] { ComPortMessages.StartComPortFailedModbus });
                 }
             }
-            else if (port.PortType == PortTypes.Analog || port.ConfigType == (int)AnalogPortTypes.In_010V)
+            else if (port.PortType == PortTypes.Analog || port.ConfigType == (int)AnalogPortType.Eingang_010V)
             {
                 if (port.Modul.ModulType == (int)ModulTypes.Analog2)
                 {
@@ -529,7 +529,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             // Room for 125 entries, but only the first 64 registers are read. The list stops at
             // the first missing or non-positive value, and later slots stay null.
             string[] retList = new string[10 * 12 + 5];
-            DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, 8240, 64, false);
+            DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, 8240, 64, false);
             for (int i = 0; i < values.Length; i++)
             {
                 if (!(values[i] != (DummyClass)null) || !values[i].HasValueGT0) break;
@@ -919,7 +919,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                                      PortConnector fourth, bool fourthFactor)
         {
             System.Threading.Thread.Sleep(sleepTimeMailbox);
-            DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, register, 8, port.Trace);
+            DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, register, 8, port.Trace);
 
             // Each measurand is a little-endian 32-bit signed value across two registers, low word
             // first. It is divided by 10 to the connector's decimal places. For example, registers
@@ -1221,7 +1221,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                         stateBit = 2;
                     }
                     int errorBit = stateBit + 1;
-                    DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, register, 1, port.Trace);
+                    DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, register, 1, port.Trace);
                     byte[] data = new byte[] { (byte)(values[0].Value % 256), (byte)(values[0].Value / 256) };
                     ConnectorValueSetInput(port.State, Bits.GetBool(data[byteIndex], stateBit) ? 100 : 0, ok);
                     if (port.ConfigType != (int)DaliPortType.Broadcast)
@@ -1764,7 +1764,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 }
                 // Read-modify-write of the whole output register: only the target bit changes, and
                 // the other devices' bits keep their cached state.
-                DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.ReadHoldingRegisters, register, 1, port.Trace);
+                DoubleN[] values = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, register, 1, port.Trace);
                 byte[] data = new byte[] { (byte)(values[0].Value % 256), (byte)(values[0].Value / 256) };
                 data[byteIndex] = Bits.SetBit(data[byteIndex], bit, connector.Value.HasValueGT0);
                 // Rebuilds the register value low byte first, matching how data was split above.
@@ -2022,7 +2022,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             {
                 uint iOut = 0;
                 byte[] senddata = null;
-                senddata = ConnectModbusBase.CreateModbusCommand(1,
+                senddata = ConnectModbusBase.BuildReadMessage(1,
                                                                     address,
                                                                     register,
                                                                     (byte)rinFunc, quantity,
@@ -2070,7 +2070,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                         // give 14 - 10 + 2 = 6 registers.
                         quantity = (ushort)(lastConfig.RegisterID - config.MultiConfigs.First().RegisterID + lastConfig.Quantity);
                     }
-                    sendData = ConnectModbusBase.CreateModbusCommand(1, (byte)port.MAddress, config.RegisterID, (byte)config.FunctionRead, quantity, out iOut);
+                    sendData = ConnectModbusBase.BuildReadMessage(1, (byte)port.MAddress, config.RegisterID, (byte)config.FunctionRead, quantity, out iOut);
                     if (Trace || port.Trace)
                     {
                         LogMfc.Debug("GetModbusPortValue after CreateCommand " + st.ElapsedMilliseconds.ToString());
@@ -2125,7 +2125,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 uint iOut = 0;
                 byte[] sendData = null;
 
-                sendData = ConnectModbusBase.CreateModbusCommand(1, (byte)port.MAddress, register, value, out iOut);
+                sendData = ConnectModbusBase.BuildWriteMessage(1, (byte)port.MAddress, register, value, out iOut);
                 if (sendData != null && iOut > 0)
                 {
                     bool ret = WorkData(port.Modul, sendData, iOut, (byte)port.MAddress, config.RegisterIDOblerioOutput, config.RegisterIDOblerioInput, port.Trace);
@@ -2171,7 +2171,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                     if (connector.Value.HasValue)
                     {
                         double value = ConvertDoubleNToModbusValue(connector.Value, config, connector, port);
-                        sendData = ConnectModbusBase.CreateModbusCommand(1, (byte)port.MAddress, config, value, port.Trace, out iOut);
+                        sendData = ConnectModbusBase.BuildWriteMessage(1, (byte)port.MAddress, config, value, port.Trace, out iOut);
                         if (sendData != null && iOut > 0)
                         {
                             bool ret = WorkData(port.Modul, sendData, iOut, (byte)port.MAddress, config.RegisterIDOblerioOutput, config.RegisterIDOblerioInput, port.Trace);

@@ -7,6 +7,7 @@ using Lorralor.Core.Logging;
 
 namespace Lorralor.Assemble.Model.Communication.Phoenix
 {
+	using Log = Lorralor.Core.Logging.Log; // Lorralor.Assemble.Model.Log is a namespace
 	/// <summary>
 	/// Gives each port of analog, RTD and MR modules a Modbus register address, laid out one module
 	/// after another in ascending Address order.

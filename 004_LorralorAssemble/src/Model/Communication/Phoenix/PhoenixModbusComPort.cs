@@ -18,6 +18,7 @@ using Lorralor.Core.Logging;
 
 namespace Lorralor.Assemble.Model.Communication.Phoenix
 {
+  using Log = Lorralor.Core.Logging.Log; // Lorralor.Assemble.Model.Log is a namespace
   /// <summary>
   /// Modbus TCP port for an Axioline-style controller. A background thread mirrors the controller's
   /// output and input register blocks into ModbusOutput and ModbusInput. Serial tunnelling and all
@@ -286,7 +287,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     {
       // Both blocks are read with the output-register function. Only the start address tells
       // inputs and outputs apart.
-      DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.ReadOutputRegister, startAddress, quantity, false);
+      DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, startAddress, quantity, false);
       ModbusOutput.FillData(newValues, startAddress, quantity);
     }
 
@@ -296,7 +297,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     /// </summary>
     void ReadModbusInput(ushort startAddress, ushort quantity)
     {
-      DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.ReadOutputRegister, startAddress, quantity, false);
+      DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, startAddress, quantity, false);
       ModbusInput.FillData(newValues, startAddress, quantity);
     }
 
@@ -472,7 +473,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
         }
         if (_modbus.WriteMultiRegister(1, registerIn, settingsUshort, Trace))
         {
-          DoubleN[] results = _modbus.ReadMulti(1, ReadFunctions.ReadOutputRegister, registerOut, 7, Trace);
+          DoubleN[] results = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, registerOut, 7, Trace);
           bool success = true;
           // Word 0 of the reply must be 0x8042, which is the command code 0x42 with its high bit
           // set. Any other value, or a reply shorter than 7 words, counts as failure.
@@ -553,7 +554,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
         success = _modbus.WriteMultiRegister(1, registerIn, settingsSend, Trace);
         if (success)
         {
-          results = _modbus.ReadMulti(1, ReadFunctions.ReadOutputRegister, registerOut, numBytes, Trace);
+          results = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, registerOut, numBytes, Trace);
 
           // The reply must start with 0x8041, which is the read command with its high bit set.
           if (results.Length < 7 || results[0] != 32833)
@@ -817,7 +818,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
             double dbl = ConvertDoubleNToModbusValue(connector.Value, myConfig, connector, port);
             // Builds a Modbus RTU write-single frame for the tunnelled device mno; requestLen is
             // its length.
-            sendHead = ConnectModbusBase.EncodeHeadWriteSingle(1, mno, myConfig, dbl, port.Trace, out requestLen);
+            sendHead = ConnectModbusBase.BuildWriteMessage(1, mno, myConfig, dbl, port.Trace, out requestLen);
 
             if (sendHead != null && requestLen > 0)
             {
@@ -901,7 +902,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
 
           byte mno = (byte)port.MAddress;
 
-          sendHead = ConnectModbusBase.EncodeHeadRead(1, mno, myConfig.RegisterID, (byte)(myConfig.FunctionRead), quantity, out requestLen);
+          sendHead = ConnectModbusBase.BuildReadMessage(1, mno, myConfig.RegisterID, (byte)(myConfig.FunctionRead), quantity, out requestLen);
           if (sendHead != null && requestLen > 0)
           {
 
@@ -1450,7 +1451,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     public override string[] GetAllModules()
     {
       string[] newVal = new string[0x7d];
-      DoubleN[] results = _modbus.ReadMulti(1, ReadFunctions.ReadOutputRegister, 0x2030, 0x40, false);
+      DoubleN[] results = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, 0x2030, 0x40, false);
 
       for (int i = 0; i < results.Length; i++)
       {

@@ -180,6 +180,11 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                 // For example, this.priority 5 compared with 2 gives 2 - 5 = -3.
                 return ((PriorityObject) obj).priority - this.priority;
             }
+
+            public object GetObject()
+            {
+                return obj;
+            }
         }
 
         private sealed partial class LockWaiter
@@ -188,6 +193,11 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
 
             public LockWaiter()
             {
+            }
+
+            public bool IsWaitingForLock()
+            {
+                return IsWaiting;
             }
         }
     }

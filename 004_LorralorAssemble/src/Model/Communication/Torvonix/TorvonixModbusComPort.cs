@@ -233,7 +233,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             // Each SupportedBaudrates value is the baud rate divided by 100, so
                             // multiplying by 100 gives the line speed to open. For example, B9600
                             // = 96 opens the port at 9600 and B115200 = 1152 opens it at 115200.
-                            FModbusRTU.internalConnect(100 * (ushort)iBaudrate, iParity, 20, 20);
+                            FModbusRTU.Connect(100 * (ushort)iBaudrate, iParity, 20, 20);
                             // A failed write at one combination must not end the sweep, so errors
                             // are swallowed here and the next combination is tried.
                             try

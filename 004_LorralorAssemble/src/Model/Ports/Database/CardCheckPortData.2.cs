@@ -41,7 +41,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
             // whenever fields are added or reordered.
             stream.WriteByte(_Version);
             stream.Write(serializer.SerializeString(_CardNumber));
-            stream.Write(serializer.SerializeInt16(_DeviceId));
+            stream.Write(serializer.SerializeShort(_DeviceId));
         }
 
         public void DeSerialize(SerializeMfc serializer, Stream stream)

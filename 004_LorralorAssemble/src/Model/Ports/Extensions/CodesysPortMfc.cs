@@ -270,7 +270,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
          // Connector number is 32 + n and is cast to byte, so item indexes above 223 wrap around
          // and collide with lower numbers.
-         MultiConnector c = new MultiConnector(cpci, this, (byte)(Connectors.MultiInputs + n),
+         MultiConnector c = new MultiConnector(cpci, this, (byte)((byte)Connectors.MultiInputs + n),
                                           cpci.IsInput, cpci.IsOutput,
                                           PortConnectorValueTypes.Number);
          c.CanChangeLimits = false;

@@ -35,7 +35,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
     /// The gaps 10–14 and 21 have no unit. Counting on from HPA = 15 gives Minutes = 28. The lookup
     /// kinds start at 101 and the on/off kinds at 110.
     /// </summary>
-    public enum EnoceanPortConnectorUnits : byte { NONE, DegreeCelsius, LUX, Percent, PPB, PPM, Volt, WATT, BqPerM3,MygPerM3, HPA= 15, KWh, M3,LperSec,  Counter, CntPerSec, Gramm = 22, Degree, WattPerM2, KLX, MperSec, Seconds, Minutes, Lookup = 101, TypedLookup, UserLookup, OnOff = 110, OpenClose, Warning }
+    public enum EnoceanPortConnectorUnits : byte { NONE, DegreeCelsius, LUX, Percent, PPB, PPM, Volt, WATT, BqPerM3,MygPerM3, HPA= 15, KWh, M3,LperSec,  Counter, CntPerSec, Gramm = 22, Degree, WattPerM2, KLX, MperSec, Seconds, Minutes, Lookup = 101, TypedLookup, UserLookup, OnOff = 110, OpenClose, Warning, No2, Volume, Speed, Light, Voltage, Current }
 
     /// <summary>
     /// Numbering starts at 1, so 0 does not name any presence state.

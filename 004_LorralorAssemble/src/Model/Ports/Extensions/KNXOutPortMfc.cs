@@ -115,7 +115,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 		public override void SchemaStarted()
 		{
 			base.SchemaStarted();
-			this._absBase.Start();
+			this._absBase.SchemaStarted();
 			// Clearing the last feedback value makes the first feedback after start a baseline
 			// instead of a change.
 			this._lastReverseValue = (DoubleN)default(NullReasons);
@@ -123,7 +123,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 		public override void SchemaStopping()
 		{
 			base.SchemaStopping();
-			this._absBase.Stop();
+			this._absBase.SchemaStopping();
 			this._lastReverseValue = (DoubleN)default(NullReasons);
 		}
 		private void OnConfigChanged(object sender)

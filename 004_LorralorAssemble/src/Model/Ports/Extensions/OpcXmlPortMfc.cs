@@ -369,7 +369,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
             // Connector ids for configured items start at MultiInputs (32), so item index 0 gets
             // id 32 and index 5 gets id 37; the byte cast wraps once the index passes 223.
-            OpcXmlPortConnector conn = new OpcXmlPortConnector(confItem, this, (byte)(Connectors.MultiInputs + c), confItem.IsInput, confItem.IsOutput, Model.Connect.PortConnectorValueTypes.Integer);
+            OpcXmlPortConnector conn = new OpcXmlPortConnector(confItem, this, (byte)((byte)Connectors.MultiInputs + c), confItem.IsInput, confItem.IsOutput, Model.Connect.PortConnectorValueTypes.Integer);
             conn.SubIndex = subIndex;
             conn.CanChangeLimits = false;
             // Boolean items use a 0 to 100 range with no decimals; other items take Min, Max and

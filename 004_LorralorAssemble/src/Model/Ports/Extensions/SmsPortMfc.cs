@@ -324,14 +324,14 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			{
 				// In Read mode the multi connectors are outputs that received commands write to;
 				// in Send mode they are Float inputs whose values fill the template.
-				conn = new PortConnector(this, (byte)(Connectors.MultiInputs + i), false, true, PortConnectorValueTypes.Unsigned);
+				conn = new PortConnector(this, (byte)((byte)Connectors.MultiInputs + i), false, true, PortConnectorValueTypes.Unsigned);
 				conn.AlternateValueTypes = new PortConnectorValueTypes[] { PortConnectorValueTypes.Number, PortConnectorValueTypes.Boolean };
 				conn.SinkConnectionListRequired = false;
 				conn.CanChangeLimits = true;
 			}
 			else
 			{
-				conn = new PortConnector(this, (byte)(Connectors.MultiInputs + i), true, false, PortConnectorValueTypes.Float);
+				conn = new PortConnector(this, (byte)((byte)Connectors.MultiInputs + i), true, false, PortConnectorValueTypes.Float);
 				conn.SinkConnectionListRequired = true;
 			}
 			return conn;

@@ -55,7 +55,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
                         if ((this.BitNumbers[i] != null) && (this.BitNumbers[i].IsConnected)) { isConnected = true; break; }
                     }
                 }
-                if (isConnected) { this.ConfigType = (ConfigTypes)this._configType; return; }
+                if (isConnected) { this.ConfigType = this._configType; return; }
                 this._configType = (byte)this.ConfigType;
                 // Outside loading, all bit connectors are dropped and one is recreated afterwards.
                 // During loading the saved connectors are kept.
@@ -67,7 +67,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
                 // Current is removed and added again so the list entry picks up the new
                 // input/output direction.
                 this.ConnectorList.Remove(this.Current);
-                this._isInput = (this.ConfigType == ConfigTypes.Input);
+                this._isInput = (this.ConfigType == (byte)BitPortTypes.INPUT);
                 this.Current.IsInput = this._isInput;
                 this.Current.IsOutput = !this._isInput;
                 for (Int32 i = 0; i < this.BitValues.Length; i ++) {

@@ -90,7 +90,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
                         }
                     }
                     switch (this.ConfigType) {
-                        case ConfigTypes.XOR : {
+                        case (byte)BooleanPortTypes.XOR : {
                             // XOR is true only when exactly one input is high. For example,
                             // H=1/L=2 gives max, H=2 gives min, and all-null gives PartnerEmpty.
                             if (lHigh == 1) {
@@ -102,7 +102,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
                             }
                             break; 
                         }
-                        case ConfigTypes.AND: {
+                        case (byte)BooleanPortTypes.AND: {
                             // AND is true only when at least one input is high and none is low.
                             // Null inputs are ignored, so H=2/L=0/P=1 gives max.
                             if (lHigh > 0 && lLow == 0) {
@@ -114,7 +114,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
                             }
                             break;
                         }
-                        case ConfigTypes.OR: {
+                        case (byte)BooleanPortTypes.OR: {
                             if (lHigh > 0) {
                                 this.Current.Value = (DoubleN)this.Current.Max;
                             } else if (lLow > 0) {

@@ -52,7 +52,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		/// Starts empty; filled by ManageMultiPortConnector whenever ConnectorCount changes.
 		/// </summary>
 		private PortConnector[] connectors = new PortConnector[0];
-		private CalcEngine calculationEngine = new CalcEngine();
+		private CalcEngine.CalcEngine calculationEngine = new CalcEngine.CalcEngine();
 
 		private byte _ver = 1;
 

@@ -128,19 +128,19 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                         switch( ConfigType)
                         {
-                            case (byte)ComputeTypes.Add:
+                            case (byte)ComputePortTypes.ADD:
                                 result= Value1.Value.Value + Value2.Value.Value;
                                 break;
 
-                            case (byte)ComputeTypes.Subtraction:
+                            case (byte)ComputePortTypes.SUB:
                                 result= Value1.Value.Value - Value2.Value.Value;
                                 break;
 
-                            case (byte)ComputeTypes.Multiplicate:
+                            case (byte)ComputePortTypes.MUL:
                                 result= Value1.Value.Value * Value2.Value.Value;
                                 break;
 
-                            case (byte)ComputeTypes.Divide:
+                            case (byte)ComputePortTypes.DIV:
                                 // On a zero divisor a DividedZero message is sent and result keeps
                                 // its initial 0, so Current becomes 0 rather than a null reason.
                                 if( Value2.Value.Value== 0)

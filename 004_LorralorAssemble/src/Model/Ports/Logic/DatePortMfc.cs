@@ -513,6 +513,52 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             this.ConnectorValueChangedVperIorPcalc();
         }
+        private static int IsoDayOfWeek(DateTime date)
+        {
+            return (((int) date.DayOfWeek + 6) % 7) + 1;
+        }
+        private void ConnectorValueChangedVperIorPweekDay()
+        {
+            // Day of week (1 = Monday) and ISO week; missing or out-of-range parts come from
+            // today, as in the other modes.
+            int day = IsoDayOfWeek(this.dateInMoWo);
+            if (this.InDays.Value.HasValue && ((this.InDays.Value.Value <= this.InDays.Max) && (this.InDays.Value.Value >= this.InDays.Min)))
+            {
+                day = (int) this.InDays.Value.Value;
+            }
+            int week = (this.dateInMoWo.AddDays((double) (4 - IsoDayOfWeek(this.dateInMoWo))).DayOfYear - 1) / 7 + 1;
+            if ((this.InMoWo.Value.HasValue && (this.InMoWo.Value.Value <= this.InMoWo.Max)) && (this.InMoWo.Value.Value >= this.InMoWo.Min))
+            {
+                week = (int) this.InMoWo.Value.Value;
+            }
+            int year = this.dateInMoWo.Year;
+            if ((this.InYear.Value.HasValue && (this.InYear.Value.Value <= this.InYear.Max)) && (this.InYear.Value.Value >= this.InYear.Min))
+            {
+                year = (int) this.InYear.Value.Value;
+            }
+            // Week 1 is the week holding 4 January.
+            DateTime jan4 = new DateTime(year, 1, 4);
+            this.dateOutDate = jan4.AddDays((double) ((1 - IsoDayOfWeek(jan4)) + ((week - 1) * 7) + (day - 1)));
+            this.ConnectorValueChangedVperIorPcalc();
+        }
+        private void ConnectorValueChangedVperIorPcalc()
+        {
+            // All outputs follow dateOutDate; Current is its day index, _minDate being day 1.
+            this.UpdateYearValuesOfOutDate();
+            this.Current.Value = (double) ((int) ((this.dateOutDate.Date.Ticks - _minDate.Ticks) / TimeSpan.TicksPerDay) + 1);
+            this.OutDayOfM.Value = this.dateOutDate.Day;
+            this.OutMonth.Value = this.dateOutDate.Month;
+            this.OutYear.Value = this.dateOutDate.Year;
+            this.OutDayOfY.Value = this.dateOutDate.DayOfYear;
+            this.OutDayOfW.Value = IsoDayOfWeek(this.dateOutDate);
+            this.OutWeek.Value = (this.dateOutDate.AddDays((double) (4 - IsoDayOfWeek(this.dateOutDate))).DayOfYear - 1) / 7 + 1;
+        }
+        private void UpdateYearValues(int year)
+        {
+            this.outIsLeapYear = DateTime.IsLeapYear(year);
+            this.outDaysInYear = this.outIsLeapYear ? 366 : 365;
+            this.OutFeb29.Value = this.outIsLeapYear ? this.OutFeb29.Max : this.OutFeb29.Min;
+        }
         private void UpdateYearValuesOfOutDate()
         {
             this.UpdateYearValues(this.dateOutDate.Year);

@@ -66,14 +66,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             base.SchemaStarted();
 
-            ety.Schema_Started();
+            ety.SchemaStarted();
         }
 
         public override void SchemaStopping()
         {
             base.SchemaStopping();
 
-            ety.Schema_Stopping();
+            ety.SchemaStopping();
         }
 
         public override void Dispose()

@@ -135,7 +135,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             // Without a nested block Current is fixed at 0 with limits 0..0 and cannot have its
             // limits changed.
-            base.Current = new PortConnector(this, 1, isInput: false, writeInEnumValue: false, PortConnectorValueTypes.DefaultValue);
+            base.Current = new PortConnector(this, 1, false, false, PortConnectorValueTypes.DefaultValue);
             base.Current.SetValueTypeOrLimits(base.Current.ValueType, 0.0, 0.0, 0, forceValueTypeApply: true);
             base.Current.CanChangeLimits = false;
             base.Current.Value = 0.0;

@@ -80,26 +80,26 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             // A configuration change rebuilds the Status connector. Other code checks Status for
             // null, since it is removed for old serialize versions.
             ConfigChanged += CreateStatusConnector;
-			Current = new PortConnector(this, 1, isOutput: false, isDiscrete: true, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
+			Current = new PortConnector(this, 1, false, true, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			Current.CanChangeLimits = false;
-			AussenAktuell = new PortConnector(this, 11, isOutput: true, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
+			AussenAktuell = new PortConnector(this, 11, true, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			AussenAktuell.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			AussenAktuell.IsImportantForLogic = true;
-			VorlaufMin = new PortConnector(this, 15, isOutput: false, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
+			VorlaufMin = new PortConnector(this, 15, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
 			VorlaufMin.Value = (DoubleN)20.0;
 			VorlaufMin.Send2Flash = true;
 			VorlaufMin.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			VorlaufMin.IsImportantForLogic = true;
-			RaumSoll = new PortConnector(this, 27, isOutput: false, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
+			RaumSoll = new PortConnector(this, 27, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
 			RaumSoll.Send2Flash = true;
 			RaumSoll.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			RaumSoll.Value = (DoubleN)20.0;
 			RaumSoll.IsImportantForLogic = true;
-			RaumIst = new PortConnector(this, 17, isOutput: true, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
+			RaumIst = new PortConnector(this, 17, true, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			RaumIst.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			// RaumFaktor has no default value, so room correction stays inactive until a positive
 			// factor is set.
-			RaumFaktor = new PortConnector(this, 19, isOutput: false, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 3, 0.0, 2147483647.0));
+			RaumFaktor = new PortConnector(this, 19, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 3, 0.0, 2147483647.0));
 			RaumFaktor.Send2Flash = true;
 			FrostSchwelle = new PortConnector(this, 21, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			FrostSchwelle.Send2Flash = true;
@@ -114,7 +114,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			VorlaufLimit.Send2Flash = true;
 			VorlaufLimit.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			VorlaufLimit.Value = (DoubleN)50.0;
-			Overrule = new PortConnector(this, 18, isOutput: true, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
+			Overrule = new PortConnector(this, 18, true, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 200.0));
 			Overrule.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			Niveau = new PortConnector(this, 20, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -20.0, 100.0));
 			Niveau.Value = (DoubleN)0.0;
@@ -128,13 +128,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			EcoDiff = new PortConnector(this, 14, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			EcoDiff.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			EcoDiff.Send2Flash = true;
-			VorlaufAus = new PortConnector(this, 22, isOutput: false, isDiscrete: false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
+			VorlaufAus = new PortConnector(this, 22, false, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			VorlaufAus.Send2Flash = true;
 			VorlaufAus.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
 			VorlaufAus.Value = (DoubleN)0.0;
-			Pumpe = new PortConnector(this, 23, isOutput: false, isDiscrete: true, PortConnectorValueTypes.Logic);
+			Pumpe = new PortConnector(this, 23, false, true, PortConnectorValueTypes.Logic);
 			Pumpe.CanChangeLimits = false;
-			Schalter = new PortConnector(this, 24, isOutput: true, isDiscrete: false, PortConnectorValueTypes.Logic);
+			Schalter = new PortConnector(this, 24, true, false, PortConnectorValueTypes.Logic);
 			// The switch defaults to its maximum, so heating is enabled until it is explicitly
 			// switched off.
 			Schalter.Value = Schalter.Max;
@@ -205,7 +205,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			}
 		}
 
-        private void CreateStatusConnector()
+        private void CreateStatusConnector(object sender = null)
 		{
 			Status = new PortConnector(this, 29, false, true, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 5.0));
 			Status.Value = (DoubleN)0.0;

@@ -140,7 +140,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
         private PortConnector CreateInputConnection(int iOffset)
         {
-            return new PortConnector(this, (byte)(Connectors.MultiCons + iOffset), false, true, PortConnectorValueTypes.Number);
+            return new PortConnector(this, (byte)((byte)Connectors.MultiCons + iOffset), false, true, PortConnectorValueTypes.Number);
         }
         /// <summary>ConnectorGenerator</summary>
         public bool ConnectorGenerator(Guid instanceGuid, string selectedFunction)

@@ -165,7 +165,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             CanChangeConfig = false;
 
-            Current = new PortConnector(this, (byte)Connectors.Current, input: true, output: true, 
+            Current = new PortConnector(this, (byte)Connectors.Current, true, true, 
                 new PortConnectorValues(PortConnectorValueTypes.DoubleVal, 1, -50, 200));
             Current.AlternateValueTypes = new[] { PortConnectorValueTypes.Number };
             Current.CanChangeLimits = true;

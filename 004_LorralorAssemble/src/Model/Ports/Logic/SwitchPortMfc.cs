@@ -135,7 +135,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
         
         private PortConnector createConnectorForSwitch(int ConId) {
             // (byte) wraps once ConId is 224 or more.
-            PortConnector newMI= new PortConnector(this, (byte)(Connectors.MultiInputs + ConId), true, false, PortConnectorValueTypes.Number);
+            PortConnector newMI= new PortConnector(this, (byte)((byte)Connectors.MultiInputs + ConId), true, false, PortConnectorValueTypes.Number);
             if(FunctionBlock.Schema.VersionNumber > 10) {
                 newMI.AlternateValueTypes = new PortConnectorValueTypes[] { PortConnectorValueTypes.Number, PortConnectorValueTypes.Boolean, PortConnectorValueTypes.String };
             } else {

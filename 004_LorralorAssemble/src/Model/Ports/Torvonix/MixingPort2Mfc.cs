@@ -285,14 +285,14 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
                     MoveToDownPosition();
             }
 
-            _absBase.drl();
+            _absBase.SchemaStarted();
         }
 
         public override void SchemaStopping()
         {
             base.SchemaStopping();
             Interrupt(ce.zs(1204912152));
-            _absBase.drm();
+            _absBase.SchemaStopping();
         }
 
         private void CreateMaxMoveNearArea()

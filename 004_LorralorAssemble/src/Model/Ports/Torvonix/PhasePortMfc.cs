@@ -109,13 +109,13 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
         public override void SchemaStarted()
         {
             base.SchemaStarted();
-            _absBase.Start();
+            _absBase.SchemaStarted();
         }
 
         public override void SchemaStopping()
         {
             base.SchemaStopping();
-            _absBase.Stop();
+            _absBase.SchemaStopping();
         }
 
         private void AbsBase_StateChanged(object sender)

@@ -279,8 +279,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
             base.SchemaStarted();
             // The timer phase starts before the delay and runtime phase, and both start only after
             // the base port has started.
-            _timer.StartTimePhase();
-            _absBase.StartTimePhase();
+            _timer.SchemaStarted();
+            _absBase.SchemaStarted();
         }
 
         /// <summary>
@@ -289,8 +289,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
         public override void SchemaStopping()
         {
             base.SchemaStopping();
-            _timer.StopTimePhase();
-            _absBase.StopTimePhase();
+            _timer.SchemaStopping();
+            _absBase.SchemaStopping();
         }
 
         /// <summary>

@@ -409,8 +409,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
         public override void SchemaStarted()
         {
             base.SchemaStarted();
-            _timer.StartTimePhase();
-            _absBase.StartTimePhase();
+            _timer.SchemaStarted();
+            _absBase.SchemaStarted();
         }
 
         /// <summary>
@@ -419,8 +419,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
         public override void SchemaStopping()
         {
             base.SchemaStopping();
-            _timer.StopTimePhase();
-            _absBase.StopTimePhase();
+            _timer.SchemaStopping();
+            _absBase.SchemaStopping();
         }
 
         /// <summary>

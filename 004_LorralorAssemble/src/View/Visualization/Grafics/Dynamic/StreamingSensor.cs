@@ -22,7 +22,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
         private int _upDateInterval=2;
 
         public StreamingSensor()
-            : base((int)DynamicControlName.StreamingSensor)
+            : base((int)GraficsContentTypes.StreamingSensor)
         {
             //Set Default values;
             IsActive = NoValueColor;

@@ -24,7 +24,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
         private int versionCode = 1;
 
         public SvgPresenter()
-            : base((int)DynamicControlName.SvgPresenter)
+            : base((int)GraficsContentTypes.SvgPresenter)
         {
         }
         

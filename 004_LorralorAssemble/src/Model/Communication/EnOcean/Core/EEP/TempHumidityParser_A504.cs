@@ -70,7 +70,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
                     if (Bits.IsBitSet(packet.Db0, 1))
                         this.multiOutput.Value = MathMfc.RangeValue(packet.Db1, multiOutput.Min, multiOutput.Max, 0, 250, (int)this.multiOutput.DecimalPlaces);
                     else
-                        this.multiOutput.Value = DoubleN.NULL;
+                        this.multiOutput.Value = DoubleN.Null;
                     // Raw 0..250 maps linearly onto the port range; with 0..100 %, a raw value of
                     // 125 gives 50 %.
                     this.humidity.Value = MathMfc.RangeValue(packet.Db2, humidity.Min, humidity.Max, 0, 250, (int)humidity.DecimalPlaces);

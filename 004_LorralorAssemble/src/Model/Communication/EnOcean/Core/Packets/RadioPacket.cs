@@ -65,7 +65,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
         /// Builds optional data right away from the fields just set, so DestinationId must be
         /// non-null here.
         /// </summary>
-        protected internal RadioPacket(EnoceanId senderId, byte subTelNum, EnoceanId destinationId, byte dBm, byte securityLevel) : base(ESP3PacketTypes.ESP3PACKET_RADIO, 0, 0)
+        protected internal RadioPacket(EnoceanId senderId, byte subTelNum, EnoceanId destinationId, byte dBm, byte securityLevel) : base(ESP3PacketTypes.RADIO, 0, 0)
         {
             this.Packettype = 1;
             this.SenderId = senderId;

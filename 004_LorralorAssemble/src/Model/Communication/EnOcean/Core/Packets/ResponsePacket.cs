@@ -27,7 +27,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
         /// The header length counts the code byte plus responseLength. ResponseData starts as zeros
         /// of that length.
         /// </summary>
-        public ResponsePacket(ResponsePacket.ReturnCodes returnCode, short responseLength) : base(ESP3PacketTypes.ESP3PACKET_RESPONSE, (short)(responseLength + 1), 0)
+        public ResponsePacket(ResponsePacket.ReturnCodes returnCode, short responseLength) : base(ESP3PacketTypes.RESPONSE, (short)(responseLength + 1), 0)
         {
             this.returnCode = returnCode;
             this.ResponseData = new byte[(int)responseLength];

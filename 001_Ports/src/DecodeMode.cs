@@ -1,0 +1,5 @@
+[System.Flags]
+public enum DecodeMode
+{
+    Enabled = 0x1,
+}

@@ -1,0 +1,8 @@
+namespace Lorralor.Assemble.Visualization.UI.Android
+{
+    public enum CONNECTIONTYPES
+    {
+        TouchOverBeacon,
+        FestInstallierterPC,
+    }
+}

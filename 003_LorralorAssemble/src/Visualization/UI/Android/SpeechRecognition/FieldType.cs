@@ -1,0 +1,8 @@
+namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
+{
+    public enum FieldType
+    {
+        FLOAT,
+        BOOL,
+    }
+}

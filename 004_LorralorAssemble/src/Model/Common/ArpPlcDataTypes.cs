@@ -1,0 +1,28 @@
+namespace Lorralor.Assemble.Model.Common
+{
+    /// <summary>
+    /// In the order of the switch in ArpPlcIoContext.
+    /// </summary>
+    public enum ArpPlcDataTypes
+    {
+        BOOL,
+        INT,
+        UINT,
+        WORD,
+        SINT,
+        REAL,
+        DWORD,
+        TIME,
+        UDINT,
+        LWORD,
+        ULINT,
+        DINT,
+        LINT,
+        LTIME,
+        LDATE,
+        LTOD,
+        LDT,
+        BYTE,
+        USINT,
+    }
+}

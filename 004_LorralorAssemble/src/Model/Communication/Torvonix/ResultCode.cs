@@ -1,0 +1,8 @@
+namespace Lorralor.Assemble.Model.Communication.Torvonix
+{
+    public enum ResultCode
+    {
+        TimeoutException,
+        OtherErrorMessage,
+    }
+}

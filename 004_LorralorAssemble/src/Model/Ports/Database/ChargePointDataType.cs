@@ -1,0 +1,12 @@
+namespace Lorralor.Assemble.Model.Ports.Database
+{
+    public enum ChargePointDataType : byte
+    {
+        Init,
+        DataChange,
+        StartTransaction,
+        StopTransaction,
+        StatusUpdate,
+        CardCheck,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Ports.Database
+{
+    public enum ChargePointUnitTypes : byte
+    {
+        Undefined,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Lorralor.Assemble.Model.Ports.Database
+{
+    public enum EnergyCommunityPortTypes : byte
+    {
+        Disabled,
+        ReceiveOnly,
+        SendOnly,
+        SendAndReceive,
+        Manual,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Ports.Extensions
+{
+    public enum PortUnsignedSubTypes : byte
+    {
+        UnsignedInt,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lorralor.Assemble.Model.Ports
+{
+  /// <summary>
+  /// Marks a port that carries alarm connectors (AlarmBaseMfc).
+  /// </summary>
+  public interface IAlarmBaseMfc
+  {
+  }
+}

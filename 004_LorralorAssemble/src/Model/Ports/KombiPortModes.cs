@@ -1,0 +1,8 @@
+namespace Lorralor.Assemble.Model.Ports
+{
+    public enum KombiPortModes : byte
+    {
+        Only1Of2,
+        Clear,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Ports
+{
+    public enum PortStringSubTypes : byte
+    {
+        Normal,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Ports.Torvonix
+{
+    public enum PortConfigTypes : byte
+    {
+        ConfigTypePort,
+    }
+}

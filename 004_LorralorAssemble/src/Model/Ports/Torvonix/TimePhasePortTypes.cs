@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Ports.Torvonix
+{
+    public enum TimePhasePortTypes : byte
+    {
+        Standard,
+    }
+}

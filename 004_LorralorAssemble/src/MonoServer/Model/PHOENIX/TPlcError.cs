@@ -1,0 +1,7 @@
+namespace MonoServer.Model.PHOENIX
+{
+    public enum TPlcError
+    {
+        ErrorAlreadyInitialized,
+    }
+}

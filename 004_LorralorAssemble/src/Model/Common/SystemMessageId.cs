@@ -75,6 +75,10 @@ namespace Lorralor.Assemble.Model.Common
         ConfigPackLoaderConnectorNotFound = 6506,
         ConfigPackLoaderConnectionNotFound = 6507,
         ConfigPackLoaderInvalidProperty = 6508,
-        InvalidVersionReceived = 6510
+        InvalidVersionReceived = 6510,
+        LoadConfigPackLimit,
+        PortDeviceGetValueFailedTimeOutStatus,
+        InvalidConfigType,
+        ActualPortValue
     }
 }

@@ -7,7 +7,6 @@ using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Containers;
-using Lorralor.Assemble.Model.Log;
 
 namespace Lorralor.Assemble.Model.Communication
 {

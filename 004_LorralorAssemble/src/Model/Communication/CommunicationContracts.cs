@@ -136,5 +136,8 @@ namespace Lorralor.Assemble.Model.Communication
         AppVisualizationDataRequest = 35,
         LicenseData = 36,
         ServiceData = 37,
+        GetConfiguration = SchemaRequest,
+        SetNetworkConfig = NetworkConfig,
+        SetSystemTime = TimeConfig,
     }
 }

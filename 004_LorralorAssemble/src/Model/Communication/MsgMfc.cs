@@ -29,6 +29,11 @@ namespace Lorralor.Assemble.Model.Communication
             return Send(sender, new ResultInfo(messageId, messageText, sendAsMulti), false, false);
         }
 
+        public static MessageItem SendMessage(object sender, SystemMessageId messageId, Exception ex, bool sendAsMulti)
+        {
+            return Send(sender, new ResultInfo(ex, messageId, new string[0], sendAsMulti), false, false);
+        }
+
         public static void SendTraceMessage(object sender, string text)
         {
             SendTraceMessage(sender, text, false);

@@ -825,17 +825,17 @@ namespace Lorralor.Assemble.Model.Connect
             SignalValueTypeChanged();
         }
         /// <summary>
-        /// bInitializeLimits forces type and limits onto all modes even when the connector would
+        /// forceValueTypeApply forces type and limits onto all modes even when the connector would
         /// otherwise refuse the change.
         /// </summary>
         public void SetValueTypeOrLimits(PortConnectorValueTypes type, double dMin, double dMax, byte iDecimalPlaces,
-bool bInitializeLimits)
+bool forceValueTypeApply)
         {
             bool bTypeChanged = false;
             bool bLimitChanged = false;
             if (ModePropDefault.ValueType != type)
             {
-                if (bInitializeLimits || CanChangeValueTypeTo(type))
+                if (forceValueTypeApply || CanChangeValueTypeTo(type))
                 {
                     for (int i = 0, j = mPortModeValues.Values.Length; i < j; i++)
                     {
@@ -844,7 +844,7 @@ bool bInitializeLimits)
                     bTypeChanged = true;
                 }
             }
-            if (bInitializeLimits || CanChangeLimits)
+            if (forceValueTypeApply || CanChangeLimits)
             {
                 if (ModePropDefault.Min != dMin || ModePropDefault.Max != dMax || ModePropDefault.DecimalPlaces != iDecimalPlaces)
                 {
@@ -1871,10 +1871,10 @@ bool bInitializeLimits)
                 stream.Write(serializer.SerializeUint(GetHistoryInterval1), 0, 4);
             }
             // Scale is stored only when it differs from 1; the tag carries the +5 marker so the
-            // reader knows to expect these 8 bytes.
+            // reader knows to expect these 9 bytes.
             if (this.Scale != 1)
             {
-                stream.Write(serializer.SerializeDouble(this.Scale), 0, 8);
+                stream.Write(serializer.SerializeDouble(this.Scale));
             }
             stream.WriteByte(serializer.SerializeBoolToByte(this.IsExternChangeable));
             serializer.Serialize(stream, mPortModeValues);
@@ -1924,7 +1924,7 @@ bool bInitializeLimits)
             }
 
             // Field order per tag must mirror Serialize: Send2Flash byte, then the 4-byte history
-            // interval, then the 8-byte scale, then the common tail read by DeSerialize1.
+            // interval, then the 9-byte scale, then the common tail read by DeSerialize1.
             if (typ == Flag)
             {
                 Send2Flash = false;

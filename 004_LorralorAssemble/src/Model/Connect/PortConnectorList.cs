@@ -464,8 +464,8 @@ namespace Lorralor.Assemble.Model.Connect
        serializer.Serialize(stream, ValueType);
        
        Value.Serialize(serializer, stream);
-       stream.Write(serializer.SerializeDouble(Min), 0, 8);
-       stream.Write(serializer.SerializeDouble(Max), 0, 8);
+       stream.Write(serializer.SerializeDouble(Min));
+       stream.Write(serializer.SerializeDouble(Max));
        
        stream.WriteByte(DecimalPlaces);
        stream.WriteByte(serializer.SerializeBoolToByte(CanChangeLimits));

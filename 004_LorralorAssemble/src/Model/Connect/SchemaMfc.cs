@@ -34,7 +34,7 @@ namespace Lorralor.Assemble.Model.Connect
         /// <summary>
         /// Highest schema number the ports know (they test VersionNumber up to > 24).
         /// </summary>
-        public const int CurrentVersionNumber = 25;
+        private const int CurrentVersionNumber = 25;
 
         public static string FirmwareVersion = string.Empty;
 
@@ -117,7 +117,7 @@ namespace Lorralor.Assemble.Model.Connect
         public bool ActivateNtp { get; set; }
         public bool SendVisual2Offline { get; set; }
         public bool SendVisual2Online { get; set; }
-        public bool SendMessage2Offline { get; set; } = true;
+        public bool SendMessage2Offline { get; set; }
         public bool SendMessage2Online { get; set; }
         public bool SendPortMessage2Offline { get; set; }
         public bool SendHistory2Online { get; set; }
@@ -147,8 +147,8 @@ namespace Lorralor.Assemble.Model.Connect
         #region Start / Stop
 
         /// <summary>
-        /// Resets the outputs, starts the command queue, the ports, the interfaces' polling and,
-        /// with slave ports, the Modbus slave.
+        /// Resets the outputs, starts the logic processor, the command queue, the ports, the
+        /// interfaces' polling and, with slave ports, the Modbus slave.
         /// </summary>
         public void Start()
         {
@@ -165,6 +165,11 @@ namespace Lorralor.Assemble.Model.Connect
                 finally
                 {
                     ResettingValues = false;
+                }
+                // The framework starts the processor once; after a soft stop it is started again here.
+                if (Processor.LogicProcessor != null)
+                {
+                    Processor.LogicProcessor.ReStart();
                 }
                 CommandQueue.Start();
                 CommandQueue.EnqueueWithDelay(_timedPortsCommand);
@@ -305,7 +310,7 @@ namespace Lorralor.Assemble.Model.Connect
             for (int i = 0; i < ModulesMfc.Count; i++)
             {
                 AnyModulMfc modul = ModulesMfc.Values[i];
-                if (modul == null || !modul.IsActive)
+                if (modul == null || !modul.IsActive || (modul.ConnectionObject != null && !modul.ConnectionObject.IsActive))
                 {
                     continue;
                 }
@@ -677,6 +682,7 @@ namespace Lorralor.Assemble.Model.Connect
                     SendFullVisualizationPack = true;
                     return false;
                 default:
+                    MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                     return false;
             }
             FlashConfigPack.Enqueue(new ConfigItem(item));
@@ -688,6 +694,7 @@ namespace Lorralor.Assemble.Model.Connect
             FunctionBlockMfc fb = FunctionBlock.FindFBGuid(item.FBGuid);
             if (fb == null)
             {
+                MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderFBNotFound, item.FBGuid);
                 return false;
             }
             if (item.FBAddress == ushort.MaxValue)
@@ -704,6 +711,7 @@ namespace Lorralor.Assemble.Model.Connect
                         fb.Trace = Value<bool>(item);
                         return false;
                     default:
+                        MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                         return false;
                 }
                 if (!fromFlash)
@@ -715,6 +723,7 @@ namespace Lorralor.Assemble.Model.Connect
             PortBaseMfc port = fb.FindFBAddress(item.FBAddress);
             if (port == null)
             {
+                MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderPortNotFound, fb.Name, item.FBAddress.ToString());
                 return false;
             }
             if (item.ConnectorID == byte.MaxValue)
@@ -745,6 +754,7 @@ namespace Lorralor.Assemble.Model.Connect
                         port.Trace = Value<bool>(item);
                         return false;
                     default:
+                        MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                         return false;
                 }
                 if (!fromFlash)
@@ -756,6 +766,7 @@ namespace Lorralor.Assemble.Model.Connect
             PortConnector connector = port.FindConnector(item.ConnectorID);
             if (connector == null)
             {
+                MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderConnectorNotFound, port.Name, item.ConnectorID.ToString());
                 return false;
             }
             switch (item.Property)
@@ -784,6 +795,7 @@ namespace Lorralor.Assemble.Model.Connect
                     connector.Send2Flash = Value<bool>(item);
                     break;
                 default:
+                    MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                     return false;
             }
             if (!fromFlash)

@@ -840,7 +840,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                             if (digital == 0)
                             {
                                 ImpulsPortMfc p = (ImpulsPortMfc)port;
-                                double currValue= p.CalcCurrentValue(ResultInfo.OK, value);
+                                double currValue= p.Total_Impulse(ResultInfo.OK, value);
                                 connector.Value= currValue;
                                 // A reset is triggered only when the reset connector stands at its
                                 // maximum. When c.Reset.Reset is null, the output is set but never

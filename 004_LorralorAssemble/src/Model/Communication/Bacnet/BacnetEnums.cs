@@ -15,6 +15,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         Binary_Output = 4,
         Binary_Value = 5,
         Device = 8,
+        BACNET_OBJECT_TYPE_ANALOG_INPUT = Analog_Input,
     }
 
     public enum BacnetPropertyID : ushort
@@ -40,5 +41,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
     {
         None = 0,
         IP = 1,
+        USB = 2,
+        GSM = 3,
     }
 }

@@ -378,8 +378,8 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                 var list = new List<SMS>();
                 // Unread messages are listed only if listing read ones succeeded; both go into one
                 // list so Merge can join parts across the two.
-                s3 = this.ReadSmsEx(list, MessageType.ReceivedRead);
-                if (s3 == "") s3 = this.ReadSmsEx(list, MessageType.ReceivedUnread);
+                s3 = this.ReadSmsEx(list, SmsMessageStatus.ReceivedRead);
+                if (s3 == "") s3 = this.ReadSmsEx(list, SmsMessageStatus.ReceivedUnread);
                 // 60000000 ticks are 6 seconds, so the cutoff is 600 seconds: messages older than
                 // ten minutes are deleted instead of processed.
                 var num1 = (DateTime.Now.Ticks - 60000000L * 100L);
@@ -550,7 +550,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             return "SMS Device Wrong";
         }
 
-        private string ReadSmsEx(List<SMS> allSms, MessageType type)
+        private string ReadSmsEx(List<SMS> allSms, SmsMessageStatus type)
         {
             if (_modemFlag == 0)
             {
@@ -607,7 +607,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 
                // Unmatched message types fall back to "REC UNREAD".
                string s3=type switch 
-                       { MessageType.All => "ALL",MessageType.ReceivedRead => "REC READ",MessageType.StoredSent => "STO SENT",MessageType.StoredUnsent => "STO UNSENT",_ => "REC UNREAD"}; 
+                       { SmsMessageStatus.All => "ALL",SmsMessageStatus.ReceivedRead => "REC READ",SmsMessageStatus.StoredSent => "STO SENT",SmsMessageStatus.StoredUnsent => "STO UNSENT",_ => "REC UNREAD"}; 
                  
                 if (!ReadData("AT+CMGL=\"" + s3 + "\"", _commandSleepTime, out aa1))
                 {

@@ -836,6 +836,31 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 			return resultInfo;
 		}
 
+		public ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+		{
+			throw new System.NotSupportedException();
+		}
+
+		public ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+		{
+			throw new System.NotSupportedException();
+		}
+
+		public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+		{
+			throw new System.NotSupportedException();
+		}
+
+		public ResultInfo SetPortMode(KombiPortBaseMfc port)
+		{
+			return ResultInfo.OK;
+		}
+
+		public ResultInfo GetPortMode(KombiPortBaseMfc port)
+		{
+			return ResultInfo.OK;
+		}
+
 		public ResultInfo UnInitializeModul(AnyModulMfc modul)
 		{
 			return ResultInfo.OK;

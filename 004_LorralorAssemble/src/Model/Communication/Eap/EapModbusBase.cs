@@ -142,7 +142,7 @@ namespace Lorralor.Assemble.Model.Communication.Eap
         {
             // Only modules up to MaxModuleAddress take part. A module above that limit keeps
             // whatever m_ModuleRegister holds for its address, which is 0 unless set before.
-            var modules = interf.Schema.ModulesMfc.Values.Where(x => x.Address <= interf.MaxModuleAddress).OrderBy(p => p.Address).ToArray();
+            var modules = interf.Schema.ModulesMfc.Values.Where(x => x.Address <= ConstMfc.MaxModuleAddress).OrderBy(p => p.Address).ToArray();
             for (var i = 0; i < modules.Length; i++)
             {
                 var m = modules[i];
@@ -1321,7 +1321,7 @@ namespace Lorralor.Assemble.Model.Communication.Eap
                             var valueToSet = value.Value - pcon.TotStart.Value.Value;
                             ri = ConnectorValueSetInput(port.Current, valueToSet, ri, port.ReadBeforeWrite, null);
                         }
-                        pcon.CheckAndSetSums(ri, value.Value);
+                        pcon.Total_Impulse(ri, value.Value);
                     }
                     else
                     {

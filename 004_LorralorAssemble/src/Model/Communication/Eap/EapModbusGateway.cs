@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.Modbus;
+using Lorralor.Assemble.Model.Compatibility;
 
 namespace Lorralor.Assemble.Model.Communication.Eap
 {

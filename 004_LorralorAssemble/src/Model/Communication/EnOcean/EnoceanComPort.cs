@@ -425,6 +425,46 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
             return ResultInfo.OK;
         }
 
+        public ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo ResetModul(ulong iAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo SetPortConfig(BasicPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
+        public ResultInfo GetPortConfig(BasicPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
+        public ResultInfo SetPortMode(KombiPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
+        public ResultInfo GetPortMode(KombiPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
         public ResultInfo UnInitializeModul(AnyModulMfc modul)
         {
 

@@ -10,7 +10,6 @@ using Lorralor.Assemble.Model.Communication.EnOcean.common;
 using Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP;
 using Lorralor.Assemble.Model.Communication.EnOcean.Core.Address;
 using Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets.SmartAck;
-using Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets.UniversalTeachIn;
 using Lorralor.Assemble.Model.Ports.Extensions;
 
 namespace Lorralor.Assemble.Model.Communication.EnOcean

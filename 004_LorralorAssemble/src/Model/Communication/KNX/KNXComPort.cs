@@ -326,6 +326,26 @@ namespace Lorralor.Assemble.Model.Communication.KNX
             return ResultInfo.OK;
         }
 
+        public ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo ResetModul(ulong iAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
         /// <summary>
         /// Uninit a modul
         /// </summary>

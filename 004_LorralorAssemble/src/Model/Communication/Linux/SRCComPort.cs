@@ -433,6 +433,26 @@ namespace Lorralor.Assemble.Model.Communication.Linux
             return ResultInfo.OK;
         }
 
+        public virtual ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public virtual ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public virtual ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public virtual ResultInfo ResetModul(ulong iAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
         /// <summary>
         /// Switch off
         /// </summary>

@@ -7,6 +7,7 @@ namespace Lorralor.Assemble.Model.Communication.MBus
         CF6B = 107,
         CF7B = 123,
         CFMU = 64,
+        CF40 = 0x40,
     }
 
     public enum DeviceTypes : byte

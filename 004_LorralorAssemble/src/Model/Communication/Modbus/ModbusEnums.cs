@@ -6,6 +6,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
         High_Reg_High_Byte = 1,
         Low_Reg_Low_Byte = 2,
         High_Reg_Low_Byte = 3,
+        BigEndian = High_Reg_High_Byte,
     }
 
     public enum ConnectionTypes
@@ -23,6 +24,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
         Integer64 = 4,
         Float = 5,
         Float64 = 6,
+        UInt16 = Register,
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using Oblerio.MBusConnector.MBusTunnelProtocol.Mailbox;
 using Lorralor.Assemble.Model.Communication.Oblerio.Event;
 using Lorralor.Assemble.s;
 using Lorralor.Assemble.Model.Modules;
-using Lorralor.Assemble.Model.Communication.Enum;
 using Lorralor.Assemble.Model.Communication.Oblerio.Dali;
 using MBX_2_0;
 

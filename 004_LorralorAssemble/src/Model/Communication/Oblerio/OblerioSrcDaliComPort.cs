@@ -1187,6 +1187,16 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             return ResultInfo.OK;
         }
 
+        public ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
         /// <summary>
         /// Uns the initialize modul.
         /// </summary>

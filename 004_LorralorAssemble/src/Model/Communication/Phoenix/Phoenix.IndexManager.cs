@@ -145,7 +145,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
                             // base+18.
                             if (port.MAddress > 16)
                             {
-                                port.TempMAddress = port.MAddress - 16;
+                                port.TempMAddress = (ushort)(port.MAddress - 16);
                                 iModbusConfigItem.RegisterID += 1;
                                 iModbusConfigItem.RegisterIDOblerioInput += 1;
                                 iModbusConfigItem.RegisterIDOblerioOutput += 1;

@@ -194,7 +194,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
 			// Exceptions come back as a ResultInfo and are not thrown.
 			try
 			{
-				return PlcNextSystem.SetPortValue(port);
+				return PLCnextSystem.SetPortValue(port);
 			}
 			catch (Exception ex)
 			{
@@ -207,7 +207,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
         {
 			try
 			{
-				return PlcNextSystem.SetPortValue(port, connector);
+				return PLCnextSystem.SetPortValue(port, connector);
 			}
 			catch (Exception ex)
 			{
@@ -222,7 +222,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
         {
             try
             {
-                return PlcNextSystem.GetPortValue(port);
+                return PLCnextSystem.GetPortValue(port);
             }
             catch (Exception ex)
             {
@@ -239,7 +239,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
 
             try
             {
-                return PlcNextSystem.GetPortValue(port, connector);
+                return PLCnextSystem.GetPortValue(port, connector);
             }
             catch (Exception ex)
             {

@@ -288,7 +288,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
       // Both blocks are read with the output-register function. Only the start address tells
       // inputs and outputs apart.
       DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, startAddress, quantity, false);
-      ModbusOutput.FillData(newValues, startAddress, quantity);
+      ModbusOutput.SetValues(newValues, startAddress, quantity);
     }
 
 
@@ -298,7 +298,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     void ReadModbusInput(ushort startAddress, ushort quantity)
     {
       DoubleN[] newValues = _modbus.ReadMulti(1, ReadFunctions.F3_Read_Holding_Registers, startAddress, quantity, false);
-      ModbusInput.FillData(newValues, startAddress, quantity);
+      ModbusInput.SetValues(newValues, startAddress, quantity);
     }
 
 

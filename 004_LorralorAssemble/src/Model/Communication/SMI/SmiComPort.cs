@@ -491,6 +491,41 @@ namespace Lorralor.Assemble.Model.Communication.SMI
             return ResultInfo.OK;
         }
 
+        public ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetModulType(int timeout, ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iTorvonixType, out string strFirmware, out string strFullFirmware)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo ResetModul(ulong iAddress)
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public ResultInfo GetPortConfig(BasicPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
+        public ResultInfo SetPortMode(KombiPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
+        public ResultInfo GetPortMode(KombiPortBaseMfc port)
+        {
+            return ResultInfo.OK;
+        }
+
         /// <summary>
         /// Unizes the modul.
         /// </summary>

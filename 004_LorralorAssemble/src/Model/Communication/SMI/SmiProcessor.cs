@@ -2174,7 +2174,9 @@ namespace Lorralor.Assemble.Model.Communication.SMI
             Count = 11,
             NULL = 0xFF,
             AutoAddressMotors = 99,
-            AddressMotor = 98
+            AddressMotor = 98,
+            MoveUpSteps = StepUp, MoveDownSteps = StepDown, GotoPosition = Position, GotoRotation = Rotation,
+            Home = ToPos1, Halt = ToPos2, GotoZyklus = SetPos1, GotoReset = SetPos2
         }
 
         public enum SmiMotorStatus

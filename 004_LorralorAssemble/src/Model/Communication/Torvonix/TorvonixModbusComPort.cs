@@ -1423,7 +1423,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             iResult = GetPort(port, out iValue2, MODBUS_EA_1_VALUE1_SUM, (ushort)((port.MAddress-1) * 2), port.Current, 2, false, true);
                             ImpulsPortMfc iImpulsPort1 = (ImpulsPortMfc)port;                            
                             iResult = SetPortValue(port.Current, iValue, iResult, port.ReadBeforeWrite, null); // IO-Value is set before gleams are manipulated
-                            iImpulsPort1.UpdateTotal(iResult, iValue2);
+                            iImpulsPort1.Total_Impulse(iResult, iValue2);
                             // Note possibility for auto reset by set value!
                             if (iImpulsPort1.Reset.Value == (DoubleN)iImpulsPort1.Reset.Max)
                             {

@@ -1881,7 +1881,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             result = PortIO.GetValueImpuls(this._rs485Instance, port, out measure, out iImpulse);
                             AssemblyPorts.Torvonix.ImpulsPortMfc p7 = (AssemblyPorts.Torvonix.ImpulsPortMfc)port;
                             result = this.SetResult(port.Current, measure, result, port.ReadBeforeWrite, (AssemblyConfiguration.DoubleN)(AssemblyConfiguration.DummyClass)null);
-                            p7.setZaehlerstand(result, iImpulse);
+                            p7.Total_Impulse(result, iImpulse);
                             // After a counter reset the module needs the impulse mode 37 sent
                             // again. Resetted records whether that succeeded, so the next read
                             // takes the raw count as the new starting point.

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using FunctionBlock;
 using Lorralor.Assemble.Model.Micro.Framework.Extensions;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;

@@ -26,7 +26,6 @@ namespace Lorralor.Assemble.Model
         public bool Signed { get; set; }
         public ByteOrders ByteOrder { get; set; }
         public double Divisor { get; set; } = 1;
-        public double Min { get; set; }
         public double Max { get; set; }
 
         /// <summary>
@@ -62,7 +61,6 @@ namespace Lorralor.Assemble.Model
             stream.Write(serializer.SerializeBool(Signed));
             stream.WriteByte((byte)ByteOrder);
             stream.Write(serializer.SerializeDouble(Divisor));
-            stream.Write(serializer.SerializeDouble(Min));
             stream.Write(serializer.SerializeDouble(Max));
         }
 
@@ -82,7 +80,6 @@ namespace Lorralor.Assemble.Model
             Signed = serializer.DeSerializeBool(stream);
             ByteOrder = (ByteOrders)stream.ReadByte();
             Divisor = serializer.DeSerializeDouble(stream);
-            Min = serializer.DeSerializeDouble(stream);
             Max = serializer.DeSerializeDouble(stream);
         }
         #endregion

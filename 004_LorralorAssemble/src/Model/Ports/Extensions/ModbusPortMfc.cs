@@ -141,7 +141,7 @@ namespace Lorralor.Assemble.Model
         private PortConnector CreateMultiConnector(int n)
         {
             ModbusPortConfigItem item = _config.Items[n];
-            ModbusPortConnector c = new ModbusPortConnector(item, this, (byte)(Connectors.MultiInputs + n),
+            ModbusPortConnector c = new ModbusPortConnector(item, this, (byte)((byte)Connectors.MultiInputs + n),
                                                             item.FunctionWrite > 0, item.FunctionRead > 0);
             return c;
         }

@@ -15,8 +15,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 	using Lorralor.Assemble.Model.Ports.ComMon;
 	using Lorralor.Assemble.Model.Ports.Ethernet;
 	using Lorralor.Assemble.Model.Ports.Event;
-	using Lorralor.Assemble.Model.Ports.File;
-	using Lorralor.Assemble.Model.Ports.Htp;
+		using Lorralor.Assemble.Model.Ports.Htp;
 	using Lorralor.Assemble.Model.Ports.IO;
 	using Lorralor.Assemble.Model.Ports.LvItem;
 	using Lorralor.Assemble.Model.Ports.Modbus;

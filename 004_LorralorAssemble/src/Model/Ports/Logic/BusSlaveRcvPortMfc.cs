@@ -99,6 +99,21 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
             }
         }
 
+        /// <summary>
+        /// Der Master hat denselben Wert erneut geschrieben: er wird trotzdem als neuer Wert weitergegeben.
+        /// </summary>
+        public void ResendHartValue() {
+            lock (LockObject) {
+                bool signalUnchanged = this.Current.SignalUnchangedValues;
+                this.Current.SignalUnchangedValues = true;
+                try {
+                    this.Current.Value = this.Current.Value;
+                } finally {
+                    this.Current.SignalUnchangedValues = signalUnchanged;
+                }
+            }
+        }
+
         public override void OnFreigabeChanged() {
             base.OnFreigabeChanged(); 
         }

@@ -1015,6 +1015,83 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			{
 			}
 
+			private DateTime lastCalcTime = DateTime.MinValue;
+
+			private bool IsOn
+			{
+				get { return this.Value.HasValue && this.Value.Value != this.Min; }
+			}
+
+			/// <summary>
+			/// Adds the on time since the last call to the running total (Port1, hours) and sets
+			/// the lock flags: on-locked once the valve has been on for OnTimeMin (Port2, s),
+			/// off-locked once it has been off for OffTimeMin (Port3, s). nextCalcTime is the tick
+			/// offset until the pending lock is reached.
+			/// </summary>
+			public void ManageTimes(DateTime cur)
+			{
+				bool on = this.IsOn;
+				this.isOnTimeActive = on;
+				this.isOffTimeActive = !on;
+				long left;
+				if (on)
+				{
+					DateTime from = this.lastCalcTime;
+					if (this.lastOnTime > from) from = this.lastOnTime;
+					if (this.resetTime > from) from = this.resetTime;
+					if (from != DateTime.MinValue && cur > from)
+					{
+						double total = this.Port1.Value.HasValue ? this.Port1.Value.Value : 0.0;
+						this.Port1.Value = total + (cur - from).TotalHours;
+					}
+					left = this.lastOnTime.Ticks + GetSeconds(this.Port2) * TimeSpan.TicksPerSecond - cur.Ticks;
+					this.isOnLocked = left <= 0;
+					this.isOffLocked = false;
+				}
+				else
+				{
+					left = this.lastOffTime.Ticks + GetSeconds(this.Port3) * TimeSpan.TicksPerSecond - cur.Ticks;
+					this.isOffLocked = left <= 0;
+					this.isOnLocked = false;
+				}
+				this.lastCalcTime = cur;
+				this.nextCalcTime = left > 0 ? (long?)left : null;
+			}
+
+			private static long GetSeconds(PortConnector time)
+			{
+				return time != null && time.Value.HasValue ? (long)time.Value.Value : 0L;
+			}
+
+			/// <summary>
+			/// Switches the valve on.
+			/// </summary>
+			public void ModifyOffTime(DateTime cur)
+			{
+				this.lastOnTime = cur;
+				this.lastCalcTime = cur;
+				this.isOnTimeActive = true;
+				this.isOffTimeActive = false;
+				this.isOffLocked = false;
+				this.Value = this.Max;
+			}
+
+			/// <summary>
+			/// Switches the valve off; the on time until now is added first.
+			/// </summary>
+			public void ModifyState(DateTime cur)
+			{
+				if (this.IsOn)
+				{
+					this.ManageTimes(cur);
+					this.lastOffTime = cur;
+				}
+				this.isOnTimeActive = false;
+				this.isOffTimeActive = true;
+				this.isOnLocked = false;
+				this.Value = this.Min;
+			}
+
 			public override void Dispose()
 			{
 				this.Port1 = null;

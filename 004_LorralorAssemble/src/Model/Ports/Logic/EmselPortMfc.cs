@@ -264,7 +264,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // Number with initial limits.
                         if (Current.ValueType == PortConnectorValueTypes.String)
                         {
-                            Current.SetValueTypeAndInitialLimits(PortConnectorValueTypes.Number, send2Flash: true);
+                            Current.SetValueTypeAndInitialLimits(PortConnectorValueTypes.Number, true);
                         }
                         for (int i = 0; i < lConnectors.Length; i++)
                         {
@@ -277,7 +277,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                                 };
                                 if (lConnectors[i].ValueType == PortConnectorValueTypes.String)
                                 {
-                                    lConnectors[i].SetValueTypeAndInitialLimits(PortConnectorValueTypes.Number, send2Flash: true);
+                                    lConnectors[i].SetValueTypeAndInitialLimits(PortConnectorValueTypes.Number, true);
                                 }
                             }
                         }

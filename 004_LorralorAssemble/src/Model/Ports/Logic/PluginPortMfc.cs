@@ -8,7 +8,6 @@ using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
-using Lorralor.Assemble.Model.Schema;
 using Lorralor.Assemble.Model.Serializer;
 
 namespace Lorralor.Assemble.Model.Ports.Logic

@@ -15,7 +15,7 @@ public class ScalePortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
 
     private byte serializeVersion = 1;
     public Lorralor.Assemble.Model.Connect.PortConnector Input;
-    public Lorralor.Assemble.Model.Ports.Logic.ScaleValueList ScaleList = new ScaleValueList();
+    public Lorralor.Assemble.Model.Ports.ScaleValueList ScaleList = new ScaleValueList();
     public ScalePortMfc(Lorralor.Assemble.Model.Connect.FunctionBlockMfc fb, ushort iFBAddress)
             : base(fb, iFBAddress, PortTypes.Scale)
     {

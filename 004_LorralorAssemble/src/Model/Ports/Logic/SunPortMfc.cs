@@ -394,6 +394,31 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
             private double julianDay;
             private double utcHours;
             public static double EpochJulianDay;
+
+            // J2000.0, the epoch of the solar position formulas.
+            static DayOfYear() {
+                EpochJulianDay = 2451545.0;
+            }
+
+            /// <summary>
+            /// Takes a UTC time: julianDay is the Julian day at 0 h UT, utcHours the hours since.
+            /// </summary>
+            public void SetTime(DateTime utc) {
+                julianDay = utc.Date.ToOADate() + 2415018.5;
+                utcHours = utc.TimeOfDay.TotalHours;
+            }
+
+            public double DaysSinceEpoch() {
+                return julianDay + utcHours / 24 - EpochJulianDay;
+            }
+
+            public double CenturiesSinceEpoch() {
+                return (julianDay - EpochJulianDay) / 36525;
+            }
+
+            public double HoursOfDay() {
+                return utcHours;
+            }
         }
         #endregion
         #endregion

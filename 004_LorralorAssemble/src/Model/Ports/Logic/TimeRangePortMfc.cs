@@ -283,6 +283,39 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             UpdateLastSwitch(nowTicks, _LastRangeEnd);
         }
 
+        private void UpdateNextSwitch(long nowTicks, DateTime rangeEnd)
+        {
+            UpdateSwitch(NextSwitchMinutes, NextSwitchDate, NextSwitchString, rangeEnd, rangeEnd.Ticks - nowTicks);
+        }
+
+        private void UpdateLastSwitch(long nowTicks, DateTime rangeStart)
+        {
+            UpdateSwitch(LastSwitchMinutes, LastSwitchDate, LastSwitchString, rangeStart, nowTicks - rangeStart.Ticks);
+        }
+
+        /// <summary>
+        /// Minutes to (or since) the switch, its day index as in DatePortMfc and the time as text
+        /// in ParTimeFormat; an unknown switch time (MinValue/MaxValue) gives no value.
+        /// </summary>
+        private void UpdateSwitch(PortConnector minutes, PortConnector date, PortConnector text, DateTime time, long ticks)
+        {
+            if (minutes == null || date == null || text == null)
+            {
+                return;
+            }
+            if (time == DateTime.MinValue || time == DateTime.MaxValue)
+            {
+                minutes.Value = NullReasons.NoValue;
+                date.Value = NullReasons.NoValue;
+                text.Value = _DefaultText;
+                return;
+            }
+            minutes.Value = Math.Min(minutes.Max, Math.Max(0d, Math.Floor((double)ticks / TimeSpan.TicksPerMinute)));
+            date.Value = (double)((time.Date.Ticks - DatePortMfc._minDate.Ticks) / TimeSpan.TicksPerDay + 1);
+            string format = (ParTimeFormat != null && ParTimeFormat.Value.HasValue) ? ParTimeFormat.Value.ToString() : null;
+            text.Value = string.IsNullOrWhiteSpace(format) ? _DefaultText : new DoubleN(time.ToString(format, _Culture));
+        }
+
         public bool IgnoreTimeRangeRenew
         {
             get { return _IgnoreTimeRange; }

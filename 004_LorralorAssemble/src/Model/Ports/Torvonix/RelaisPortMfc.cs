@@ -211,7 +211,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
             //Hinweis: Nur bei Torvonix-Powermodulen kann der Port als "Motor" konfiguriert werden,
             //bei sonstigen Modulen nicht:
-            if ((this.Modul != null) && (this.Modul.ModulType == Modules.ModulTypes.TorvonixPower))
+            if ((this.Modul != null) && (this.Modul.ModulType == (ushort)Modules.ModulTypes.TorvonixPower))
             {
                 // Only TorvonixPower modules lock the combination mode; ports without a module stay
                 // changeable.

@@ -433,7 +433,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
         {
             //Connector-Nr. 9: InterruptActive
             this._interruptActive = new PortConnector(this, 9, false, false, 
-                (PortConnectorValueTypes)DataTypes.UnsignedInteger);
+                PortConnectorValueTypes.Unsigned);
             this._interruptActive.CanChangeLimits = false;
             this._interruptActive.Send2Flash = true;
             this._interruptActive.Value = (double)0;

@@ -1,4 +1,4 @@
-namespace MonoServer.Model.PHOENIX
+namespace Lorralor.Assemble.Model.PHOENIX
 {
     /// <summary>
     /// Status byte bits of the COM module; Ok is no bit set.

@@ -19,6 +19,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
         /// moving Website or Warning.
         /// </summary>
         ValueButton, ValueArea, ValuePolygon, Ventilator2, ImagePresenter, SvgPresenter, ValueDisplay,
+        AbsoluteActualGraphic, AbsoluteFluctuatingGraphic, AbsoluteMinGraphic, Button, ColorPaletteControl,
+        Ellipse, EnumGraphic, IndicatorWithNeedle, NDState, PercentChartWithBackground, PercentWithBackground,
+        Polygon, Rectangle, RelativePercentChart, SimpleImageGraphic, WatchStopControl, BatteryChild,
+        MultipleNumericValue, ProportionalBarWithText, TextDisplayWithBackground, WaterTank,
+        RoundWithImageAndText, SimpleImageWithRightLeftClick, IFrame, OptionRichListBox, Dragable,
+        EmojiSmileRating, VerticalMeter, CompositeGauge, StatusMonitoring, MotionSensor, Frame, ControlIndicator = SensorValueBoxV3,
         /// <summary>Rückwärtskompatiblität</summary>
         Website = 100,
         /// <summary>Rückwärtskompatiblität</summary>

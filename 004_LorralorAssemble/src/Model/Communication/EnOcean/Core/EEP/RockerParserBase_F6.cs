@@ -159,8 +159,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
     /// </summary>
     protected void ParseButtonsStyle1or2(bool nuState)
     {
-      // Only the exact value 0x10 counts as the energy bow being pressed.
-      energyBowState = dataByte == 0x10;
+      // Bit 4 is the energy bow (pressed = 1).
+      energyBowState = (dataByte & 0x10) == 0x10;
 
       if (!nuState)
       {

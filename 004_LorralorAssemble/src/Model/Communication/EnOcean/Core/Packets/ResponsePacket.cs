@@ -16,7 +16,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
             WrongParam,
             OperationDenied,
             SpecialReturn = 254,
-            Unknown = 255
+            Unknown = 255,
+            Ok = OK
         }
 
         private ResponsePacket.ReturnCodes returnCode;

@@ -73,6 +73,7 @@ namespace Lorralor.Assemble.Model.Values { }
 namespace Lorralor.Assemble.Model.ViewList { }
 namespace Lorralor.Assemble.Model.Visualization { }
 namespace Lorralor.Assemble.Model.Visualization.SerializedModell33 { }
+namespace Lorralor.Assemble.Model.Web.Communication { }
 namespace Lorralor.Assemble.Model.Xml { }
 namespace Lorralor.Assemble.s { }
 namespace Lorralor.Assemble.Tools.System { }

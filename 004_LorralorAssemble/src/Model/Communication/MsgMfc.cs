@@ -21,7 +21,7 @@ namespace Lorralor.Assemble.Model.Communication
 
         public static MessageItem SendMessage(object sender, SystemMessageId messageId, bool sendAsMulti)
         {
-            return SendMessage(sender, messageId, null, sendAsMulti);
+            return SendMessage(sender, messageId, (string[])null, sendAsMulti);
         }
 
         public static MessageItem SendMessage(object sender, SystemMessageId messageId, string[] messageText, bool sendAsMulti)

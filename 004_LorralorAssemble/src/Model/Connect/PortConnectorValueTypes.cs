@@ -1,31 +1,32 @@
 namespace Lorralor.Assemble.Model.Connect
 {
     /// <summary>
-    /// Boolean is 0 ("0 = Bool" in RoomiPortMfc, where Double stands for it). 2 is skipped: a stored 2 is
-    /// the old Number and is read as Number. The rest in the order the code first names them.
+    /// Boolean is 0 ("0 = Bool" in RoomiPortMfc, where Double stands for it); String is 12, the type whose text
+    /// the app keeps (Communication, Connection); 2 is free: a stored 2 is the old Number and is read as Number.
+    /// The rest in the order the code first names them.
     /// </summary>
     public enum PortConnectorValueTypes : byte
     {
         Boolean = 0,
         Number,
         TimeRange = 3,
-        String,
-        LinkOnly,
+        String = 12,
+        LinkOnly = 4,
         DoubleGE0,
         Alphanumeric,
         Integer,
         Bool = Boolean,
         Double = Boolean,
-        UShort = 9,
+        UShort = 8,
         ByteEnum_2,
         Analog,
         Signal,
-        Byte,
+        Byte = 13,
         Unsigned,
         FixedString,
         Float,
-        Natural,
         Logic,
+        Natural,
         ZeroTerminatedString,
         DefaultValue,
         Volume,

@@ -5,7 +5,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
   /// <summary>
   /// Notification for the Boolean Value.
   /// </summary>
-  public class BoolEventArgs : EventArgs {
+  public class BoolEventArgs : System.EventArgs {
 
     /// <summary>
     /// Returns the Boolean Value.

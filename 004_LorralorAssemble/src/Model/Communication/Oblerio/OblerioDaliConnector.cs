@@ -56,7 +56,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         /// <summary>
         /// Fired, when the mailbox is ready.
         /// </summary>
-        private event EventHandler<EventArgs> OnMailBoxOnline;
+        private event EventHandler<System.EventArgs> OnMailBoxOnline;
         /// <summary>
         /// Communication timeout in ms.
         /// </summary>
@@ -1046,7 +1046,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         {
             if (this.OnMailBoxOnline != null)
             {
-                this.OnMailBoxOnline(this, EventArgs.Empty);
+                this.OnMailBoxOnline(this, System.EventArgs.Empty);
             }
         }
 
@@ -2046,7 +2046,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             MbxConfig rcvMtMbxConfig = new MbxConfig(1, 4, 23);
             MbxConfig sndMbxConfig = new MbxConfig(1, 4, 23);
 
-            EventHandler<EventArgs> local = new EventHandler<EventArgs>(this.MailBoxOnline);
+            EventHandler<System.EventArgs> local = new EventHandler<System.EventArgs>(this.MailBoxOnline);
             this.OnMailBoxOnline += local;
             // A fixed 1 s pause comes before every init, so each start or reconnect takes at least
             // one second.
@@ -2785,7 +2785,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         /// <summary>
         /// Called if client is started.
         /// </summary>
-        void MailBoxOnline(object state, EventArgs e)
+        void MailBoxOnline(object state, System.EventArgs e)
         {
             // Releases InnerStartMailBox. This handler is attached only during that wait.
             this._threadWaitEvent.Set();

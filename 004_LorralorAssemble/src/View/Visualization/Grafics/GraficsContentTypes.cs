@@ -24,7 +24,16 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
         Polygon, Rectangle, RelativePercentChart, SimpleImageGraphic, WatchStopControl, BatteryChild,
         MultipleNumericValue, ProportionalBarWithText, TextDisplayWithBackground, WaterTank,
         RoundWithImageAndText, SimpleImageWithRightLeftClick, IFrame, OptionRichListBox, Dragable,
-        EmojiSmileRating, VerticalMeter, CompositeGauge, StatusMonitoring, MotionSensor, Frame, ControlIndicator = SensorValueBoxV3,
+        EmojiSmileRating, VerticalMeter, CompositeGauge, MesswertKlassisch_Stufe2, Dialog, PanelToggle,
+        Panel_Auswahlmenue_Stufe2_neu, Group_Invisible, Panel_Alarmliste, Liste, PDF, Panel_Navigation,
+        Panel_HK_Stufe2_neu, Schalter28mm_neu, Panel_Hilfe, Grenzwertanzeige_Stufe2_neu,
+        Balkenanzeige_Stufe2_neu, SelectView, Solldateieditor = 102, Kurve_3, Panel_LI_Stufe2_neu,
+        MesswertKlassisch_Stufe2_StatusFehler, Panel_Auswahlmenue_Stufe2_PlusMinus,
+        Panel_AnzeigewandLadewachAntriebe, Panel_Anzeigewand_Abgleich, Videostream, Sollwert,
+        Panel_Handregister, Message, Balkenanzeige_Stufe2, Scaler, Panel_Farbstatus, Panel_Diagnose,
+        Panel_Bohrliste, Panel_Anzeigewand, Panel_Ventilliste, Panel_Motorliste, Panel_Trend, Panel_Zaehler,
+        Empty, Panel_Bohrliste_Neu, Panel_Meldungen, StatusMonitoring, MotionSensor, Frame,
+        ControlIndicator = SensorValueBoxV3,
         /// <summary>Rückwärtskompatiblität</summary>
         Website = 100,
         /// <summary>Rückwärtskompatiblität</summary>

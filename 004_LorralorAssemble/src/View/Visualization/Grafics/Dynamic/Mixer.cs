@@ -8,6 +8,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     using Lorralor.Assemble.ViewModel.Serializer;
 
     using Lorralor.Assemble.Model.Serializer;
+    using Lorralor.Assemble.Model.Connect;
     using Lorralor.Assemble.ViewModel.Visualization;
 
     /// <summary>

@@ -1,4 +1,4 @@
-namespace Lorralor.Assemble.Model.Common
+namespace Lorralor.Assemble.Model.PHOENIX
 {
     /// <summary>
     /// In the order of the switch in ArpPlcIoContext.

@@ -1,0 +1,7 @@
+namespace Lorralor.Assemble.Model.Communication.Raspberry
+{
+    public enum Processor
+    {
+        Unknown,
+    }
+}

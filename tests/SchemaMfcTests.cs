@@ -1,0 +1,103 @@
+using System.IO;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.Model.Serializer;
+using Xunit;
+
+namespace Lorralor.Assemble.Tests
+{
+    public class SchemaMfcTests
+    {
+        private static SchemaMfc NewSchema()
+        {
+            var schema = new SchemaMfc(new PortFactoryMfc());
+            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            return schema;
+        }
+
+        [Fact]
+        public void LoadedSchemaRunsItsLogic()
+        {
+            SchemaMfc schema = NewSchema();
+            schema.ControlSystemGuid = "cs-1";
+            schema.ClientHostname = "127.0.0.1";
+            schema.ClientPort = 50001;
+            schema.IsOnline = true;
+            FunctionBlockMfc fb = schema.FunctionBlock;
+            fb.NewGuid();
+            var parameter = (ParameterPortMfc)schema.PortFactory.CreatePort(PortTypes.Parameter, fb, 65535);
+            var boolean = (BooleanPortMfc)schema.PortFactory.CreatePort(PortTypes.Boolean, fb, 65535);
+            parameter.Current.SetValueTypeAndInitialLimits(PortConnectorValueTypes.Boolean, true);
+            new PortConnectionMfc(fb, parameter.Current, boolean.Value1, new PortConnectionValues());
+
+            var serializer = new SerializeMfc(true);
+            byte[] bytes;
+            using (var stream = new MemoryStream())
+            {
+                schema.Serialize(serializer, stream);
+                bytes = stream.ToArray();
+            }
+
+            SchemaMfc copy = NewSchema();
+            bool interfacesLoaded = false;
+            copy.InterfacesLoaded += s => interfacesLoaded = true;
+            copy.DeSerialize(serializer, new MemoryStream(bytes));
+
+            Assert.True(interfacesLoaded);
+            Assert.False(copy.IsLoading);
+            Assert.Equal(new object[] { "cs-1", "127.0.0.1", (ushort)50001, true },
+                new object[] { copy.ControlSystemGuid, copy.ClientHostname, copy.ClientPort, copy.IsOnline });
+            Assert.Equal(fb.Guid, copy.FunctionBlock.Guid);
+            Assert.Equal(2, copy.FunctionBlock.GetPortCount());
+            Assert.Equal(1, copy.FunctionBlock.PortConnectionList.Connections.Count);
+
+            if (Processor.LogicQueue == null)
+            {
+                Processor.LogicQueue = new LogicItemQueue("Logic");
+                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
+            }
+            Processor.LogicQueue.Schema = copy;
+            copy.Start();
+            try
+            {
+                var source = (ParameterPortMfc)copy.FunctionBlock.FindFBAddress(parameter.FBAddress);
+                var sink = (BooleanPortMfc)copy.FunctionBlock.FindFBAddress(boolean.FBAddress);
+                Assert.True(copy.IsRunning && copy.StartCompleted);
+                source.Current.Value = new DoubleN(1.0);
+                for (int i = 0; i < 50 && !sink.Value1.Value.HasValue; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                Assert.Equal(1.0, sink.Value1.Value.Value);
+            }
+            finally
+            {
+                copy.Stop();
+            }
+            Assert.False(copy.IsRunning);
+        }
+
+        [Fact]
+        public void ConfigPackSettingIsAppliedAndKeptForFlash()
+        {
+            SchemaMfc schema = NewSchema();
+            schema.ControlSystemGuid = "cs-1";
+            var serializer = new SerializeMfc(true);
+            var pack = new ConfigPack();
+            pack.Enqueue(new ConfigItem(0, ConfigProperties.CsIDENT, serializer.SerializeString("10.0.0.9"), "cs-1", ushort.MaxValue));
+            pack.Enqueue(new ConfigItem(0, ConfigProperties.FreigabeExt, serializer.SerializeBool(false), "no-such-block", ushort.MaxValue));
+            bool trace = false, restart = false, reboot = false, slave = false;
+            byte[] schemaBytes = null, xcell = null;
+
+            bool save = schema.LoadConfigPack(pack, ref trace, ref restart, ref schemaBytes, ref xcell, ref reboot, ref slave);
+
+            Assert.True(save);
+            Assert.Equal("10.0.0.9", schema.ClientHostname);
+            Assert.Equal(1, schema.FlashConfigPack.Count);
+            Assert.False(reboot || restart || slave);
+        }
+    }
+}

@@ -113,5 +113,8 @@ namespace Lorralor.Assemble.Model.Common
         Disconnect,
         Standard,
         Overfill,
+        AlgorithmError,
+        AlgorithmNotValid,
+        Locked,
     }
 }

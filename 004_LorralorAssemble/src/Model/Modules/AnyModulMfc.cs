@@ -279,6 +279,24 @@ namespace Lorralor.Assemble.Model.Modules
         {
             return this.PortListMfc.GetNextMAddress();
         }
+        /// <summary>
+        /// Parameterblock des Moduls für die Steuerung als Hex-Text (zwei Zeichen je Byte): Byte n ist der Wert von ExtraList[n], fehlende Bytes sind 0.
+        /// </summary>
+        public string GetControllerIniString(bool trace)
+        {
+            System.Text.StringBuilder ini = new System.Text.StringBuilder();
+            int count = ExtraList.Count == 0 ? 0 : ExtraList.Keys.Max() + 1;
+            for (int i = 0; i < count; i++)
+            {
+                object value;
+                ini.Append(ExtraList.TryGetValue((byte)i, out value) ? Convert.ToByte(value).ToString("X2") : "00");
+            }
+            if (trace)
+            {
+                MsgMfc.SendTraceMessage(this, "ControllerIni " + Address + ": " + ini);
+            }
+            return ini.ToString();
+        }
         public void Initialize()
         {
             // An assigned port is kept only if its connect info name contains "AnyModul".

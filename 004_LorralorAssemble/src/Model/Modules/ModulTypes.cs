@@ -1,10 +1,8 @@
 namespace Lorralor.Assemble.Model.Modules
 {
     /// <summary>
-    /// Module type codes. Codes the code tests by number are pinned to the names it pairs them with (Kombi70 11:
-    /// kombi mode fixed, as PhasePortMfc says of type 11; the impulse module 12, firmware > 7; MBus 91; Bacnet 98, port 47808;
-    /// the KNX, EnOcean and SMI codes of IsKNXModul, IsEnoceanModul, IsSmiModul in the order both list them). The other
-    /// numbers tested (1, 16, 17, 21, 71, 72, 649) are left free; the rest run in the order the code first lists them.
+    /// Codes in the order the code lists them. Codes it tests by number keep that number (Kombi70 11, impulse
+    /// module 12, MBus 91, Bacnet 98, the KNX, EnOcean and SMI codes); the other tested numbers stay free.
     /// </summary>
     public enum ModulTypes : ushort
     {

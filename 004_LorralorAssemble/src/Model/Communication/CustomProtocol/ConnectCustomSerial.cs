@@ -438,7 +438,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                                 // numeric value; other parts are ignored without notice.
                                 if (aa2.Length == 2 && ConvertMfc.TryParseAnyDouble(aa2[1], out var d))
                                 {
-                                    p.SetCommandValue(aa2[0], d, sms.Time.Ticks);
+                                    p.HandleInputMessageCommand(aa2[0], d, sms.Time.Ticks);
                                 }
                             }
                             // The newest accepted time is stored only after the loop, so messages

@@ -522,8 +522,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
                             {
                                 // The response data is 3 bytes. Bytes 0–1 are a little-endian
                                 // short and byte 2 is the failure reason.
-                                var response = new ResponsePacket(parmReturnCode: ResponsePacket.ReturnCodes.Ok,
-                                             parmResponseData: 3);
+                                var response = new ResponsePacket(returnCode: ResponsePacket.ReturnCodes.Ok,
+                                             responseLength: 3);
 
                                 if ((sollport.FunctionType) == Function)
                                 {

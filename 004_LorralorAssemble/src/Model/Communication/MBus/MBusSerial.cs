@@ -182,7 +182,7 @@ namespace  Lorralor.Assemble.Model.Communication.MBus
 
                     switch (_byte) {
 
-                        case LPDU.LONG_FRAME://0x68
+                        case LPDU.MSG_LONG://0x68
 
                             byte length = m_connector.ReadByte();
 
@@ -224,7 +224,7 @@ namespace  Lorralor.Assemble.Model.Communication.MBus
 
 
 
-                            if (_byte != LPDU.LONG_FRAME) {
+                            if (_byte != LPDU.MSG_LONG) {
 
                                 LogMfc.Debug("SER: ERR: NICHT 0X68 = " + _byte.ToString("X02"));
 
@@ -258,7 +258,7 @@ namespace  Lorralor.Assemble.Model.Communication.MBus
 
                             break;
 
-                        case LPDU.SHORT_FRAME://0x10
+                        case LPDU.MSG_SHORT://0x10
 
                             go = false;
 
@@ -358,7 +358,7 @@ namespace  Lorralor.Assemble.Model.Communication.MBus
 
         public bool SendShortMessage(int slaveAddr, int cmd) {
 
-            m_b[0] = LPDU.SHORT_FRAME;
+            m_b[0] = LPDU.MSG_SHORT;
 
             m_b[1] = (byte)cmd;
 
@@ -420,13 +420,13 @@ namespace  Lorralor.Assemble.Model.Communication.MBus
 
 
 
-            m_b[0] = LPDU.LONG_FRAME;
+            m_b[0] = LPDU.MSG_LONG;
 
             m_b[1] = (byte)(length + 3);
 
             m_b[2] = (byte)(length + 3);
 
-            m_b[3] = LPDU.LONG_FRAME;
+            m_b[3] = LPDU.MSG_LONG;
 
             m_b[4] = (byte)cmd;
 

@@ -2337,7 +2337,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             // The frame is accepted only if exactly receiveLength bytes arrived, the echoed slave
             // address and function code match, and the CRC checks. Any partial or foreign answer
             // becomes an error result, and no connector value changes.
-            if (iFinalRet == receiveLength && arrRet[0] == (byte)port.MAddress && arrRet[1] == (byte)config.FunctionRead && ByteArrayExt.CheckCRC(ref arrRet, iFinalRet))
+            if (iFinalRet == receiveLength && arrRet[0] == (byte)port.MAddress && arrRet[1] == (byte)config.FunctionRead && ArrayExt.CheckCRC(ref arrRet, iFinalRet))
             {
                 try
                 {
@@ -2395,7 +2395,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             int iFinalRet = 0;
             byte[] arrRet = ReceiveAnalog(modul, registerIDOblerioInput, registerIDOblerioOutput, timeout, receiveLength, trace, out iFinalRet);
             // Unlike GetRetAnalog, this accepts any non-zero slave address in the answer.
-            if (iFinalRet == receiveLength && arrRet[0] != 0x00 && arrRet[1] == (byte)rinFunc && ByteArrayExt.CheckCRC(ref arrRet, iFinalRet))
+            if (iFinalRet == receiveLength && arrRet[0] != 0x00 && arrRet[1] == (byte)rinFunc && ArrayExt.CheckCRC(ref arrRet, iFinalRet))
             {
                 ret = ConnectModbusBase.DecodeValue(arrRet, iFinalRet, 1, address, rinFunc, quantity, dataType, isLittleEndian, byteOrder);
             }

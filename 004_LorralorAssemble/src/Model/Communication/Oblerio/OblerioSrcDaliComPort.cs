@@ -192,10 +192,10 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
 
                     // Each Connect builds a new serial connector. The receive loop of an earlier
                     // connector ends once that connector stops reporting open.
-                    ProtocolConnector = new Protocol.SerialPortProtocolConnector(szCOMName, iBaudrate, baudParity, baudStopBits);
+                    ProtocolConnector = new SerialPortProtocolConnector(szCOMName, iBaudrate, baudParity, baudStopBits);
                     ProtocolConnector.ConnectInfo = this.connectInfo;
-                    (ProtocolConnector as Protocol.SerialPortProtocolConnector).SerialPort.ReadTimeout = iRecieveTimeout;
-                    (ProtocolConnector as Protocol.SerialPortProtocolConnector).SerialPort.WriteTimeout = iSendTimeout;
+                    (ProtocolConnector as SerialPortProtocolConnector).SerialPort.ReadTimeout = iRecieveTimeout;
+                    (ProtocolConnector as SerialPortProtocolConnector).SerialPort.WriteTimeout = iSendTimeout;
 
                     // The receive loop is started after Connect returns, because it only runs
                     // while the connector is open. If Connect leaves the port closed, the loop

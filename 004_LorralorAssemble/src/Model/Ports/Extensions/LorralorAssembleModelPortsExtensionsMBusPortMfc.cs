@@ -339,11 +339,10 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                 {
                     //we know we are working for FireFly. So a FireFly ModbusComPort is the desired ComPort type
                     Lorralor.Assemble.Model.Communication.Oblerio.OblerioModbusComPort mbusPort = (Lorralor.Assemble.Model.Communication.Oblerio.OblerioModbusComPort)this.Modul.ComPort;
-                    Lorralor.Assemble.Light.DataModel.Ex.DataModul dm = Modul.Parameter as Lorralor.Assemble.Light.DataModel.Ex.DataModul;
                     // An established tunnel reuses its connection; without a DataModul or tunnel a
                     // fresh socket is opened for the module.
-                    if (dm == null || !dm.GetHOS().IsTunnelEstablished)
-                        mbusPort.CreateNewSocket(Modul);
+                    if (Modul.Parameter == null)
+                        mbusPort.MBusInitializeModul(Modul);
                 }
             }
             finally
@@ -421,7 +420,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                     {
                         if (Trace)
                             MsgMfc.SendTraceMessage(this, "Connector ValueChanged erkannt, break GetMBusValue from Class MBusPortMfc");
-                        result = ((Lorralor.Assemble.Model.Communication.Oblerio.OblerioModbusComPort)Modul.ComPort).ExecMBusGetValue(this);
+                        result = ((Lorralor.Assemble.Model.Communication.Oblerio.OblerioModbusComPort)Modul.ComPort).MBusGetPortValue(this);
                     }
                     else
                     {

@@ -552,7 +552,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 				{
 					Address = customProtocolPortMfc.Address;
 					_readLength = customProtocolPortMfc.MessageAnswerLength;
-					_messageSearchPattern = customProtocolPortMfc.GetMessageAnswerSearchPattern().GetArrayForSending();
+					_messageSearchPattern = customProtocolPortMfc._messageAnswerManager.GetArrayForSending();
 				}
 				// When two ports share a module address, the first one registered receives the
 				// telegrams.
@@ -792,12 +792,12 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 						return new ResultInfo(SystemMessageId.CantConnect, new string[]{_comInterface.DetailName});
 					}
 					CustomProtocolPortMfc customProtocolPortMfc = (CustomProtocolPortMfc)port;
-					byte[] arrayForSending = customProtocolPortMfc.GetMessageRequest().GetArrayForSending(customProtocolPortMfc.FunctionBlock.Schema);
+					byte[] arrayForSending = customProtocolPortMfc._messageManager.GetArrayForSending(customProtocolPortMfc.FunctionBlock.Schema);
 					if (!_customBus.WriteMessage(arrayForSending))
 					{
 						return new ResultInfo(SystemMessageId.ComPortCommandError, new string[]{obf.zs(1204821767)}, true);
 					}
-					byte[] numArray1 = customProtocolPortMfc.GetMessageAnswerSearchPattern().GetArrayForSending();
+					byte[] numArray1 = customProtocolPortMfc._messageAnswerManager.GetArrayForSending();
 					// The buffer only grows, never shrinks, so a long answer from one port stays
 					// usable for later ones.
 					if (_messageAnswer.Length < customProtocolPortMfc.MessageAnswerLength)

@@ -205,7 +205,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             int[] v = new int[6];
             for (int i = 0; i < 6; i++)
                 v[i] = (b[offset + i] & 0x0F) * 10 + (b[offset + i] >> 4);
-            return new DateTime(2000 + v[0], v[1], v[2], v[3], v[4], v[5]);
+            return new DateTime(CultureInfo.InvariantCulture.Calendar.ToFourDigitYear(v[0]), v[1], v[2], v[3], v[4], v[5]);
         }
 
         internal static string Unpack7Bit(byte[] b, int offset, int septets, int skipSeptets)

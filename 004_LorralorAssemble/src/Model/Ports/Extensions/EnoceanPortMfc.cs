@@ -162,6 +162,11 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                 if (ec == null)
                     continue;
                 int n = ec.EnoceanSuffix < ch ? ec.EnoceanSuffix : 0;
+                // Parameter und Schaltbefehle gehen an das Gerät (Eingänge des Ports), Messwerte kommen vom Gerät
+                bool toDevice = ec.FixedName != FixedNames.None && ec.FixedName < FixedNames.Status
+                    || ec.FixedName == FixedNames.Status && ec.EnoceanType == EnoceanPortConnectorTypes.Switch;
+                ec.IsInput = toDevice;
+                ec.IsOutput = !toDevice;
                 switch (ec.FixedName)
                 {
                     case FixedNames.StatusTimer: p.StatusTimerPar = ec; break;
@@ -184,7 +189,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                     case FixedNames.DefaultState: p.DefaultStatePar = ec; break;
                     case FixedNames.DimmModus: Set(p.ModusPar, n, ec); break;
                     case FixedNames.Status:
-                        if (ec.IsInput) Set(p.ValueInp, n, ec); else Set(p.ValueOut, n, ec);
+                        if (ec.EnoceanType == EnoceanPortConnectorTypes.Switch) Set(p.ValueInp, n, ec); else Set(p.ValueOut, n, ec);
                         break;
                     case FixedNames.Energy: Set(p.EnergyOut, n, ec); break;
                     case FixedNames.Power: Set(p.PowerOut, n, ec); break;

@@ -253,7 +253,7 @@ namespace Lorralor.Assemble.Model.Communication.Codesys
                 // set before each transfer because one network-variable object serves every
                 // module.
                 _netvars.CobID = (int)port.Modul.Address;
-                _netvars.anj((PortBaseMfc)port2, port2.Config.Items, port.Trace);
+                _netvars.SendValues((PortBaseMfc)port2, port2.Config.Items, port.Trace);
 
                 return ResultInfo.OK;
             }
@@ -283,7 +283,7 @@ namespace Lorralor.Assemble.Model.Communication.Codesys
                 // The address has to be set before the read so the values come back from this
                 // port's module.
                 _netvars.CobID = (int)port.Modul.Address;
-                _netvars.ank(port2, port2.Config.Items, port.Trace);
+                _netvars.ReceiveValues(port2, port2.Config.Items, port.Trace);
 
                 for (int i = 0; i < port2.MultiInputs.Length; i++)
                 {

@@ -14,7 +14,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 	public class CpuPidValues : DynamicOutputControl, ICustomObjects, IAnimatedControl
 	{
 		private int version;
-		private cd animation;
+		private AnimatedRotate animation;
 		private Connector con1;
 		private Connector con2;
 		private Connector con3;
@@ -41,7 +41,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 			// IsActive.
 			base.NoValueColor = new SVGSolidColorBrush(_blackBrush);
 			this.IsActive = base.NoValueColor;
-			animation = new cd (this);
+			animation = new AnimatedRotate (this);
 			isRotateAnimated = true;
 			iText1 = GetResourceString(VisualizationControl.TextKeyNA);
 		}
@@ -151,45 +151,45 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 				if (volFlow.HasValue) {
 					if (volFlow.Value > 0) {
 						this.IsActive = base.OnColor;
-						animation.zh();
+						animation.AniRotate();
 					} else {
 						this.IsActive = base.OffColor;
-						animation.zi();
+						animation.Stop();
 					}
 				}
 				else {
 					this.IsActive = base.NoValueColor;
-					animation.zi();
+					animation.Stop();
 				}
 				break;
 			case 3:
 				if (pumpValue.HasValue && volFlow.HasValue) {
 					if (pumpValue.Value > 0 && volFlow.Value > 0) {
 						this.IsActive = base.OnColor;
-						animation.zh();
+						animation.AniRotate();
 					} else {
 						this.IsActive = base.OffColor;
-						animation.zi();
+						animation.Stop();
 					}
 				}
 				else {
 					this.IsActive = base.NoValueColor;
-					animation.zi();
+					animation.Stop();
 				}
 				break;
 			case 0:
 				if (pumpValue.HasValue) {
 					if (pumpValue.Value > 0) {
 						this.IsActive = base.OnColor;
-						animation.zh();
+						animation.AniRotate();
 					} else {
 						this.IsActive = base.OffColor;
-						animation.zi();
+						animation.Stop();
 					}
 				}
 				else {
 					this.IsActive = base.NoValueColor;
-					animation.zi();
+					animation.Stop();
 				}
 				break;
 			// A positive pump value is enough here even when flow has no value; only when pump is
@@ -197,26 +197,26 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 			case 2:
 				if (pumpValue.HasValue && pumpValue.Value > 0) {
 					this.IsActive = base.OnColor;
-					animation.zh();
+					animation.AniRotate();
 				}
 				else if (volFlow.HasValue) {
 					if (volFlow.Value > 0) {
 						this.IsActive = base.OnColor;
-						animation.zh();
+						animation.AniRotate();
 					} else {
 						this.IsActive = base.OffColor;
-						animation.zi();
+						animation.Stop();
 					}
 				}
 				else {
 					this.IsActive = base.NoValueColor;
-					animation.zi();
+					animation.Stop();
 				}
 				break;
 			// Any other mode is treated as having no value and stops the animation.
 			default:
 				this.IsActive = base.NoValueColor;
-				animation.zi();
+				animation.Stop();
 				break;
 			}
 		}
@@ -315,7 +315,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 				version = this.DeserializeVersion(ref version3, bytes[0]);
 						bytes.RemoveAt(0);
 
-				animation.zh (bytes);
+				animation.DeserializeObjects (bytes);
 			}
 		}
 

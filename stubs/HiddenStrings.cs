@@ -1,5 +1,5 @@
 // Stand-in for the obfuscator's string tables (ce, flashmap, StringTable, StringDecoder, obf, element,
-// EncodedStrings). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
+// EncodedStrings, Other, svc_SI_KNZ_WIFI, DaliStrings, __, LorralorString). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
 // ce also feeds CommBase's TEA key and IV, so it answers with the id's bytes in base 64; the others answer null.
 using System;
 
@@ -32,6 +32,95 @@ namespace Lorralor.Assemble.Model.Communication
     internal static class obf
     {
         public static string zs(int id) => null;
+    }
+
+    internal static class Other
+    {
+        internal static class zs
+        {
+            public static string DaN(int id) => null;
+
+            public static string Daq(int id) => null;
+        }
+    }
+}
+
+namespace Lorralor.Assemble.Model.Communication.MBus
+{
+    internal static class svc_SI_KNZ_WIFI
+    {
+        public static string zs(int id) => null;
+    }
+}
+
+namespace Lorralor.Assemble.Model.Communication.Dali
+{
+    internal sealed class HiddenString
+    {
+        public string zs() => null;
+    }
+
+    internal static class DaliStrings
+    {
+        public static readonly HiddenString AFailureInFunction = new HiddenString();
+        public static readonly HiddenString CantConnectToModulRelatedTo = new HiddenString();
+        public static readonly HiddenString Com = new HiddenString();
+        public static readonly HiddenString DALICommandError = new HiddenString();
+        public static readonly HiddenString DaliInformationMissingExt = new HiddenString();
+        public static readonly HiddenString DoBlinking = new HiddenString();
+        public static readonly HiddenString DoDimming = new HiddenString();
+        public static readonly HiddenString Exception_ = new HiddenString();
+        public static readonly HiddenString Failure_in_Function_CanConnectToExt = new HiddenString();
+        public static readonly HiddenString Failure_in_Function_InitializeExt = new HiddenString();
+        public static readonly HiddenString Failure_in_Function_ReconnectExt = new HiddenString();
+        public static readonly HiddenString GetPortValue = new HiddenString();
+        public static readonly HiddenString InterfaceMissing = new HiddenString();
+        public static readonly HiddenString InternalCommunicationError = new HiddenString();
+        public static readonly HiddenString SetPortValue = new HiddenString();
+        public static readonly HiddenString StopBlinking = new HiddenString();
+        public static readonly HiddenString StopDimming = new HiddenString();
+        public static readonly HiddenString and_Port = new HiddenString();
+    }
+
+    // C# forbids a member named like its class, so __.__ comes from a base.
+    internal class HiddenStringTable
+    {
+        public static readonly string __ = null;
+        public static readonly string BS = null;
+    }
+
+    internal class __ : HiddenStringTable
+    {
+    }
+}
+
+namespace Lorralor.Assemble.Model.Communication.Oblerio
+{
+    internal static class LorralorString
+    {
+        public static string OblerioDaliConnector_CheckForReconnect_Forcing_the_reconnect_because_of_long_sync_times___ => null;
+        public static string OblerioDaliConnector_Dbg_Write_bytes___ => null;
+        public static string OblerioDaliConnector_MailBoxErrorOccured_connection_tunnel_disconnected___reconnect_ => null;
+        public static string OblerioDaliConnector_MailBoxSynchronizeOccured___0____________ => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_Error => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_Error_message => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_Message_received => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_Message_sent => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State0 => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State0_message => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State1 => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State2 => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State3 => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_State4 => null;
+        public static string OblerioDaliConnector_MailboxEventOccured_Unknown_event => null;
+        public static string OblerioDaliConnector_OblerioDaliConnector_Dali => null;
+        public static string OblerioDaliConnector_OnMailboxEvent_Address___0____converted__1____not_found => null;
+        public static string OblerioDaliConnector_OnMailboxEvent_Response_handled => null;
+        public static string OblerioDaliConnector_OnMailboxEvent__0__seqid__1___for_address___2___found__3___ConfigType_4_ => null;
+        public static string OblerioDaliConnector_OnMessageOccur_Space => null;
+        public static string OblerioDaliConnector_OnMessageOccur__0_____1______2_ => null;
+        public static string OblerioDaliConnector_OnMessageOccur__3_2_X_ => null;
+        public static string OblerioDaliConnector_StartMailBox_timeout_on_open_MBX____retry_ => null;
     }
 }
 

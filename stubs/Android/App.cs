@@ -207,6 +207,11 @@ namespace Android.App
         }
     }
 
+    public class ProgressDialog : AlertDialog
+    {
+        public void Dismiss() => Showing = false;
+    }
+
     public class Notification : Java.Lang.Object
     {
         public string ChannelId, Title, Text;

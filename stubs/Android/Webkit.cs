@@ -44,6 +44,7 @@ namespace Android.Webkit
             Data = data;
             MimeType = mimeType;
             lock (Scripts) Scripts.Clear();
+            if (WebViewClient != null) Host.Post(() => WebViewClient.OnPageFinished(this, baseUrl));
         }
 
         /// <summary>There is no script engine: the script is kept and the callback gets no value.</summary>
@@ -64,7 +65,11 @@ namespace Android.Webkit
         void OnReceiveValue(Java.Lang.Object value);
     }
 
-    public class WebViewClient : Java.Lang.Object { }
+    public class WebViewClient : Java.Lang.Object
+    {
+        /// <summary>Called on the UI thread once loaded data is in place; the stand-in has nothing to wait for.</summary>
+        public virtual void OnPageFinished(WebView view, string url) { }
+    }
 
     public class WebChromeClient : Java.Lang.Object { }
 

@@ -47,7 +47,7 @@ namespace MBX_2_0
            }
         }
 
-        public MbxMessage(UInt32 uiProtokollID, UInt32 uiPriority)
+        public MbxMessage(UInt32 uiProtokollID, UInt32 uiPriority = 0)
         {
            m_lSendQueue = new List<MbxCopyOfData>(); 
            m_uiProtokollID = 1; 

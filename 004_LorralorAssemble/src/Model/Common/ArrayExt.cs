@@ -48,7 +48,7 @@ namespace Lorralor.Assemble.Model.Common
 
         public static byte[] ConvertUshortToByteArray(ushort value)
         {
-            return new byte[] { (byte)(value >> 8), (byte)value };
+            return new byte[] { (byte)value, (byte)(value >> 8) };
         }
 
         public static byte[] ConvertUintToByteArray(uint value)

@@ -192,7 +192,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
             // in bits 0 to 7. Example: module 3, port 2, connector 1 gives 0x030201 = 197121.
             // MAddress or ConID above 255 would spill into the next field and can collide with
             // another key.
-            return (int)((((BasicPortBaseMfc)c.Port).Modul.Address << 16) + (c.Port.MAddress << 8) + c.ConID);
+            return (int)((((BasicPortBaseMfc)c.Port).Modul.Address << 16) + (ulong)(c.Port.MAddress << 8) + c.ConID);
         }
 
         /// <summary>

@@ -180,7 +180,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                     return;
                 }
 
-                if (Activity == null || !Activity.LocalClassName.Contains("VisualizationActivity"))
+                if (Activity == null || !(Activity is MainActivity))
                 {
                     StopQueryData();
                     return;

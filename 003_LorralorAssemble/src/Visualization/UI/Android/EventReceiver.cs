@@ -17,6 +17,13 @@ namespace Lorralor.Assemble.Visualization.UI.Android
     [BroadcastReceiver(Enabled = true)]
     public class EventReceiver : BroadcastReceiver
     {
+        // The splash screen's broadcasts switch the notification service and the runtime by the
+        // actions and the extra this receiver handles below.
+        public const string StringBroadCastMessageID = RuntimeService.STARTSTOP_NOTIFICATION_ACTION;
+        public const string MonitorServiceBroadCastMessageID = RuntimeService.STARTSTOP_ACTION;
+        public const string AlarmBroadCastMessageID = "com.torvonix.alarm.STARTSTOP";
+        public const string NotificationEnabledID = RuntimeService.STARTSTOP_RUNTIME;
+
         public EventReceiver()
         : base()
         {

@@ -29,6 +29,12 @@ namespace Lorralor.Assemble.Visualization.UI.Android
         public const string ACTION_STOP_SERVICE = "Torvonix.Runtime.action.STOP_SERVICE";
         public const string TORVONIX_RUNTIME_BROADCAST_MESSAGE = "com.torvonix.runtime.STARTSTOP";
         public const string TORVONIX_RUNTIME_BROADCAST_VALUEKEY = "startstop";
+        public const string ACTION_START = ACTION_START_SERVICE;
+        public const string ACTION_STOP = ACTION_STOP_SERVICE;
+        public const string STARTSTOP_ACTION = TORVONIX_RUNTIME_BROADCAST_MESSAGE;
+        public const string STARTSTOP_RUNTIME = TORVONIX_RUNTIME_BROADCAST_VALUEKEY;
+        public const string STARTSTOP_VOICE_ACTION = "com.torvonix.voice.STARTSTOP";
+        public const string STARTSTOP_NOTIFICATION_ACTION = "com.torvonix.notification.STARTSTOP";
         public const string WAKE_LOCK_KEY = "TORVONIX_RUNTIME_SERVICE";
 
         private PowerManager.WakeLock wakeLock;

@@ -339,6 +339,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 			} //ENND: blink()");
 
                     svg.AppendLine("</script>");
+                    svg.AppendLine("<script xlink:href=\"cs.js\"/>");
 
                     // The stored color has no leading '#', so one is added here.
                     svg.AppendLine("<rect fill=\"#" + block.BackgroundColor.Color + "\" pointer-events=\"all\" class=\"svg_backgroundrect\" x=\"0\" y=\"0\" width=\"2000\" height=\"1125\" opacity=\"1\"/>");

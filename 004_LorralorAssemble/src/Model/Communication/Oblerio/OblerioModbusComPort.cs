@@ -61,6 +61,36 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             get { return _IndexManagerOblerio; }
         }
 
+        /// <summary>
+        /// Input words as last polled, indexed by register.
+        /// </summary>
+        internal Lorralor.Assemble.Model.Common.DoubleNEventList InputImage
+        {
+            get { return _kbusInput; }
+        }
+
+        /// <summary>
+        /// Output words as last polled, indexed by register - 512.
+        /// </summary>
+        internal Lorralor.Assemble.Model.Common.DoubleNEventList OutputImage
+        {
+            get { return _kbusOutput; }
+        }
+
+        /// <summary>
+        /// Writes length bytes as words (an odd last byte padded) from register on.
+        /// </summary>
+        internal void WriteData(byte[] data, UInt32 length, byte address, ushort register, bool lowByteFirst, ref int transferCount, ref bool result)
+        {
+            ushort[] words = new ushort[(length + 1) / 2];
+            for (int i = 0; i < length; i++)
+            {
+                words[i / 2] |= (ushort)(data[i] << (lowByteFirst == (i % 2 == 1) ? 8 : 0));
+            }
+            result = _modbus.WriteMultiRegister(address, register, words, false);
+            transferCount = result ? (int)length : 0;
+        }
+
         object IODoor = new object();
         protected override void Start()
         {
@@ -1069,7 +1099,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             }
             else if (msg.ProtocolId == ProtocolId.StateTridonic)
             {
-                wbdc.ProcessTridonicState(msg.ResponseData);
+                wbdc.OnMailboxEvent(msg.ResponseData);
             }
             else if (connector != null)
             {

@@ -421,17 +421,17 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
             }
 
         }
-        internal void BooleanParameter(bool value, int id)
+        internal void ValueParameter(bool value, int id)
         {
             // bool.ToString gives "True"/"False", and lowering it yields "true"/"false", the XML
             // boolean form.
             m_Attributes[id].Value = value.ToString().ToLower();
         }
-        internal void IntParameter(int value, int id)
+        internal void ValueParameter(int value, int id)
         {
             m_Attributes[id].Value = value.ToString();
         }
-        internal void StringAttribute(string value, int id)
+        internal void ValueParameter(string value, int id)
         {
             m_Attributes[id].Value = value;
         }

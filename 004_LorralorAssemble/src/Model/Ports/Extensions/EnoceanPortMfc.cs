@@ -208,6 +208,17 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         #endregion
 
         #region Port Values
+        /// <summary>
+        /// Meldet den Port beim EnOcean ComPort an (Empfangsliste, beim EVC Gateway auch der Parser).
+        /// </summary>
+        public override void OnInitializePort()
+        {
+            base.OnInitializePort();
+            EnoceanComPort comPort = Modul != null ? Modul.ComPort as EnoceanComPort : null;
+            if (comPort != null)
+                comPort.InitializePort(this);
+        }
+
         public override void ConnectorValueChanged(PortConnector connector)
         {
             lock (LockObject)

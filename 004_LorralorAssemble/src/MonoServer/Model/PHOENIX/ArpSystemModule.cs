@@ -286,7 +286,7 @@ namespace MonoServer.Model.PHOENIX
         {
             if (Trace) Log.Debug("ArpPlcDomain_Start...");
 
-            ArpPlcAnsiC.ArpPlcDomain_SetHandler(new FPtr(OnStateChanged));
+            ArpPlcAnsiC.ArpPlcDomain_SetHandler(new FPtr(operation => OnStateChanged()));
             autoTimer = 0;
             DiagnoseStatus = 0;
             lastPlcErrorOld = string.Empty;

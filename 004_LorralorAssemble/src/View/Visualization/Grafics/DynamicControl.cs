@@ -25,6 +25,11 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
             AssignedConnectors = new List<byte>();
         }
 
+        public DynamicControl(int dynamicControlName)
+            : this(((GraficsContentTypes)dynamicControlName).ToString())
+        {
+        }
+
         public List<byte> AssignedConnectors { get; set; }
         public bool CheckConfigType { get; set; }
         public bool IsManualControlEnabled { get; set; }

@@ -9,6 +9,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
     public class VisualizationControl : INotifyPropertyChanged
     {
         public static readonly string TextKeyNA = "Text_N/A";
+        public static readonly string FlapTypeName = "Flap";
+        public static readonly string HeatPumpTypeName = "Heat Pump";
+        public static readonly string ImagePresenterTypeName = "Image Presenter";
+        public static readonly string InterlockTypeName = "Interlock";
+        public static readonly string MixerTypeName = "Mixer";
+        public static readonly string ModusTypeName = "Modus";
         private string _textKeyName;
         public VisualizationControl(string textKeyName)
         {

@@ -76,13 +76,13 @@ namespace Lorralor.Assemble.Model.Communication.Raspberry.Timers
                 Thread.Sleep(delay);
             else if (millisecondsDelay > 0.450m)
             {
-                Interop.NanosleepStruct nsin = new Interop.NanosleepStruct();
-                Interop.NanosleepStruct nsout = new Interop.NanosleepStruct();
-                nsin.tv_sec = new IntPtr(0);
+                NanoSleep.TimeSpec nsin = new NanoSleep.TimeSpec();
+                NanoSleep.TimeSpec nsout = new NanoSleep.TimeSpec();
+                nsin.Seconds = new IntPtr(0);
                 // Example: a 0.5 ms delay requests 500000 ns minus the measured overhead; tv_sec
                 // stays 0, so this branch only handles delays under 100 ms.
-                nsin.tv_nsec = new IntPtr((long)(millisecondsDelay * 1000000) - NanosleepOverheadInNanoseconds);
-                Interop.nanosleep(ref nsin, ref nsout);
+                nsin.Nanoseconds = new IntPtr((long)(millisecondsDelay * 1000000) - NanosleepOverheadInNanoseconds);
+                NanoSleep.Sleep(ref nsin, ref nsout);
             }
             else
                 while ((DateTime.UtcNow.Ticks - startTime) * 0.0001m < millisecondsDelay) ;

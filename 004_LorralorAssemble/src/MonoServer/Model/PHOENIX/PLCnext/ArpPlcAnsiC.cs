@@ -20,7 +20,27 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// Unlike the other wrappers, this one returns nothing. The error text and its size
 			// come back only through the out parameters.
-			ArpPlcNative.ArpPlc_GetLastError(out buffer, out bufferSize);
+			PlcNative.GetLastError(out buffer, out bufferSize);
+		}
+
+		private static int initErrorNumber;
+
+		/// <summary>
+		/// Loads the PLCnext firmware (system module) from binaryDir with the application and its
+		/// ACF settings; false when the loader returns an error number.
+		/// </summary>
+		public static bool ArpPlcDomain_InitEx(string binaryDir, string applicationName, string acfSettingsPath)
+		{
+			initErrorNumber = SystemModuleNative.LoadSystemModule(binaryDir, applicationName, acfSettingsPath);
+			return initErrorNumber == 0;
+		}
+
+		/// <summary>
+		/// Error number of the last ArpPlcDomain_InitEx.
+		/// </summary>
+		public static int ArpPlc_GetErrorNumber()
+		{
+			return initErrorNumber;
 		}
 
 		/// <summary>
@@ -37,7 +57,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 			IntPtr ptrOutBytes = Marshal.AllocHGlobal(32);
 			try
 			{
-				bool result = ArpPlcNative.ArpPlcDevice_GetUniqueHardwareId(ptrOutBytes);
+				bool result = PlcNative.GetUniqueHardwareId(ptrOutBytes);
 				Marshal.Copy(ptrOutBytes, outBytes, 0, outBytes.Length);
 				return result;
 			}
@@ -56,7 +76,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcDomain_Load()
 		{
-			bool result = ArpPlcNative.ArpPlcDomain_Load();
+			bool result = PlcNative.LoadDomain();
 			return result;
 		}
 
@@ -70,7 +90,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// The enum is passed as its underlying int value, so TPlcStartKind members must keep
 			// the numeric values the native side expects.
-			bool result = ArpPlcNative.ArpPlcDomain_Start((int)plcStartKind);
+			bool result = PlcNative.StartDomain((int)plcStartKind);
 			return result;
 		}
 
@@ -81,7 +101,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcDomain_Stop()
 		{
-			bool result = ArpPlcNative.ArpPlcDomain_Stop();
+			bool result = PlcNative.StopDomain();
 			return result;
 		}
 
@@ -92,7 +112,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcDomain_Reset()
 		{
-			bool result = ArpPlcNative.ArpPlcDomain_Reset();
+			bool result = PlcNative.ResetDomain();
 			return result;
 		}
 
@@ -105,7 +125,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 			// Only the low six bits of the native state are kept before the cast to TPlcState. For
 			// example, a raw value of 65 (binary 1000001) maps to 1, so higher bits never reach
 			// callers.
-			TPlcState result = (TPlcState)(ArpPlcNative.ArpPlcDomain_GetPlcState() & 63);
+			TPlcState result = (TPlcState)(PlcNative.GetPlcState() & 63);
 			return result;
 		}
 
@@ -115,7 +135,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// <param name="handler">Pointer to the user callback function.</param>
 		public static void ArpPlcDomain_SetHandler(FPtr handler)
 		{
-			ArpPlcNative.ArpPlcDomain_SetHandler(handler);
+			PlcNative.SetHandler(handler);
 		}
 
 		/// <summary>
@@ -127,7 +147,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcGds_GetLayoutMemorySize(IntPtr pGdsBuffer, out IntPtr result)
 		{
-			bool ret = ArpPlcNative.ArpPlcGds_GetLayoutMemorySize(pGdsBuffer, out result);
+			bool ret = PlcNative.GetLayoutMemorySize(pGdsBuffer, out result);
 			return ret;
 		}
 
@@ -143,7 +163,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// The offset comes back pointer-sized as an IntPtr, so convert it before using it as
 			// an index or a count.
-			bool ret = ArpPlcNative.ArpPlcGds_GetVariableOffset(pGdsBuffer, variableName, out result);
+			bool ret = PlcNative.GetVariableOffset(pGdsBuffer, variableName, out result);
 			return ret;
 		}
 
@@ -160,7 +180,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// Bool variables need both results: the byte that holds the variable and the bit
 			// within that byte.
-			bool ret = ArpPlcNative.ArpPlcGds_GetVariableBitOffset(pGdsBuffer, variableName, out byteOffset, out bitOffset);
+			bool ret = PlcNative.GetVariableBitOffset(pGdsBuffer, variableName, out byteOffset, out bitOffset);
 			return ret;
 		}
 
@@ -175,7 +195,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// On success the read mutex stays held until ArpPlcGds_EndRead is called with the same
 			// buffer. pOutCurrentReadData is the view to read from while the mutex is held.
-			bool ret = ArpPlcNative.ArpPlcGds_BeginRead(pGdsBuffer, out pOutCurrentReadData);
+			bool ret = PlcNative.BeginRead(pGdsBuffer, out pOutCurrentReadData);
 			return ret;
 		}
 
@@ -187,7 +207,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcGds_EndRead(IntPtr pGdsBuffer)
 		{
-			bool ret = ArpPlcNative.ArpPlcGds_EndRead(pGdsBuffer);
+			bool ret = PlcNative.EndRead(pGdsBuffer);
 			return ret;
 		}
 
@@ -202,7 +222,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// On success the write mutex stays held. Release it with ArpPlcGds_EndWrite, or with
 			// ArpPlcGds_EndWriteDataInvalid when the written data should be marked invalid.
-			bool ret = ArpPlcNative.ArpPlcGds_BeginWrite(pGdsBuffer, out pOutCurrentWriteData);
+			bool ret = PlcNative.BeginWrite(pGdsBuffer, out pOutCurrentWriteData);
 			return ret;
 		}
 
@@ -214,7 +234,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcGds_EndWrite(IntPtr pGdsBuffer)
 		{
-			bool ret = ArpPlcNative.ArpPlcGds_EndWrite(pGdsBuffer);
+			bool ret = PlcNative.EndWrite(pGdsBuffer);
 			return ret;
 		}
 
@@ -228,7 +248,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// This is the alternative to ArpPlcGds_EndWrite for the same lock. One of the two must
 			// end each successful ArpPlcGds_BeginWrite.
-			bool ret = ArpPlcNative.ArpPlcGds_EndWriteDataInvalid(pGdsBuffer);
+			bool ret = PlcNative.EndWriteDataInvalid(pGdsBuffer);
 			return ret;
 		}
 
@@ -240,7 +260,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcAxio_ReadFromAxioToGds(UInt32 timeout)
 		{
-			bool ret = ArpPlcNative.ArpPlcAxio_ReadFromAxioToGds(timeout);
+			bool ret = PlcNative.ReadFromAxioToGds(timeout);
 			return ret;
 		}
 
@@ -252,7 +272,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcAxio_WriteFromGdsToAxio(UInt32 timeout)
 		{
-			bool ret = ArpPlcNative.ArpPlcAxio_WriteFromGdsToAxio(timeout);
+			bool ret = PlcNative.WriteFromGdsToAxio(timeout);
 			return ret;
 		}
 
@@ -266,7 +286,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcIo_GetBufferPtrByBufferID(string fbIoSystemName, string fbIoBufferId, out IntPtr outGdsBuffer)
 		{
-			bool ret = ArpPlcNative.ArpPlcIo_GetBufferPtrByBufferID(fbIoSystemName, fbIoBufferId, out outGdsBuffer);
+			bool ret = PlcNative.GetBufferPtrByBufferId(fbIoSystemName, fbIoBufferId, out outGdsBuffer);
 			return ret;
 		}
 
@@ -283,7 +303,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		{
 			// bufferSize is filled by the native side as an out value; the caller does not pass it
 			// in as a capacity.
-			bool ret = ArpPlcNative.ArpPlcIo_GetBufferIDByPortName(fbIoSystemName, portName, out outBufferId, out bufferSize);
+			bool ret = PlcNative.GetBufferIdByPortName(fbIoSystemName, portName, out outBufferId, out bufferSize);
 			return ret;
 		}
 
@@ -297,7 +317,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		/// return a detailed error code.</returns>
 		public static bool ArpPlcIo_GetBufferPtrByPortName(string fbIoSystemName, string portName, out IntPtr outGdsBuffer)
 		{
-			bool ret = ArpPlcNative.ArpPlcIo_GetBufferPtrByPortName(fbIoSystemName, portName, out outGdsBuffer);
+			bool ret = PlcNative.GetBufferPtrByPortName(fbIoSystemName, portName, out outGdsBuffer);
 			return ret;
 		}
 
@@ -310,7 +330,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		public static bool ArpPlcIo_SetAllFrameBufferInvalid(string fbIoSystemName)
 		{
 			// This applies to every frame buffer of the named IO system, not to a single port.
-			bool ret = ArpPlcNative.ArpPlcIo_SetAllFrameBufferInvalid(fbIoSystemName);
+			bool ret = PlcNative.SetAllFrameBufferInvalid(fbIoSystemName);
 			return ret;
 		}
 
@@ -325,7 +345,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 			// This pairs with ArpPlcIo_GetBufferPtrByPortName and ArpPlcIo_GetBufferPtrByBufferID.
 			// Each pointer obtained from them should be released here once the caller is done with
 			// it.
-			bool ret = ArpPlcNative.ArpPlcIo_ReleaseGdsBuffer(gdsBuffer);
+			bool ret = PlcNative.ReleaseGdsBuffer(gdsBuffer);
 			return ret;
 		}
 		public static byte[] ReadBytes(IntPtr buffer, int offset, int valueSize)

@@ -1,4 +1,4 @@
-using Oblerio.MBusConnector.MBX_2_0;
+using MBX_2_0;
 
 namespace Oblerio.MBusConnector.MBusTunnelProtocol.Mailbox
 {

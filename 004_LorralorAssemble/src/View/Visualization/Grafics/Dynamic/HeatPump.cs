@@ -31,7 +31,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             // Starts in the no-value colour until a connector is registered.
             this.IsActive = this.NoValueColor;
             this.CheckConfigType = false;
-            this.DisplayName = DynamicControl.GetResourceString(DynamicControl.TextKeyName);
+            this.DisplayName = DynamicControl.GetResourceString(this.TextKeyName);
             this.IsManualControlEnabled = true;
         }
 

@@ -72,7 +72,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
         public Mixer()
             : base(VisualizationControl.MixerTypeName)
         {
-            this.DisplayName = DynamicControl.GetResourceString(DynamicControl.TextKeyName);
+            this.DisplayName = DynamicControl.GetResourceString(this.TextKeyName);
             this.IsManualControlEnabled = true;
         }
 

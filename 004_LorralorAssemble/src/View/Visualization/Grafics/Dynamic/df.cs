@@ -1,4 +1,3 @@
-using System.Timers;
 using Lorralor.Assemble.Visualization.UI.GtkSharp.Link;
 
 namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
@@ -12,7 +11,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     {
         private readonly IBlinkControl _control;
         private readonly object _lock = new object();
-        private Timer _timer;
+        private System.Timers.Timer _timer;
         private SVGBrushes _restColor;
         private bool _blinkOn;
         private bool _wakeUp;
@@ -61,13 +60,13 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 _wakeUp = _control.WakeUpDisplay;
                 if (_wakeUp)
                     AlarmWakeUp.AddAlarm();
-                _timer = new Timer(_control.Interval * 1000);
+                _timer = new System.Timers.Timer(_control.Interval * 1000);
                 _timer.Elapsed += Toggle;
                 _timer.Start();
             }
         }
 
-        private void Toggle(object sender, ElapsedEventArgs e)
+        private void Toggle(object sender, System.Timers.ElapsedEventArgs e)
         {
             lock (_lock)
             {

@@ -19,6 +19,11 @@ namespace Lorralor.Assemble.Visualization.UI.GtkSharp.Link
             OffColor = new SVGSolidColorBrush(255, 0, 0);
         }
 
+        public DynamicOutputControl(int dynamicControlName)
+            : this(((GraficsContentTypes)dynamicControlName).ToString())
+        {
+        }
+
         public SVGBrushes NoValueColor { get; set; }
         public SVGBrushes OnColor { get; set; }
         public SVGBrushes OffColor { get; set; }

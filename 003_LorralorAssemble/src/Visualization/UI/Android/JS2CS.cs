@@ -24,7 +24,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
         }
 
         /// <summary>
-        /// A value typed in for the item; text connectors (value type 12) take it as text.
+        /// A value typed in for the item (decimal point); text connectors (value type 12) take it as text.
         /// </summary>
         [Export("setValue")]
         public void SetValue(string key, string value)
@@ -33,10 +33,13 @@ namespace Lorralor.Assemble.Visualization.UI.Android
             if (connector == null)
                 return;
 
+            double number;
             if (connector.ValueType == 12)
                 connector.NewValueString = value;
+            else if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+                connector.NewValue = number;
             else
-                connector.NewValue = double.Parse(value, CultureInfo.InvariantCulture);
+                return;
 
             Connection.GetInstance().SendChanges();
         }

@@ -1,6 +1,7 @@
 // Stand-in for the obfuscator's string tables (ce, flashmap, StringTable, StringDecoder, obf, element,
 // EncodedStrings, Other, svc_SI_KNZ_WIFI, DaliStrings, __, LorralorString). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
-// ce also feeds CommBase's TEA key and IV, so it answers with the id's bytes in base 64; the others answer null.
+// ce also feeds CommBase's TEA key and IV, so it answers with the id's bytes in base 64; LorralorString, used as formats,
+// answers likewise from its entry's name; the others answer null.
 using System;
 
 namespace Lorralor.Assemble
@@ -96,31 +97,34 @@ namespace Lorralor.Assemble.Model.Communication.Dali
 
 namespace Lorralor.Assemble.Model.Communication.Oblerio
 {
+    // Its callers use the entries as formats, so each answers with its name's bytes in base 64 (no braces).
     internal static class LorralorString
     {
-        public static string OblerioDaliConnector_CheckForReconnect_Forcing_the_reconnect_because_of_long_sync_times___ => null;
-        public static string OblerioDaliConnector_Dbg_Write_bytes___ => null;
-        public static string OblerioDaliConnector_MailBoxErrorOccured_connection_tunnel_disconnected___reconnect_ => null;
-        public static string OblerioDaliConnector_MailBoxSynchronizeOccured___0____________ => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_Error => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_Error_message => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_Message_received => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_Message_sent => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State0 => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State0_message => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State1 => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State2 => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State3 => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_State4 => null;
-        public static string OblerioDaliConnector_MailboxEventOccured_Unknown_event => null;
-        public static string OblerioDaliConnector_OblerioDaliConnector_Dali => null;
-        public static string OblerioDaliConnector_OnMailboxEvent_Address___0____converted__1____not_found => null;
-        public static string OblerioDaliConnector_OnMailboxEvent_Response_handled => null;
-        public static string OblerioDaliConnector_OnMailboxEvent__0__seqid__1___for_address___2___found__3___ConfigType_4_ => null;
-        public static string OblerioDaliConnector_OnMessageOccur_Space => null;
-        public static string OblerioDaliConnector_OnMessageOccur__0_____1______2_ => null;
-        public static string OblerioDaliConnector_OnMessageOccur__3_2_X_ => null;
-        public static string OblerioDaliConnector_StartMailBox_timeout_on_open_MBX____retry_ => null;
+        private static string Id(string name) => System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name));
+
+        public static string OblerioDaliConnector_CheckForReconnect_Forcing_the_reconnect_because_of_long_sync_times___ => Id(nameof(OblerioDaliConnector_CheckForReconnect_Forcing_the_reconnect_because_of_long_sync_times___));
+        public static string OblerioDaliConnector_Dbg_Write_bytes___ => Id(nameof(OblerioDaliConnector_Dbg_Write_bytes___));
+        public static string OblerioDaliConnector_MailBoxErrorOccured_connection_tunnel_disconnected___reconnect_ => Id(nameof(OblerioDaliConnector_MailBoxErrorOccured_connection_tunnel_disconnected___reconnect_));
+        public static string OblerioDaliConnector_MailBoxSynchronizeOccured___0____________ => Id(nameof(OblerioDaliConnector_MailBoxSynchronizeOccured___0____________));
+        public static string OblerioDaliConnector_MailboxEventOccured_Error => Id(nameof(OblerioDaliConnector_MailboxEventOccured_Error));
+        public static string OblerioDaliConnector_MailboxEventOccured_Error_message => Id(nameof(OblerioDaliConnector_MailboxEventOccured_Error_message));
+        public static string OblerioDaliConnector_MailboxEventOccured_Message_received => Id(nameof(OblerioDaliConnector_MailboxEventOccured_Message_received));
+        public static string OblerioDaliConnector_MailboxEventOccured_Message_sent => Id(nameof(OblerioDaliConnector_MailboxEventOccured_Message_sent));
+        public static string OblerioDaliConnector_MailboxEventOccured_State0 => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State0));
+        public static string OblerioDaliConnector_MailboxEventOccured_State0_message => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State0_message));
+        public static string OblerioDaliConnector_MailboxEventOccured_State1 => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State1));
+        public static string OblerioDaliConnector_MailboxEventOccured_State2 => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State2));
+        public static string OblerioDaliConnector_MailboxEventOccured_State3 => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State3));
+        public static string OblerioDaliConnector_MailboxEventOccured_State4 => Id(nameof(OblerioDaliConnector_MailboxEventOccured_State4));
+        public static string OblerioDaliConnector_MailboxEventOccured_Unknown_event => Id(nameof(OblerioDaliConnector_MailboxEventOccured_Unknown_event));
+        public static string OblerioDaliConnector_OblerioDaliConnector_Dali => Id(nameof(OblerioDaliConnector_OblerioDaliConnector_Dali));
+        public static string OblerioDaliConnector_OnMailboxEvent_Address___0____converted__1____not_found => Id(nameof(OblerioDaliConnector_OnMailboxEvent_Address___0____converted__1____not_found));
+        public static string OblerioDaliConnector_OnMailboxEvent_Response_handled => Id(nameof(OblerioDaliConnector_OnMailboxEvent_Response_handled));
+        public static string OblerioDaliConnector_OnMailboxEvent__0__seqid__1___for_address___2___found__3___ConfigType_4_ => Id(nameof(OblerioDaliConnector_OnMailboxEvent__0__seqid__1___for_address___2___found__3___ConfigType_4_));
+        public static string OblerioDaliConnector_OnMessageOccur_Space => Id(nameof(OblerioDaliConnector_OnMessageOccur_Space));
+        public static string OblerioDaliConnector_OnMessageOccur__0_____1______2_ => Id(nameof(OblerioDaliConnector_OnMessageOccur__0_____1______2_));
+        public static string OblerioDaliConnector_OnMessageOccur__3_2_X_ => Id(nameof(OblerioDaliConnector_OnMessageOccur__3_2_X_));
+        public static string OblerioDaliConnector_StartMailBox_timeout_on_open_MBX____retry_ => Id(nameof(OblerioDaliConnector_StartMailBox_timeout_on_open_MBX____retry_));
     }
 }
 

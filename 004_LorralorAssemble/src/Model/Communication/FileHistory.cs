@@ -26,6 +26,9 @@ namespace Lorralor.Assemble.Model.Communication {
         private int trackIndex_;
         private long trackSum_;
 
+        private const string HistoryFileFormatString = "{0}{1}", HistoryFileSequenceNumberFormat = "0000";
+        private const string FileNameExtension = ".his", HistoryFileCheckPointExtension = ".pos";
+
         private long[] arWriteSize = new long[10];
         private int in_WriteSize;
         private long sum_WriteSize;                             // enthält die Summe der letzten 10

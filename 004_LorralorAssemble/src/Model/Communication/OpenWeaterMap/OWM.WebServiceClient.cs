@@ -68,7 +68,12 @@ namespace Lorralor.Assemble.Model.Communication.OpenWeaterMap
 
         private readonly XmlDocument _apiXmlMain = new XmlDocument();
 
-        private readonly string _urlHead = "http://api.openweathermap.org/data/2.5/";
+        /// <summary>
+        /// Base URL of the API; a setting, so a run can point it at a local server.
+        /// </summary>
+        public static string UrlHead = "http://api.openweathermap.org/data/2.5/";
+
+        private readonly string _urlHead = UrlHead;
 
         public OwmWebServiceClient()
         {

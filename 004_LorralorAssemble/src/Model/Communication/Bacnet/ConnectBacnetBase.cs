@@ -40,11 +40,12 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
             // ComplexACK: type, invoke id, service, object id (5), property id (2), opening tag 3
             if (apdu.Length < 11 || (apdu[0] & 0xF0) != 0x30 || apdu[2] != SERVICE_READ_PROPERTY)
                 return false;
+            // context tags 0 (object id), 1 (property id), optional 2 (array index), then the value
             int pos = 3;
-            while (pos < apdu.Length && apdu[pos] != 0x3E)
-                pos++;
+            for (int tag = 0; tag < 3 && pos < apdu.Length && (apdu[pos] & 0xF8) == ((tag << 4) | 0x08); tag++)
+                pos += 1 + (apdu[pos] & 0x07);
             double value;
-            if (pos + 1 >= apdu.Length || !DecodeApplicationValue(apdu, pos + 1, out value))
+            if (pos + 1 >= apdu.Length || apdu[pos] != 0x3E || !DecodeApplicationValue(apdu, pos + 1, out value))
                 return false;
 
             for (int i = 0; i < port.Config.Items.Length && i < port.MultiInputs.Length; i++)

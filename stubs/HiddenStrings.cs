@@ -1,5 +1,5 @@
 // Stand-in for the obfuscator's string tables (ce, flashmap, StringTable, StringDecoder, obf, element,
-// EncodedStrings, Other, svc_SI_KNZ_WIFI, DaliStrings, __, LorralorString). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
+// EncodedStrings, Other, svc_SI_KNZ_WIFI, DaliStrings, __, LorralorString, Strings, Builder with Internationalization). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
 // ce also feeds CommBase's TEA key and IV, so it answers with the id's bytes in base 64; LorralorString, used as formats,
 // answers likewise from its entry's name; the others answer null.
 using System;
@@ -149,5 +149,36 @@ namespace Lorralor.Assemble.Visualization.UI.Android
     internal static class StringDecoder
     {
         public static string ec(int id) => null;
+    }
+}
+
+namespace Lorralor.Assemble.Model.PHOENIX
+{
+    internal static class Strings
+    {
+        public static readonly string dma = null;
+        public static readonly string dmb = null;
+        public static readonly string dmc = null;
+        public static readonly string dmd = null;
+        public static readonly string dmf = null;
+        public static readonly string dmg = null;
+        public static readonly string dmh = null;
+        public static readonly string dmk = null;
+        public static readonly string dml = null;
+        public static readonly string dmo = null;
+        public static readonly string dms = null;
+    }
+}
+
+namespace Lorralor.Assemble.Model.Communication.Properties
+{
+    internal enum Internationalization
+    {
+        Language_en, Weatherstate_rain, Weatherstate_snow, Api_invoke
+    }
+
+    internal static class Builder
+    {
+        public static string __(Internationalization id) => null;
     }
 }

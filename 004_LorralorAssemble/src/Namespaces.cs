@@ -12,7 +12,6 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Queues { }
 namespace Lorralor.Assemble.Model.Communication.EnOcean.Eep { }
 namespace Lorralor.Assemble.Model.Communication.Oblerio.Dali { }
 namespace Lorralor.Assemble.Model.Communication.Oblerio.Event { }
-namespace Lorralor.Assemble.Model.Communication.Properties { }
 namespace Lorralor.Assemble.Model.Configuration { }
 namespace Lorralor.Assemble.Model.Containers { }
 namespace Lorralor.Assemble.Model.Controlling { }

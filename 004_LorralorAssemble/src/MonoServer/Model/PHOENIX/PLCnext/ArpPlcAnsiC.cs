@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace MonoServer.Model.PHOENIX.PLCnext
 {
 	/// <summary>
-	/// Thin static wrappers over ArpPlcNative. Each one returns the native result unchanged, and
+	/// Thin static wrappers over PlcNative. Each one returns the native result unchanged, and
 	/// when it is false, ArpPlc_GetLastError gives the detailed error.
 	/// </summary>
 	public class ArpPlcAnsiC

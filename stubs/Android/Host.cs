@@ -25,6 +25,8 @@ namespace Android.App
         public static readonly Dictionary<int, Notification> Notifications = new Dictionary<int, Notification>();
         public static readonly List<NotificationChannel> Channels = new List<NotificationChannel>();
         public static readonly List<string> Toasts = new List<string>();
+        /// <summary>What text-to-speech has spoken.</summary>
+        public static readonly List<string> Spoken = new List<string>();
         public static readonly List<WebView> WebViews = new List<WebView>();
         public static readonly SynchronizationContext UiContext = new UiSynchronizationContext();
 
@@ -223,7 +225,7 @@ namespace Android.App
 
         /// <summary>
         /// One command line of a run: "activity CLASS", "service CLASS|ACTION [ACTION]", "stopservice CLASS|ACTION",
-        /// "broadcast ACTION", each with optional extras key=value (true/false and integers typed); "page"; "quit".
+        /// "broadcast ACTION", each with optional extras key=value (true/false and integers typed); "page"; "say PHRASE"; "quit".
         /// Returns false on quit.
         /// </summary>
         public static bool Execute(string line)
@@ -251,6 +253,7 @@ namespace Android.App
                 case "service": StartService(intent); break;
                 case "stopservice": StopService(intent); break;
                 case "broadcast": SendBroadcast(intent); break;
+                case "say": Say(line.Trim().Substring(3).Trim()); break;
                 case "page":
                     Invoke(() =>
                     {
@@ -265,6 +268,9 @@ namespace Android.App
             }
             return true;
         }
+
+        /// <summary>Speaks a phrase to the speech recognition service.</summary>
+        public static void Say(string phrase) => Android.Speech.SpeechRecognizer.Say(phrase);
 
         #endregion
 

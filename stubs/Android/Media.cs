@@ -66,28 +66,74 @@ namespace Android.Speech
         public const string LanguageModelFreeForm = "free_form";
     }
 
-    /// <summary>The host has no speech recognition service.</summary>
+    /// <summary>
+    /// The recognition service hears what a run says (Host.Say): the recognizer that listens, or the next one to
+    /// listen, takes the oldest phrase not yet heard and, after SpeakingMillis, reports it as partial result and then,
+    /// still listening, as final result, which ends its session. Results come on the UI thread.
+    /// </summary>
     public class SpeechRecognizer : Java.Lang.Object
     {
         public const string ResultsRecognition = "results_recognition";
+        public static int SpeakingMillis = 600;
+        static readonly Queue<string> phrases = new Queue<string>();
+        static SpeechRecognizer current;
+        int session;
+        bool hearing;
 
-        public static bool IsRecognitionAvailable(Context context) => false;
+        public static bool IsRecognitionAvailable(Context context) => true;
         public static SpeechRecognizer CreateSpeechRecognizer(Context context) => new SpeechRecognizer();
 
         public IRecognitionListener Listener { get; private set; }
         public bool Listening { get; private set; }
 
         public void SetRecognitionListener(IRecognitionListener listener) => Listener = listener;
-        public void StartListening(Intent recognizerIntent) => Listening = true;
+
+        public void StartListening(Intent recognizerIntent)
+        {
+            Listening = true;
+            session++;
+            current = this;
+            Host.Post(() => Listener?.OnReadyForSpeech(new Bundle()));
+            Host.Post(Hear);
+        }
+
         public void StopListening() => Listening = false;
         public void Cancel() => Listening = false;
         public void Destroy() => Listening = false;
+
+        internal static void Say(string phrase)
+        {
+            lock (phrases) phrases.Enqueue(phrase);
+            Host.Post(() => current?.Hear());
+        }
+
+        void Hear()
+        {
+            string phrase;
+            lock (phrases)
+            {
+                if (!Listening || hearing || phrases.Count == 0) return;
+                phrase = phrases.Dequeue();
+            }
+            hearing = true;
+            int heard = session;
+            var results = new Bundle();
+            results.Put(ResultsRecognition, new List<string> { phrase });
+            Host.PostDelayed(() =>
+            {
+                hearing = false;
+                if (Listening && session == heard) Listener.OnPartialResults(results);
+                if (!Listening || session != heard) return;
+                Listening = false;
+                Listener.OnResults(results);
+            }, SpeakingMillis);
+        }
     }
 }
 
 namespace Android.Speech.Tts
 {
-    /// <summary>Speech output goes to the console.</summary>
+    /// <summary>Speech output goes to the console and to Host.Spoken.</summary>
     public class TextToSpeech : Java.Lang.Object
     {
         public TextToSpeech(Context context, IOnInitListener listener, string engine) => Host.Post(() => listener.OnInit(OperationResult.Success));
@@ -99,6 +145,7 @@ namespace Android.Speech.Tts
         public OperationResult Speak(string text, QueueMode queueMode, Bundle @params, string utteranceId)
         {
             Console.WriteLine("Speak: " + text);
+            lock (Host.Spoken) Host.Spoken.Add(text);
             return OperationResult.Success;
         }
 

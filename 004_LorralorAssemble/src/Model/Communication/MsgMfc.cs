@@ -29,7 +29,7 @@ namespace Lorralor.Assemble.Model.Communication
             return Send(sender, new ResultInfo(messageId, messageText, sendAsMulti), false, false);
         }
 
-        public static MessageItem SendMessage(object sender, SystemMessageId messageId, Exception ex, bool sendAsMulti)
+        public static MessageItem SendMessage(object sender, SystemMessageId messageId, Exception ex, bool sendAsMulti = false)
         {
             return Send(sender, new ResultInfo(ex, messageId, new string[0], sendAsMulti), false, false);
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Lorralor.Assemble.View.Visualization.Grafics;
 
@@ -23,6 +24,7 @@ namespace Lorralor.Assemble.ViewModel.Visualization
         public bool VisibleExpert { get; set; }
         public string FBGuid { get; set; }
         public ushort FBAddress { get; set; }
+        public Guid HoverItemID { get; set; }
         public List<byte> AssignedConnectors { get; } = new List<byte>();
         public List<byte[]> CustomObjects { get; } = new List<byte[]>();
     }

@@ -77,6 +77,8 @@ namespace Lorralor.Assemble.Visualization.UI.Android
             if (_prfSendUartSettings != null)
                 ReadFromPreference((SwitchPreference)FindPreference("prfSendUartSettings"), 4);
 
+            ReadFromPreference((SwitchPreference)FindPreference("voice"), 5);
+
             // The port summary shows the value followed by a confirmation hint.
             ReadFromPreferenceWithConfirm((EditTextPreference)FindPreference("prfIPPort"));
             ReadFromPreference((EditTextPreference)FindPreference("prfSendPort"), hasOwnNotification: true);

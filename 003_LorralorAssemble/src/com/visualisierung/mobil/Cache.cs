@@ -11,8 +11,10 @@ using Android.Runtime;
 using Android.Support.V4.Content;
 using Lorralor.Assemble.Mobile.DataService;
 using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.ViewModel.SpeechRecognition;
 using Lorralor.Assemble.ViewModel.Visualization;
 using Lorralor.Assemble.Visualization.UI.Android;
+using Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition;
 
 namespace com.visualisierung.mobil
 {
@@ -54,7 +56,7 @@ namespace com.visualisierung.mobil
 		public bool CacheSystems { get; set; }
 		public bool Notifications { get; set; }
 		public bool RuntimeActive { get; set; }
-		public bool VoiceControlActive { get; set; }
+		public bool VoiceControlActive { get { return VoiceControl.IsActive; } set { VoiceControl.IsActive = value; } }
 		public bool IsRooted { get; set; }
 		public bool IsExpertMode { get; set; }
 		public bool IsGuest { get; set; }
@@ -81,7 +83,13 @@ namespace com.visualisierung.mobil
 		public DateTime LastSchemaChange { get; set; }
 		public int[] WebViewCoordinates { get; set; } = new int[2];
 		public User UserToken { get; set; }
-		public Schema VisualizationSchema { get; set; }
+		public VoiceControlBase VoiceControl { get; set; }
+
+		/// <summary>
+		/// The voice commands of the schema shown are the ones voice control takes.
+		/// </summary>
+		public Schema VisualizationSchema { get { return visualizationSchema; } set { visualizationSchema = value; VoiceControl?.LoadGrammars(value); } }
+		private Schema visualizationSchema;
 		public NetworkConfiguration NetworkConfiguration { get; set; }
 		public ProgressDialog ProgressDialog { get; set; }
 		public Dictionary<Guid, Schema> Schemas { get; set; } = new Dictionary<Guid, Schema>();
@@ -107,6 +115,9 @@ namespace com.visualisierung.mobil
 			foreach (string asset in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(typeof(Cache).Assembly.Location), "Assets")))
 				File.Copy(asset, Path.Combine(templates, Path.GetFileName(asset)), true);
 
+			// The app's name is the phrase that wakes voice control; a value it sets is sent like a tapped one.
+			VoiceControl = new VoiceControlAndroid(this) { StartCommand = Resources.GetString(Resource.String.name) };
+			VoiceControl.ValueSet += (sender, e) => Connection.GetInstance().SendChanges();
 			ReadSettings(this);
 		}
 
@@ -132,6 +143,7 @@ namespace com.visualisierung.mobil
 			AutoStart = prefs.GetBoolean("swtHideSystemUI", false);
 			HideSystemUI = prefs.GetBoolean("swtEnableBluetooth", false);
 			RuntimeActive = prefs.GetBoolean("prfSendUartSettings", false);
+			VoiceControlActive = prefs.GetBoolean("voice", false);
 			IsExpertMode = PublicPreferences.GetBoolean("IsExpertMode", false);
 		}
 

@@ -19,13 +19,13 @@ namespace Lorralor.Assemble.Tests
 {
     public class VisualizationTests
     {
-        const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d11";
-        const string FbGuid = "a3f1c2d4-0000-4000-8000-000000000001";
+        internal const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d11";
+        internal const string FbGuid = "a3f1c2d4-0000-4000-8000-000000000001";
 
         // Writes a visualization file as Schema.CreateFromArrayZipped reads it: a plant with one
         // port (address 1, connectors 1 and 2), a child block with port 7 and one page whose
         // items all show port 1.
-        static byte[] Vvs(params (GraficsContentTypes type, byte[][] custom)[] items)
+        internal static byte[] Vvs(params (GraficsContentTypes type, byte[][] custom)[] items)
         {
             var s = new SerializeMfc(true);
             var ms = new MemoryStream();

@@ -71,6 +71,9 @@ namespace Lorralor.Assemble.ViewModel.SpeechRecognition
         {
             foreach (VoiceCommand command in fb.VoiceCommands.Values)
             {
+                // An empty text or answer is read back as null.
+                if (string.IsNullOrEmpty(command.Text))
+                    continue;
                 Port port = command.FBAddress != 0 && command.ConId != 0 ? fb.FindPort(command.FBAddress) : null;
                 Connector connector = port == null ? null : port.FindConnector(command.ConId);
                 commands.Add(new KeyValuePair<VoiceCommand, Connector>(command, connector));
@@ -86,8 +89,8 @@ namespace Lorralor.Assemble.ViewModel.SpeechRecognition
         /// <summary>
         /// Finds the command the text says (case-insensitive; the slot takes a number, or on/off for
         /// a boolean connector; a given value is what the slot heard), sets the connector's NewValue
-        /// and returns the answer with the value in place of the slot key. Expert commands count
-        /// only when isExpert. Text that is no command sets nothing and gets an empty answer.
+        /// and returns the answer with the word heard, else the value, in place of the slot key.
+        /// Expert commands count only when isExpert. Other text sets nothing and gets no answer.
         /// </summary>
         public string GetAnswerAndSendValue(bool isExpert, string text, string value)
         {
@@ -101,6 +104,7 @@ namespace Lorralor.Assemble.ViewModel.SpeechRecognition
                     continue;
 
                 double? number = command.TriggerValue;
+                string word = null;
                 int slot = command.Text.IndexOf(key, StringComparison.Ordinal);
                 if (slot < 0)
                 {
@@ -114,7 +118,7 @@ namespace Lorralor.Assemble.ViewModel.SpeechRecognition
                     if (connector == null || spoken.Length < prefix.Length + suffix.Length
                         || !spoken.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || !spoken.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                         continue;
-                    string word = string.IsNullOrEmpty(value) ? spoken.Substring(prefix.Length, spoken.Length - prefix.Length - suffix.Length).Trim() : value;
+                    word = string.IsNullOrEmpty(value) ? spoken.Substring(prefix.Length, spoken.Length - prefix.Length - suffix.Length).Trim() : value;
                     number = ToValue(word, connector);
                     if (number == null)
                         continue;
@@ -125,7 +129,7 @@ namespace Lorralor.Assemble.ViewModel.SpeechRecognition
                     connector.NewValue = number;
                     ValueSet?.Invoke(connector, EventArgs.Empty);
                 }
-                return command.Answer.Replace(key, Convert.ToString(number ?? (connector == null ? null : connector.Value), CultureInfo.CurrentCulture));
+                return (command.Answer ?? string.Empty).Replace(key, word ?? Convert.ToString(number ?? (connector == null ? null : connector.Value), CultureInfo.CurrentCulture));
             }
             return string.Empty;
         }

@@ -95,12 +95,12 @@ public class OnlineTests
                         schema.FunctionBlock.Guid, parameter.FBAddress, parameter.Current.ConID));
                 }
                 BooleanPortMfc running = (BooleanPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(boolean.FBAddress);
-                WaitFor(() => running.Current.Value.HasValue && running.Current.Value.Value == 1.0);
+                WaitFor(() => running.Current.Value.HasValue && running.Current.Value.Value == running.Current.Max);
                 WaitFor(() => server.Visualization.Count > 0 && server.Messages.Count > 0);
 
-                // A restart of the client (Framework.RestartClient) sends statistics at once.
-                Framework.Client.Stop();
-                Framework.Client.Start();
+                // The client's five-minute statistic send; the link is up, so the spool is drained first.
+                Assert.True(GlobalsMfc.Schema.FunctionBlock.Packs.OnlineHistoryPack.SendToDataClient(
+                    MessageType.StatisticData, new SerializeMfc(true), Framework.PDC, string.Empty, null));
                 WaitFor(() => server.Statistics.Count > 0 && SpoolBytes() == 0);
             }
         }

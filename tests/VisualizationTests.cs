@@ -47,7 +47,7 @@ namespace Lorralor.Assemble.Tests
             W(s.SerializeCount(1));
             W(s.SerializeString("child")); W(s.SerializeString("Kreis")); W(s.SerializeCount(0));
             W(s.SerializeCount(1)); Port(7, "Fühler", 1);
-            W(s.SerializeCount(0)); W(s.SerializeCount(0));
+            W(s.SerializeCount(0)); W(s.SerializeCount(0)); W(s.SerializeCount(0));
             W(s.SerializeCount(1));
             W(s.SerializeString("b1")); W(s.SerializeString("Übersicht")); W(s.SerializeInt(0)); W(s.SerializeBool(true)); W(s.SerializeBool(true));
             W(s.SerializeUint(0xFF102030)); W(s.SerializeCount((uint)items.Length));
@@ -60,6 +60,7 @@ namespace Lorralor.Assemble.Tests
                 W(s.SerializeCount((uint)(item.custom?.Length ?? 0)));
                 foreach (byte[] b in item.custom ?? new byte[0][]) W(s.SerializeByteArray(b));
             }
+            W(s.SerializeCount(0));
             var zipped = new MemoryStream();
             using (var zip = new GZipStream(zipped, CompressionMode.Compress))
                 zip.Write(ms.ToArray(), 0, (int)ms.Length);

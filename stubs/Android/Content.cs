@@ -159,6 +159,9 @@ namespace Android.Content
             }
         }
 
+        /// <summary>A new process reads the files again.</summary>
+        internal static void Forget() { lock (all) all.Clear(); }
+
         public bool GetBoolean(string key, bool defValue) { lock (values) return values.TryGetValue(key, out object v) ? (bool)v : defValue; }
         public string GetString(string key, string defValue) { lock (values) return values.TryGetValue(key, out object v) ? (string)v : defValue; }
         public ISharedPreferencesEditor Edit() => new Editor(this);

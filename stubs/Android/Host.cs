@@ -70,6 +70,7 @@ namespace Android.App
             queue.CompleteAdding();
             uiThread.Join();
             uiThread = null;
+            SharedPreferences.Forget();
         }
 
         /// <summary>Queues work for the UI thread; once the host has stopped, work is dropped as in a dead process.</summary>

@@ -298,7 +298,7 @@ namespace Lorralor.Assemble.Model.Points
                   {
                     // Whether a connector counts depends on the static firmware version being 8 or
                     // higher.
-                    uint value = (uint)opcport.ConnectorList.Values.Count(x => x.GetPointIsRegistered(Connect.SchemaMfc.FirmwareVersion >= 8) == true);
+                    uint value = (uint)opcport.ConnectorList.Values.Count(x => x.GetPointIsRegistered((int.TryParse(Connect.SchemaMfc.FirmwareVersion, out int fw) ? fw : 0) >= 8) == true);
                     summary.OpcXmlCount += value;
                   }
                 }
@@ -416,6 +416,21 @@ namespace Lorralor.Assemble.Model.Points
           }
         }
       }
+    }
+  }
+
+  internal static class PointsExt
+  {
+    /// <summary>
+    /// Whether a slot of a connector list counts as a point: an empty slot never does; a connector
+    /// counts when it is wired or shown on the visualization, or always when all is set.
+    /// </summary>
+    internal static bool GetPointIsRegistered(this Connect.PortConnectorEntry entry, bool all = false)
+    {
+      if (entry == null || entry.Connector == null)
+        return false;
+      return all || entry.Connector.SinkConnectionsCount > 0 || entry.Connector.SourceConnectionsCount > 0
+        || entry.Connector.IsUsedOnVisualization;
     }
   }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
+using Lorralor.Assemble.Model.VoiceControl;
 
 namespace Lorralor.Assemble.ViewModel.Visualization
 {
@@ -20,6 +21,7 @@ namespace Lorralor.Assemble.ViewModel.Visualization
         public List<Port> Ports { get; } = new List<Port>();
         public List<Functionblock> Functionblocks { get; } = new List<Functionblock>();
         public List<Visualizationblock> Visualizations { get; } = new List<Visualizationblock>();
+        public VoiceCommandList VoiceCommands { get; } = new VoiceCommandList();
 
         public byte ModeKey
         {

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.Model.VoiceControl;
 using Lorralor.Assemble.View.Visualization.Grafics;
 using Lorralor.Assemble.Visualization.UI.GtkSharp.Link;
 
@@ -93,7 +94,8 @@ namespace Lorralor.Assemble.ViewModel.Visualization
 
         /// <summary>
         /// Reads a gzip-compressed visualization file: control system id, name, version, creation
-        /// time, then the root function block (SerializeMfc encoding).
+        /// time, then the root function block (SerializeMfc encoding); a block ends with its voice
+        /// commands as FunctionBlockMfc serializes them.
         /// </summary>
         public void CreateFromArrayZipped(byte[] data)
         {
@@ -125,6 +127,12 @@ namespace Lorralor.Assemble.ViewModel.Visualization
                 fb.Functionblocks.Add(ReadFunctionblock(s, st));
             for (uint i = s.DeSerializeCount(st); i > 0; i--)
                 fb.Visualizations.Add(ReadVisualizationblock(s, st));
+            for (uint i = s.DeSerializeCount(st); i > 0; i--)
+            {
+                VoiceCommand command = new VoiceCommand();
+                s.DeSerialize(st, command);
+                fb.VoiceCommands.Add(command);
+            }
             return fb;
         }
 

@@ -28,6 +28,7 @@ using Oblerio.MBusConnector.MBusTunnelProtocol;
 using Oblerio.MBusConnector.MBusTunnelProtocol.Messages;
 using Oblerio.DaliConfiguration.Communication;
 using MBusArrayExtensions = Oblerio.MBusConnector.MBusTunnelProtocol.Extensions.ArrayExtensions;
+using IndexManager = Lorralor.Assemble.Model.Communication.Phoenix.IndexManager;
 
 
 namespace Lorralor.Assemble.Model.Communication.Oblerio
@@ -52,7 +53,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         public OblerioModbusComPort()
             : base()
         {
-            ConnectionType = ConnectionTypes.TCP;
+            ConnectionType = Modbus.ConnectionTypes.TCP;
             DisconnectAtTimeout = false;
         }
 
@@ -640,7 +641,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             {
                 ImpulsPortMfc ipm = (ImpulsPortMfc)port;
                 double responseOriginal = ret;
-                ret = ipm.ProcessRespone(ResultInfo.OK, responseOriginal);
+                ret = ipm.Total_Impulse(ResultInfo.OK, responseOriginal);
 
                 // A reset request pulses bit 5 of the register below the counter's output word for
                 // 30 ms and then clears it, then marks the port as reset.

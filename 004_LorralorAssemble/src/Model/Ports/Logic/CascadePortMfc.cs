@@ -51,7 +51,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		private PortConnector CreateStage(int no)
 		{
-			PortConnector pc = new PortConnector(this, (byte)((byte)Connectors.Stages + no), false, true, PortConnectorValueTypes.Logic);
+			PortConnector pc = new PortConnector(this, (byte)((byte)Connectors.Stages + no), false, true, PortConnectorValueTypes.Boolean);
 			pc.CanChangeLimits = false;
 			return pc;
 		}
@@ -173,6 +173,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					{
 						if (IsOn(i))
 							running++;
+						else if (!Stages[i].Value.HasValue)
+							Stages[i].Value = Stages[i].Min;
 					}
 					for (; running < wanted; running++)
 					{

@@ -61,7 +61,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			FrostSchwelle = CreateParameter(17, 1, -50.0, 200.0, 4.0);
 			EcoSchwelle = CreateParameter(18, 1, -50.0, 200.0, 16.0);
 			Overrule = new PortConnector(this, 19, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 1, 0.0, 200.0));
-			Schalter = new PortConnector(this, 20, true, false, PortConnectorValueTypes.Logic);
+			Schalter = new PortConnector(this, 20, true, false, PortConnectorValueTypes.Boolean);
 			// Heating is on until the switch is set off.
 			Schalter.Value = Schalter.Max;
 			Schalter.CanChangeLimits = false;

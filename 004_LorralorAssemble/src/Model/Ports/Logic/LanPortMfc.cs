@@ -32,7 +32,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public LanPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Lan)
 		{
-			Current = new PortConnector(this, 1, true, false, PortConnectorValueTypes.Logic);
+			Current = new PortConnector(this, 1, true, false, PortConnectorValueTypes.Boolean);
 			Current.CanChangeLimits = false;
 			Current.IsImportantForLogic = true;
 			Address = new PortConnector(this, 11, false, false, PortConnectorValueTypes.String);
@@ -42,7 +42,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			PortNo.Send2Flash = true;
 			Text = new PortConnector(this, 13, false, false, PortConnectorValueTypes.String);
 			Text.Send2Flash = true;
-			Result = new PortConnector(this, 14, false, true, PortConnectorValueTypes.Logic);
+			Result = new PortConnector(this, 14, false, true, PortConnectorValueTypes.Boolean);
 			Result.CanChangeLimits = false;
 			ConnectorList.Add(Current);
 			ConnectorList.Add(Address);

@@ -1,9 +1,11 @@
 using Android.Webkit;
+using Cache = com.visualisierung.mobil.Cache;
 
 namespace Lorralor.Assemble.Visualization.UI.Android
 {
     /// <summary>
-    /// Closes the loading screen of the fragment once the page has loaded.
+    /// Closes the loading screen of the fragment once the page has loaded; the values the drawing
+    /// held back (DrawBlock) come again.
     /// </summary>
     public class LoadingWebViewClient : WebViewClient
     {
@@ -20,6 +22,9 @@ namespace Lorralor.Assemble.Visualization.UI.Android
         {
             base.OnPageFinished(view, url);
             _fragment.CloseLoadingScreen();
+            Cache.GetInstance().IsLoading = false;
+            if (!Cache.GetInstance().DirectConnection)
+                Connection.GetInstance().QueryData();
         }
     }
 

@@ -702,12 +702,16 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
                 public TcpClient GetTcpClient() { return _tcpClient; }
 
+                private NetworkStream _stream;
+
                 /// <summary>
-                /// null once the client is closed
+                /// The client's stream, taken once while it is connected; null if it never was.
                 /// </summary>
                 public NetworkStream GetStream()
                 {
-                    return _tcpClient.Client != null && _tcpClient.Connected ? _tcpClient.GetStream() : null;
+                    if (_stream == null && _tcpClient.Connected)
+                        _stream = _tcpClient.GetStream();
+                    return _stream;
                 }
 
                 public long GetTick() { return tick; }

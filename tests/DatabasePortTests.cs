@@ -1,7 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
-using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Database;
@@ -9,48 +11,112 @@ using Lorralor.Assemble.Model.Serializer;
 using Stubs;
 using Xunit;
 
+// A running schema with one database port; its online client (CommClientMfc over ProcessDataOnline,
+// as Framework joins them) sends the port's records to the database server stand-in and loads its answers.
 public class DatabasePortTests
 {
-    // A card number at a CardCheck port goes to the database server as remote data over the online
-    // link; the server's configuration answer sets CardIsValid, the way CommClientMfc runs the link.
-    [Fact]
-    public void CardCheckIsAnsweredByTheDatabaseServer()
+    private static readonly SerializeMfc Serializer = new SerializeMfc(true);
+
+    private static void Run<T>(PortTypes type, Action<T, DatabaseServer> act, Func<T, DatabaseServer, bool> done) where T : PortBaseMfc
     {
-        FlashMfc.StatDirectoryName = Path.Combine(Path.GetTempPath(), "modules-stat");
+        ConstMfc.ClientRequestInterval = 1;
         using (DatabaseServer server = new DatabaseServer())
         {
             server.ValidCards.Add("4711");
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            schema.FunctionBlock.NewGuid();
-            CardCheckPortMfc port = (CardCheckPortMfc)schema.PortFactory.CreatePort(PortTypes.CardCheck, schema.FunctionBlock, 1);
-            if (Processor.LogicProcessor == null)
+            SchemaMfc schema = RunningSchema.Load(s =>
             {
-                Processor.LogicQueue = new LogicItemQueue("Logic");
-                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                Processor.LogicProcessor.Start();
-            }
-            port.FindConnector((byte)CardCheckPortMfc.Connectors.CardNumber).Value = new DoubleN("4711");
-            for (int i = 0; i < 100 && schema.FunctionBlock.Packs.RemoteDataPack.Count == 0; i++) { System.Threading.Thread.Sleep(20); }
-
-            ProcessDataOnline client = new ProcessDataOnline("test", schema, "127.0.0.1", server.Port);
-            client.Start(true);
-            Assert.True(schema.FunctionBlock.Packs.RemoteDataPack.SendToDataClient(MessageType.RemoteData, new SerializeMfc(true), client, string.Empty, null));
-            Assert.Single(server.Records);
-
-            byte[] request;
-            using (MemoryStream ms = new MemoryStream())
+                s.ClientHostname = "127.0.0.1";
+                s.ClientPort = server.Port;
+                s.PortFactory.CreatePort(type, s.FunctionBlock, 65535);
+            });
+            T port = (T)schema.FunctionBlock.FindFBAddress(1);
+            CommClientMfc client = new CommClientMfc(new ProcessDataOnline("test", schema, "127.0.0.1", server.Port), null) { Schema = schema };
+            client.ConfigLoadedFunction = m =>
             {
-                new ConfigPack(schema.FunctionBlock.Guid, schema.ControlSystemGuid).Serialize(schema.Serializer, ms);
-                request = ms.ToArray();
+                bool trace = false, restart = false, reboot = false, slave = false;
+                byte[] bytes = null, xcell = null;
+                schema.LoadConfigPack(ConfigPack.Create(schema.Serializer, m), ref trace, ref restart, ref bytes, ref xcell, ref reboot, ref slave);
+                return true;
+            };
+            client.Start();
+            try
+            {
+                act(port, server);
+                RunningSchema.WaitFor(() => { lock (server) { return done(port, server); } });
             }
-            client.ProcessType(MessageType.ConfigurationDataRequest, request, string.Empty);
-            Assert.Equal(MessageType.ConfigurationData, client.ResponseType);
-            bool trace = false, restart = false, reboot = false, slave = false;
-            byte[] schemaBytes = null, xcell = null;
-            schema.LoadConfigPack(ConfigPack.Create(schema.Serializer, new MemoryStream(client.ResponseValue)), ref trace, ref restart, ref schemaBytes, ref xcell, ref reboot, ref slave);
-            Assert.Equal(1.0, port.FindConnector((byte)CardCheckPortMfc.Connectors.CardIsValid).Value.Value);
-            client.Stop();
+            finally
+            {
+                client.Stop();
+                schema.Stop();
+            }
         }
+    }
+
+    private static TData Last<TData>(DatabaseServer server, ConfigProperties property) where TData : ISerializeMfc, new()
+    {
+        DataItem item = server.Records.LastOrDefault(r => r.Property == property);
+        TData data = new TData();
+        if (item != null)
+        {
+            Serializer.DeSerialize(item.Value, data);
+        }
+        return data;
+    }
+
+    [Fact]
+    public void CardCheckIsAnsweredByTheDatabaseServer()
+    {
+        Run<CardCheckPortMfc>(PortTypes.CardCheck,
+            (p, s) => p.FindConnector((byte)CardCheckPortMfc.Connectors.CardNumber).Value = new DoubleN("4711"),
+            (p, s) => Last<CardCheckPortData>(s, ConfigProperties.CardCheck).CardNumber == "4711"
+                && p.FindConnector((byte)CardCheckPortMfc.Connectors.CardIsValid).Value == (DoubleN)1.0);
+    }
+
+    [Fact]
+    public void SystemStateSendsTheHighestActiveInput()
+    {
+        Run<SystemStatePortMfc>(PortTypes.SystemState, (p, s) =>
+        {
+            p.FindConnector((byte)SystemStatePortMfc.Connectors.Warning).Value = (DoubleN)1.0;
+            p.FindConnector((byte)SystemStatePortMfc.Connectors.User2).Value = (DoubleN)1.0;
+        }, (p, s) => Last<SystemStatePortData>(s, ConfigProperties.SystemStateData).CustomStatus == 5 && p.Current.Value == (DoubleN)5.0);
+    }
+
+    [Fact]
+    public void InvoiceIsSentOnTriggerWhenActive()
+    {
+        Run<InvoicePortMfc>(PortTypes.Invoice, (p, s) =>
+        {
+            p.FindConnector((byte)InvoicePortMfc.Connectors.UnitPriceInclTax).Value = (DoubleN)2.5;
+            p.FindConnector((byte)InvoicePortMfc.Connectors.Quantity).Value = (DoubleN)4.0;
+            p.FindConnector((byte)InvoicePortMfc.Connectors.Active).Value = (DoubleN)1.0;
+            p.Trigger.Value = (DoubleN)1.0;
+        }, (p, s) =>
+        {
+            InvoicePortData data = Last<InvoicePortData>(s, ConfigProperties.InvoiceData);
+            return data.Quantity == 4 && data.UnitPriceInclTax == 2.5 && p.Current.Value == (DoubleN)10.0;
+        });
+    }
+
+    [Fact]
+    public void ChargePointSendsItsTransactionStart()
+    {
+        Run<ChargePointPortMfc>(PortTypes.ChargePoint, (p, s) =>
+        {
+            p.FindConnector((byte)ChargePointPortMfc.Connectors.Meter).Value = (DoubleN)1200.0;
+            p.FindConnector((byte)ChargePointPortMfc.Connectors.StartStop).Value = (DoubleN)1.0;
+        }, (p, s) =>
+        {
+            ChargePointPortData data = Last<ChargePointPortData>(s, ConfigProperties.ChargePointData);
+            return data.DataType == ChargePointDataType.StartTransaction && data.MeterStart == 1200 && p.Current.Value == (DoubleN)100.0;
+        });
+    }
+
+    [Fact]
+    public void EnergyCommunitySendsItsConsumption()
+    {
+        Run<EnergyCommunityPortMfc>(PortTypes.EnergyCommunity,
+            (p, s) => p.FindConnector((byte)EnergyCommunityPortMfc.Connectors.TotalConsumption).Value = (DoubleN)12.5,
+            (p, s) => Last<EnergyCommunityPortData>(s, ConfigProperties.EnergyCommunityData).TotalConsumption == 12500);
     }
 }

@@ -1,13 +1,11 @@
-using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
-using Lorralor.Assemble.Model.Communication.EnOcean;
 using Lorralor.Assemble.Model.Communication.EnOcean.Core.Address;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
 using Xunit;
@@ -17,10 +15,9 @@ namespace Lorralor.Assemble.Tests
     public class EnoceanComPortTests
     {
         // 0x55, header (data length, optional length, type), CRC8 header, data, optional data, CRC8 data
-        static byte[] Esp3Radio(byte[] data)
+        static byte[] Esp3(byte type, byte[] data, byte[] opt)
         {
-            byte[] opt = { 0x03, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00 };
-            byte[] header = { 0x00, (byte)data.Length, (byte)opt.Length, 0x01 };
+            byte[] header = { 0x00, (byte)data.Length, (byte)opt.Length, type };
             var h = new CRC8();
             h.Update(header, 0, header.Length);
             var d = new CRC8();
@@ -36,50 +33,83 @@ namespace Lorralor.Assemble.Tests
             return frame.ToArray();
         }
 
-        [Fact]
-        public void Esp3TemperatureTelegramReachesThePort()
+        static byte[] Radio(params byte[] data)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "eno-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            // the interface's COM setting 1 is read as "COM1", a path relative to the working directory
-            var socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + dir + "/COM1 pty,raw,echo=0,link=" + dir + "/peer") { UseShellExecute = false });
-            for (int i = 0; i < 50 && !(File.Exists(dir + "/COM1") && File.Exists(dir + "/peer")); i++)
-                Thread.Sleep(100);
-            string oldDir = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            var com = new EnoceanComPort(ConnectionTypes.ESP3);
-            try
+            return Esp3(0x01, data, new byte[] { 0x03, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00 });
+        }
+
+        static EnoceanPortMfc Port(SchemaMfc schema, AnyModulMfc modul, EnoceanPortTypes eep, uint sender, params EnoceanPortConnectorTypes[] multi)
+        {
+            var port = (EnoceanPortMfc)schema.PortFactory.CreatePort(PortTypes.Enocean, schema.FunctionBlock, 65535);
+            port.ConfigType = (byte)eep;
+            port.SenderID = EnoceanId.FromUint(sender);
+            port.ConnectorCount = (ushort)multi.Length;
+            for (int i = 0; i < multi.Length; i++)
             {
+                var c = (EnoceanPortConnector)port.MultiOutputs[i];
+                c.EnoceanType = multi[i];
+                c.EnoceanSuffix = (byte)(multi[i] == EnoceanPortConnectorTypes.Button ? i : 0);
+            }
+            port.SetModul(modul, modul.GetNextMAddress());
+            return port;
+        }
+
+        [Fact]
+        public void TelegramsReachThePortsAndAnActuatorValueGoesOut()
+        {
+            using (var pty = new PtyPair())
+            {
+                var sent = new List<byte[]>();
+                // the stick answers every command with RET_OK and keeps the radio telegrams it is given
+                pty.Serve(b =>
+                {
+                    if (b.Length > 4 && b[4] == 0x01) { lock (sent) sent.Add(b); return null; }
+                    return Esp3(0x02, new byte[] { 0x00 }, new byte[0]);
+                });
                 var schema = new SchemaMfc(new PortFactoryMfc());
                 schema.FunctionBlock = new FunctionBlockMfc(schema);
-                var port = (EnoceanPortMfc)schema.PortFactory.CreatePort(PortTypes.Enocean, schema.FunctionBlock, 65535);
-                port.ConfigType = (byte)EnoceanPortTypes.A50205;
-                port.SenderID = EnoceanId.FromUint(0x01020304);
-                port.Current.SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 40, 1, true);
-
-                var ci = new CommunicationInterface(schema);
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+                var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.EnoceanESP3 };
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = pty.Com;
                 ci.Settings[(byte)InterfaceSettingIndex.ID] = "FFAA0000";
-                com.Initialize(schema);
-                Assert.True(com.Connect(ci).CanContinue);
-                com.AddPort(port);
+                schema.Interfaces.Add(ci);
+                var modul = new AnyModulMfc(schema) { ModulType = 105, Address = 1 };
+                modul.ConnectionObject = ci;
+                schema.ModulesMfc.Add(modul);
+                var temp = Port(schema, modul, EnoceanPortTypes.A50205, 0x01020304);
+                temp.Current.SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 40, 1, true);
+                var rocker = Port(schema, modul, EnoceanPortTypes.F60203, 0x01020305, EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.Button,
+                    EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.ButtonUps);
+                var actuator = Port(schema, modul, EnoceanPortTypes.D20101, 0x01020306, EnoceanPortConnectorTypes.Switch, EnoceanPortConnectorTypes.Number);
+                ((EnoceanPortConnector)actuator.MultiOutputs[0]).FixedName = FixedNames.Status;
+                ((EnoceanPortConnector)actuator.MultiOutputs[1]).FixedName = FixedNames.Status;
+                if (Processor.LogicQueue == null)
+                {
+                    Processor.LogicQueue = new LogicItemQueue("Logic");
+                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
+                }
+                Processor.LogicQueue.Schema = schema;
 
-                using (var peer = new FileStream(dir + "/peer", FileMode.Open, FileAccess.ReadWrite))
+                schema.InitializeAndConnectComPorts();
+                schema.Start();
+                try
                 {
                     // 4BS A5-02-05: DB1 = 0x80 of 255..0 over 0..40 °C, DB0 bit 3 = data telegram
-                    byte[] frame = Esp3Radio(new byte[] { 0xA5, 0x00, 0x00, 0x80, 0x08, 0x01, 0x02, 0x03, 0x04, 0x00 });
-                    peer.Write(frame, 0, frame.Length);
-                    peer.Flush();
-                    for (int i = 0; i < 50 && !port.Current.Value.HasValue; i++)
-                        Thread.Sleep(100);
+                    pty.Write(Radio(0xA5, 0x00, 0x00, 0x80, 0x08, 0x01, 0x02, 0x03, 0x04, 0x00));
+                    // RPS F6-02-03: 0x30 = button AO pressed, status T21|NU
+                    pty.Write(Radio(0xF6, 0x30, 0x01, 0x02, 0x03, 0x05, 0x30));
+                    Assert.True(PtyPair.WaitFor(() => temp.Current.Value.HasValue && rocker.MultiOutputs[1].Value.HasValue));
+                    Assert.Equal(19.9, temp.Current.Value.Value, 1);
+                    Assert.Equal(rocker.MultiOutputs[1].Max, rocker.MultiOutputs[1].Value.Value);
+
+                    actuator.MultiOutputs[0].Value = new DoubleN(1.0);
+                    // VLD D2-01 "set output": command 0x01, channel 0, 100 %, from the stick's id to the actuator
+                    Assert.True(PtyPair.WaitFor(() => { lock (sent) return sent.Exists(f => f[6] == 0xD2 && f[7] == 0x01 && f[9] == 100); }));
                 }
-                Assert.Equal(19.9, port.Current.Value.Value, 1);
-            }
-            finally
-            {
-                com.Disconnect();
-                Environment.CurrentDirectory = oldDir;
-                socat.Kill();
+                finally
+                {
+                    schema.Stop();
+                    schema.DisconnectComPorts();
+                }
             }
         }
     }

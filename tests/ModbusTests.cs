@@ -1,12 +1,19 @@
 using System.Net;
 using System.Net.Sockets;
+using Lorralor.Assemble.Model;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.Modbus;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
+    // The master (frames built and decoded by the CAS Modbus stand-in, stubs/native/casmodbus.c)
+    // against the project's own Modbus TCP slave on 127.0.0.1.
     public class ModbusTests
     {
         static int FreePort()
@@ -18,27 +25,56 @@ namespace Lorralor.Assemble.Tests
             return port;
         }
 
-        // The master (frames built and decoded by the CAS Modbus stand-in) against the project's own slave.
+        static ModbusPortMfc NewModbusPort(SchemaMfc schema, int port, out IComPortMfc com)
+        {
+            var ci = new CommunicationInterface(schema);
+            ci.Type = CommunicationInterfaceTypes.ModbusIP;
+            ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+            ci.Settings[(byte)InterfaceSettingIndex.Port] = port.ToString();
+            com = ci.ToComPort();
+            Assert.True(com.Connect(ci).CanContinue);
+            var modul = new AnyModulMfc(schema);
+            modul.Address = 1;
+            modul.ComPort = com;
+            var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
+            mp.ModbusConfig.Create(2);
+            ModbusPortConfigItem write = mp.ModbusConfig.Items[0];
+            write.RegisterID = 150;
+            write.FunctionWrite = WriteFunctions.F6_Write_Single_Register;
+            ModbusPortConfigItem read = mp.ModbusConfig.Items[1];
+            read.RegisterID = 150;
+            read.FunctionRead = ReadFunctions.F3_Read_Holding_Registers;
+            read.Signed = true;
+            mp.ConnectorCount = 2;
+            mp.SetModul(modul, 0);
+            return mp;
+        }
+
         [Fact]
-        public void MasterWritesAndReadsRegistersOfTheProjectsSlave()
+        public void ModbusPortWritesIntoTheSlaveAndReadsItBack()
         {
             int port = FreePort();
+            var schema = new SchemaMfc(new PortFactoryMfc());
+            schema.FunctionBlock = new FunctionBlockMfc(schema);
             var slave = new ModbusSlaveTCP(1, port);
-            slave.Start(new SchemaMfc(new PortFactoryMfc()));
+            slave.Start(schema);
+            IComPortMfc com = null;
             try
             {
-                var master = new ConnectModbusTCP(null, "127.0.0.1", port, 1000, 1000);
-                master.Connect();
-                Assert.True(master.WriteRegister(1, 150, 0xFF38, false));
-                Assert.Equal(-200d, master.Read(1, 150, ReadFunctions.F3_Read_Holding_Registers, 1, false, DataTypes.Register, true, ByteOrders.Low_Reg_High_Byte).Value);
-                Assert.True(master.WriteMultiRegister(1, 160, new ushort[] { 1, 2 }, false));
-                Assert.Equal(65538d, master.Read(1, 160, ReadFunctions.F3_Read_Holding_Registers, 2, false, DataTypes.Integer, false, ByteOrders.Low_Reg_High_Byte).Value);
-                // a register nobody set is answered with exception 2, which the master reports as CRCException
-                Assert.Throws<CRCException>(() => master.Read(1, 199, ReadFunctions.F3_Read_Holding_Registers, 1, false, DataTypes.Register, false, ByteOrders.Low_Reg_High_Byte));
-                master.Disconnect();
+                ModbusPortMfc mp = NewModbusPort(schema, port, out com);
+                // a register nobody wrote yet: the slave answers exception 2, the read fails
+                Assert.False(mp.GetPortValue());
+                Assert.False(mp.MultiInputs[1].Value.HasValue);
+
+                mp.MultiInputs[0].Value = new DoubleN(-12.0);
+                mp.ConnectorValueChanged(mp.MultiInputs[0]);
+                Assert.True(mp.GetPortValue());
+                Assert.Equal(-12.0, mp.MultiInputs[1].Value.Value);
             }
             finally
             {
+                if (com != null)
+                    com.Disconnect();
                 slave.Stop();
             }
         }

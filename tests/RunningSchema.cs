@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Threading;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Serializer;
+using Xunit;
+
+// A schema built from objects, saved and loaded by the project's serializer and started as SchemaMgr does.
+internal static class RunningSchema
+{
+    public static SchemaMfc Load(Action<SchemaMfc> build)
+    {
+        SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+        schema.FunctionBlock = new FunctionBlockMfc(schema);
+        schema.FunctionBlock.NewGuid();
+        build(schema);
+        SerializeMfc serializer = new SerializeMfc(true);
+        SchemaMfc copy = new SchemaMfc(new PortFactoryMfc());
+        copy.FunctionBlock = new FunctionBlockMfc(copy);
+        copy.InterfacesLoaded += s => copy.InitializeAndConnectComPorts();
+        using (MemoryStream stream = new MemoryStream())
+        {
+            schema.Serialize(serializer, stream);
+            stream.Position = 0;
+            copy.DeSerialize(serializer, stream);
+        }
+        if (Processor.LogicQueue == null)
+        {
+            Processor.LogicQueue = new LogicItemQueue("Logic");
+            Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
+        }
+        copy.Start();
+        return copy;
+    }
+
+    public static void WaitFor(Func<bool> condition, int seconds = 10)
+    {
+        for (int i = 0; i < seconds * 20 && !condition(); i++) { Thread.Sleep(50); }
+        Assert.True(condition());
+    }
+}

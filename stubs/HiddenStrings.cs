@@ -1,6 +1,6 @@
 // Stand-in for the obfuscator's string tables (ce, flashmap, StringTable, StringDecoder, obf, element,
 // EncodedStrings, Other, svc_SI_KNZ_WIFI, DaliStrings, __, LorralorString, Strings, Builder with Internationalization). Nothing is decoded: every id gets the same kind of placeholder, built from the id alone.
-// ce also feeds CommBase's TEA key and IV, so it answers with the id's bytes in base 64; LorralorString, used as formats,
+// ce (also CommBase's TEA key and IV) and element (formats) answer with the id's bytes in base 64; LorralorString, used as formats,
 // answers likewise from its entry's name; the others answer null.
 using System;
 
@@ -132,7 +132,7 @@ namespace Lorralor.Assemble.Model.Communication.KNX
 {
     internal static class element
     {
-        public static string zs(int id) => null;
+        public static string zs(int id) => Convert.ToBase64String(BitConverter.GetBytes(id));
     }
 }
 

@@ -75,6 +75,7 @@ namespace Lorralor.Assemble.Tests
             fb.NewGuid();
             parameter = (ParameterPortMfc)schema.PortFactory.CreatePort(PortTypes.Parameter, fb, 65535);
             parameter.Current.SetValueTypeAndInitialLimits(PortConnectorValueTypes.Number, true);
+            parameter.Current.IsUsedOnVisualization = true;
             using (var stream = new MemoryStream())
             {
                 schema.Serialize(new SerializeMfc(true), stream);
@@ -117,9 +118,12 @@ namespace Lorralor.Assemble.Tests
         static Cache StartPlant(out ParameterPortMfc port)
         {
             Folder(Direct);
+            Framework.Trace = true;
             byte[] schema = Schema(out FunctionBlockMfc fb, out ParameterPortMfc parameter);
             StartRuntime(schema, Vvs(fb.Guid, parameter.FBAddress));
             port = (ParameterPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(parameter.FBAddress);
+            Connection.GetInstance().CommunicationClientTCP.Client.Trace = true;
+            Connection.GetInstance().CommunicationClientTCP.Client.DataReceived += (o, e) => Console.WriteLine("DBG item cs=" + e.CsID + " fb=" + e.FunctionBlock + " p=" + e.Item.Property + " a=" + e.Item.FBAddress + " c=" + e.Item.ConnectorID + " appcs=" + Cache.GetInstance().VisualizationSchema?.ControlSystemId);
             Host.Start(typeof(Cache).Assembly);
             return Cache.GetInstance();
         }
@@ -151,6 +155,9 @@ namespace Lorralor.Assemble.Tests
                 Assert.DoesNotContain("id=\"item_1\"", web.Data);
 
                 port.Current.Value = new DoubleN(12.5);
+                Thread.Sleep(3000);
+                var cl = Connection.GetInstance().CommunicationClientTCP.Client;
+                Console.WriteLine("DBG state=" + typeof(CommClientVMBase).GetField("_state", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(cl) + " conn=" + cl.IsConnected + " ri=" + cl.RefreshInterval + " val=" + cache.VisualizationSchema.Functionblock.Ports[0].Connectors[0].Value + " app=" + Connection.GetInstance().CommunicationClientTCP.IsConnected);
                 Until(() => web.Scripts.ToArray().Contains("window.CS.setValue('2', '12.5')"));
                 Assert.Contains("window.CS.setValue('2', '12.5')", web.Scripts.ToArray());
 

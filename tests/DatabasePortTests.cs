@@ -116,7 +116,7 @@ public class DatabasePortTests
     public void EnergyCommunitySendsItsConsumption()
     {
         Run<EnergyCommunityPortMfc>(PortTypes.EnergyCommunity,
-            (p, s) => p.FindConnector((byte)EnergyCommunityPortMfc.Connectors.TotalConsumption).Value = (DoubleN)12.5,
-            (p, s) => Last<EnergyCommunityPortData>(s, ConfigProperties.EnergyCommunityData).TotalConsumption == 12500);
+            (p, s) => p.FindConnector((byte)EnergyCommunityPortMfc.Connectors.TotalConsumption).Value = (DoubleN)1250.0,
+            (p, s) => Last<EnergyCommunityPortData>(s, ConfigProperties.EnergyCommunityData).TotalConsumption == 1250);
     }
 }

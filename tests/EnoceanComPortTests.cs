@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
+    [Collection("serial")]
     public class EnoceanComPortTests
     {
         // 0x55, header (data length, optional length, type), CRC8 header, data, optional data, CRC8 data
@@ -69,7 +70,7 @@ namespace Lorralor.Assemble.Tests
                 var schema = new SchemaMfc(new PortFactoryMfc());
                 schema.FunctionBlock = new FunctionBlockMfc(schema);
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.EnoceanESP3 };
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = pty.Com;
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.ID] = "FFAA0000";
                 schema.Interfaces.Add(ci);
                 var modul = new AnyModulMfc(schema) { ModulType = 105, Address = 1 };
@@ -77,7 +78,7 @@ namespace Lorralor.Assemble.Tests
                 schema.ModulesMfc.Add(modul);
                 var temp = Port(schema, modul, EnoceanPortTypes.A50205, 0x01020304);
                 temp.Current.SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 40, 1, true);
-                var rocker = Port(schema, modul, EnoceanPortTypes.F60203, 0x01020305, EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.Button,
+                var rocker = Port(schema, modul, EnoceanPortTypes.F60201, 0x01020305, EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.Button,
                     EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.Button, EnoceanPortConnectorTypes.ButtonUps);
                 var actuator = Port(schema, modul, EnoceanPortTypes.D20101, 0x01020306, EnoceanPortConnectorTypes.Switch, EnoceanPortConnectorTypes.Number);
                 ((EnoceanPortConnector)actuator.MultiOutputs[0]).FixedName = FixedNames.Status;
@@ -89,13 +90,13 @@ namespace Lorralor.Assemble.Tests
                 }
                 Processor.LogicQueue.Schema = schema;
 
-                schema.InitializeAndConnectComPorts();
+                pty.InDir(schema.InitializeAndConnectComPorts);
                 schema.Start();
                 try
                 {
                     // 4BS A5-02-05: DB1 = 0x80 of 255..0 over 0..40 °C, DB0 bit 3 = data telegram
                     pty.Write(Radio(0xA5, 0x00, 0x00, 0x80, 0x08, 0x01, 0x02, 0x03, 0x04, 0x00));
-                    // RPS F6-02-03: 0x30 = button AO pressed, status T21|NU
+                    // RPS F6-02-01: 0x30 = button AO (1) pressed, status T21|NU
                     pty.Write(Radio(0xF6, 0x30, 0x01, 0x02, 0x03, 0x05, 0x30));
                     Assert.True(PtyPair.WaitFor(() => temp.Current.Value.HasValue && rocker.MultiOutputs[1].Value.HasValue));
                     Assert.Equal(19.9, temp.Current.Value.Value, 1);

@@ -1,5 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Lorralor.Assemble.Model;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
@@ -12,60 +17,40 @@ using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
-    // The master (frames built and decoded by the CAS Modbus stand-in, stubs/native/casmodbus.c)
-    // against the project's own Modbus TCP slave on 127.0.0.1.
+    // A ModbusPortMfc on a Modbus interface (master frames built and decoded by stubs/native/casmodbus.c)
+    // against the project's own Modbus slave.
+    [Collection("serial")]
     public class ModbusTests
     {
-        static int FreePort()
+        static SchemaMfc NewSchema()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static ModbusPortMfc NewModbusPort(SchemaMfc schema, int port, out IComPortMfc com)
-        {
-            var ci = new CommunicationInterface(schema);
-            ci.Type = CommunicationInterfaceTypes.ModbusIP;
-            ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
-            ci.Settings[(byte)InterfaceSettingIndex.Port] = port.ToString();
-            com = ci.ToComPort();
-            Assert.True(com.Connect(ci).CanContinue);
-            var modul = new AnyModulMfc(schema);
-            modul.Address = 1;
-            modul.ComPort = com;
-            var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
-            mp.ModbusConfig.Create(2);
-            ModbusPortConfigItem write = mp.ModbusConfig.Items[0];
-            write.RegisterID = 150;
-            write.FunctionWrite = WriteFunctions.F6_Write_Single_Register;
-            ModbusPortConfigItem read = mp.ModbusConfig.Items[1];
-            read.RegisterID = 150;
-            read.FunctionRead = ReadFunctions.F3_Read_Holding_Registers;
-            read.Signed = true;
-            mp.ConnectorCount = 2;
-            mp.SetModul(modul, 0);
-            return mp;
-        }
-
-        [Fact]
-        public void ModbusPortWritesIntoTheSlaveAndReadsItBack()
-        {
-            int port = FreePort();
             var schema = new SchemaMfc(new PortFactoryMfc());
             schema.FunctionBlock = new FunctionBlockMfc(schema);
-            var slave = new ModbusSlaveTCP(1, port);
-            slave.Start(schema);
-            IComPortMfc com = null;
+            return schema;
+        }
+
+        // Item 0 writes register 150 (F6), item 1 reads it back (F3); the slave has not set it yet.
+        static void WriteAndReadBack(SchemaMfc schema, CommunicationInterface ci)
+        {
+            IComPortMfc com = ci.ToComPort();
             try
             {
-                ModbusPortMfc mp = NewModbusPort(schema, port, out com);
-                // a register nobody wrote yet: the slave answers exception 2, the read fails
+                Assert.True(com.Connect(ci).CanContinue);
+                var modul = new AnyModulMfc(schema);
+                modul.Address = 1;
+                modul.ComPort = com;
+                var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
+                mp.ModbusConfig.Create(2);
+                mp.ModbusConfig.Items[0].RegisterID = 150;
+                mp.ModbusConfig.Items[0].FunctionWrite = WriteFunctions.F6_Write_Single_Register;
+                mp.ModbusConfig.Items[1].RegisterID = 150;
+                mp.ModbusConfig.Items[1].FunctionRead = ReadFunctions.F3_Read_Holding_Registers;
+                mp.ModbusConfig.Items[1].Signed = true;
+                mp.ConnectorCount = 2;
+                mp.SetModul(modul, 0);
+
                 Assert.False(mp.GetPortValue());
                 Assert.False(mp.MultiInputs[1].Value.HasValue);
-
                 mp.MultiInputs[0].Value = new DoubleN(-12.0);
                 mp.ConnectorValueChanged(mp.MultiInputs[0]);
                 Assert.True(mp.GetPortValue());
@@ -73,9 +58,60 @@ namespace Lorralor.Assemble.Tests
             }
             finally
             {
-                if (com != null)
-                    com.Disconnect();
+                com.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ModbusTcpPortWritesIntoTheSlaveAndReadsItBack()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            SchemaMfc schema = NewSchema();
+            var slave = new ModbusSlaveTCP(1, port);
+            slave.Start(schema);
+            try
+            {
+                var ci = new CommunicationInterface(schema);
+                ci.Type = CommunicationInterfaceTypes.ModbusIP;
+                ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+                ci.Settings[(byte)InterfaceSettingIndex.Port] = port.ToString();
+                WriteAndReadBack(schema, ci);
+            }
+            finally
+            {
                 slave.Stop();
+            }
+        }
+
+        [Fact]
+        public void ModbusRtuPortWritesIntoTheSlaveAndReadsItBack()
+        {
+            // both ends take a COM setting n as the path "COMn", relative to the working directory
+            string name = "modbus" + Guid.NewGuid().ToString("N");
+            var socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM" + name + "m pty,raw,echo=0,link=COM" + name + "s") { UseShellExecute = false });
+            for (int i = 0; i < 50 && !(File.Exists("COM" + name + "m") && File.Exists("COM" + name + "s")); i++)
+                Thread.Sleep(100);
+            SchemaMfc schema = NewSchema();
+            var slave = new ModbusSlaveRTU(1, name + "s", 19200, 8, Parity.None, StopBits.One, 0);
+            slave.Start(schema);
+            try
+            {
+                var ci = new CommunicationInterface(schema);
+                ci.Type = CommunicationInterfaceTypes.ModbusRTU;
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = name + "m";
+                ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = "19200";
+                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+                WriteAndReadBack(schema, ci);
+            }
+            finally
+            {
+                slave.Stop();
+                socat.Kill();
+                File.Delete("COM" + name + "m");
+                File.Delete("COM" + name + "s");
             }
         }
     }

@@ -5,7 +5,7 @@ using System.Threading;
 
 namespace Lorralor.Assemble.Tests
 {
-    /// <summary>A socat pty pair: the driver opens Com, the test's device peer talks on Peer.</summary>
+    /// <summary>A socat pty pair: the driver opens COM1 (interface setting COM "1", a path relative to the working directory), the test's device peer talks on Peer.</summary>
     sealed class PtyPair : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "pty-" + Guid.NewGuid().ToString("N"));
@@ -16,11 +16,20 @@ namespace Lorralor.Assemble.Tests
         public PtyPair()
         {
             Directory.CreateDirectory(_dir);
-            Com = _dir + "/com";
+            Com = _dir + "/COM1";
             _socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + Com + " pty,raw,echo=0,link=" + _dir + "/peer") { UseShellExecute = false });
             for (int i = 0; i < 50 && !(File.Exists(Com) && File.Exists(_dir + "/peer")); i++)
                 Thread.Sleep(50);
             Peer = new FileStream(_dir + "/peer", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+        }
+
+        /// <summary>Runs open (the drivers' connect) in the pair's directory, where "COM1" is the pty.</summary>
+        public void InDir(Action open)
+        {
+            string old = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _dir;
+            try { open(); }
+            finally { Environment.CurrentDirectory = old; }
         }
 
         public void Write(byte[] b)

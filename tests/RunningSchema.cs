@@ -32,6 +32,7 @@ internal static class RunningSchema
             Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
         }
         copy.Start();
+        WaitFor(() => Processor.LogicQueue.Count == 0);
         return copy;
     }
 

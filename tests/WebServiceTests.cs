@@ -64,12 +64,13 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void LoginSetsTheUsersRole()
         {
-            using (PortalService portal = Portal(Plant(CsId, 21, Created)))
+            // Two plants: the app stops at the plant list, so nothing else logs in meanwhile.
+            using (PortalService portal = Portal(Plant(CsId, 21, Created), Plant(Guid.NewGuid(), 21, Created)))
             {
                 Cache cache = Start(portal, "experte");
                 try
                 {
-                    Until(() => cache.Systems.Count == 1);
+                    Until(Shows<SystemsActivity>);
                     Assert.Equal(3, cache.UserToken.RoleID);
                     Assert.True(cache.IsExpertMode);
                     Assert.False(cache.IsGuest);

@@ -118,6 +118,7 @@ namespace Android.App
         }
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(activity, fragments);
+        public Fragment FindFragmentById(int id) => fragments.TryGetValue(id, out Fragment fragment) ? fragment : null;
     }
 
     public class FragmentTransaction : Java.Lang.Object

@@ -132,6 +132,7 @@ namespace Android.Content
     public interface ISharedPreferencesEditor
     {
         ISharedPreferencesEditor PutBoolean(string key, bool value);
+        ISharedPreferencesEditor PutString(string key, string value);
         bool Commit();
     }
 
@@ -174,6 +175,7 @@ namespace Android.Content
             public Editor(SharedPreferences prefs) => this.prefs = prefs;
 
             public ISharedPreferencesEditor PutBoolean(string key, bool value) { changes[key] = value; return this; }
+            public ISharedPreferencesEditor PutString(string key, string value) { changes[key] = value; return this; }
 
             public bool Commit()
             {

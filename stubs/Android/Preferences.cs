@@ -23,16 +23,34 @@ namespace Android.Preferences
 
         public void SetSummary(int summaryResId) => Summary = Android.Content.Res.Resources.System.GetString(summaryResId);
 
+        /// <summary>As when the user picks newValue: true if the listeners take it; the caller then sets (and so stores) it.</summary>
+        public bool CallChangeListener(object newValue)
+        {
+            var e = new PreferenceChangeEventArgs { Preference = this, NewValue = newValue, Handled = true };
+            PreferenceChange?.Invoke(this, e);
+            return e.Handled;
+        }
+
+        /// <summary>A value set on a preference with a key is kept in the default shared preferences.</summary>
+        protected void Persist(object value)
+        {
+            if (Key == null) return;
+            ISharedPreferencesEditor editor = PreferenceManager.GetDefaultSharedPreferences(Host.Application).Edit();
+            (value is bool b ? editor.PutBoolean(Key, b) : editor.PutString(Key, (string)value)).Commit();
+        }
+
         public class PreferenceChangeEventArgs : EventArgs
         {
             public Preference Preference { get; set; }
             public object NewValue { get; set; }
+            public bool Handled { get; set; }
         }
     }
 
     public class TwoStatePreference : Preference
     {
-        public bool Checked { get; set; }
+        bool isChecked;
+        public bool Checked { get => isChecked; set { isChecked = value; Persist(value); } }
     }
 
     public class CheckBoxPreference : TwoStatePreference { }
@@ -41,12 +59,14 @@ namespace Android.Preferences
 
     public class EditTextPreference : Preference
     {
-        public string Text { get; set; }
+        string text;
+        public string Text { get => text; set { text = value; Persist(value); } }
     }
 
     public class ListPreference : Preference
     {
-        public string Value { get; set; }
+        string value;
+        public string Value { get => value; set { this.value = value; Persist(value); } }
         public string[] Entries { get; set; }
         public string[] EntryValues { get; set; }
 

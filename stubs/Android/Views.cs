@@ -95,14 +95,39 @@ namespace Android.Views
         int ItemId { get; }
     }
 
-    public class MotionEvent : Java.Lang.Object { }
+    /// <summary>A touch that a run makes (the host has no touch screen).</summary>
+    public class MotionEvent : Java.Lang.Object
+    {
+        public MotionEventActions Action { get; private set; }
+        public long EventTime { get; private set; }
+        public float X { get; private set; }
+        public float Y { get; private set; }
 
-    /// <summary>The host has no touch screen; no event reaches a detector, so it reports none handled.</summary>
+        public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, MetaKeyStates metaState) =>
+            new MotionEvent { Action = action, EventTime = eventTime, X = x, Y = y };
+    }
+
+    public enum MotionEventActions { Down = 0, Up = 1, Move = 2 }
+
+    public enum MetaKeyStates { None = 0 }
+
+    /// <summary>Tells its listener of a down, then of a tap (up near the down) or a fling (up farther away).</summary>
     public class GestureDetector : Java.Lang.Object
     {
-        public GestureDetector(Context context, IOnGestureListener listener) { }
+        readonly IOnGestureListener listener;
+        MotionEvent down;
 
-        public bool OnTouchEvent(MotionEvent e) => false;
+        public GestureDetector(Context context, IOnGestureListener listener) => this.listener = listener;
+
+        public bool OnTouchEvent(MotionEvent e)
+        {
+            if (e.Action == MotionEventActions.Down) { down = e; return listener.OnDown(e); }
+            if (e.Action != MotionEventActions.Up || down == null) return false;
+            MotionEvent first = down;
+            down = null;
+            float dx = e.X - first.X, dy = e.Y - first.Y, seconds = Math.Max(1, e.EventTime - first.EventTime) / 1000f;
+            return Math.Abs(dx) < 8 && Math.Abs(dy) < 8 ? listener.OnSingleTapUp(e) : listener.OnFling(first, e, dx / seconds, dy / seconds);
+        }
 
         public interface IOnGestureListener
         {

@@ -18,3 +18,20 @@ int ioctl(int fd, unsigned long req, ...)
     }
     return r;
 }
+/* A pty has no transmitter: discarding "unsent output" would drop what the peer has not read yet, which a
+   serial line has already sent (Mono's SerialPort.Flush does not drain, and ModbusSlaveRTU calls
+   DiscardOutBuffer right after its reply). On a pty only the input queue is flushed. */
+int tcflush(int fd, int queue)
+{
+    static int (*real)(int, int) = 0;
+    static int (*real_ioctl)(int, unsigned long, ...) = 0;
+    int lines;
+    if (!real) real = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if (!real_ioctl) real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
+    if (queue != TCIFLUSH && real_ioctl(fd, TIOCMGET, &lines) == -1 && errno == ENOTTY) {
+        if (queue == TCOFLUSH)
+            return 0;
+        queue = TCIFLUSH;
+    }
+    return real(fd, queue);
+}

@@ -179,6 +179,7 @@ namespace Lorralor.Assemble.Model.Connect
                 }
                 FunctionBlock.SchemaStarted();
                 FunctionBlock.InitializePorts();
+                FunctionBlock.TriggerConnectorChanged();
                 for (int i = 0; i < Interfaces.Count; i++)
                 {
                     if (Interfaces.Values[i].IsActive)
@@ -290,9 +291,9 @@ namespace Lorralor.Assemble.Model.Connect
                     {
                         continue;
                     }
-                    comPort.Trace = TraceComPort;
                     comPort.Initialize(this);
                     MsgMfc.SendResult(this, comPort.Connect(ci));
+                    comPort.Trace = TraceComPort;
                     ComPorts.Add(comPort);
                 }
                 catch (Exception ex)

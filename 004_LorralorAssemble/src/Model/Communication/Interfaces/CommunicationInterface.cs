@@ -119,7 +119,8 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
                 commandQueue.Start();
                 // inputCommand is only assigned by CreateInputCommand for the types it lists, and
                 // only once Type has been set, so Type must be set before Start.
-                commandQueue.EnqueueWithDelay(inputCommand);
+                if (inputCommand != null)
+                    commandQueue.EnqueueWithDelay(inputCommand);
                 // The fast command is queued only when the type has a fast command and fast ports
                 // exist, so an empty FastInputPorts list costs no 20 ms or 50 ms cycles.
                 if (fastInputCommand != null && FastInputPorts.Count > 0)

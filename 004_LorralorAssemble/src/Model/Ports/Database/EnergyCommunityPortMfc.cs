@@ -346,6 +346,11 @@ namespace Lorralor.Assemble.Model.Ports.Database
 						Current.Value = (DoubleN)NullReasons.NoValue;
 					}
 				}
+				_DataObject.CommunicationType = (EnergyCommunityPortTypes)ConfigType;
+				_DataObject.ConsumptionDelivery = (mPcConsDelivery != null && mPcConsDelivery.Value.HasValue) ? (long)mPcConsDelivery.Value.Value : 0;
+				_DataObject.TotalConsumption = mPcTotalCons.Value.HasValue ? (long)mPcTotalCons.Value.Value : 0;
+				_DataObject.TotalDelivery = mPcTotalDelivery.Value.HasValue ? (long)mPcTotalDelivery.Value.Value : 0;
+				_DataObject.FreeConsumptionCapacity = (mPcFreeConsCapacity != null && mPcFreeConsCapacity.Value.HasValue) ? (long)mPcFreeConsCapacity.Value.Value : 0;
 				base.ConnectorValueChanged(connector);
 			}
 			catch (Exception e)

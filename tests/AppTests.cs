@@ -28,13 +28,15 @@ namespace Lorralor.Assemble.Tests
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d13";
         internal const string Direct = "<string name=\"lstConnectionType\">2</string><string name=\"prfIPPort\">127.0.0.1:50000</string><boolean name=\"chkStartup\" value=\"true\" />";
 
-        internal static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done, int seconds = 10)
         {
-            for (int i = 0; i < 100 && !done(); i++)
+            for (int i = 0; i < seconds * 10 && !done(); i++)
                 Thread.Sleep(100);
         }
 
         static bool Shows<T>() => Host.Activities.ToArray().LastOrDefault() is T;
+
+        static bool Runs<T>() => Host.Services.Keys.ToArray().Contains(typeof(T));
 
         // A run folder with the app's stored preferences; the runtime's flash lies in its files folder.
         internal static void Folder(string prefs)
@@ -118,12 +120,9 @@ namespace Lorralor.Assemble.Tests
         static Cache StartPlant(out ParameterPortMfc port)
         {
             Folder(Direct);
-            Framework.Trace = true;
             byte[] schema = Schema(out FunctionBlockMfc fb, out ParameterPortMfc parameter);
             StartRuntime(schema, Vvs(fb.Guid, parameter.FBAddress));
             port = (ParameterPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(parameter.FBAddress);
-            Connection.GetInstance().CommunicationClientTCP.Client.Trace = true;
-            Connection.GetInstance().CommunicationClientTCP.Client.DataReceived += (o, e) => Console.WriteLine("DBG item cs=" + e.CsID + " fb=" + e.FunctionBlock + " p=" + e.Item.Property + " a=" + e.Item.FBAddress + " c=" + e.Item.ConnectorID + " appcs=" + Cache.GetInstance().VisualizationSchema?.ControlSystemId);
             Host.Start(typeof(Cache).Assembly);
             return Cache.GetInstance();
         }
@@ -155,9 +154,6 @@ namespace Lorralor.Assemble.Tests
                 Assert.DoesNotContain("id=\"item_1\"", web.Data);
 
                 port.Current.Value = new DoubleN(12.5);
-                Thread.Sleep(3000);
-                var cl = Connection.GetInstance().CommunicationClientTCP.Client;
-                Console.WriteLine("DBG state=" + typeof(CommClientVMBase).GetField("_state", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)?.GetValue(cl) + " conn=" + cl.IsConnected + " ri=" + cl.RefreshInterval + " val=" + cache.VisualizationSchema.Functionblock.Ports[0].Connectors[0].Value + " app=" + Connection.GetInstance().CommunicationClientTCP.IsConnected);
                 Until(() => web.Scripts.ToArray().Contains("window.CS.setValue('2', '12.5')"));
                 Assert.Contains("window.CS.setValue('2', '12.5')", web.Scripts.ToArray());
 
@@ -174,6 +170,120 @@ namespace Lorralor.Assemble.Tests
                 page.SetValue("2", "21");
                 Until(() => port.Current.Value.Value == 21);
                 Assert.Equal(21, port.Current.Value.Value);
+            }
+            finally { Stop(); }
+        }
+        [Fact]
+        public void StartServiceRunsTheRuntimeOnceWithItsNotificationAndStopServiceStopsIt()
+        {
+            Folder("");
+            Host.Start(typeof(Cache).Assembly, false);
+            try
+            {
+                CommServerMFTCP before = Framework.Server;
+                Host.Execute("service RuntimeService Torvonix.Runtime.action.START_SERVICE");
+                Host.Execute("service RuntimeService Torvonix.Runtime.action.START_SERVICE");
+                Until(() => Framework.IsRunning && Framework.Server != before);
+                CommServerMFTCP server = Framework.Server;
+                Thread.Sleep(500);
+                Assert.Same(server, Framework.Server);
+                Assert.True(Framework.IsRunning);
+                Notification notification = Host.Notifications[RuntimeService.SERVICE_RUNNING_NOTIFICATION_ID];
+                Assert.True(notification.Ongoing);
+
+                Host.Execute("service RuntimeService Torvonix.Runtime.action.STOP_SERVICE");
+                Until(() => !Runs<RuntimeService>(), 30);
+                Assert.False(Framework.IsRunning);
+                Assert.Empty(Host.Notifications);
+            }
+            finally { Stop(); }
+        }
+
+        [Fact]
+        public void BootStartsRuntimeAndAppAndTheBroadcastsSwitchRuntimeAndNotifications()
+        {
+            Folder("<boolean name=\"voice\" value=\"true\" /><boolean name=\"watchdog\" value=\"true\" /><boolean name=\"autostart\" value=\"true\" />" +
+                "<boolean name=\"prfSendUartSettings\" value=\"true\" />");
+            Host.Start(typeof(Cache).Assembly, false);
+            try
+            {
+                Host.Execute("broadcast android.intent.action.BOOT_COMPLETED");
+                Until(() => Framework.IsRunning && Shows<SystemsActivity>());
+                Assert.True(Runs<RuntimeService>());
+                Assert.True(Shows<SystemsActivity>());
+
+                Host.Execute("broadcast com.torvonix.notification.STARTSTOP startstop=true");
+                Until(Runs<NotificationService>);
+                Assert.True(Runs<NotificationService>());
+                Host.Execute("broadcast com.torvonix.notification.STARTSTOP startstop=false");
+                Host.Execute("broadcast com.torvonix.runtime.STARTSTOP startstop=false");
+                Until(() => !Runs<RuntimeService>(), 30);
+                Assert.False(Runs<NotificationService>());
+                Assert.False(Framework.IsRunning);
+            }
+            finally { Stop(); }
+        }
+
+        [Fact]
+        public void SettingsChangeCacheAndStoredPreferencesAndSwitchTheRuntime()
+        {
+            Folder("<string name=\"lstConnectionType\">2</string><boolean name=\"chkStartup\" value=\"true\" />");
+            Host.Start(typeof(Cache).Assembly);
+            try
+            {
+                Cache cache = Cache.GetInstance();
+                Until(Shows<SystemsActivity>);
+                Host.Execute("activity SettingsActivity");
+                Until(Shows<SettingsActivity>);
+                SettingsFragment settings = null;
+                Until(() => (settings = (SettingsFragment)Host.Activities.Last().FragmentManager.FindFragmentById(Resource.Id.frame_content)) != null);
+                void Pick(string key, object value) => Host.Invoke(() => settings.FindPreference(key).Pick(value));
+
+                Pick("lstConnectionType", "4");
+                Pick("swtKioskMode", true);
+                Pick("chkStartup", false);
+                Assert.False(cache.DirectConnection);
+                Assert.True(cache.KioskMode);
+                Assert.False(cache.CacheSystems);
+                var stored = Android.Preferences.PreferenceManager.GetDefaultSharedPreferences(cache);
+                Assert.Equal("4", stored.GetString("lstConnectionType", null));
+                Assert.True(stored.GetBoolean("swtKioskMode", false));
+                Assert.False(stored.GetBoolean("chkStartup", true));
+
+                Pick("prfSendUartSettings", true);
+                Assert.True(cache.RuntimeActive);
+                Until(() => Framework.IsRunning);
+                Assert.True(Runs<RuntimeService>());
+                Pick("prfSendUartSettings", false);
+                Until(() => !Runs<RuntimeService>(), 30);
+                Assert.False(Framework.IsRunning);
+                Assert.False(stored.GetBoolean("prfSendUartSettings", true));
+            }
+            finally { Stop(); }
+        }
+
+        [Fact]
+        public void StandbyHoldsItsWakeLockUntilATapReturnsToTheMainScreen()
+        {
+            Folder(Direct);
+            Host.Start(typeof(Cache).Assembly);
+            try
+            {
+                Until(Shows<SystemsActivity>);
+                Host.Execute("activity ScreenOffActivity");
+                Until(Shows<ScreenOffActivity>);
+                var standby = (ScreenOffActivity)Host.Activities.Last();
+                var wakeLock = (Android.OS.PowerManager.WakeLock)typeof(ScreenOffActivity).GetField("wakeLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(standby);
+                Assert.True(wakeLock.IsHeld);
+
+                Host.Invoke(() =>
+                {
+                    standby.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, Android.Views.MotionEventActions.Down, 100, 100, Android.Views.MetaKeyStates.None));
+                    standby.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 80, Android.Views.MotionEventActions.Up, 101, 100, Android.Views.MetaKeyStates.None));
+                });
+                Until(Shows<MainActivity>);
+                Assert.True(Shows<MainActivity>());
+                Assert.False(wakeLock.IsHeld);
             }
             finally { Stop(); }
         }

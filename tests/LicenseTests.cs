@@ -17,28 +17,6 @@ namespace Lorralor.Assemble.Tests
     [Collection("Framework")]
     public class LicenseTests
     {
-        private class Link : CommBase
-        {
-            private readonly NetworkClientBase conn = new NetworkClientBase(new CommunicationSettings());
-            private byte[] received;
-
-            public Link()
-            {
-                conn.OnClientEvent += (e, data) => { if (e == NetworkClientBase.ClientEventTypeEnum.MessageReceived) received = (byte[])data; };
-                conn.Socket.ReceiveTimeout = 20000;
-                conn.Connect(new IPEndPoint(IPAddress.Loopback, 50000));
-            }
-
-            public byte[] Ask(MessageType type, byte[] data, MessageType expected)
-            {
-                conn.Send(EncryptDataToSend(type, data, data.Length));
-                Assert.True(conn.Receive());
-                byte[] answer = DecryptData(received, out MessageType answerType);
-                Assert.Equal(expected, answerType);
-                return answer;
-            }
-        }
-
         [Fact]
         public void RuntimeStoresAKeySentToItButTheLicenceServiceRefusesIt()
         {
@@ -50,7 +28,7 @@ namespace Lorralor.Assemble.Tests
                 LicenseKey.ServiceUrl = "http://127.0.0.1:18731/License/LicenseService.asmx";
                 try
                 {
-                    Link link = new Link();
+                    RuntimeLink link = new RuntimeLink();
                     Assert.Equal(2u, serializer.DeSerializeCount(link.Ask(MessageType.ComVersionRequest, serializer.SerializeCount(2), MessageType.ComVersionResponse)));
                     link.Ask(MessageType.LicenseData, serializer.SerializeByteArray(new byte[] { 1, 2, 3 }), MessageType.DataReceivedOk);
                     Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(FlashMfc.VolumeName + "/license.key"));

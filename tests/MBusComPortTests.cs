@@ -32,7 +32,6 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void PolledMeterRecordsLandOnThePortsConnectors()
         {
-            System.Console.SetOut(new StreamWriter("/tmp/sertest/log.txt") { AutoFlush = true });//DIAG
             using (var pty = new PtyPair())
             {
                 byte[] answer = RspUd(0x0C, 0x13, 0x78, 0x56, 0x34, 0x12,   // 8 digit BCD, volume 10^-3 m3
@@ -65,7 +64,6 @@ namespace Lorralor.Assemble.Tests
                 {
                     // the interface's polling cycle (every 60 s) reads the meter
                     ci.ExecuteInputsSimple(null);
-                    System.Console.WriteLine("DIAG " + schema.ComPorts[0].GetType().Name + " " + ci.InputPorts.Count + " " + port.FreigabeEIC + " " + port.FunctionBlock.FreigabeExt);
                     Assert.Equal(100d, port.Current.Value.Value);
                     Assert.Equal(-0.1, port.MultiInputs[0].Value.Value, 6);
                     Assert.Equal(12345.678, port.MultiInputs[1].Value.Value, 6);

@@ -33,14 +33,14 @@ public class OnlineTests
         Framework.Start(new ProcessDataOnline(Framework.Version), null);
     }
 
-    private static T Add<T>(SchemaMfc schema, PortTypes type, string name) where T : PortBaseMfc
+    internal static T Add<T>(SchemaMfc schema, PortTypes type, string name) where T : PortBaseMfc
     {
         T port = (T)schema.PortFactory.CreatePort(type, schema.FunctionBlock, 65535);
         port.Name = name;
         return port;
     }
 
-    private static void Run(SchemaMfc schema)
+    internal static void Run(SchemaMfc schema)
     {
         using (MemoryStream ms = new MemoryStream())
         {
@@ -50,7 +50,7 @@ public class OnlineTests
         SchemaMgr.Start();
     }
 
-    private static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition)
     {
         for (int i = 0; i < 300 && !condition(); i++) { Thread.Sleep(100); }
         Assert.True(condition());

@@ -37,8 +37,8 @@ namespace Android.App
 
         public static bool IsUiThread => Thread.CurrentThread == uiThread;
 
-        /// <summary>Boots the app: UI thread, Application class, then the MainLauncher activity.</summary>
-        public static void Start(Assembly app)
+        /// <summary>Boots the app: UI thread, Application class, then the MainLauncher activity unless the process starts for another reason (launch false, e.g. a boot broadcast).</summary>
+        public static void Start(Assembly app, bool launch = true)
         {
             AppAssembly = app;
             queue = new BlockingCollection<Action>();
@@ -49,6 +49,7 @@ namespace Android.App
                 Type appType = AppTypes(typeof(Application)).FirstOrDefault();
                 Application = appType == null ? new Application() : (Application)Create(appType);
                 Application.OnCreate();
+                if (!launch) return;
                 Type main = AppTypes(typeof(Activity)).FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
                 if (main != null)
                     StartActivity(new Intent(Application, main));

@@ -23,7 +23,6 @@ namespace Android.Preferences
 
         public void SetSummary(int summaryResId) => Summary = Android.Content.Res.Resources.System.GetString(summaryResId);
 
-        /// <summary>As when the user picks newValue: true if the listeners take it; the caller then sets (and so stores) it.</summary>
         public bool CallChangeListener(object newValue)
         {
             var e = new PreferenceChangeEventArgs { Preference = this, NewValue = newValue, Handled = true };
@@ -31,12 +30,16 @@ namespace Android.Preferences
             return e.Handled;
         }
 
-        /// <summary>A value set on a preference with a key is kept in the default shared preferences.</summary>
-        protected void Persist(object value)
+        /// <summary>The user picks newValue (a bool or a string): if the listeners take it, the preference shows it and stores it under its key.</summary>
+        public bool Pick(object newValue)
         {
-            if (Key == null) return;
+            if (!CallChangeListener(newValue)) return false;
+            if (this is TwoStatePreference twoState) twoState.Checked = (bool)newValue;
+            else if (this is ListPreference list) list.Value = (string)newValue;
+            else if (this is EditTextPreference editText) editText.Text = (string)newValue;
             ISharedPreferencesEditor editor = PreferenceManager.GetDefaultSharedPreferences(Host.Application).Edit();
-            (value is bool b ? editor.PutBoolean(Key, b) : editor.PutString(Key, (string)value)).Commit();
+            (newValue is bool b ? editor.PutBoolean(Key, b) : editor.PutString(Key, (string)newValue)).Commit();
+            return true;
         }
 
         public class PreferenceChangeEventArgs : EventArgs
@@ -49,8 +52,7 @@ namespace Android.Preferences
 
     public class TwoStatePreference : Preference
     {
-        bool isChecked;
-        public bool Checked { get => isChecked; set { isChecked = value; Persist(value); } }
+        public bool Checked { get; set; }
     }
 
     public class CheckBoxPreference : TwoStatePreference { }
@@ -59,14 +61,12 @@ namespace Android.Preferences
 
     public class EditTextPreference : Preference
     {
-        string text;
-        public string Text { get => text; set { text = value; Persist(value); } }
+        public string Text { get; set; }
     }
 
     public class ListPreference : Preference
     {
-        string value;
-        public string Value { get => value; set { this.value = value; Persist(value); } }
+        public string Value { get; set; }
         public string[] Entries { get; set; }
         public string[] EntryValues { get; set; }
 

@@ -1,0 +1,77 @@
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Torvonix;
+using System.Threading;
+using Xunit;
+
+// Module ports of a Torvonix RS485 module in a running schema. The interface names a serial device that
+// is not there, so ToComPort gives the NoComPort and the ports do their own part of the job.
+public class ModulePortTests
+{
+    private static T Run<T>(PortTypes type, ushort modulType, System.Action<T> configure = null) where T : BasicPortBaseMfc
+    {
+        ushort address = 0;
+        SchemaMfc schema = RunningSchema.Load(s =>
+        {
+            CommunicationInterface ci = new CommunicationInterface(s) { Type = CommunicationInterfaceTypes.Torvonix, IsActive = true };
+            ci.AddOrUpdateSetting(InterfaceSettingIndex.COM, "/dev/null-modtest");
+            s.Interfaces.Add(ci);
+            AnyModulMfc modul = new AnyModulMfc(s) { Address = 1, ModulType = modulType, IsActive = true, ConnectionObject = ci };
+            s.ModulesMfc.Add(modul);
+            T port = (T)s.PortFactory.CreatePort(type, s.FunctionBlock, 65535);
+            port.SetModul(modul, 1);
+            if (configure != null)
+            {
+                configure(port);
+            }
+            address = port.FBAddress;
+        });
+        Assert.IsType<Lorralor.Assemble.Model.Communication.Torvonix.NoComPort>(schema.ComPorts[0]);
+        return (T)schema.FunctionBlock.FindFBAddress(address);
+    }
+
+    private static void Stop(PortBaseMfc port)
+    {
+        port.FunctionBlock.Schema.Stop();
+    }
+
+    [Fact]
+    public void RelaisRunsForItsRuntimeAfterTheDelayOff()
+    {
+        RelaisPortMfc relais = Run<RelaisPortMfc>(PortTypes.Relais, (ushort)ModulTypes.TorvonixRelais, p => { p.DelaySEC = 1; p.RuntimeSEC = 1; });
+        try
+        {
+            RunningSchema.WaitFor(() => relais.Current.Value == (DoubleN)100.0, 5);
+            RunningSchema.WaitFor(() => relais.Current.Value == (DoubleN)0.0, 5);
+        }
+        finally
+        {
+            Stop(relais);
+        }
+    }
+
+    [Fact]
+    public void TimeRelaisSwitchesOnAfterItsDelayAndFollowsManualMode()
+    {
+        TimeRelaisPortMfc relais = Run<TimeRelaisPortMfc>(PortTypes.TimeRelais, (ushort)ModulTypes.TorvonixRelais,
+            p => p.FindConnector((byte)TimeRelaisPortMfc.Connectors.Verzoegerung).Value = (DoubleN)1.0);
+        try
+        {
+            relais.Input.Value = relais.Input.Max;
+            Thread.Sleep(300);
+            Assert.Equal((DoubleN)0.0, relais.Current.Value);
+            RunningSchema.WaitFor(() => relais.Current.Value == relais.Current.Max, 5);
+            relais.ManualModeIsActive = true;
+            relais.ManualModeStatus = false;
+            RunningSchema.WaitFor(() => relais.Current.Value == relais.Current.Min, 5);
+        }
+        finally
+        {
+            Stop(relais);
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Net;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Network.Client;
+using Xunit;
+
+// A client of the runtime's server on port 50000 with the protocol's own framing and encryption
+// (the runtime itself is started by OnlineTests, collection "Framework").
+internal class RuntimeLink : CommBase, IDisposable
+{
+    private readonly NetworkClientBase conn = new NetworkClientBase(new CommunicationSettings());
+    private byte[] received;
+
+    public RuntimeLink()
+    {
+        conn.OnClientEvent += (e, data) => { if (e == NetworkClientBase.ClientEventTypeEnum.MessageReceived) received = (byte[])data; };
+        conn.Socket.ReceiveTimeout = 20000;
+        conn.Connect(new IPEndPoint(IPAddress.Loopback, 50000));
+    }
+
+    public void Send(MessageType type, byte[] data)
+    {
+        conn.Send(EncryptDataToSend(type, data, data.Length));
+    }
+
+    public byte[] Receive(MessageType expected)
+    {
+        Assert.True(conn.Receive());
+        byte[] answer = DecryptData(received, out MessageType answerType);
+        Assert.Equal(expected, answerType);
+        return answer;
+    }
+
+    public byte[] Ask(MessageType type, byte[] data, MessageType expected)
+    {
+        Send(type, data);
+        return Receive(expected);
+    }
+
+    public void Dispose()
+    {
+        conn.Disconnect();
+    }
+}

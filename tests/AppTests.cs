@@ -22,7 +22,7 @@ using Xunit;
 namespace Lorralor.Assemble.Tests
 {
     // The app run by the Android host against the project's runtime on this machine (port 50000).
-    [Collection("runtime")]
+    [Collection("Framework")]
     public class AppTests
     {
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d13";
@@ -38,13 +38,18 @@ namespace Lorralor.Assemble.Tests
 
         static bool Runs<T>() => Host.Services.Keys.ToArray().Contains(typeof(T));
 
-        // A run folder with the app's stored preferences; the runtime's flash lies in its files folder.
+        // The app's files folder, where the runtime keeps its flash; ModulIO takes its paths once a process.
+        static readonly string Files = Path.Combine(Path.GetTempPath(), "app-files-" + System.Diagnostics.Process.GetCurrentProcess().Id) + "/";
+
+        // A run folder with the app's stored preferences.
         internal static void Folder(string prefs)
         {
+            if (Framework.IsRunning)
+                Framework.Stop("test");
             Host.Folder = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Host.Folder, "shared_prefs"));
             File.WriteAllText(Path.Combine(Host.Folder, "shared_prefs", Host.PackageName + "_preferences.xml"), "<map>" + prefs + "</map>");
-            FlashMfc.InternalStorage = Path.Combine(Host.Folder, "files") + "/";
+            FlashMfc.InternalStorage = Files;
         }
 
         // The runtime as RuntimeService starts it, the schema loaded and started as SchemaMgr does behind
@@ -58,6 +63,12 @@ namespace Lorralor.Assemble.Tests
             Assert.Same(ResultInfo.OK, SchemaMgr.LoadSchema(schema, null));
             SchemaMgr.Start();
             Assert.Same(ResultInfo.OK, ModulIO.SaveVisualization(vvs));
+            // A server started again soon after the last one waits to bind the port.
+            Until(() =>
+            {
+                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", 50000)) return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
+            }, 30);
         }
 
         internal static void Stop()
@@ -66,6 +77,8 @@ namespace Lorralor.Assemble.Tests
             if (Framework.IsRunning)
                 Framework.Stop("test");
             Directory.Delete(Host.Folder, true);
+            if (Directory.Exists(Files))
+                Directory.Delete(Files, true);
         }
 
         // The plant: one block with a parameter port.
@@ -192,7 +205,7 @@ namespace Lorralor.Assemble.Tests
                 Assert.True(notification.Ongoing);
 
                 Host.Execute("service RuntimeService Torvonix.Runtime.action.STOP_SERVICE");
-                Until(() => !Runs<RuntimeService>(), 30);
+                Until(() => !Runs<RuntimeService>() && !Framework.IsRunning, 30);
                 Assert.False(Framework.IsRunning);
                 Assert.Empty(Host.Notifications);
             }
@@ -217,7 +230,7 @@ namespace Lorralor.Assemble.Tests
                 Assert.True(Runs<NotificationService>());
                 Host.Execute("broadcast com.torvonix.notification.STARTSTOP startstop=false");
                 Host.Execute("broadcast com.torvonix.runtime.STARTSTOP startstop=false");
-                Until(() => !Runs<RuntimeService>(), 30);
+                Until(() => !Runs<RuntimeService>() && !Framework.IsRunning, 30);
                 Assert.False(Runs<NotificationService>());
                 Assert.False(Framework.IsRunning);
             }
@@ -255,7 +268,7 @@ namespace Lorralor.Assemble.Tests
                 Until(() => Framework.IsRunning);
                 Assert.True(Runs<RuntimeService>());
                 Pick("prfSendUartSettings", false);
-                Until(() => !Runs<RuntimeService>(), 30);
+                Until(() => !Runs<RuntimeService>() && !Framework.IsRunning, 30);
                 Assert.False(Framework.IsRunning);
                 Assert.False(stored.GetBoolean("prfSendUartSettings", true));
             }
@@ -265,11 +278,10 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void StandbyHoldsItsWakeLockUntilATapReturnsToTheMainScreen()
         {
-            Folder(Direct);
-            Host.Start(typeof(Cache).Assembly);
+            StartPlant(out _);
             try
             {
-                Until(Shows<SystemsActivity>);
+                Until(Shows<MainActivity>);
                 Host.Execute("activity ScreenOffActivity");
                 Until(Shows<ScreenOffActivity>);
                 var standby = (ScreenOffActivity)Host.Activities.Last();

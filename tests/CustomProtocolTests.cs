@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
+    [Collection("serial")]
     public class CustomProtocolTests
     {
         // request 02 'R' <address in ASCII> 03; answer 02 'V' <address, 4 bytes low first> <value, int16 high first>
@@ -24,7 +25,9 @@ namespace Lorralor.Assemble.Tests
             var modul = new AnyModulMfc(schema) { Address = 7 };
             modul.ConnectionObject = ci;
             schema.ModulesMfc.Add(modul);
+            // a module port placed in the block (made with its module, so its locks never see a port without one)
             var port = (CustomProtocolPortMfc)schema.PortFactory.CreatePort(PortTypes.CustomProtocol, modul, modul.GetNextMAddress());
+            schema.FunctionBlock.AddPort(port);
             port.Address = new CustomProtocolPortAddressItem { StartPos = 2, Quantity = 4, ByteOrder = ByteOrders.Low_Byte_First };
             var config = new CustomProtocolPortConfig();
             config.Create(1);
@@ -43,85 +46,86 @@ namespace Lorralor.Assemble.Tests
             return port;
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void PolledTelegramIsDecodedIntoThePortsItem(bool udp)
+        static CommunicationInterface Interface(SchemaMfc schema, int port, bool udp)
         {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
             var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.CustomBusEthernet };
             ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+            ci.Settings[(byte)InterfaceSettingIndex.Port] = port;
+            ci.Settings[(byte)InterfaceSettingIndex.Custom1] = udp;   // slave mode: the devices send by themselves
             ci.Settings[(byte)InterfaceSettingIndex.Custom2] = udp;
             ci.Settings[(byte)InterfaceSettingIndex.SleepTime] = 300;
             ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
             ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
-            IDisposable peer;
-            if (udp)
-            {
-                var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-                ci.Settings[(byte)InterfaceSettingIndex.Port] = ((IPEndPoint)server.Client.LocalEndPoint).Port;
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            var from = new IPEndPoint(IPAddress.Any, 0);
-                            if (Convert.ToBase64String(server.Receive(ref from)) == Convert.ToBase64String(Request))
-                                server.Send(Answer, Answer.Length, from);
-                        }
-                    }
-                    catch (Exception) { }
-                }) { IsBackground = true }.Start();
-                peer = server;
-            }
-            else
-            {
-                var server = new TcpListener(IPAddress.Loopback, 0);
-                server.Start();
-                ci.Settings[(byte)InterfaceSettingIndex.Port] = ((IPEndPoint)server.LocalEndpoint).Port;
-                new Thread(() =>
-                {
-                    try
-                    {
-                        using (var client = server.AcceptTcpClient())
-                        {
-                            var s = client.GetStream();
-                            var buf = new byte[64];
-                            int n;
-                            while ((n = s.Read(buf, 0, buf.Length)) > 0)
-                                if (n == Request.Length && buf[1] == 'R' && buf[2] == '7')
-                                    s.Write(Answer, 0, Answer.Length);
-                        }
-                    }
-                    catch (Exception) { }
-                }) { IsBackground = true }.Start();
-                peer = new Stopper(server.Stop);
-            }
-            CustomProtocolPortMfc port = Port(schema, ci);
+            return ci;
+        }
+
+        static void Run(bool udp, int port, Action whileRunning)
+        {
+            var schema = new SchemaMfc(new PortFactoryMfc());
+            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            CustomProtocolPortMfc p = Port(schema, Interface(schema, port, udp));
+            schema.InitializeAndConnectComPorts();
+            schema.Start();
             try
             {
-                schema.InitializeAndConnectComPorts();
-                schema.Start();
-                // the interface polls every second: 235 / 10
-                Assert.True(PtyPair.WaitFor(() => port.MultiInputs[0].Value.HasValue, 4000));
-                Assert.Equal(23.5, port.MultiInputs[0].Value.Value, 3);
-                Assert.Equal(port.Current.Max, port.Current.Value.Value);
+                whileRunning();
+                // 235 / 10
+                Assert.True(PtyPair.WaitFor(() => p.MultiInputs[0].Value.HasValue, 4000));
+                Assert.Equal(23.5, p.MultiInputs[0].Value.Value, 3);
+                Assert.Equal(p.Current.Max, p.Current.Value.Value);
             }
             finally
             {
                 schema.Stop();
                 schema.DisconnectComPorts();
-                peer.Dispose();
             }
         }
 
-        sealed class Stopper : IDisposable
+        [Fact]
+        public void TcpPollAnswerIsDecodedIntoThePortsItem()
         {
-            readonly Action _stop;
-            public Stopper(Action stop) { _stop = stop; }
-            public void Dispose() { _stop(); }
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = server.AcceptTcpClient())
+                    {
+                        var s = client.GetStream();
+                        var buf = new byte[64];
+                        int n;
+                        while ((n = s.Read(buf, 0, buf.Length)) > 0)
+                            if (Convert.ToBase64String(buf, 0, n) == Convert.ToBase64String(Request))
+                                s.Write(Answer, 0, Answer.Length);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                // the interface polls every second with the port's telegram
+                Run(false, ((IPEndPoint)server.LocalEndpoint).Port, () => { });
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void UdpTelegramOfADeviceIsDecodedIntoThePortsItem()
+        {
+            // the connector binds the configured endpoint and listens there
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            probe.Close();
+            using (var device = new UdpClient())
+                Run(true, port, () =>
+                {
+                    for (int i = 0; i < 10; i++, Thread.Sleep(100))
+                        device.Send(Answer, Answer.Length, new IPEndPoint(IPAddress.Loopback, port));
+                });
         }
     }
 }

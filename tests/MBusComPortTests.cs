@@ -50,6 +50,7 @@ namespace Lorralor.Assemble.Tests
                 modul.ConnectionObject = ci;
                 schema.ModulesMfc.Add(modul);
                 var port = (MBusPortMfc)schema.PortFactory.CreatePort(PortTypes.MBus, modul, modul.GetNextMAddress());
+                schema.FunctionBlock.AddPort(port);
                 var config = new MBusPortConfig();
                 config.Create(2);
                 config.Items[0].Id = 2;

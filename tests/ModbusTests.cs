@@ -13,6 +13,7 @@ using Lorralor.Assemble.Model.Communication.Modbus;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Logic;
 using Xunit;
 
 namespace Lorralor.Assemble.Tests
@@ -113,6 +114,61 @@ namespace Lorralor.Assemble.Tests
                 File.Delete("COM" + name + "m");
                 File.Delete("COM" + name + "s");
             }
+        }
+
+        // A running schema with bus slave ports serves its Modbus slave (TCP 502, fixed by SchemaMfc);
+        // a master writes register 101 into the receive port and reads the send port's register 5.
+        [Fact]
+        public void BusSlavePortsAreServedToAModbusMaster()
+        {
+            ushort rcvAddress = 0, parAddress = 0;
+            SchemaMfc schema = RunningSchema.Load(s =>
+            {
+                var rcv = (BusSlaveRcvPortMfc)s.PortFactory.CreatePort(PortTypes.BusSlaveRcv, s.FunctionBlock, 65535);
+                rcv.RegisterID = 101;
+                var snd = (BusSlaveSndPortMfc)s.PortFactory.CreatePort(PortTypes.BusSlaveSnd, s.FunctionBlock, 65535);
+                snd.RegisterID = 5;
+                var par = (ParameterPortMfc)s.PortFactory.CreatePort(PortTypes.Parameter, s.FunctionBlock, 65535);
+                par.Current.SetValueTypeAndLimitsLike(snd.Current);
+                new PortConnectionMfc(s.FunctionBlock, par.Current, snd.Current, new PortConnectionValues());
+                rcvAddress = rcv.FBAddress;
+                parAddress = par.FBAddress;
+            });
+            var master = new SchemaMfc(new PortFactoryMfc());
+            master.FunctionBlock = new FunctionBlockMfc(master);
+            var ci = new CommunicationInterface(master);
+            ci.Type = CommunicationInterfaceTypes.ModbusIP;
+            ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+            ci.Settings[(byte)InterfaceSettingIndex.Port] = "502";
+            IComPortMfc com = ci.ToComPort();
+            try
+            {
+                Assert.True(schema.ModbusSlave.IsRunning());
+                ((ParameterPortMfc)schema.FunctionBlock.FindFBAddress(parAddress)).Current.Value = new DoubleN(42.0);
+                Assert.True(com.Connect(ci).CanContinue);
+                var modul = new AnyModulMfc(master) { Address = 1, ComPort = com };
+                var mp = (ModbusPortMfc)master.PortFactory.CreatePort(PortTypes.Modbus, master.FunctionBlock, 65535);
+                mp.ModbusConfig.Create(2);
+                mp.ModbusConfig.Items[0].RegisterID = 101;
+                mp.ModbusConfig.Items[0].FunctionWrite = WriteFunctions.F6_Write_Single_Register;
+                mp.ModbusConfig.Items[1].RegisterID = 5;
+                mp.ModbusConfig.Items[1].FunctionRead = ReadFunctions.F3_Read_Holding_Registers;
+                mp.ConnectorCount = 2;
+                mp.SetModul(modul, 0);
+                RunningSchema.WaitFor(() => mp.GetPortValue() && mp.MultiInputs[1].Value == new DoubleN(42.0));
+
+                mp.MultiInputs[0].Value = new DoubleN(-12.0);
+                mp.ConnectorValueChanged(mp.MultiInputs[0]);
+                var rcv = (BusSlaveRcvPortMfc)schema.FunctionBlock.FindFBAddress(rcvAddress);
+                RunningSchema.WaitFor(() => rcv.Current.Value.HasValue);
+                Assert.Equal(-12.0, rcv.Current.Value.Value);
+            }
+            finally
+            {
+                com.Disconnect();
+                schema.Stop();
+            }
+            Assert.False(schema.ModbusSlave.IsRunning());
         }
     }
 }

@@ -32,8 +32,15 @@ internal static class RunningSchema
             Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
         }
         copy.Start();
-        WaitFor(() => Processor.LogicQueue.Count == 0);
+        Settle();
         return copy;
+    }
+
+    /// <summary>Waits until the logic processor has handled every change made so far.</summary>
+    public static void Settle()
+    {
+        WaitFor(() => Processor.LogicQueue.Count == 0);
+        Thread.Sleep(100);
     }
 
     public static void WaitFor(Func<bool> condition, int seconds = 10)

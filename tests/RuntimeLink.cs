@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Network.Client;
+using Lorralor.Assemble.Model.Compatibility;
 using Xunit;
 
 // A client of the runtime's server on port 50000 with the protocol's own framing and encryption
@@ -23,11 +24,16 @@ internal class RuntimeLink : CommBase, IDisposable
         conn.Send(EncryptDataToSend(type, data, data.Length));
     }
 
-    public byte[] Receive(MessageType expected)
+    public byte[] Receive(out MessageType type)
     {
         Assert.True(conn.Receive());
-        byte[] answer = DecryptData(received, out MessageType answerType);
-        Assert.Equal(expected, answerType);
+        return DecryptData(received, out type);
+    }
+
+    public byte[] Receive(MessageType expected)
+    {
+        byte[] answer = Receive(out MessageType type);
+        Assert.Equal(expected, type);
         return answer;
     }
 

@@ -45,9 +45,11 @@ namespace Lorralor.Assemble.Tests
                 var modul = new AnyModulMfc(schema) { Address = 3, ModulType = 7 };
                 modul.ConnectionObject = ci;
                 schema.ModulesMfc.Add(modul);
-                var relais = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, modul, 1);
-                var temp = (TemperaturePortMfc)schema.PortFactory.CreatePort(PortTypes.Temperature, modul, 2);
+                var relais = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, schema.FunctionBlock, 65535);
+                relais.SetModul(modul, 1);
+                var temp = (TemperaturePortMfc)schema.PortFactory.CreatePort(PortTypes.Temperature, schema.FunctionBlock, 65535);
                 temp.ConfigType = 1;
+                temp.SetModul(modul, 2);
                 if (Processor.LogicQueue == null)
                 {
                     Processor.LogicQueue = new LogicItemQueue("Logic");

@@ -17,6 +17,7 @@ using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
+    [Collection("Framework")]
     public class VoiceControlTests
     {
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d12";
@@ -68,20 +69,14 @@ namespace Lorralor.Assemble.Tests
             }
 
             // The app: direct connection to the runtime on this device, its plant file, voice control on.
-            Host.Folder = Path.Combine(Path.GetTempPath(), "voice-" + Guid.NewGuid().ToString("N"));
+            AppTests.Folder(AppTests.Direct + "<boolean name=\"voice\" value=\"true\" />");
             string vvs = Path.Combine(Host.Folder, "sdcard", Design.DefaultSdCardDirectory, "visualization.vvs");
             Directory.CreateDirectory(Path.GetDirectoryName(vvs));
             File.WriteAllBytes(vvs, Vvs(fb.Guid, parameter.FBAddress, parameter.Current.ConID, command));
-            Directory.CreateDirectory(Path.Combine(Host.Folder, "shared_prefs"));
-            File.WriteAllText(Path.Combine(Host.Folder, "shared_prefs", Host.PackageName + "_preferences.xml"),
-                "<map><string name=\"lstConnectionType\">2</string><string name=\"prfIPPort\">127.0.0.1:50000</string>" +
-                "<boolean name=\"chkStartup\" value=\"true\" /><boolean name=\"voice\" value=\"true\" /></map>");
 
-            Framework.Start(null, null);
+            AppTests.StartRuntime(bytes, File.ReadAllBytes(vvs));
             try
             {
-                // Behind the licence check: the schema bytes are loaded and started as SchemaMgr does.
-                Assert.Same(ResultInfo.OK, SchemaMgr.LoadSchema(bytes, null));
                 Host.Start(typeof(Cache).Assembly);
                 Cache cache = Cache.GetInstance();
                 Until(() => cache.VisualizationSchema != null && Connection.GetInstance().CommunicationClientTCP.IsConnected);
@@ -104,8 +99,7 @@ namespace Lorralor.Assemble.Tests
             }
             finally
             {
-                Host.Stop();
-                Framework.Stop("test");
+                AppTests.Stop();
             }
         }
     }

@@ -58,7 +58,7 @@ namespace Android.App
             });
         }
 
-        /// <summary>Finishes all activities, destroys all services and ends the UI thread.</summary>
+        /// <summary>Finishes all activities, destroys all services and ends the UI thread; views, toasts and speech of the process are gone.</summary>
         public static void Stop()
         {
             if (uiThread == null) return;
@@ -72,6 +72,9 @@ namespace Android.App
             uiThread.Join();
             uiThread = null;
             SharedPreferences.Forget();
+            lock (WebViews) WebViews.Clear();
+            lock (Toasts) Toasts.Clear();
+            lock (Spoken) Spoken.Clear();
         }
 
         /// <summary>Queues work for the UI thread; once the host has stopped, work is dropped as in a dead process.</summary>

@@ -155,7 +155,7 @@ namespace Lorralor.Assemble.Model.Communication
                         ex);
                     CloseListenSocket();
                     Thread.Sleep(3000);
-                    CreateTimeConfigurationSocket();
+                    if (_running) CreateTimeConfigurationSocket();
                 }
             }
 

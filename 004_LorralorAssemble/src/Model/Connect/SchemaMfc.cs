@@ -292,7 +292,7 @@ namespace Lorralor.Assemble.Model.Connect
                         continue;
                     }
                     comPort.Initialize(this);
-                    MsgMfc.SendResult(this, comPort.Connect(ci));
+                    MsgMfc.SendResult(this, comPort.Connect());
                     comPort.Trace = TraceComPort;
                     ComPorts.Add(comPort);
                 }

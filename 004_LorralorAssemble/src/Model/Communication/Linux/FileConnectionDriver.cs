@@ -24,6 +24,9 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 
 		private byte[] readBuffer = new byte[200];
 
+		/// <summary>Folder of the GPIO sysfs class; a setting, so a run can point it at a folder of its own.</summary>
+		public static string GpioRoot = "/sys/class/gpio";
+
 		public bool Trace
 		{
 			get
@@ -981,10 +984,10 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 		{
 			// Builds a name such as gpio17 for Gpio = 17.
 			string item = string.Format("gpio{0}", new object[1] { handle.Gpio });
-			string text = Path.Combine("/sys/class/gpio", item);
+			string text = Path.Combine(GpioRoot, item);
 			if (!Directory.Exists(text))
 			{
-				string[] directories = Directory.GetDirectories("/sys/class/gpio");
+				string[] directories = Directory.GetDirectories(GpioRoot);
 				foreach (string text2 in directories)
 				{
 					// When gpioN does not exist, the first directory whose name starts with

@@ -244,6 +244,7 @@ namespace Lorralor.Assemble.Model.Communication.OpenWeaterMap
                     }
                     // The service is asked for XML, and the result is parsed below with LoadXml.
                     webClient.QueryString.Add("mode", "xml");
+                    webClient.QueryString.Add("units", "metric");
                     webClient.QueryString.Add("myid", "Ichthyosaur");
                     // url path
                     string url = urlSb.ToString();

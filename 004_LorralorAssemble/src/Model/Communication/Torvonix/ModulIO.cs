@@ -1204,9 +1204,9 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
 					long rest = readStream.Length - 4 - readStream.Position - 508L;
 					if (rest < 0L)
 					{
-						// blockSize is never reset to 508, so a short block is only valid as the
-						// last one in the file.
-						blockSize += (int)rest;
+						// A short block is only valid as the last one in the file; it is sized
+						// from 508 again when it is reread from the other copy.
+						blockSize = 508 + (int)rest;
 					}
 					long blockStart = readStream.Position;
 					long dataRead = readStream.Read(block, 0, blockSize);

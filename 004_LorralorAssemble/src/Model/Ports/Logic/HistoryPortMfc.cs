@@ -103,7 +103,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 {
                     // During schema load a configured port gets its multi-IO connectors back from
                     // the saved count, so Current is taken off the list here.
-                    if (FunctionBlock.Schema.IsLoading)
+                    if (FunctionBlock.Schema.IsLoading && value > 0)
                     {
                         ConnectorList.Remove(Current);
                     }

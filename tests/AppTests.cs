@@ -21,9 +21,41 @@ using Xunit;
 
 namespace Lorralor.Assemble.Tests
 {
+    // The collection's runtime, which OnlineTests starts once and keeps for the other test classes (its
+    // flash is where ModulIO takes its paths from, once a process), is stopped while these tests start
+    // and stop their own, and is started again afterwards.
+    public class KeptRuntime : IDisposable
+    {
+        private readonly string volume, backup, version = Framework.Version;
+        private readonly bool statistics = Framework.SendStatisticAtRestart;
+
+        public KeptRuntime()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(OnlineTests).TypeHandle);
+            if (!Framework.IsRunning)
+                return;
+            volume = FlashMfc.VolumeName;
+            backup = FlashMfc.BackupVolumeName;
+            Framework.Stop("test");
+        }
+
+        public void Dispose()
+        {
+            if (volume == null)
+                return;
+            FlashMfc.VolumeName = volume;
+            FlashMfc.BackupVolumeName = backup;
+            FlashMfc.UpdateDirectories();
+            // RuntimeService sets these for its runtime.
+            Framework.Version = version;
+            Framework.SendStatisticAtRestart = statistics;
+            Framework.Start(new ProcessDataOnline(Framework.Version), null);
+        }
+    }
+
     // The app run by the Android host against the project's runtime on this machine (port 50000).
     [Collection("Framework")]
-    public class AppTests
+    public class AppTests : IClassFixture<KeptRuntime>
     {
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d13";
         internal const string Direct = "<string name=\"lstConnectionType\">2</string><string name=\"prfIPPort\">127.0.0.1:50000</string><boolean name=\"chkStartup\" value=\"true\" />";
@@ -44,8 +76,6 @@ namespace Lorralor.Assemble.Tests
         // A run folder with the app's stored preferences.
         internal static void Folder(string prefs)
         {
-            if (Framework.IsRunning)
-                Framework.Stop("test");
             Host.Folder = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Host.Folder, "shared_prefs"));
             File.WriteAllText(Path.Combine(Host.Folder, "shared_prefs", Host.PackageName + "_preferences.xml"), "<map>" + prefs + "</map>");
@@ -77,8 +107,8 @@ namespace Lorralor.Assemble.Tests
             if (Framework.IsRunning)
                 Framework.Stop("test");
             Directory.Delete(Host.Folder, true);
-            if (Directory.Exists(Files))
-                Directory.Delete(Files, true);
+            foreach (string file in Directory.GetFiles(Files, "*", SearchOption.AllDirectories))
+                File.Delete(file);
         }
 
         // The plant: one block with a parameter port.
@@ -285,7 +315,8 @@ namespace Lorralor.Assemble.Tests
                 Host.Execute("activity ScreenOffActivity");
                 Until(Shows<ScreenOffActivity>);
                 var standby = (ScreenOffActivity)Host.Activities.Last();
-                var wakeLock = (Android.OS.PowerManager.WakeLock)typeof(ScreenOffActivity).GetField("wakeLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(standby);
+                Android.OS.PowerManager.WakeLock wakeLock = null;
+                Host.Invoke(() => wakeLock = (Android.OS.PowerManager.WakeLock)typeof(ScreenOffActivity).GetField("wakeLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(standby));
                 Assert.True(wakeLock.IsHeld);
 
                 Host.Invoke(() =>

@@ -59,13 +59,11 @@ namespace Lorralor.Assemble.Tests
             return ci;
         }
 
-        static void Run(bool udp, int port, Action whileRunning)
+        static void Run(CommunicationInterface ci, Action whileRunning, Action<Action> open = null)
         {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            CustomProtocolPortMfc p = Port(schema, Interface(schema, port, udp));
-            schema.InitializeAndConnectComPorts();
-            schema.Start();
+            CustomProtocolPortMfc p = Port(ci.Schema, ci);
+            (open ?? (a => a()))(ci.Schema.InitializeAndConnectComPorts);
+            ci.Schema.Start();
             try
             {
                 whileRunning();
@@ -76,9 +74,16 @@ namespace Lorralor.Assemble.Tests
             }
             finally
             {
-                schema.Stop();
-                schema.DisconnectComPorts();
+                ci.Schema.Stop();
+                ci.Schema.DisconnectComPorts();
             }
+        }
+
+        static SchemaMfc NewSchema()
+        {
+            var schema = new SchemaMfc(new PortFactoryMfc());
+            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            return schema;
         }
 
         [Fact]
@@ -105,7 +110,7 @@ namespace Lorralor.Assemble.Tests
             try
             {
                 // the interface polls every second with the port's telegram
-                Run(false, ((IPEndPoint)server.LocalEndpoint).Port, () => { });
+                Run(Interface(NewSchema(), ((IPEndPoint)server.LocalEndpoint).Port, false), () => { });
             }
             finally
             {
@@ -121,11 +126,30 @@ namespace Lorralor.Assemble.Tests
             int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             probe.Close();
             using (var device = new UdpClient())
-                Run(true, port, () =>
+                Run(Interface(NewSchema(), port, true), () =>
                 {
                     for (int i = 0; i < 10; i++, Thread.Sleep(100))
                         device.Send(Answer, Answer.Length, new IPEndPoint(IPAddress.Loopback, port));
                 });
+        }
+
+        [Fact]
+        public void SerialPollAnswerIsDecodedIntoThePortsItem()
+        {
+            using (var pty = new PtyPair())
+            {
+                pty.Serve(b => Convert.ToBase64String(b) == Convert.ToBase64String(Request) ? Answer : null);
+                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.CustomBusSerial };
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+                ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
+                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+                ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
+                ci.Settings[(byte)InterfaceSettingIndex.DataBits] = 8;
+                ci.Settings[(byte)InterfaceSettingIndex.SleepTime] = 300;
+                ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
+                ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+                Run(ci, () => { }, pty.InDir);
+            }
         }
     }
 }

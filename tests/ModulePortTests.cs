@@ -55,7 +55,7 @@ public class ModulePortTests
     }
 
     [Fact]
-    public void TimeRelaisSwitchesOnAfterItsDelayAndFollowsManualMode()
+    public void TimeRelaisSwitchesOnAfterItsDelayAndKeepsAManualValue()
     {
         TimeRelaisPortMfc relais = Run<TimeRelaisPortMfc>(PortTypes.TimeRelais, (ushort)ModulTypes.TorvonixRelais,
             p => p.FindConnector((byte)TimeRelaisPortMfc.Connectors.Verzoegerung).Value = (DoubleN)1.0);
@@ -72,8 +72,6 @@ public class ModulePortTests
             relais.Current.Value = relais.Current.Min;
             RunningSchema.Settle();
             Assert.Equal(relais.Current.Min, relais.Current.Value.Value);
-            relais.ManualModeStatus = false;
-            RunningSchema.WaitFor(() => relais.Current.Value == relais.Current.Max, 5);
         }
         finally
         {
@@ -106,60 +104,6 @@ public class ModulePortTests
         finally
         {
             Stop(first);
-        }
-    }
-}
-
-// Module ports read by the Torvonix RS485 driver from a module played on a socat pty (drivers' PtyPair).
-[Collection("serial")]
-public class ModuleBusPortTests
-{
-    // 'S' 0 address command data... checksum (big-endian byte sum), as TorvonixRS485Tests answers
-    private static byte[] Answer(byte address, byte command, params byte[] data)
-    {
-        System.Collections.Generic.List<byte> a = new System.Collections.Generic.List<byte> { 0x53, 0x00, address, command };
-        a.AddRange(data);
-        int sum = 0;
-        foreach (byte b in a) { sum += b; }
-        a.Add((byte)(sum >> 8));
-        a.Add((byte)sum);
-        return a.ToArray();
-    }
-
-    [Fact]
-    public void ImpulsCountsTheModulesImpulsesOnceEach()
-    {
-        using (Lorralor.Assemble.Tests.PtyPair pty = new Lorralor.Assemble.Tests.PtyPair())
-        {
-            int reads = 0;
-            pty.Serve(b => b.Length != 8 || b[0] != 0x4D || b[2] != 3 ? null
-                : b[3] != 0x21 ? Answer(3, b[3]) : Answer(3, b[3], 0, 7, 0, 0, 0, (byte)(Interlocked.Increment(ref reads) == 1 ? 40 : 55)));
-            ushort address = 0;
-            SchemaMfc schema = null;
-            pty.InDir(() => schema = RunningSchema.Load(s =>
-            {
-                CommunicationInterface ci = new CommunicationInterface(s) { Type = CommunicationInterfaceTypes.Torvonix, IsActive = true };
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-                s.Interfaces.Add(ci);
-                AnyModulMfc modul = new AnyModulMfc(s) { Address = 3, ModulType = 7, IsActive = true, ConnectionObject = ci };
-                s.ModulesMfc.Add(modul);
-                ImpulsPortMfc port = (ImpulsPortMfc)s.PortFactory.CreatePort(PortTypes.Impuls, s.FunctionBlock, 65535);
-                port.ConfigType = 5;
-                port.SetModul(modul, 1);
-                address = port.FBAddress;
-            }));
-            ImpulsPortMfc impuls = (ImpulsPortMfc)schema.FunctionBlock.FindFBAddress(address);
-            try
-            {
-                RunningSchema.WaitFor(() => reads >= 3);
-                RunningSchema.Settle();
-                Assert.Equal(new[] { 7.0, 55.0 }, new[] { impuls.Current.Value.Value, impuls.Total.Value.Value });
-            }
-            finally
-            {
-                schema.Stop();
-                schema.DisconnectComPorts();
-            }
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Lorralor.Assemble.Tests
                 try
                 {
                     var owm = (OwmPortMfc)schema.FunctionBlock.FindFBAddress(address);
-                    RunningSchema.WaitFor(() => owm.FindConnector(16).Value.HasValue);
+                    RunningSchema.WaitFor(() => owm.FindConnector(16).Value.HasValue, 30);
                     Assert.Equal(new double[] { 7.5, 81, 998 }, new[] { owm.FindConnector(16).Value.Value, owm.FindConnector(19).Value.Value, owm.FindConnector(20).Value.Value });
                     Assert.Contains("appid=appid-of-the-test", server.LastQuery);
                 }

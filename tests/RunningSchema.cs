@@ -31,6 +31,7 @@ internal static class RunningSchema
             Processor.LogicQueue = new LogicItemQueue("Logic");
             Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
         }
+        Processor.LogicQueue.Schema = copy;
         copy.Start();
         Settle();
         return copy;

@@ -18,7 +18,7 @@ using Xunit;
 namespace Lorralor.Assemble.Tests
 {
     [Collection("Framework")]
-    public class VoiceControlTests
+    public class VoiceControlTests : IClassFixture<KeptRuntime>
     {
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d12";
 

@@ -23,6 +23,7 @@ static class Program
             }
         }
         Host.Stop();
+        Environment.Exit(0); // the process ends as Android ends it, with the runtime's threads still running
         return 0;
     }
 }

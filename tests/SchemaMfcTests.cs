@@ -81,6 +81,36 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void TimedCommandRunsAfterItsDelayAndRepeats()
+        {
+            SchemaMfc schema = NewSchema();
+            schema.FunctionBlock.NewGuid();
+            if (Processor.LogicQueue == null)
+            {
+                Processor.LogicQueue = new LogicItemQueue("Logic");
+                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
+            }
+            Processor.LogicQueue.Schema = schema;
+            var runs = new System.Collections.Generic.List<System.DateTime>();
+            System.DateTime start = System.DateTime.Now;
+            schema.Start();
+            try
+            {
+                schema.CommandQueue.EnqueueWithDelay(new TimedCommandItem(300, 200, a => { lock (runs) runs.Add(System.DateTime.Now); return ResultInfo.OK; }, null));
+                for (int i = 0; i < 30 && runs.Count < 3; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+            finally
+            {
+                schema.Stop();
+            }
+            Assert.True(runs.Count >= 3);
+            Assert.True(runs[0] - start >= System.TimeSpan.FromMilliseconds(250));
+        }
+
+        [Fact]
         public void ConfigPackSettingIsAppliedAndKeptForFlash()
         {
             SchemaMfc schema = NewSchema();

@@ -647,11 +647,12 @@ namespace  Lorralor.Assemble.Model.Communication.Modbus
 
 		public override void Disconnect()
 		{
-			if (netStream != null)
+			// The read path disconnects on errors too, so the stream is taken once.
+			NetworkStream stream = Interlocked.Exchange(ref netStream, null);
+			if (stream != null)
 			{
-				netStream.Close();
-				netStream.Dispose();
-				netStream = null;
+				stream.Close();
+				stream.Dispose();
 			}
 			if (Client != null)
 			{

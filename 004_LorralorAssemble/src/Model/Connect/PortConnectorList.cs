@@ -407,16 +407,29 @@ namespace Lorralor.Assemble.Model.Connect
     }
 
     /// <summary>
-    /// Types not listed, such as Number, leave the current limits as they are.
+    /// Types not listed, such as Number, leave the current limits as they are. Int, BoolMax, Signal and Byte are
+    /// on/off values to their users (Min is off, Max or above 0 is on), so their limits start at 0.
     /// </summary>
     public void SetFixedLimits(PortConnectorValueTypes valueType)
     {
       switch (valueType)
       {
         case PortConnectorValueTypes.Boolean:
+        case PortConnectorValueTypes.BoolMax:
+        case PortConnectorValueTypes.Signal:
           DecimalPlaces = 0;
           Min = 0;
           Max = 100;
+          break;
+        case PortConnectorValueTypes.Byte:
+          DecimalPlaces = 0;
+          Min = 0;
+          Max = byte.MaxValue;
+          break;
+        case PortConnectorValueTypes.Int:
+          DecimalPlaces = 0;
+          Min = 0;
+          Max = int.MaxValue;
           break;
         case PortConnectorValueTypes.TimeRange:
           DecimalPlaces = 0;

@@ -62,9 +62,10 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             int oaDigits = b[i++];
             byte toa = b[i++];
             int oaOctets = (oaDigits + 1) / 2;
+            // Ziffern ohne "+", wie ConvertMfc.FormatPhoneNumber die Nummern des Ports schreibt
             Sender = new SmsAddress((toa & 0x70) == 0x50
                 ? PduEx.Unpack7Bit(b, i, oaDigits * 4 / 7, 0)
-                : ((toa & 0x70) == 0x10 ? "+" : "") + PduEx.DecodeSemiOctets(b, i, oaOctets).Substring(0, oaDigits));
+                : PduEx.DecodeSemiOctets(b, i, oaOctets).Substring(0, oaDigits));
             i += oaOctets;
             i++;                                    // PID
             byte dcs = b[i++];
@@ -119,7 +120,8 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
         public SmsPdu(SmsAddress destination, string text)
         {
             string number = destination.Number.TrimStart('+');
-            List<byte> pdu = new List<byte> { 0x00, 0x11, 0x00, (byte)number.Length, (byte)(destination.Number.StartsWith("+") ? 0x91 : 0x81) };
+            // Die Nummern des Ports sind international ohne Präfix (der Text-Modus sendet sie mit "+")
+            List<byte> pdu = new List<byte> { 0x00, 0x11, 0x00, (byte)number.Length, 0x91 };
             pdu.AddRange(PduEx.EncodeSemiOctets(number));
             pdu.Add(0x00);                          // PID
             bool gsm = text.All(c => PduEx.GsmAlphabet.IndexOf(c) >= 0 && c != '\u001B');

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Oblerio;
+using Xunit;
+
+namespace Lorralor.Assemble.Tests
+{
+    [Collection("serial")]
+    public class DaliTests
+    {
+        // actor port at module address 7 is DALI short address 5; 50 % is arc power 228
+        const byte Mid = 5 << 1, Level50 = 228, QueryMid = Mid | 1, QueryActualLevel = 0xA0;
+
+        static void Run(CommunicationInterface ci, Action<Action> open, Func<bool> levelSent, byte answered)
+        {
+            SchemaMfc schema = ci.Schema;
+            schema.Interfaces.Add(ci);
+            var modul = new AnyModulMfc(schema) { Address = 0 };
+            modul.ConnectionObject = ci;
+            schema.ModulesMfc.Add(modul);
+            var port = (DaliPortMfc)schema.PortFactory.CreatePort(PortTypes.OblerioDali, schema.FunctionBlock, 65535);
+            port.ConfigType = (byte)DaliPortType.Actor;
+            port.GetValueInterval = 1;
+            port.SetModul(modul, 7);
+            if (Processor.LogicQueue == null)
+            {
+                Processor.LogicQueue = new LogicItemQueue("Logic");
+                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
+            }
+            Processor.LogicQueue.Schema = schema;
+            open(schema.InitializeAndConnectComPorts);
+            schema.Start();
+            try
+            {
+                port.Percentage.Value = 50;
+                Assert.True(PtyPair.WaitFor(levelSent));
+                // the interface polls the port every second: the actual level query comes back
+                Assert.True(PtyPair.WaitFor(() => port.State.Value == answered, 5000));
+            }
+            finally
+            {
+                schema.Stop();
+                schema.DisconnectComPorts();
+            }
+        }
+
+        static SchemaMfc NewSchema()
+        {
+            var schema = new SchemaMfc(new PortFactoryMfc());
+            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            return schema;
+        }
+
+        [Fact]
+        public void Rs232LevelGoesOutAsDaliCommandAndTheQueryAnswerComesBack()
+        {
+            using (var pty = new PtyPair())
+            {
+                bool levelSent = false;
+                // frame: 3 high mid low xor; answer: type (1 = acknowledge, 2 = one byte in slot 3) . . data .
+                pty.Serve(b =>
+                {
+                    if (b.Length != 5 || b[0] != 3 || (b[0] ^ b[1] ^ b[2] ^ b[3]) != b[4]) return null;
+                    if (b[2] == Mid && b[3] == Level50) levelSent = true;
+                    return b[2] == QueryMid && b[3] == QueryActualLevel ? new byte[] { 2, 0, 0, 200, 0 } : new byte[] { 1, 0, 0, 0, 0 };
+                });
+                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.DaliRS232 };
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+                ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
+                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+                ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
+                ci.Settings[(byte)InterfaceSettingIndex.DataBits] = 8;
+                ci.Settings[(byte)InterfaceSettingIndex.SleepTime] = 50;
+                ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
+                ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+                Run(ci, pty.InDir, () => levelSent, 200);
+            }
+        }
+
+        [Fact]
+        public void ModbusTcpLevelGoesOutAsDaliCommandAndTheQueryAnswerComesBack()
+        {
+            // the DALI gateway: a command written to register 100 (seq|18<<8, type, high, low|mid<<8) is answered in
+            // registers 101.. (18<<8, 0, answer, seq, 0)
+            var server = new TcpListener(IPAddress.Loopback, 502);
+            server.Start();
+            bool levelSent = false;
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = server.AcceptTcpClient())
+                    {
+                        var s = client.GetStream();
+                        var head = new byte[7];
+                        var regs = new ushort[4];
+                        while (s.Read(head, 0, 7) == 7)
+                        {
+                            var pdu = new byte[(head[4] << 8 | head[5]) - 1];
+                            for (int n = 0; n < pdu.Length; ) n += s.Read(pdu, n, pdu.Length - n);
+                            var reply = new List<byte>(head);
+                            if (pdu[0] == 16 && (pdu[1] << 8 | pdu[2]) == 100)
+                            {
+                                for (int i = 0; i < 4; i++) regs[i] = (ushort)(pdu[6 + 2 * i] << 8 | pdu[7 + 2 * i]);
+                                if (regs[3] == (Mid << 8 | Level50)) levelSent = true;
+                                reply.AddRange(new[] { pdu[0], pdu[1], pdu[2], pdu[3], pdu[4] });
+                            }
+                            else if (pdu[0] == 3 && (pdu[1] << 8 | pdu[2]) == 101)
+                            {
+                                int answer = regs[3] == (QueryMid << 8 | QueryActualLevel) ? 150 : 0;
+                                int seq = regs[0] & 0xFF;
+                                reply.AddRange(new byte[] { 3, 10, 18, 0, 0, 0, 0, (byte)answer, 0, (byte)seq, 0, 0 });
+                            }
+                            else
+                                break;
+                            reply[4] = 0;
+                            reply[5] = (byte)(reply.Count - 6);
+                            s.Write(reply.ToArray(), 0, reply.Count);
+                        }
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.DaliIP };
+                ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+                ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
+                ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+                Run(ci, a => a(), () => levelSent, 150);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}

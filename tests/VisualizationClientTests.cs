@@ -79,26 +79,24 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
-        public void NetworkAndTimeSettingsSentByTheClientReachTheRuntime()
+        public void NetworkAndTimeSettingsSentByTheClientAreApplied()
         {
             Run(out _, out _);
-            // 'date' found first on the path records what the runtime would set instead of setting the clock.
+            // 'date' found first on the path records what the runtime would set instead of setting the clock;
+            // the network configuration file is written into the same folder.
             string bin = Path.Combine(Path.GetTempPath(), "rttest-" + Guid.NewGuid().ToString("N"));
             string path = Environment.GetEnvironmentVariable("PATH");
             Directory.CreateDirectory(bin);
             File.WriteAllText(Path.Combine(bin, "date"), "#!/bin/sh\necho \"$@\" > " + bin + "/args\n");
             Process.Start("chmod", "+x " + bin + "/date").WaitForExit();
-            var log = new StringWriter();
-            var listener = new TextWriterTraceListener(log);
-            Trace.Listeners.Add(listener);
+            NetworkManager.ConfigFileName = Path.Combine(bin, "interfaces");
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             CommClientVMTCP client = null;
             try
             {
                 client = Connect(0);
                 Assert.True(client.SendNetworkConfig(new NetworkConfiguration { IpAddress = "192.168.77.5", SubnetMask = "255.255.255.0" }));
-                Assert.Contains("NetworkManager.WriteConfig", log.ToString());
-                Assert.Contains("192.168.77.5", log.ToString());
+                Assert.Contains("static\n    address 192.168.77.5\n    netmask 255.255.255.0\n", File.ReadAllText(NetworkManager.ConfigFileName));
 
                 DateTime now = DateTime.Now;
                 Assert.True(client.SendAndReceive(MessageType.SetSystemTime, new SerializeMfc(true).SerializeDateTime(now)));
@@ -108,7 +106,6 @@ namespace Lorralor.Assemble.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                Trace.Listeners.Remove(listener);
                 client?.Disconnect();
                 client?.Dispose();
                 SchemaMgr.Stop();

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -9,14 +10,35 @@ using Lorralor.Assemble.Model.Compatibility;
 namespace Lorralor.Assemble.MonoServer.FrameworkService
 {
     /// <summary>
-    /// Reads the network settings of the first active IPv4 interface. The interface itself is set
-    /// up by Android, not by the runtime: a written configuration is only logged.
+    /// Reads the network settings of the first active IPv4 interface. Written settings go into the
+    /// OS's network configuration file (ifupdown), for the first interface that is not loopback;
+    /// they take effect when that interface is next brought up, so the link that carried them stays
+    /// open for the reply.
     /// </summary>
     public class NetworkManager : INetworkManager
     {
+        public static string ConfigFileName { get; set; } = "/etc/network/interfaces";
+
         public void WriteConfig(NetworkConfiguration config)
         {
-            LogMfc.Debug("NetworkManager.WriteConfig: not applied (" + config.IpAddress + ", DHCP " + config.Dhcp.ToString() + ")");
+            NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+            string name = nic == null ? "eth0" : nic.Name;
+            string text = "auto lo\niface lo inet loopback\n\nauto " + name + "\niface " + name + " inet " + (config.Dhcp ? "dhcp\n" : "static\n");
+            if (!config.Dhcp)
+            {
+                text += "    address " + config.IpAddress + "\n    netmask " + config.SubnetMask + "\n";
+                text += string.IsNullOrEmpty(config.Gateway) ? "" : "    gateway " + config.Gateway + "\n";
+                text += string.IsNullOrEmpty(config.Dns) ? "" : "    dns-nameservers " + config.Dns + "\n";
+            }
+            try
+            {
+                File.WriteAllText(ConfigFileName, text);
+                LogMfc.Debug("NetworkManager.WriteConfig " + config.IpAddress + ", DHCP " + config.Dhcp.ToString());
+            }
+            catch (Exception ex)
+            {
+                LogMfc.DebugExc("NetworkManager.WriteConfig", ex);
+            }
         }
 
         public NetworkConfiguration ReadConfig()

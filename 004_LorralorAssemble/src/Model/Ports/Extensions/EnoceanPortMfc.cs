@@ -15,7 +15,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
     /// EnOcean Port: ein Sender (SenderID) mit EEP (ConfigType = EnoceanPortTypes). Der EEP-Parser schreibt die
     /// empfangenen Telegramme in Current und die Multi-Connectoren (32 + n, EnoceanPortConnector).
     /// </summary>
-    public class EnoceanPortMfc : BasicPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable
+    public class EnoceanPortMfc : MultiPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable
     {
         private byte _serializeVersion = 1;
         private EEPParser _eepParser;
@@ -219,27 +219,9 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                 comPort.InitializePort(this);
         }
 
-        public override void ConnectorValueChanged(PortConnector connector)
+        protected override bool IsDeviceInput(PortConnector connector)
         {
-            lock (LockObject)
-            {
-                try
-                {
-                    base.ConnectorValueChanged(connector);
-                    if (connector.IsInput && connector is EnoceanPortConnector && !_isReading && FreigabeErr
-                        && Modul != null && Modul.ComPort != null)
-                    {
-                        ResultInfo ri = Modul.ComPort.SetPortValue(this, connector);
-                        if (ri.CanContinue)
-                            SetValueOkTicks = DateTime.Now.Ticks;
-                        CheckResult(ri);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MsgMfc.SendCVCException(connector, ex);
-                }
-            }
+            return connector is EnoceanPortConnector;
         }
 
         /// <summary>
@@ -272,19 +254,6 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         private PortConnector CreateMultiConnector(int n)
         {
             return new EnoceanPortConnector(this, (byte)((byte)Connectors.MultiOutputs + n), false, true, PortConnectorValueTypes.Number);
-        }
-
-        public override ushort ConnectorCount
-        {
-            get { return base.ConnectorCount; }
-            set
-            {
-                if (value != _connectorCount)
-                {
-                    _connectorCount = value;
-                    SignalConnectorCountChanged();
-                }
-            }
         }
         #endregion
 

@@ -12,44 +12,12 @@ namespace Lorralor.Assemble.Model
     /// <summary>
     /// Modbus Port: je Datenpunkt der ModbusConfig ein Connector (32 + Index), gelesen und geschrieben über den ComPort des Moduls.
     /// </summary>
-    public class ModbusPortMfc : BasicPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable, IModbusPortConfig
+    public class ModbusPortMfc : ConfigPortBaseMfc<ModbusPortConfig>, IModbusPortConfig
     {
-        private byte _serializeVersion = 1;
-        private ModbusPortConfig _config = new ModbusPortConfig();
-        public PortConnector[] MultiInputs = new PortConnector[0];
-
         #region Constructor / Init
         public ModbusPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
             : base(fb, iFBAddress, PortTypes.Modbus)
         {
-            InitPort();
-        }
-
-        public enum Connectors : byte
-        {
-            Current = 1,
-            Freigabe = 2,
-            MultiInputs = 32
-        }
-
-        private void InitPort()
-        {
-            CanChangeConfig = false;
-            Current = new PortConnector(this, (byte)Connectors.Current, false, true, PortConnectorValueTypes.Boolean);
-            Current.CanChangeLimits = false;
-            Current.Value = (DoubleN)Current.Min;
-            Current.CanSend2Flash = false;
-            ConnectorList.Add(Current);
-
-            ConnectorCountChanged += ModbusPortMfc_ConnectorCountChanged;
-            ConnectorCount = 0;
-        }
-
-        public override void Dispose()
-        {
-            ConnectorCountChanged -= ModbusPortMfc_ConnectorCountChanged;
-            DisposeConnectors(MultiInputs);
-            base.Dispose();
         }
         #endregion
 
@@ -63,46 +31,18 @@ namespace Lorralor.Assemble.Model
         #endregion
 
         #region Port Values
-        public override void ConnectorValueChanged(PortConnector connector)
+        protected override bool IsDeviceInput(PortConnector connector)
         {
-            lock (LockObject)
-            {
-                try
-                {
-                    base.ConnectorValueChanged(connector);
-                    if (connector.IsInput && connector is ModbusPortConnector && !_isReading && FreigabeErr
-                        && Modul != null && Modul.ComPort != null)
-                    {
-                        ResultInfo ri = Modul.ComPort.SetPortValue(this, connector);
-                        if (ri.CanContinue)
-                            SetValueOkTicks = DateTime.Now.Ticks;
-                        CheckResult(ri);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MsgMfc.SendCVCException(connector, ex);
-                }
-            }
+            return connector is ModbusPortConnector;
         }
 
         /// <summary>
-        /// Liest alle Datenpunkte mit Lesefunktion; Current zeigt, ob alle gelesen wurden.
+        /// Gelesen werden die Datenpunkte mit Lesefunktion.
         /// </summary>
-        public override bool GetPortValue()
+        protected override bool IsRead(int n)
         {
-            lock (LockObject)
-            {
-                bool ok = true;
-                foreach (PortConnector c in MultiInputs)
-                {
-                    ModbusPortConnector mc = c as ModbusPortConnector;
-                    if (mc != null && mc.Config != null && mc.Config.FunctionRead > 0)
-                        ok &= base.GetPortValue(mc);
-                }
-                Current.Value = ok ? Current.Max : Current.Min;
-                return ok;
-            }
+            ModbusPortConnector mc = MultiInputs[n] as ModbusPortConnector;
+            return mc != null && mc.Config != null && mc.Config.FunctionRead > 0;
         }
 
         /// <summary>
@@ -133,61 +73,24 @@ namespace Lorralor.Assemble.Model
         #endregion
 
         #region Multi Ports
-        private void ModbusPortMfc_ConnectorCountChanged(object sender)
-        {
-            ManageMultiPortConnector(ref MultiInputs, CreateMultiConnector);
-        }
-
-        private PortConnector CreateMultiConnector(int n)
+        protected override PortConnector CreateMultiConnector(int n)
         {
             ModbusPortConfigItem item = _config.Items[n];
             ModbusPortConnector c = new ModbusPortConnector(item, this, (byte)((byte)Connectors.MultiInputs + n),
                                                             item.FunctionWrite > 0, item.FunctionRead > 0);
             return c;
         }
-
-        public override void LoadConfig(byte[] pConfig)
-        {
-            ModbusPortConfig config = new ModbusPortConfig();
-            using (MemoryStream m = new MemoryStream(pConfig))
-            {
-                FunctionBlock.Serializer.DeSerialize(m, config);
-            }
-            _config = config;
-            ConnectorCount = (ushort)_config.Array.Length;
-        }
-
-        public override ushort ConnectorCount
-        {
-            get { return base.ConnectorCount; }
-            set
-            {
-                if (value != _connectorCount)
-                {
-                    _connectorCount = value;
-                    SignalConnectorCountChanged();
-                }
-            }
-        }
         #endregion
 
         #region ISerializeMfc
-        public void Serialize(SerializeMfc serializer, Stream stream)
+        protected override void SerializeSettings(SerializeMfc serializer, Stream stream)
         {
-            stream.WriteByte(_serializeVersion);
-            serializer.Serialize(stream, _config);
             stream.Write(serializer.SerializeBool(IsBusMaster));
-            base.Serialize(serializer, stream);
         }
 
-        public void DeSerialize(SerializeMfc serializer, Stream stream)
+        protected override void DeSerializeSettings(SerializeMfc serializer, Stream stream)
         {
-            byte i = (byte)stream.ReadByte();
-            if (i != 1)
-                throw new NotSupportedException("DeSerialize, unsupported version:" + i);
-            serializer.DeSerialize(stream, _config);
             IsBusMaster = serializer.DeSerializeBool(stream);
-            base.DeSerialize(serializer, stream);
         }
         #endregion
 

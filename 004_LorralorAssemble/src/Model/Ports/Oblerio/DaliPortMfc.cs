@@ -15,7 +15,7 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
     /// Individual und MultiSensor je Eintrag der Config ein Connector (32 + Index). Geschrieben und gelesen über den
     /// ComPort des Moduls (DaliComPort, OblerioSrcDaliComPort oder OblerioModbusComPort).
     /// </summary>
-    public class DaliPortMfc : BasicPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable, IModbusPortConfig
+    public class DaliPortMfc : MultiPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable, IModbusPortConfig
     {
         private byte _serializeVersion = 1;
         private DaliPortConfig _config = new DaliPortConfig();
@@ -107,34 +107,16 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
         #endregion
 
         #region Port Values
-        public override void ConnectorValueChanged(PortConnector connector)
+        protected override bool IsDeviceInput(PortConnector connector)
         {
-            lock (LockObject)
-            {
-                try
-                {
-                    base.ConnectorValueChanged(connector);
-                    if (connector.IsInput && connector.ConID != FreigabeConID && !_isReading && FreigabeErr
-                        && Modul != null && Modul.ComPort != null)
-                    {
-                        ResultInfo ri = SetConnectorValue(connector);
-                        if (ri.CanContinue)
-                            SetValueOkTicks = DateTime.Now.Ticks;
-                        CheckResult(ri);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    MsgMfc.SendCVCException(connector, ex);
-                }
-            }
+            return connector.ConID != FreigabeConID;
         }
 
         /// <summary>
         /// Dimm-Connectoren starten bei Wert > 0 das Dimmen und beenden es bei 0; alle anderen senden den Befehl des
         /// Connectors. Am Oblerio Modbus-Koppler mit Registerabbild (ModbusConfig) wird für Ein/Aus das Statusbit gesetzt.
         /// </summary>
-        private ResultInfo SetConnectorValue(PortConnector connector)
+        protected override ResultInfo SetConnectorValue(PortConnector connector)
         {
             bool start = connector.Value.HasValueGT0;
             OblerioModbusComPort oblerio = Modul.ComPort as OblerioModbusComPort;
@@ -223,19 +205,6 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
             }
             _config = config;
             ConnectorCount = (ushort)_config.Items.Length;
-        }
-
-        public override ushort ConnectorCount
-        {
-            get { return base.ConnectorCount; }
-            set
-            {
-                if (value != _connectorCount)
-                {
-                    _connectorCount = value;
-                    SignalConnectorCountChanged();
-                }
-            }
         }
         #endregion
 

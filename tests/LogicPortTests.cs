@@ -104,6 +104,9 @@ public class LogicPortTests
     [InlineData(PortTypes.PID, 0, "11=1 12=0 13=0 14=20 22=10 1<10", 15, 8.0)]
     [InlineData(PortTypes.Valve, 0, "11=1 12=0 13=0 14<20 1<10,11", 15, 9.0)]
     [InlineData(PortTypes.Priority, 0, "11=10 12=10 64=80 32<60 1<70", 16, 1.0)]
+    [InlineData(PortTypes.Mixing2, 0, "11=10 12=1 18=1 14<50 1<20,20", 15, 100.0)]
+    [InlineData(PortTypes.Cascade2, 0, "14=60 32> 1<50,49", 32, 100.0)]
+    [InlineData(PortTypes.Licht, 0, "1=100 11=500 25=50 19=25 20=0 17=0.1 13<1", 15, 100.0)]
     public void InputsGiveOutput(PortTypes type, byte config, string spec, byte output, double expected)
     {
         Check<PortBaseMfc>(type, config, spec, output, expected);
@@ -142,10 +145,21 @@ public class LogicPortTests
 
     [Theory]
     [InlineData(PortTypes.Delay, "12=1 11<5", 5.0)]
-    [InlineData(PortTypes.Mixing2, "11=10 12=1 18=1 14<50 1<20,20", 100.0)]
     [InlineData(PortTypes.Timer, "17=1 11<100", 100.0)]
     [InlineData(PortTypes.Event, "17=1 11<100", 100.0)]
-    public void TimedPortFollowsItsInputLater(PortTypes type, string spec, double expected) => Check<PortBaseMfc>(type, 0, spec, type == PortTypes.Mixing2 ? (byte)15 : (byte)1, expected, seconds: 4);
+    public void TimedPortFollowsItsInputLater(PortTypes type, string spec, double expected)
+    {
+        PortBaseMfc port = Run<PortBaseMfc>(type, 0, spec);
+        try
+        {
+            Assert.NotEqual(expected.ToString(), port.Current.Value.ToString());
+            Expect(port.Current, expected, 4);
+        }
+        finally
+        {
+            Stop(port);
+        }
+    }
 
     [Fact]
     public void SineRunsBetweenMinAndMax() => Check<PortBaseMfc>(PortTypes.Sine, 0, "11=10 12=0 13=4", 1, 10.0, p => p.GetValueInterval = 1, 5);
@@ -299,6 +313,22 @@ public class LogicPortTests
     [InlineData(PortTypes.Date)]
     [InlineData(PortTypes.TimeRange)]
     public void PortWithAHiddenCultureNameRuns(PortTypes type) => Stop(Run<PortBaseMfc>(type, 0, ""));
+
+    [Fact]
+    public void JalousieRunsToItsPositionByRunTimes()
+    {
+        PortBaseMfc port = Run<PortBaseMfc>(PortTypes.Jalousie, 0, "14=1 15=1 17=0");
+        try
+        {
+            Thread.Sleep(1200);
+            port.FindConnector(48).Value = 50.0;
+            Expect(port.Current, 50.0, 5);
+        }
+        finally
+        {
+            Stop(port);
+        }
+    }
 
     [Fact]
     public void ScaleInterpolatesItsList() => Check<ScalePortMfc>(PortTypes.Scale, 0, "11<2.5", 1, 25.0,

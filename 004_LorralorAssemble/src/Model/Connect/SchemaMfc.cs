@@ -177,6 +177,9 @@ namespace Lorralor.Assemble.Model.Connect
                 {
                     InitializeIndexComPorts();
                 }
+                // The ports' SchemaStarted asks IsRunning (TimerBaseMfc.InitInput, FlipFlopPortMfc,
+                // MixingPort2Mfc), as SchemaStopping still sees it set in Stop.
+                IsRunning = true;
                 FunctionBlock.SchemaStarted();
                 FunctionBlock.InitializePorts();
                 FunctionBlock.TriggerConnectorChanged();
@@ -191,7 +194,6 @@ namespace Lorralor.Assemble.Model.Connect
                 {
                     StartModbusSlave();
                 }
-                IsRunning = true;
                 SendFullVisualizationPack = true;
             }
             finally
@@ -715,11 +717,7 @@ namespace Lorralor.Assemble.Model.Connect
                         MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                         return false;
                 }
-                if (!fromFlash)
-                {
-                    FlashConfigPack.Enqueue(new ConfigItem(item));
-                }
-                return true;
+                return KeepForFlash(item, fromFlash);
             }
             PortBaseMfc port = fb.FindFBAddress(item.FBAddress);
             if (port == null)
@@ -758,11 +756,7 @@ namespace Lorralor.Assemble.Model.Connect
                         MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                         return false;
                 }
-                if (!fromFlash)
-                {
-                    FlashConfigPack.Enqueue(new ConfigItem(item));
-                }
-                return true;
+                return KeepForFlash(item, fromFlash);
             }
             PortConnector connector = port.FindConnector(item.ConnectorID);
             if (connector == null)
@@ -799,6 +793,14 @@ namespace Lorralor.Assemble.Model.Connect
                     MsgMfc.SendMessage(this, SystemMessageId.ConfigPackLoaderInvalidProperty, item.Property.ToString());
                     return false;
             }
+            return KeepForFlash(item, fromFlash);
+        }
+
+        /// <summary>
+        /// An applied setting is kept for flash unless it came from there.
+        /// </summary>
+        private bool KeepForFlash(ConfigItem item, bool fromFlash)
+        {
             if (!fromFlash)
             {
                 FlashConfigPack.Enqueue(new ConfigItem(item));

@@ -115,6 +115,8 @@ namespace Lorralor.Assemble.Tests
     {
         internal static SchemaMfc Schema(CommunicationInterfaceTypes type, int port, out CommunicationInterface ci, out AnyModulMfc modul)
         {
+            // The schema is never started: no logic processor left running by an earlier test runs its ports.
+            Processor.LogicProcessor?.Stop();
             var schema = new SchemaMfc(new PortFactoryMfc());
             schema.FunctionBlock = new FunctionBlockMfc(schema);
             ci = new CommunicationInterface(schema) { Type = type };

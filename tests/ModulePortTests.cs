@@ -106,4 +106,42 @@ public class ModulePortTests
             Stop(first);
         }
     }
+
+    [Fact]
+    public void TimePhaseSwitchesOffAfterItsLongestOnTime()
+    {
+        TimePhasePortMfc phase = Run<TimePhasePortMfc>(PortTypes.TimePhase, (ushort)ModulTypes.TorvonixPhase,
+            p => p.FindConnector((byte)TimePhasePortMfc.Connectors.OnTimeMax).Value = (DoubleN)1.0);
+        try
+        {
+            phase.Input.Value = phase.Input.Max;
+            RunningSchema.WaitFor(() => phase.Current.Value == phase.Current.Max, 5);
+            RunningSchema.WaitFor(() => phase.Current.Value == phase.Current.Min, 5);
+        }
+        finally
+        {
+            Stop(phase);
+        }
+    }
+
+    // Below its set temperature the mixing valve drives warmer for one step (a share of its run time), then waits.
+    [Fact]
+    public void MixingDrivesWarmerForAStepOfItsRunTime()
+    {
+        MixingPortMfc mixing = Run<MixingPortMfc>(PortTypes.Mixing, (ushort)ModulTypes.TorvonixAnalogMix, p =>
+        {
+            p.Laufzeit.Value = (DoubleN)10.0;
+            p.SollTemp.Value = (DoubleN)50.0;
+        });
+        try
+        {
+            mixing.Current.Value = (DoubleN)40.0;
+            RunningSchema.WaitFor(() => mixing.Waermer.Value == mixing.Waermer.Max, 5);
+            RunningSchema.WaitFor(() => mixing.Waermer.Value == mixing.Waermer.Min, 5);
+        }
+        finally
+        {
+            Stop(mixing);
+        }
+    }
 }

@@ -12,10 +12,14 @@ internal static class RunningSchema
 {
     public static SchemaMfc Load(Action<SchemaMfc> build)
     {
+        // The objects are built as the designer builds them, outside the runtime: a logic processor left running by
+        // an earlier schema in this host would otherwise run the connectors of half-built ports.
+        Processor.LogicProcessor?.Stop();
         SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
         schema.FunctionBlock = new FunctionBlockMfc(schema);
         schema.FunctionBlock.NewGuid();
         build(schema);
+        Processor.LogicQueue?.Clear();
         SerializeMfc serializer = new SerializeMfc(true);
         SchemaMfc copy = new SchemaMfc(new PortFactoryMfc());
         copy.FunctionBlock = new FunctionBlockMfc(copy);

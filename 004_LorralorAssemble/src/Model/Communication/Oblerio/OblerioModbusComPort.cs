@@ -28,7 +28,6 @@ using Oblerio.MBusConnector.MBusTunnelProtocol;
 using Oblerio.MBusConnector.MBusTunnelProtocol.Messages;
 using Oblerio.DaliConfiguration.Communication;
 using MBusArrayExtensions = Oblerio.MBusConnector.MBusTunnelProtocol.Extensions.ArrayExtensions;
-using IndexManager = Lorralor.Assemble.Model.Communication.Phoenix.IndexManager;
 
 
 namespace Lorralor.Assemble.Model.Communication.Oblerio

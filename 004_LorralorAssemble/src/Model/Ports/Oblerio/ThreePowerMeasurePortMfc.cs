@@ -56,6 +56,7 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
       : base(fb, iFBAddress, PortTypes.OblerioThreePowerMeasure)
     {
       Current = new PortConnector(this, (byte)Connectors.Current, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
+      ConnectorList.Add(Current);
       Strom = Measure(Connectors.Strom, 3, 0, 1000);
       Spannung = Measure(Connectors.Spannung, 1, 0, 1000);
       Blindleistung = Measure(Connectors.Blindleistung, 1, -10000000, 10000000);

@@ -64,7 +64,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     void Init()
     {
       this.Current = new PortConnector(this, (byte)Connectors.Current, false, true,
-          new PortConnectorValues(PortConnectorValueTypes.Number, 1, 0, 10));
+          new PortConnectorValues(PortConnectorValueTypes.Analog, 1, 0, 10));
       this.Total = new PortConnector(this, (byte)Connectors.Total, false, true,
           new PortConnectorValues(PortConnectorValueTypes.Counter, 0, 0d, 2147483647d));
       this.Total.CanChangeLimits = false;
@@ -105,7 +105,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
       bool isOutput = type == AnalogPortType.Ausgang_010V || type == AnalogPortType.Ausgang_PWM || type == AnalogPortType.Ausgang_420MA;
       this.Current.IsInput = isOutput;
       this.Current.IsOutput = !isOutput;
-      if (type == AnalogPortType.Eingang_Impuls || type == AnalogPortType.Vernier_Low || type == AnalogPortType.Vernier_High || type == AnalogPortType.ModbusDI_C2)
+      if (type == AnalogPortType.Eingang_Impuls)
       {
         this.Current.SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0d, 2147483647d, 0, true);
       }

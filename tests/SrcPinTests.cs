@@ -36,16 +36,17 @@ namespace Lorralor.Assemble.Tests
                     s.Interfaces.Add(ci);
                     var modul = new AnyModulMfc(s) { Address = 1, ConnectionObject = ci };
                     s.ModulesMfc.Add(modul);
-                    ((BasicPortBaseMfc)s.PortFactory.CreatePort(PortTypes.Analog, s.FunctionBlock, 65535)).SetModul(modul, 13);
+                    var input = (BasicPortBaseMfc)s.PortFactory.CreatePort(PortTypes.Analog, s.FunctionBlock, 65535);
+                    input.GetValueInterval = 1;
+                    input.SetModul(modul, 13);
                     ((BasicPortBaseMfc)s.PortFactory.CreatePort(PortTypes.Relais, s.FunctionBlock, 65535)).SetModul(modul, 11);
                 });
                 var ports = schema.FindModul(100001).PortListMfc;
                 BasicPortBaseMfc analog = null, relais = null;
                 foreach (BasicPortBaseMfc p in ports.Values)
                     if (p.MAddress == 13) analog = p; else relais = p;
-                // OblerioSRC polls only its FastInputPorts, which nothing fills (SchemaMfc.AddPort): the read the poll would make
-                Assert.True(analog.GetPortValue());
-                Assert.Equal(1.0, analog.Current.Value.Value);
+                // OblerioSRC polls only its FastInputPorts (SchemaMfc.AddPort puts the input there)
+                RunningSchema.WaitFor(() => analog.Current.Value == new DoubleN(1));
 
                 relais.Current.Value = new DoubleN(relais.Current.Max);
                 RunningSchema.WaitFor(() => File.ReadAllText(dir + "/gpio26/value") == "1");

@@ -1,7 +1,8 @@
 /* Stands in for /usr/lib/libArp.Plc.AnsiC.so (PLCnext firmware ANSI-C interface), which no registry
- * serves: a plain stand-in. The PLC domain state follows Load/Start/Stop/Reset (Ready 1, Stop 2,
- * Running 3) and the registered handler is told each operation; the GDS and I/O buffers are one
- * zeroed memory block; variables and ports are unknown (false). No hardware id (all zero). */
+ * serves: a plain stand-in. The PLC domain state follows Load/Start/Stop/Reset (Load: Stop 2, the
+ * program loaded; Start: Running 3; Stop: Stop; Reset: Ready 1, no program) and the registered
+ * handler is told each operation; the GDS and I/O buffers are one zeroed memory block; variables
+ * and ports are unknown (false). No hardware id (all zero). */
 #include <stdint.h>
 #include <string.h>
 
@@ -22,7 +23,7 @@ static int32_t change(int32_t next, int32_t operation)
 
 void ArpPlc_GetLastError(char **message, int32_t *code) { *message = 0; *code = 0; }
 int32_t ArpPlcDevice_GetUniqueHardwareId(uint8_t *buffer) { memset(buffer, 0, 32); return 1; }
-int32_t ArpPlcDomain_Load(void) { return change(Ready, OpLoad); }
+int32_t ArpPlcDomain_Load(void) { return change(Stop, OpLoad); }
 int32_t ArpPlcDomain_Start(int32_t kind) { return state == None ? 0 : change(Running, kind == 2 ? OpStartWarm : kind == 3 ? OpStartHot : OpStartCold); }
 int32_t ArpPlcDomain_Stop(void) { return change(Stop, OpStop); }
 int32_t ArpPlcDomain_Reset(void) { return change(Ready, OpReset); }

@@ -89,6 +89,7 @@ namespace Lorralor.Assemble.Model.Connect
         public SchemaConfiguration Configuration { get; set; } = new SchemaConfiguration();
         public NetworkConfiguration LocalNetworkConfig { get; set; }
         public ModbusSlaveBase ModbusSlave { get; private set; }
+        public Communication.Bacnet.BacnetServer BacnetServer { get; } = new Communication.Bacnet.BacnetServer();
 
         public bool IsLoading { get; private set; }
         public bool IsRunning { get; private set; }
@@ -148,7 +149,7 @@ namespace Lorralor.Assemble.Model.Connect
 
         /// <summary>
         /// Resets the outputs, starts the logic processor, the command queue, the ports, the
-        /// interfaces' polling and, with slave ports, the Modbus slave.
+        /// interfaces' polling, with slave ports the Modbus slave, and the BACnet server.
         /// </summary>
         public void Start()
         {
@@ -194,6 +195,7 @@ namespace Lorralor.Assemble.Model.Connect
                 {
                     StartModbusSlave();
                 }
+                BacnetServer.Start(this);
                 SendFullVisualizationPack = true;
             }
             finally
@@ -220,6 +222,7 @@ namespace Lorralor.Assemble.Model.Connect
             {
                 ModbusSlave.Stop();
             }
+            BacnetServer.Stop();
         }
 
         private ResultInfo ExecuteTimedPorts(object argument)
@@ -373,7 +376,8 @@ namespace Lorralor.Assemble.Model.Connect
         #region Ports
 
         /// <summary>
-        /// Registers a port where it is served: module ports with their interface's polling,
+        /// Registers a port where it is served: module ports with their interface's polling (the
+        /// fast list where the interface polls only that),
         /// polled logic ports with the schema queue, NetRcv and bus slave ports by name/register.
         /// </summary>
         public void AddPort(PortBaseMfc port)
@@ -388,7 +392,7 @@ namespace Lorralor.Assemble.Model.Connect
                 CommunicationInterface ci = basicPort.Modul.ConnectionObject;
                 if (port is ITimedGetValue)
                 {
-                    ci.InputPorts.AddInput(port);
+                    (ci.PollsFastOnly ? ci.FastInputPorts : ci.InputPorts).AddInput(port);
                 }
                 if (port is IOutputPort)
                 {

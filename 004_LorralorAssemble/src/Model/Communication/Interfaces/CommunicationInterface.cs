@@ -63,6 +63,8 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
         /// Schnelles zyklisches Kommando für Input-Polling
         /// </summary>
         private TimedCommandItem fastInputCommand;
+        /// <summary>Nur schnelles Polling: die Input-Ports gehören in FastInputPorts</summary>
+        public bool PollsFastOnly => inputCommand == null && fastInputCommand != null;
         /// <summary>
         /// Verwendung der Einstellungen für die Testverbindung
         /// </summary>
@@ -376,6 +378,10 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
 
                     case CommunicationInterfaceTypes.PhoenixModbus:
                         result = new PhoenixModbusComPort { ConnectionType = Communication.Modbus.ConnectionTypes.TCP };
+                        break;
+
+                    case CommunicationInterfaceTypes.PhoenixAxl:
+                        result = new PhoenixAxlComPort(ID);
                         break;
 
                     case CommunicationInterfaceTypes.OblerioModbus:

@@ -64,7 +64,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     void Init()
     {
       this.Current = new PortConnector(this, (byte)Connectors.Current, false, true,
-          new PortConnectorValues(PortConnectorValueTypes.Analog, 1, 0, 10));
+          new PortConnectorValues(PortConnectorValueTypes.Number, 1, 0, 10));
       this.Total = new PortConnector(this, (byte)Connectors.Total, false, true,
           new PortConnectorValues(PortConnectorValueTypes.Counter, 0, 0d, 2147483647d));
       this.Total.CanChangeLimits = false;

@@ -66,7 +66,7 @@ namespace Lorralor.Assemble.Tests
                 Thread.Sleep(100);
         }
 
-        static bool Shows<T>() => Host.Activities.ToArray().LastOrDefault() is T;
+        internal static bool Shows<T>() => Host.Activities.ToArray().LastOrDefault() is T;
 
         static bool Runs<T>() => Host.Services.Keys.ToArray().Contains(typeof(T));
 

@@ -79,13 +79,6 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
-        static SchemaMfc NewSchema()
-        {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            return schema;
-        }
-
         [Fact]
         public void TcpPollAnswerIsDecodedIntoThePortsItem()
         {
@@ -110,7 +103,7 @@ namespace Lorralor.Assemble.Tests
             try
             {
                 // the interface polls every second with the port's telegram
-                Run(Interface(NewSchema(), ((IPEndPoint)server.LocalEndpoint).Port, false), () => { });
+                Run(Interface(RunningSchema.New(), ((IPEndPoint)server.LocalEndpoint).Port, false), () => { });
             }
             finally
             {
@@ -126,7 +119,7 @@ namespace Lorralor.Assemble.Tests
             int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             probe.Close();
             using (var device = new UdpClient())
-                Run(Interface(NewSchema(), port, true), () =>
+                Run(Interface(RunningSchema.New(), port, true), () =>
                 {
                     for (int i = 0; i < 10; i++, Thread.Sleep(100))
                         device.Send(Answer, Answer.Length, new IPEndPoint(IPAddress.Loopback, port));
@@ -139,7 +132,7 @@ namespace Lorralor.Assemble.Tests
             using (var pty = new PtyPair())
             {
                 pty.Serve(b => Convert.ToBase64String(b) == Convert.ToBase64String(Request) ? Answer : null);
-                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.CustomBusSerial };
+                var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.CustomBusSerial };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
                 ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";

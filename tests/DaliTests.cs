@@ -30,33 +30,13 @@ namespace Lorralor.Assemble.Tests
             port.ConfigType = (byte)DaliPortType.Actor;
             port.GetValueInterval = 1;
             port.SetModul(modul, 7);
-            if (Processor.LogicQueue == null)
-            {
-                Processor.LogicQueue = new LogicItemQueue("Logic");
-                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-            }
-            Processor.LogicQueue.Schema = schema;
-            open(schema.InitializeAndConnectComPorts);
-            schema.Start();
-            try
+            RunningSchema.Run(schema, open, () =>
             {
                 port.Percentage.Value = 50;
                 Assert.True(PtyPair.WaitFor(levelSent));
                 // the interface polls the port every second: the actual level query comes back
                 Assert.True(PtyPair.WaitFor(() => port.State.Value == answered, 5000));
-            }
-            finally
-            {
-                schema.Stop();
-                schema.DisconnectComPorts();
-            }
-        }
-
-        static SchemaMfc NewSchema()
-        {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            return schema;
+            });
         }
 
         [Fact]
@@ -72,7 +52,7 @@ namespace Lorralor.Assemble.Tests
                     if (b[2] == Mid && b[3] == Level50) levelSent = true;
                     return b[2] == QueryMid && b[3] == QueryActualLevel ? new byte[] { 2, 0, 0, 200, 0 } : new byte[] { 1, 0, 0, 0, 0 };
                 });
-                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.DaliRS232 };
+                var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.DaliRS232 };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
                 ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
@@ -131,7 +111,7 @@ namespace Lorralor.Assemble.Tests
             }) { IsBackground = true }.Start();
             try
             {
-                var ci = new CommunicationInterface(NewSchema()) { Type = CommunicationInterfaceTypes.DaliIP };
+                var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.DaliIP };
                 ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
                 ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
                 ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;

@@ -40,8 +40,7 @@ namespace Lorralor.Assemble.Tests
                     a[7] = Crc(a);
                     return a;
                 });
-                var schema = new SchemaMfc(new PortFactoryMfc());
-                schema.FunctionBlock = new FunctionBlockMfc(schema);
+                var schema = RunningSchema.New();
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.DundH };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 schema.Interfaces.Add(ci);
@@ -50,16 +49,7 @@ namespace Lorralor.Assemble.Tests
                 schema.ModulesMfc.Add(modul);
                 var port = (DundHPortMfc)schema.PortFactory.CreatePort(PortTypes.DundH, modul, 5);
                 schema.FunctionBlock.AddPort(port);
-                if (Processor.LogicQueue == null)
-                {
-                    Processor.LogicQueue = new LogicItemQueue("Logic");
-                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                }
-                Processor.LogicQueue.Schema = schema;
-
-                pty.InDir(schema.InitializeAndConnectComPorts);
-                schema.Start();
-                try
+                RunningSchema.Run(schema, pty.InDir, () =>
                 {
                     port.Refresh.Value = port.Refresh.Max;
                     Assert.True(PtyPair.WaitFor(() => port.Linie1Active.Value == port.Linie1Active.Max));
@@ -67,12 +57,7 @@ namespace Lorralor.Assemble.Tests
                     Assert.True(PtyPair.WaitFor(() => port.Current.Value == port.Current.Max));
                     lock (frames)
                         Assert.Contains(frames, f => f[2] == 0x05);
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.DisconnectComPorts();
-                }
+                });
             }
         }
     }

@@ -67,8 +67,7 @@ namespace Lorralor.Assemble.Tests
                     if (b.Length > 4 && b[4] == 0x01) { lock (sent) sent.Add(b); return null; }
                     return Esp3(0x02, new byte[] { 0x00 }, new byte[0]);
                 });
-                var schema = new SchemaMfc(new PortFactoryMfc());
-                schema.FunctionBlock = new FunctionBlockMfc(schema);
+                var schema = RunningSchema.New();
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.EnoceanESP3 };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.ID] = "FFAA0000";
@@ -83,16 +82,7 @@ namespace Lorralor.Assemble.Tests
                 var actuator = Port(schema, modul, EnoceanPortTypes.D20101, 0x01020306, EnoceanPortConnectorTypes.Switch, EnoceanPortConnectorTypes.Number);
                 ((EnoceanPortConnector)actuator.MultiOutputs[0]).FixedName = FixedNames.Status;
                 ((EnoceanPortConnector)actuator.MultiOutputs[1]).FixedName = FixedNames.Status;
-                if (Processor.LogicQueue == null)
-                {
-                    Processor.LogicQueue = new LogicItemQueue("Logic");
-                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                }
-                Processor.LogicQueue.Schema = schema;
-
-                pty.InDir(schema.InitializeAndConnectComPorts);
-                schema.Start();
-                try
+                RunningSchema.Run(schema, pty.InDir, () =>
                 {
                     // 4BS A5-02-05: DB1 = 0x80 of 255..0 over 0..40 °C, DB0 bit 3 = data telegram
                     pty.Write(Radio(0xA5, 0x00, 0x00, 0x80, 0x08, 0x01, 0x02, 0x03, 0x04, 0x00));
@@ -105,12 +95,7 @@ namespace Lorralor.Assemble.Tests
                     actuator.MultiOutputs[0].Value = new DoubleN(1.0);
                     // VLD D2-01 "set output": command 0x01, channel 0, 100 %, from the stick's id to the actuator
                     Assert.True(PtyPair.WaitFor(() => { lock (sent) return sent.Exists(f => f[6] == 0xD2 && f[7] == 0x01 && f[9] == 100); }));
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.DisconnectComPorts();
-                }
+                });
             }
         }
     }

@@ -7,7 +7,7 @@ namespace Lorralor.Assemble.Tests
     public class MBusTests
     {
         // 68 L L 68 C A CI <fixed header> <records> CS 16; CS is the byte sum from C on.
-        static byte[] LongFrame(byte ci, params byte[] records)
+        internal static byte[] LongFrame(byte ci, params byte[] records)
         {
             var user = new MemoryStream();
             user.Write(new byte[] { 0x08, 0x05, ci, 0x78, 0x56, 0x34, 0x12, 0x24, 0x40, 0x01, 0x07, 0x55, 0x00, 0x00, 0x00 }, 0, 15);

@@ -117,8 +117,7 @@ namespace Lorralor.Assemble.Tests
         {
             // The schema is never started: no logic processor left running by an earlier test runs its ports.
             Processor.LogicProcessor?.Stop();
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            var schema = RunningSchema.New();
             ci = new CommunicationInterface(schema) { Type = type };
             ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
             ci.Settings[(byte)InterfaceSettingIndex.Port] = port.ToString();
@@ -201,14 +200,12 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
-        // Torvonix I/O modules over Modbus RTU (a socat pty; the module's registers from 0x64 + pin):
-        // a relay is switched by writing 100 and read back from its register.
-        [Fact]
-        public void TorvonixModbusSwitchesAndReadsRelays()
+        // A Torvonix module at address 3 on the TorvonixModbus driver (Modbus RTU over a socat pty whose far end
+        // answers from slave); add puts the module's ports into the schema before the driver starts.
+        internal static void RunTorvonixModbus(RegisterSlave slave, ModulTypes type, Action<SchemaMfc, AnyModulMfc> add, Action test)
         {
             using (var pty = new PtyPair())
             {
-                var slave = new RegisterSlave();
                 pty.Serve(b =>
                 {
                     if (b.Length < 8 || b[0] != 3) return null;
@@ -227,31 +224,46 @@ namespace Lorralor.Assemble.Tests
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
                 modul.Address = 3;
-                modul.ModulType = (ushort)ModulTypes.TorvonixRelais;
-                var on = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, schema.FunctionBlock, 65535);
-                on.SetModul(modul, 1);
-                var read = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, schema.FunctionBlock, 65535);
-                read.SetModul(modul, 2);
-                slave[0x66] = 100;
+                modul.ModulType = (ushort)type;
+                add(schema, modul);
                 // the driver takes its two interrupt lines from the GPIO class folder, a setting
                 string gpio = FileConnectionDriver.GpioRoot;
                 FileConnectionDriver.GpioRoot = Path.GetDirectoryName(pty.Com);
                 try
                 {
-                    pty.InDir(() => Run(schema, () =>
-                    {
-                        Assert.True(modul.ComPort.GetPortValue(read).CanContinue);
-                        Assert.Equal(read.Current.Max, read.Current.Value.Value);
-                        on.Current.Value = on.Current.Max;
-                        Assert.True(modul.ComPort.SetPortValue(on).CanContinue);
-                        Assert.Equal(100, slave[0x65]);
-                    }));
+                    pty.InDir(() => Run(schema, test));
                 }
                 finally
                 {
                     FileConnectionDriver.GpioRoot = gpio;
                 }
             }
+        }
+
+        // Torvonix I/O modules over Modbus RTU (a socat pty; the module's registers from 0x64 + pin):
+        // a relay is switched by writing 100 and read back from its register.
+        [Fact]
+        public void TorvonixModbusSwitchesAndReadsRelays()
+        {
+            var slave = new RegisterSlave();
+            AnyModulMfc modul = null;
+            RelaisPortMfc on = null, read = null;
+            slave[0x66] = 100;
+            RunTorvonixModbus(slave, ModulTypes.TorvonixRelais, (schema, m) =>
+            {
+                modul = m;
+                on = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, schema.FunctionBlock, 65535);
+                on.SetModul(modul, 1);
+                read = (RelaisPortMfc)schema.PortFactory.CreatePort(PortTypes.Relais, schema.FunctionBlock, 65535);
+                read.SetModul(modul, 2);
+            }, () =>
+            {
+                Assert.True(modul.ComPort.GetPortValue(read).CanContinue);
+                Assert.Equal(read.Current.Max, read.Current.Value.Value);
+                on.Current.Value = on.Current.Max;
+                Assert.True(modul.ComPort.SetPortValue(on).CanContinue);
+                Assert.Equal(100, slave[0x65]);
+            });
         }
     }
 }

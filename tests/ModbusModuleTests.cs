@@ -1,7 +1,5 @@
-using System.IO;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.Interfaces;
-using Lorralor.Assemble.Model.Communication.Linux;
 using Lorralor.Assemble.Model.Communication.Modbus;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
@@ -24,46 +22,18 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void PID010VWritesItsParametersIntoThePIDRegisters()
         {
-            using (var pty = new PtyPair())
+            var slave = new RegisterSlave();
+            PID010VPortMfc pid = null;
+            ModbusDriverTests.RunTorvonixModbus(slave, ModulTypes.TorvonixPID, (schema, modul) =>
             {
-                var slave = new RegisterSlave();
-                pty.Serve(b =>
-                {
-                    if (b.Length < 8 || b[0] != 3) return null;
-                    byte[] answer = slave.Answer(PtyPair.ArrayPart(b, 1, b.Length - 3));
-                    var frame = new byte[answer.Length + 3];
-                    frame[0] = 3;
-                    answer.CopyTo(frame, 1);
-                    byte[] crc = CRCHelper.CreateCRC(ref frame, frame.Length - 2);
-                    frame[frame.Length - 2] = crc[0];
-                    frame[frame.Length - 1] = crc[1];
-                    return frame;
-                });
-                CommunicationInterface ci;
-                AnyModulMfc modul;
-                SchemaMfc schema = ModbusDriverTests.Schema(CommunicationInterfaceTypes.TorvonixModbus, 0, out ci, out modul);
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
-                modul.Address = 3;
-                modul.ModulType = (ushort)ModulTypes.TorvonixPID;
-                var pid = (PID010VPortMfc)schema.PortFactory.CreatePort(PortTypes.PID010V, schema.FunctionBlock, 65535);
+                pid = (PID010VPortMfc)schema.PortFactory.CreatePort(PortTypes.PID010V, schema.FunctionBlock, 65535);
                 pid.SetModul(modul, 1);
-                string gpio = FileConnectionDriver.GpioRoot;
-                FileConnectionDriver.GpioRoot = Path.GetDirectoryName(pty.Com);
-                try
-                {
-                    pty.InDir(() => ModbusDriverTests.Run(schema, () =>
-                    {
-                        pid.OutputMax.Value = (DoubleN)80.0;
-                        pid.ConnectorValueChanged(pid.OutputMax);
-                        Assert.Equal(new[] { 80, 0, (int)(byte)pid.CurrentPortMode }, new int[] { slave[0x13], slave[0x12], slave[0x0A] });
-                    }));
-                }
-                finally
-                {
-                    FileConnectionDriver.GpioRoot = gpio;
-                }
-            }
+            }, () =>
+            {
+                pid.OutputMax.Value = (DoubleN)80.0;
+                pid.ConnectorValueChanged(pid.OutputMax);
+                Assert.Equal(new[] { 80, 0, (int)(byte)pid.CurrentPortMode }, new int[] { slave[0x13], slave[0x12], slave[0x0A] });
+            });
         }
 
         // A power meter phase on an Oblerio coupler: three rounds of a command word block (out) and eight answer

@@ -23,13 +23,6 @@ namespace Lorralor.Assemble.Tests
     [Collection("serial")]
     public class ModbusTests
     {
-        static SchemaMfc NewSchema()
-        {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            return schema;
-        }
-
         // Item 0 writes register 150 (F6), item 1 reads it back (F3); the slave has not set it yet.
         static void WriteAndReadBack(SchemaMfc schema, CommunicationInterface ci)
         {
@@ -70,7 +63,7 @@ namespace Lorralor.Assemble.Tests
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            SchemaMfc schema = NewSchema();
+            SchemaMfc schema = RunningSchema.New();
             var slave = new ModbusSlaveTCP(1, port);
             slave.Start(schema);
             try
@@ -95,7 +88,7 @@ namespace Lorralor.Assemble.Tests
             var socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM" + name + "m pty,raw,echo=0,link=COM" + name + "s") { UseShellExecute = false });
             for (int i = 0; i < 50 && !(File.Exists("COM" + name + "m") && File.Exists("COM" + name + "s")); i++)
                 Thread.Sleep(100);
-            SchemaMfc schema = NewSchema();
+            SchemaMfc schema = RunningSchema.New();
             var slave = new ModbusSlaveRTU(1, name + "s", 19200, 8, Parity.None, StopBits.One, 0);
             slave.Start(schema);
             try
@@ -134,8 +127,7 @@ namespace Lorralor.Assemble.Tests
                 rcvAddress = rcv.FBAddress;
                 parAddress = par.FBAddress;
             });
-            var master = new SchemaMfc(new PortFactoryMfc());
-            master.FunctionBlock = new FunctionBlockMfc(master);
+            var master = RunningSchema.New();
             var ci = new CommunicationInterface(master);
             ci.Type = CommunicationInterfaceTypes.ModbusIP;
             ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";

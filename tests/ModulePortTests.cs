@@ -34,11 +34,6 @@ public class ModulePortTests
         return (T)schema.FunctionBlock.FindFBAddress(address);
     }
 
-    private static void Stop(PortBaseMfc port)
-    {
-        port.FunctionBlock.Schema.Stop();
-    }
-
     [Fact]
     public void RelaisRunsForItsRuntimeAfterTheDelayOff()
     {
@@ -50,7 +45,7 @@ public class ModulePortTests
         }
         finally
         {
-            Stop(relais);
+            LogicPortTests.Stop(relais);
         }
     }
 
@@ -75,7 +70,7 @@ public class ModulePortTests
         }
         finally
         {
-            Stop(relais);
+            LogicPortTests.Stop(relais);
         }
     }
 
@@ -103,7 +98,7 @@ public class ModulePortTests
         }
         finally
         {
-            Stop(first);
+            LogicPortTests.Stop(first);
         }
     }
 
@@ -120,7 +115,7 @@ public class ModulePortTests
         }
         finally
         {
-            Stop(phase);
+            LogicPortTests.Stop(phase);
         }
     }
 
@@ -141,7 +136,7 @@ public class ModulePortTests
         }
         finally
         {
-            Stop(mixing);
+            LogicPortTests.Stop(mixing);
         }
     }
 }

@@ -69,8 +69,7 @@ public class OnlineTests
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
 
-        SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-        schema.FunctionBlock = new FunctionBlockMfc(schema);
+        SchemaMfc schema = RunningSchema.New();
         schema.FunctionBlock.NewGuid();
         schema.ControlSystemGuid = "cs-online";
         schema.IsOnline = true;
@@ -113,8 +112,7 @@ public class OnlineTests
     [Fact]
     public void NetSndPortSetsTheNetRcvPortOfTheSameNameWhichTimesOut()
     {
-        SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-        schema.FunctionBlock = new FunctionBlockMfc(schema);
+        SchemaMfc schema = RunningSchema.New();
         schema.FunctionBlock.NewGuid();
         NetSndPortMfc snd = Add<NetSndPortMfc>(schema, PortTypes.NetSnd, "snd");
         snd.Config.Hosts = new NetSndHost[] { new NetSndHost { Hostname = "127.0.0.1", Port = ConstMfc.ServerPort } };

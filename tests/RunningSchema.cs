@@ -15,14 +15,12 @@ internal static class RunningSchema
         // The objects are built as the designer builds them, outside the runtime: a logic processor left running by
         // an earlier schema in this host would otherwise run the connectors of half-built ports.
         Processor.LogicProcessor?.Stop();
-        SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-        schema.FunctionBlock = new FunctionBlockMfc(schema);
+        SchemaMfc schema = New();
         schema.FunctionBlock.NewGuid();
         build(schema);
         Processor.LogicQueue?.Clear();
         SerializeMfc serializer = new SerializeMfc(true);
-        SchemaMfc copy = new SchemaMfc(new PortFactoryMfc());
-        copy.FunctionBlock = new FunctionBlockMfc(copy);
+        SchemaMfc copy = New();
         copy.InterfacesLoaded += s => copy.InitializeAndConnectComPorts();
         using (MemoryStream stream = new MemoryStream())
         {
@@ -30,15 +28,46 @@ internal static class RunningSchema
             stream.Position = 0;
             copy.DeSerialize(serializer, stream);
         }
+        Queue(copy);
+        copy.Start();
+        Settle();
+        return copy;
+    }
+
+    /// <summary>An empty schema with its function block.</summary>
+    public static SchemaMfc New()
+    {
+        SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+        schema.FunctionBlock = new FunctionBlockMfc(schema);
+        return schema;
+    }
+
+    /// <summary>Hands the schema to the logic processor (made once a host), as SchemaMgr does before starting it.</summary>
+    public static void Queue(SchemaMfc schema)
+    {
         if (Processor.LogicQueue == null)
         {
             Processor.LogicQueue = new LogicItemQueue("Logic");
             Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
         }
-        Processor.LogicQueue.Schema = copy;
-        copy.Start();
-        Settle();
-        return copy;
+        Processor.LogicQueue.Schema = schema;
+    }
+
+    /// <summary>Connects the schema's interfaces through open (e.g. a pty pair's InDir), starts the schema, runs test and stops it.</summary>
+    public static void Run(SchemaMfc schema, Action<Action> open, Action test)
+    {
+        Queue(schema);
+        open(schema.InitializeAndConnectComPorts);
+        schema.Start();
+        try
+        {
+            test();
+        }
+        finally
+        {
+            schema.Stop();
+            schema.DisconnectComPorts();
+        }
     }
 
     /// <summary>Waits until the logic processor has handled every change made so far.</summary>

@@ -28,8 +28,7 @@ namespace Lorralor.Assemble.Tests
         internal static SchemaMfc Plant(out ParameterPortMfc parameter, out BooleanPortMfc boolean, string fbGuid = null, string csGuid = "cs-runtime")
         {
             RuntimeHelpers.RunClassConstructor(typeof(OnlineTests).TypeHandle);
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            SchemaMfc schema = RunningSchema.New();
             schema.FunctionBlock.NewGuid();
             if (fbGuid != null)
                 typeof(FunctionBlockMfc).GetProperty("Guid").GetSetMethod(true).Invoke(schema.FunctionBlock, new object[] { fbGuid });

@@ -11,17 +11,10 @@ namespace Lorralor.Assemble.Tests
 {
     public class SchemaMfcTests
     {
-        private static SchemaMfc NewSchema()
-        {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            return schema;
-        }
-
         [Fact]
         public void LoadedSchemaRunsItsLogic()
         {
-            SchemaMfc schema = NewSchema();
+            SchemaMfc schema = RunningSchema.New();
             schema.ControlSystemGuid = "cs-1";
             schema.ClientHostname = "127.0.0.1";
             schema.ClientPort = 50001;
@@ -41,7 +34,7 @@ namespace Lorralor.Assemble.Tests
                 bytes = stream.ToArray();
             }
 
-            SchemaMfc copy = NewSchema();
+            SchemaMfc copy = RunningSchema.New();
             bool interfacesLoaded = false;
             copy.InterfacesLoaded += s => interfacesLoaded = true;
             copy.DeSerialize(serializer, new MemoryStream(bytes));
@@ -54,12 +47,7 @@ namespace Lorralor.Assemble.Tests
             Assert.Equal(2, copy.FunctionBlock.GetPortCount());
             Assert.Equal(1, copy.FunctionBlock.PortConnectionList.Connections.Count);
 
-            if (Processor.LogicQueue == null)
-            {
-                Processor.LogicQueue = new LogicItemQueue("Logic");
-                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-            }
-            Processor.LogicQueue.Schema = copy;
+            RunningSchema.Queue(copy);
             copy.Start();
             try
             {
@@ -83,14 +71,9 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void TimedCommandRunsAfterItsDelayAndRepeats()
         {
-            SchemaMfc schema = NewSchema();
+            SchemaMfc schema = RunningSchema.New();
             schema.FunctionBlock.NewGuid();
-            if (Processor.LogicQueue == null)
-            {
-                Processor.LogicQueue = new LogicItemQueue("Logic");
-                Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-            }
-            Processor.LogicQueue.Schema = schema;
+            RunningSchema.Queue(schema);
             var runs = new System.Collections.Generic.List<System.DateTime>();
             System.DateTime start = System.DateTime.Now;
             schema.Start();
@@ -113,7 +96,7 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void ConfigPackSettingIsAppliedAndKeptForFlash()
         {
-            SchemaMfc schema = NewSchema();
+            SchemaMfc schema = RunningSchema.New();
             schema.ControlSystemGuid = "cs-1";
             var serializer = new SerializeMfc(true);
             var pack = new ConfigPack();

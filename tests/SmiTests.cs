@@ -61,8 +61,7 @@ namespace Lorralor.Assemble.Tests
                     }
                     return Frame(b[2], 0x02, 0, (byte)(busy == 0 ? 0x02 : 0), 0);
                 });
-                var schema = new SchemaMfc(new PortFactoryMfc());
-                schema.FunctionBlock = new FunctionBlockMfc(schema);
+                var schema = RunningSchema.New();
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.SmiRS485 };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 19200;
@@ -74,16 +73,7 @@ namespace Lorralor.Assemble.Tests
                 schema.ModulesMfc.Add(modul);
                 var port = (SmiPortMfc)schema.PortFactory.CreatePort(PortTypes.Smi, schema.FunctionBlock, 65535);
                 port.SetModul(modul, 1);
-                if (Processor.LogicQueue == null)
-                {
-                    Processor.LogicQueue = new LogicItemQueue("Logic");
-                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                }
-                Processor.LogicQueue.Schema = schema;
-
-                pty.InDir(schema.InitializeAndConnectComPorts);
-                schema.Start();
-                try
+                RunningSchema.Run(schema, pty.InDir, () =>
                 {
                     port.InPosition.Value = 50;
                     // the motor's status while it moves: busy (Current at Max), position and cycle count
@@ -95,12 +85,7 @@ namespace Lorralor.Assemble.Tests
                     // 50 % is 0x7FFF, sent low byte first to the motors of bit mask 0x02
                     lock (frames)
                         Assert.Contains(frames, f => f.Length == 9 && f[2] == 0x15 && f[3] == 0x02 && f[4] == 0 && f[5] == 0xFF && f[6] == 0x7F);
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.DisconnectComPorts();
-                }
+                });
             }
         }
     }

@@ -80,8 +80,7 @@ namespace Lorralor.Assemble.Tests
             using (var pty = new PtyPair())
             {
                 pty.Serve(modem);
-                var schema = new SchemaMfc(new PortFactoryMfc());
-                schema.FunctionBlock = new FunctionBlockMfc(schema);
+                var schema = RunningSchema.New();
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.CustomBusSerial };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
@@ -99,24 +98,10 @@ namespace Lorralor.Assemble.Tests
                 schema.FunctionBlock.AddPort(port);
                 port.PhoneNumber.Value = new DoubleN("+49 170 1234567");
                 configure(port);
-                if (Processor.LogicQueue == null)
-                {
-                    Processor.LogicQueue = new LogicItemQueue("Logic");
-                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                }
-                Processor.LogicQueue.Schema = schema;
-
-                pty.InDir(schema.InitializeAndConnectComPorts);
-                schema.Start();
-                try
+                RunningSchema.Run(schema, pty.InDir, () =>
                 {
                     whileRunning(port);
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.DisconnectComPorts();
-                }
+                });
             }
         }
 

@@ -37,8 +37,7 @@ namespace Lorralor.Assemble.Tests
                     lock (frames) frames.Add(b);
                     return b[3] == 0x22 ? Answer(3, 0x22, 0x0B, 0xB8) : Answer(3, b[3]);
                 });
-                var schema = new SchemaMfc(new PortFactoryMfc());
-                schema.FunctionBlock = new FunctionBlockMfc(schema);
+                var schema = RunningSchema.New();
                 var ci = new CommunicationInterface(schema) { Type = CommunicationInterfaceTypes.Torvonix };
                 ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
                 schema.Interfaces.Add(ci);
@@ -50,16 +49,7 @@ namespace Lorralor.Assemble.Tests
                 var temp = (TemperaturePortMfc)schema.PortFactory.CreatePort(PortTypes.Temperature, schema.FunctionBlock, 65535);
                 temp.ConfigType = 1;
                 temp.SetModul(modul, 2);
-                if (Processor.LogicQueue == null)
-                {
-                    Processor.LogicQueue = new LogicItemQueue("Logic");
-                    Processor.LogicProcessor = new LogicProcessor(Processor.LogicQueue);
-                }
-                Processor.LogicQueue.Schema = schema;
-
-                pty.InDir(schema.InitializeAndConnectComPorts);
-                schema.Start();
-                try
+                RunningSchema.Run(schema, pty.InDir, () =>
                 {
                     relais.Current.Value = relais.Current.Max;
                     Assert.True(PtyPair.WaitFor(() => relais.Current.PinValue == relais.Current.Max));
@@ -68,12 +58,7 @@ namespace Lorralor.Assemble.Tests
 
                     Assert.True(temp.GetPortValue());
                     Assert.Equal(27.0, temp.Current.Value.Value, 1);
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.DisconnectComPorts();
-                }
+                });
             }
         }
     }

@@ -22,12 +22,6 @@ namespace Lorralor.Assemble.Tests
     {
         const string CsId = "5d0c1a6e-7b7f-4f3b-9a51-0e8f2b6c9d12";
 
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(100);
-        }
-
         // The plant as the app's visualization file holds it: the block, its parameter port and its voice command.
         static byte[] Vvs(string fbGuid, ushort address, byte conId, VoiceCommand command)
         {
@@ -52,8 +46,7 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void WakePhraseThenCommandSetsTheRuntimeValueAndSpeaksTheAnswer()
         {
-            var schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
+            var schema = RunningSchema.New();
             schema.ControlSystemGuid = CsId;
             FunctionBlockMfc fb = schema.FunctionBlock;
             fb.NewGuid();
@@ -79,14 +72,14 @@ namespace Lorralor.Assemble.Tests
             {
                 Host.Start(typeof(Cache).Assembly);
                 Cache cache = Cache.GetInstance();
-                Until(() => cache.VisualizationSchema != null && Connection.GetInstance().CommunicationClientTCP.IsConnected);
+                AppTests.Until(() => cache.VisualizationSchema != null && Connection.GetInstance().CommunicationClientTCP.IsConnected);
                 // The free version sends no changes: the test sends them as SendChanges does behind that check.
                 cache.VoiceControl.ValueSet += (sender, e) => Connection.GetInstance().CommunicationClientTCP.SendSchema();
 
                 Host.Say("Runtime");
                 Host.Say("heating to 21 degrees");
                 var port = (ParameterPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(parameter.FBAddress);
-                Until(() => port.Current.Value.HasValue && port.Current.Value.Value == 21);
+                AppTests.Until(() => port.Current.Value.HasValue && port.Current.Value.Value == 21);
                 Assert.Equal(21.0, port.Current.Value.Value);
                 Assert.Equal(new[] { "heating set to 21 degrees" }, Host.Spoken.ToArray());
 

@@ -22,12 +22,6 @@ namespace Lorralor.Assemble.Tests
         static readonly Guid Fb = new Guid(VisualizationTests.FbGuid);
         static readonly DateTime Created = new DateTime(2024, 5, 1);
 
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(100);
-        }
-
         static PortalService Portal(params RssSystem[] systems)
         {
             var portal = new PortalService();
@@ -59,8 +53,6 @@ namespace Lorralor.Assemble.Tests
             Host.Stop();
         }
 
-        static bool Shows<T>() => Host.Activities.ToArray().LastOrDefault() is T;
-
         [Fact]
         public void LoginSetsTheUsersRole()
         {
@@ -70,7 +62,7 @@ namespace Lorralor.Assemble.Tests
                 Cache cache = Start(portal, "experte");
                 try
                 {
-                    Until(Shows<SystemsActivity>);
+                    AppTests.Until(AppTests.Shows<SystemsActivity>);
                     Assert.Equal(3, cache.UserToken.RoleID);
                     Assert.True(cache.IsExpertMode);
                     Assert.False(cache.IsGuest);
@@ -98,8 +90,8 @@ namespace Lorralor.Assemble.Tests
                 Cache cache = Start(portal, "gast");
                 try
                 {
-                    Until(Shows<SystemsActivity>);
-                    Assert.True(Shows<SystemsActivity>());
+                    AppTests.Until(AppTests.Shows<SystemsActivity>);
+                    Assert.True(AppTests.Shows<SystemsActivity>());
                     Assert.Equal(new[] { CsId, other }, cache.Systems.Select(s => s.SystemID).ToArray());
                 }
                 finally { Stop(); }
@@ -114,7 +106,7 @@ namespace Lorralor.Assemble.Tests
                 Cache cache = Start(portal, "gast");
                 try
                 {
-                    Until(Shows<MainActivity>);
+                    AppTests.Until(AppTests.Shows<MainActivity>);
                     Assert.Equal(VisualizationTests.CsId, cache.VisualizationSchema.ControlSystemId);
                     Assert.True(cache.FileExists(CsId, Created));
 
@@ -143,15 +135,15 @@ namespace Lorralor.Assemble.Tests
                 Cache cache = Start(portal, "gast");
                 try
                 {
-                    Until(Shows<MainActivity>);
+                    AppTests.Until(AppTests.Shows<MainActivity>);
                     Port port = cache.VisualizationSchema.FindPort(VisualizationTests.FbGuid, 1);
-                    Until(() => port.FindConnector(1).Value == 20.5);
+                    AppTests.Until(() => port.FindConnector(1).Value == 20.5);
                     Assert.Equal(20.5, port.FindConnector(1).Value);
                     Assert.Equal(7, port.FindConnector(2).ModusValues[3]);
                     Assert.Equal(2, cache.VisualizationSchema.FindFunctionblock(VisualizationTests.FbGuid).ModeKey);
 
                     portal.SetValue(CsId, Fb, 1, 1, 255, 22, null);
-                    Until(() => port.FindConnector(1).Value == 22);
+                    AppTests.Until(() => port.FindConnector(1).Value == 22);
                     Assert.Equal(22, port.FindConnector(1).Value);
                 }
                 finally { Stop(); }
@@ -166,7 +158,7 @@ namespace Lorralor.Assemble.Tests
                 Cache cache = Start(portal, "experte");
                 try
                 {
-                    Until(Shows<MainActivity>);
+                    AppTests.Until(AppTests.Shows<MainActivity>);
                     Port port = cache.VisualizationSchema.FindPort(VisualizationTests.FbGuid, 1);
                     port.FindConnector(1).NewValue = 23.5;
                     port.FindConnector(2).ValueType = 12;

@@ -28,6 +28,7 @@ using Oblerio.MBusConnector.MBusTunnelProtocol;
 using Oblerio.MBusConnector.MBusTunnelProtocol.Messages;
 using Oblerio.DaliConfiguration.Communication;
 using MBusArrayExtensions = Oblerio.MBusConnector.MBusTunnelProtocol.Extensions.ArrayExtensions;
+using PinFlags = Lorralor.Assemble.Model.Communication.Phoenix.DigitalPins;
 
 
 namespace Lorralor.Assemble.Model.Communication.Oblerio

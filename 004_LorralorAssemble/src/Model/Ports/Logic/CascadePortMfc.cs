@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
@@ -14,7 +13,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// order; RUNTIME switches on the free stages with the least run time and off the running ones
 	/// with the most, so the run times (RunTimes, hours) stay balanced.
 	/// </summary>
-	public class CascadePortMfc : LogicPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable
+	public class CascadePortMfc : VersionedLogicPortMfc, ITimedGetValue, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte { Current = 1, Freigabe = 2, Stages = 32, RunTimes = 48 }
 
@@ -22,7 +21,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public PortConnector[] RunTimes = new PortConnector[0];
 
 		private long lastTicks = DateTime.Now.Ticks;
-		private byte serializeVersion = 1;
 
 		public CascadePortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Cascade)
@@ -129,74 +127,46 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		public override void ConnectorValueChanged(PortConnector connector)
 		{
-			MonitorExt.Enter2(LockObject, connector);
-			try
-			{
-				base.ConnectorValueChanged(connector);
-				if (connector == Current)
-				{
-					ComputeResult();
-				}
-			}
-			catch (Exception ex)
-			{
-				MsgMfc.SendCVCException(connector, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
+			ConnectorValueChanged(connector, connector == Current);
 		}
 
-		public override void ComputeResult()
+		protected override void Compute()
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
+			if (!Current.Value.HasValue)
 			{
-				if (!FreigabeEuI || !Current.Value.HasValue)
+				return;
+			}
+			UpdateRunTimes();
+			int wanted = (int)Math.Max(0.0, Math.Min(Stages.Length, Math.Round(Current.Value.Value)));
+			if (ConfigType == (byte)CascadePortTypes.STEPS)
+			{
+				for (int i = 0; i < Stages.Length; i++)
 				{
-					return;
-				}
-				UpdateRunTimes();
-				int wanted = (int)Math.Max(0.0, Math.Min(Stages.Length, Math.Round(Current.Value.Value)));
-				if (ConfigType == (byte)CascadePortTypes.STEPS)
-				{
-					for (int i = 0; i < Stages.Length; i++)
-					{
-						Stages[i].Value = i < wanted ? Stages[i].Max : Stages[i].Min;
-					}
-				}
-				else
-				{
-					int running = 0;
-					for (int i = 0; i < Stages.Length; i++)
-					{
-						if (IsOn(i))
-							running++;
-						else if (!Stages[i].Value.HasValue)
-							Stages[i].Value = Stages[i].Min;
-					}
-					for (; running < wanted; running++)
-					{
-						Stages[Select(false)].Value = Stages[0].Max;
-					}
-					for (; running > wanted; running--)
-					{
-						Stages[Select(true)].Value = Stages[0].Min;
-					}
-				}
-				if (Trace)
-				{
-					MsgMfc.SendTraceMessage(this, "CascadePort stages on = " + wanted);
+					Stages[i].Value = i < wanted ? Stages[i].Max : Stages[i].Min;
 				}
 			}
-			catch (Exception ex)
+			else
 			{
-				MsgMfc.SendCRException(this, ex);
+				int running = 0;
+				for (int i = 0; i < Stages.Length; i++)
+				{
+					if (IsOn(i))
+						running++;
+					else if (!Stages[i].Value.HasValue)
+						Stages[i].Value = Stages[i].Min;
+				}
+				for (; running < wanted; running++)
+				{
+					Stages[Select(false)].Value = Stages[0].Max;
+				}
+				for (; running > wanted; running--)
+				{
+					Stages[Select(true)].Value = Stages[0].Min;
+				}
 			}
-			finally
+			if (Trace)
 			{
-				Monitor.Exit(LockObject);
+				MsgMfc.SendTraceMessage(this, "CascadePort stages on = " + wanted);
 			}
 		}
 
@@ -214,22 +184,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				}
 			}
 			return found;
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("CascadePortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

@@ -1,9 +1,6 @@
 using System;
-using System.IO;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
-using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Serializer;
 
@@ -15,7 +12,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// 16 bit RGB565 word on Current; INCUR splits 0xRRGGBB on Current; CUR2RGBW splits 0xRRGGBB and
 	/// moves the common part of the three channels to White.
 	/// </summary>
-	public class ColorPortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
+	public class ColorPortMfc : VersionedLogicPortMfc, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte
 		{
@@ -31,8 +28,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public PortConnector Green;
 		public PortConnector Blue;
 		public PortConnector White;
-
-		private byte serializeVersion = 1;
 
 		public ColorPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Color)
@@ -91,111 +86,63 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		public override void ConnectorValueChanged(PortConnector connector)
 		{
-			MonitorExt.Enter2(LockObject, connector);
-			try
-			{
-				base.ConnectorValueChanged(connector);
-				if (connector.IsInput)
-				{
-					ComputeResult();
-				}
-			}
-			catch (Exception ex)
-			{
-				MsgMfc.SendCVCException(connector, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
+			ConnectorValueChanged(connector, connector.IsInput);
 		}
 
-		public override void ComputeResult()
+		protected override void Compute()
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
+			if (ConfigType == (byte)ColorPortTypes.INRGB)
 			{
-				if (!FreigabeEuI)
+				if (Red.Value.HasValue && Green.Value.HasValue && Blue.Value.HasValue)
 				{
-					return;
-				}
-				if (ConfigType == (byte)ColorPortTypes.INRGB)
-				{
-					if (Red.Value.HasValue && Green.Value.HasValue && Blue.Value.HasValue)
-					{
-						Current.Value = (DoubleN)(double)((ToByte(Red.Value.Value) << 16) | (ToByte(Green.Value.Value) << 8) | ToByte(Blue.Value.Value));
-					}
-					else
-					{
-						Current.Value = NullReasons.UnableToCalculate;
-					}
-					return;
-				}
-				if (!Current.Value.HasValue)
-				{
-					Red.Value = Green.Value = Blue.Value = White.Value = NullReasons.UnableToCalculate;
-					return;
-				}
-				int word = (int)Math.Max(0.0, Math.Min(16777215.0, Current.Value.Value));
-				int r, g, b, w = 0;
-				if (ConfigType == (byte)ColorPortTypes.INWORD)
-				{
-					// RGB565: 5 bits red, 6 bits green, 5 bits blue, each stretched to 0..255.
-					r = ((word >> 11) & 0x1F) * 255 / 31;
-					g = ((word >> 5) & 0x3F) * 255 / 63;
-					b = (word & 0x1F) * 255 / 31;
+					Current.Value = (DoubleN)(double)((ToByte(Red.Value.Value) << 16) | (ToByte(Green.Value.Value) << 8) | ToByte(Blue.Value.Value));
 				}
 				else
 				{
-					r = (word >> 16) & 0xFF;
-					g = (word >> 8) & 0xFF;
-					b = word & 0xFF;
-					if (ConfigType == (byte)ColorPortTypes.CUR2RGBW)
-					{
-						w = Math.Min(r, Math.Min(g, b));
-						r -= w;
-						g -= w;
-						b -= w;
-					}
+					Current.Value = NullReasons.UnableToCalculate;
 				}
-				Red.Value = (DoubleN)(double)r;
-				Green.Value = (DoubleN)(double)g;
-				Blue.Value = (DoubleN)(double)b;
-				White.Value = ConfigType == (byte)ColorPortTypes.CUR2RGBW ? (DoubleN)(double)w : (DoubleN)NullReasons.NoValue;
-				if (Trace)
+				return;
+			}
+			if (!Current.Value.HasValue)
+			{
+				Red.Value = Green.Value = Blue.Value = White.Value = NullReasons.UnableToCalculate;
+				return;
+			}
+			int word = (int)Math.Max(0.0, Math.Min(16777215.0, Current.Value.Value));
+			int r, g, b, w = 0;
+			if (ConfigType == (byte)ColorPortTypes.INWORD)
+			{
+				// RGB565: 5 bits red, 6 bits green, 5 bits blue, each stretched to 0..255.
+				r = ((word >> 11) & 0x1F) * 255 / 31;
+				g = ((word >> 5) & 0x3F) * 255 / 63;
+				b = (word & 0x1F) * 255 / 31;
+			}
+			else
+			{
+				r = (word >> 16) & 0xFF;
+				g = (word >> 8) & 0xFF;
+				b = word & 0xFF;
+				if (ConfigType == (byte)ColorPortTypes.CUR2RGBW)
 				{
-					MsgMfc.SendTraceMessage(this, "ColorPort Current=" + Current.Value + " R=" + r + " G=" + g + " B=" + b + " W=" + w);
+					w = Math.Min(r, Math.Min(g, b));
+					r -= w;
+					g -= w;
+					b -= w;
 				}
 			}
-			catch (Exception ex)
+			Red.Value = (DoubleN)(double)r;
+			Green.Value = (DoubleN)(double)g;
+			Blue.Value = (DoubleN)(double)b;
+			White.Value = ConfigType == (byte)ColorPortTypes.CUR2RGBW ? (DoubleN)(double)w : (DoubleN)NullReasons.NoValue;
+			if (Trace)
 			{
-				MsgMfc.SendCRException(this, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
+				MsgMfc.SendTraceMessage(this, "ColorPort Current=" + Current.Value + " R=" + r + " G=" + g + " B=" + b + " W=" + w);
 			}
 		}
 
 		private static int ToByte(double value)
 		{
 			return (int)Math.Max(0.0, Math.Min(255.0, Math.Round(value)));
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("ColorPortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

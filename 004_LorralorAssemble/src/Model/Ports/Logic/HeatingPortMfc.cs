@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
@@ -14,7 +13,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// curve of HeatoutPortMfc), with overrule, frost protection, switch and eco cut-off; Status
 	/// shows the HeatingPortStatus reached.
 	/// </summary>
-	public class HeatingPortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
+	public class HeatingPortMfc : VersionedLogicPortMfc, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte
 		{
@@ -44,8 +43,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public PortConnector Overrule;
 		public PortConnector Schalter;
 		public PortConnector Status;
-
-		private byte serializeVersion = 1;
 
 		public HeatingPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Heating)
@@ -129,23 +126,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		public override void ConnectorValueChanged(PortConnector connector)
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
-			{
-				base.ConnectorValueChanged(connector);
-				if (connector != Current && connector != Status)
-				{
-					ComputeResult();
-				}
-			}
-			catch (Exception ex)
-			{
-				MsgMfc.SendCVCException(connector, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
+			ConnectorValueChanged(connector, connector != Current && connector != Status);
 		}
 
 		private void SetStatus(HeatingPortStatus status)
@@ -153,60 +134,44 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			Status.Value = (DoubleN)(double)status;
 		}
 
-		public override void ComputeResult()
+		protected override void Compute()
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
+			if (ConfigType != (byte)HeatingPortTypes.KURVE || !AussenAktuell.Value.HasValue || !RaumSoll.Value.HasValue
+				|| !Neigung.Value.HasValue || !Niveau.Value.HasValue || !VorlaufMin.Value.HasValue)
 			{
-				if (!FreigabeEuI)
-				{
-					return;
-				}
-				if (ConfigType != (byte)HeatingPortTypes.KURVE || !AussenAktuell.Value.HasValue || !RaumSoll.Value.HasValue
-					|| !Neigung.Value.HasValue || !Niveau.Value.HasValue || !VorlaufMin.Value.HasValue)
-				{
-					Current.Value = NullReasons.CalculationError;
-					SetStatus(HeatingPortStatus.Inaktiv);
-					return;
-				}
-				double outside = AussenAktuell.Value.Value;
-				if (Overrule.Value.HasValueGT0)
-				{
-					Current.Value = (DoubleN)Limit(Overrule.Value.Value);
-					SetStatus(HeatingPortStatus.Direkt);
-				}
-				else if (FrostSchwelle.Value.HasValue && outside < FrostSchwelle.Value.Value)
-				{
-					Current.Value = (DoubleN)ComputeFlowTemperature(outside);
-					SetStatus(HeatingPortStatus.Frostschutz);
-				}
-				else if (!Schalter.Value.HasValue || Schalter.Value.Value <= Schalter.Min)
-				{
-					Current.Value = VorlaufMin.Value;
-					SetStatus(HeatingPortStatus.Abgeschaltet);
-				}
-				else if (EcoSchwelle.Value.HasValue && outside > EcoSchwelle.Value.Value)
-				{
-					Current.Value = VorlaufMin.Value;
-					SetStatus(HeatingPortStatus.EcoSchwelle);
-				}
-				else
-				{
-					Current.Value = (DoubleN)ComputeFlowTemperature(outside);
-					SetStatus(HeatingPortStatus.Normalbetrieb);
-				}
-				if (Trace)
-				{
-					MsgMfc.SendTraceMessage(this, "Heating Current=" + Current.Value + "&Status=" + Status.Value + "&Aussen=" + AussenAktuell.Value);
-				}
+				Current.Value = NullReasons.CalculationError;
+				SetStatus(HeatingPortStatus.Inaktiv);
+				return;
 			}
-			catch (Exception ex)
+			double outside = AussenAktuell.Value.Value;
+			if (Overrule.Value.HasValueGT0)
 			{
-				MsgMfc.SendCRException(this, ex);
+				Current.Value = (DoubleN)Limit(Overrule.Value.Value);
+				SetStatus(HeatingPortStatus.Direkt);
 			}
-			finally
+			else if (FrostSchwelle.Value.HasValue && outside < FrostSchwelle.Value.Value)
 			{
-				Monitor.Exit(LockObject);
+				Current.Value = (DoubleN)ComputeFlowTemperature(outside);
+				SetStatus(HeatingPortStatus.Frostschutz);
+			}
+			else if (!Schalter.Value.HasValue || Schalter.Value.Value <= Schalter.Min)
+			{
+				Current.Value = VorlaufMin.Value;
+				SetStatus(HeatingPortStatus.Abgeschaltet);
+			}
+			else if (EcoSchwelle.Value.HasValue && outside > EcoSchwelle.Value.Value)
+			{
+				Current.Value = VorlaufMin.Value;
+				SetStatus(HeatingPortStatus.EcoSchwelle);
+			}
+			else
+			{
+				Current.Value = (DoubleN)ComputeFlowTemperature(outside);
+				SetStatus(HeatingPortStatus.Normalbetrieb);
+			}
+			if (Trace)
+			{
+				MsgMfc.SendTraceMessage(this, "Heating Current=" + Current.Value + "&Status=" + Status.Value + "&Aussen=" + AussenAktuell.Value);
 			}
 		}
 
@@ -220,22 +185,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		private double Limit(double flow)
 		{
 			return VorlaufMax.Value.HasValueGT0 && flow > VorlaufMax.Value.Value ? VorlaufMax.Value.Value : flow;
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("HeatingPortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

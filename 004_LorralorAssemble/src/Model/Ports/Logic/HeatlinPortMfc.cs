@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
@@ -13,7 +11,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// Linear heating curve: the flow temperature Current runs on a straight line from VorlaufMax
 	/// at AussenMin to VorlaufMin at AussenMax and stays at the end values outside that range.
 	/// </summary>
-	public class HeatlinPortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
+	public class HeatlinPortMfc : VersionedLogicPortMfc, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte
 		{
@@ -31,8 +29,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public PortConnector AussenMax;
 		public PortConnector VorlaufMin;
 		public PortConnector VorlaufMax;
-
-		private byte serializeVersion = 1;
 
 		public HeatlinPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Heatlin)
@@ -73,73 +69,25 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		public override void ConnectorValueChanged(PortConnector connector)
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
-			{
-				base.ConnectorValueChanged(connector);
-				if (connector != Current)
-				{
-					ComputeResult();
-				}
-			}
-			catch (Exception ex)
-			{
-				MsgMfc.SendCVCException(connector, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
+			ConnectorValueChanged(connector, connector != Current);
 		}
 
-		public override void ComputeResult()
+		protected override void Compute()
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
+			if (!AussenAktuell.Value.HasValue || !AussenMin.Value.HasValue || !AussenMax.Value.HasValue
+				|| !VorlaufMin.Value.HasValue || !VorlaufMax.Value.HasValue || AussenMin.Value.Value == AussenMax.Value.Value)
 			{
-				if (!FreigabeEuI)
-				{
-					return;
-				}
-				if (!AussenAktuell.Value.HasValue || !AussenMin.Value.HasValue || !AussenMax.Value.HasValue
-					|| !VorlaufMin.Value.HasValue || !VorlaufMax.Value.HasValue || AussenMin.Value.Value == AussenMax.Value.Value)
-				{
-					Current.Value = NullReasons.CalculationError;
-					return;
-				}
-				double outside = Math.Min(Math.Max(AussenAktuell.Value.Value, Math.Min(AussenMin.Value.Value, AussenMax.Value.Value)),
-					Math.Max(AussenMin.Value.Value, AussenMax.Value.Value));
-				Current.Value = (DoubleN)MathMfc.ConvertLinear(outside, AussenMin.Value.Value, AussenMax.Value.Value,
-					VorlaufMax.Value.Value, VorlaufMin.Value.Value, Current.DecimalPlaces);
-				if (Trace)
-				{
-					MsgMfc.SendTraceMessage(this, "Heatlin Current=" + Current.Value + "&Aussen=" + AussenAktuell.Value);
-				}
+				Current.Value = NullReasons.CalculationError;
+				return;
 			}
-			catch (Exception ex)
+			double outside = Math.Min(Math.Max(AussenAktuell.Value.Value, Math.Min(AussenMin.Value.Value, AussenMax.Value.Value)),
+				Math.Max(AussenMin.Value.Value, AussenMax.Value.Value));
+			Current.Value = (DoubleN)MathMfc.ConvertLinear(outside, AussenMin.Value.Value, AussenMax.Value.Value,
+				VorlaufMax.Value.Value, VorlaufMin.Value.Value, Current.DecimalPlaces);
+			if (Trace)
 			{
-				MsgMfc.SendCRException(this, ex);
+				MsgMfc.SendTraceMessage(this, "Heatlin Current=" + Current.Value + "&Aussen=" + AussenAktuell.Value);
 			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("HeatlinPortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

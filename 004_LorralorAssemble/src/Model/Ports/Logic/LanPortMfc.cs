@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -17,7 +16,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// MAC address in Address, TCP and UDP the Text to Address:PortNo, HTTP a GET of the URL in
 	/// Address. Result shows whether the last sending succeeded.
 	/// </summary>
-	public class LanPortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
+	public class LanPortMfc : VersionedLogicPortMfc, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte { Current = 1, Freigabe, Address = 11, PortNo, Text, Result }
 
@@ -27,7 +26,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public PortConnector Result;
 
 		private bool lastOn;
-		private byte serializeVersion = 1;
 
 		public LanPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Lan)
@@ -156,22 +154,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			{
 				Monitor.Exit(LockObject);
 			}
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("LanPortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

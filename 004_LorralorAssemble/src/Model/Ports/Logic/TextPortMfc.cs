@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Text;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
-using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Serializer;
 
@@ -16,14 +13,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 	/// per connector; INBYTES and INWORDS build Current from the connectors up to the first 0.
 	/// Characters are ISO 8859-1, one byte each.
 	/// </summary>
-	public class TextPortMfc : LogicPortBaseMfc, ISerializeMfc, IDisposable
+	public class TextPortMfc : VersionedLogicPortMfc, ISerializeMfc, IDisposable
 	{
 		public enum Connectors : byte { Current = 1, Freigabe = 2, Values = 32 }
 
 		public PortConnector[] Values = new PortConnector[0];
 
 		private static readonly Encoding TextEncoding = Encoding.GetEncoding(28591);
-		private byte serializeVersion = 1;
 
 		public TextPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, PortTypes.Text)
@@ -86,93 +82,45 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		public override void ConnectorValueChanged(PortConnector connector)
 		{
-			MonitorExt.Enter2(LockObject, connector);
-			try
-			{
-				base.ConnectorValueChanged(connector);
-				if (connector.IsInput)
-				{
-					ComputeResult();
-				}
-			}
-			catch (Exception ex)
-			{
-				MsgMfc.SendCVCException(connector, ex);
-			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
+			ConnectorValueChanged(connector, connector.IsInput);
 		}
 
-		public override void ComputeResult()
+		protected override void Compute()
 		{
-			MonitorExt.Enter2(LockObject, this);
-			try
+			int size = IsWords ? 2 : 1;
+			if (IsTextInput)
 			{
-				if (!FreigabeEuI)
+				byte[] bytes = Current.Value.HasValue ? TextEncoding.GetBytes(Current.Value.ToString()) : new byte[0];
+				for (int i = 0; i < Values.Length; i++)
 				{
-					return;
-				}
-				int size = IsWords ? 2 : 1;
-				if (IsTextInput)
-				{
-					byte[] bytes = Current.Value.HasValue ? TextEncoding.GetBytes(Current.Value.ToString()) : new byte[0];
-					for (int i = 0; i < Values.Length; i++)
+					int value = 0;
+					for (int j = 0; j < size; j++)
 					{
-						int value = 0;
-						for (int j = 0; j < size; j++)
-						{
-							int k = i * size + j;
-							value = (value << 8) | (k < bytes.Length ? bytes[k] : 0);
-						}
-						Values[i].Value = (DoubleN)(double)value;
+						int k = i * size + j;
+						value = (value << 8) | (k < bytes.Length ? bytes[k] : 0);
 					}
-					return;
+					Values[i].Value = (DoubleN)(double)value;
 				}
-				byte[] text = new byte[Values.Length * size];
-				int length = 0;
-				for (int i = 0; i < Values.Length && length == i * size; i++)
+				return;
+			}
+			byte[] text = new byte[Values.Length * size];
+			int length = 0;
+			for (int i = 0; i < Values.Length && length == i * size; i++)
+			{
+				int value = Values[i].Value.HasValue ? (int)Values[i].Value.Value : 0;
+				for (int j = size - 1; j >= 0; j--)
 				{
-					int value = Values[i].Value.HasValue ? (int)Values[i].Value.Value : 0;
-					for (int j = size - 1; j >= 0; j--)
-					{
-						byte b = (byte)(value >> (8 * j));
-						if (b == 0)
-							break;
-						text[length++] = b;
-					}
-				}
-				Current.Value = new DoubleN(TextEncoding.GetString(text, 0, length));
-				if (Trace)
-				{
-					MsgMfc.SendTraceMessage(this, "TextPort Current=" + Current.Value);
+					byte b = (byte)(value >> (8 * j));
+					if (b == 0)
+						break;
+					text[length++] = b;
 				}
 			}
-			catch (Exception ex)
+			Current.Value = new DoubleN(TextEncoding.GetString(text, 0, length));
+			if (Trace)
 			{
-				MsgMfc.SendCRException(this, ex);
+				MsgMfc.SendTraceMessage(this, "TextPort Current=" + Current.Value);
 			}
-			finally
-			{
-				Monitor.Exit(LockObject);
-			}
-		}
-
-		public void Serialize(SerializeMfc serializer, Stream stream)
-		{
-			stream.WriteByte(serializeVersion);
-			base.Serialize(serializer, stream);
-		}
-
-		public void DeSerialize(SerializeMfc serializer, Stream stream)
-		{
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
-			{
-				throw new NotSupportedException("TextPortMfc.DeSerialize.UnsupportedVersion-" + b);
-			}
-			base.DeSerialize(serializer, stream);
 		}
 	}
 }

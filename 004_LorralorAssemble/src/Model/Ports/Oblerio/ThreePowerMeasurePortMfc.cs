@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Serializer;
@@ -12,7 +11,7 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
   /// ThreePowerMeasurePortTypes: NLM liefert den Nullleiterstrom statt cos phi, 5A skaliert Strom
   /// und Leistung mit 5. Current ist 100 nach einer vollständigen Messung.
   /// </summary>
-  public class ThreePowerMeasurePortMfc : BasicPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable, IModbusPortConfig
+  public class ThreePowerMeasurePortMfc : ModbusConfigPortBaseMfc, ITimedGetValue, ISerializeMfc, IDisposable, IModbusPortConfig
   {
     public enum Connectors : byte
     {
@@ -43,14 +42,6 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
     public PortConnector WirkenergieLieferung;
     public PortConnector Wirkleistung;
     public PortConnector StromNullleiter;
-
-    private ModbusPortConfig _modbusConfig = new ModbusPortConfig();
-    public ModbusPortConfig ModbusConfig
-    {
-      get { return _modbusConfig; }
-    }
-
-    private byte ExportVersion = 1;
 
     public ThreePowerMeasurePortMfc(FunctionBlockMfc fb, ushort iFBAddress)
       : base(fb, iFBAddress, PortTypes.OblerioThreePowerMeasure)
@@ -113,25 +104,6 @@ namespace Lorralor.Assemble.Model.Ports.Oblerio
       DisposeConnector(ref Wirkleistung);
       DisposeConnector(ref StromNullleiter);
       base.Dispose();
-    }
-
-    public void Serialize(SerializeMfc serializer, Stream stream)
-    {
-      stream.WriteByte(ExportVersion);
-      base.Serialize(serializer, stream);
-    }
-
-    public void DeSerialize(SerializeMfc serializer, Stream stream)
-    {
-      byte version = (byte)stream.ReadByte();
-      if (version == 1)
-      {
-        base.DeSerialize(serializer, stream);
-      }
-      else
-      {
-        throw new NotSupportedException("Unknown ExportVersion: " + version.ToString());
-      }
     }
   }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Serializer;
@@ -14,7 +13,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
   /// Impulszähler mit Total, TotStart und Reset wie der ImpulsPort.
   /// </summary>
   public class AnalogPortMfc :
-      BasicPortBaseMfc,
+      ModbusConfigPortBaseMfc,
       ITimedGetValue,
       ISerializeMfc,
       IDisposable,
@@ -39,13 +38,6 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     /// </summary>
     public bool Resetted = false;
 
-    private ModbusPortConfig _modbusConfig = new ModbusPortConfig();
-    public ModbusPortConfig ModbusConfig
-    {
-      get { return this._modbusConfig; }
-    }
-
-    private byte ExportVersion = 1;
     #endregion
 
     #region .. Construction ..
@@ -143,27 +135,6 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
       DisposeConnector(ref TotStart);
       DisposeConnector(ref Reset);
       base.Dispose();
-    }
-    #endregion
-
-    #region .. ISerializeMfc Member ..
-    public void Serialize(SerializeMfc serializer, Stream stream)
-    {
-      stream.WriteByte(ExportVersion);
-      base.Serialize(serializer, stream);
-    }
-
-    public void DeSerialize(SerializeMfc serializer, Stream stream)
-    {
-      byte version = (byte)stream.ReadByte();
-      if (version == 1)
-      {
-        base.DeSerialize(serializer, stream);
-      }
-      else
-      {
-        throw new NotSupportedException("Unknown ExportVersion: " + version.ToString());
-      }
     }
     #endregion
   }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.View.Controls;
 using Lorralor.Assemble.ViewModel.Serializer;
 using Lorralor.Assemble.ViewModel.Visualization;
@@ -12,9 +10,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     /// Area whose height follows a connector's value (linear between the configured value and
     /// height ranges); without a value its height is 0.
     /// </summary>
-    public class ValueArea : DynamicControl, ICustomObjects, IDisposable
+    public class ValueArea : ValueControl, ICustomObjects, IDisposable
     {
-        private Connector _valueConnector;
         private readonly ValueToSize _size = new ValueToSize();
         private double _height;
 
@@ -38,36 +35,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             }
         }
 
-        protected override void RegisterPort(Port port)
-        {
-            base.RegisterPort(port);
-            if (AssignedConnectors.Count < 1)
-                return;
-            _valueConnector = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
-            _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
-            ValueConnectionObjectsChanged(_valueConnector, EventArgs.Empty);
-        }
-
-        private void ValueConnectionObjectsChanged(object sender, EventArgs e)
+        protected override void ValueConnectionObjectsChanged(object sender, EventArgs e)
         {
             double? value = _valueConnector.Value;
             if (ModusIndexierung && ModusIndex >= 0)
                 _valueConnector.ModusValues.TryGetValue(ModusIndex, out value);
             Height = value.HasValue ? _size.GetHeight(value.Value) : 0.0;
-        }
-
-        public override Connector GetValueConnector()
-        {
-            return _valueConnector;
-        }
-
-        public void SetSerializeCompatiblity(SerializeVersion version)
-        {
-        }
-
-        public List<byte[]> SerializedObjects()
-        {
-            return new List<byte[]>();
         }
 
         /// <summary>
@@ -85,16 +58,6 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             _size.MaxValueHeight = (double)SerializeSilverlight.Deserialize(version3, typeof(double), bytes[6]);
             _size.MinToHeight = (double)SerializeSilverlight.Deserialize(version3, typeof(double), bytes[7]);
             _size.MaxToHeight = (double)SerializeSilverlight.Deserialize(version3, typeof(double), bytes[8]);
-        }
-
-        public override void Dispose()
-        {
-            if (_valueConnector != null)
-            {
-                _valueConnector.ValueChanged -= ValueConnectionObjectsChanged;
-                _valueConnector = null;
-            }
-            base.Dispose();
         }
     }
 }

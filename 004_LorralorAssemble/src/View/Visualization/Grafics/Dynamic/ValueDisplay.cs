@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.ViewModel.Serializer;
 using Lorralor.Assemble.ViewModel.Visualization;
 
@@ -11,9 +9,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     /// Text display of one connector: its number with two decimals, its text when IsTextDisplay,
     /// or with ModusIndexierung the value of mode ModusIndex (-1: the current value).
     /// </summary>
-    public class ValueDisplay : DynamicControl, ICustomObjects, IDisposable
+    public class ValueDisplay : ValueControl, ICustomObjects, IDisposable
     {
-        private Connector _valueConnector;
         private string _value1;
 
         public ValueDisplay()
@@ -45,17 +42,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             }
         }
 
-        protected override void RegisterPort(Port port)
-        {
-            base.RegisterPort(port);
-            if (AssignedConnectors.Count < 1)
-                return;
-            _valueConnector = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
-            _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
-            ValueConnectionObjectsChanged(_valueConnector, EventArgs.Empty);
-        }
-
-        private void ValueConnectionObjectsChanged(object sender, EventArgs e)
+        protected override void ValueConnectionObjectsChanged(object sender, EventArgs e)
         {
             double? value = _valueConnector.Value;
             if (IsTextDisplay)
@@ -68,20 +55,6 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             Value1 = value.HasValue ? value.Value.ToString("F2") : GetResourceString(TextKeyNA);
         }
 
-        public override Connector GetValueConnector()
-        {
-            return _valueConnector;
-        }
-
-        public void SetSerializeCompatiblity(SerializeVersion version)
-        {
-        }
-
-        public List<byte[]> SerializedObjects()
-        {
-            return new List<byte[]>();
-        }
-
         /// <summary>
         /// Entries: version, text display, mode indexing, mode index, manual control.
         /// </summary>
@@ -92,16 +65,6 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             ModusIndexierung = (bool)SerializeSilverlight.Deserialize(version3, typeof(bool), bytes[2]);
             ModusIndex = (int)SerializeSilverlight.Deserialize(version3, typeof(int), bytes[3]);
             IsManualControlEnabled = (bool)SerializeSilverlight.Deserialize(version3, typeof(bool), bytes[4]);
-        }
-
-        public override void Dispose()
-        {
-            if (_valueConnector != null)
-            {
-                _valueConnector.ValueChanged -= ValueConnectionObjectsChanged;
-                _valueConnector = null;
-            }
-            base.Dispose();
         }
     }
 }

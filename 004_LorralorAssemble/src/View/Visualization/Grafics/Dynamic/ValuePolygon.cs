@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.View.Controls;
 using Lorralor.Assemble.ViewModel.Serializer;
 using Lorralor.Assemble.ViewModel.Visualization;
@@ -12,9 +11,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     /// Polygon whose points are those configured for the connector's current value; an
     /// unconfigured value or no value leaves no points.
     /// </summary>
-    public class ValuePolygon : DynamicControl, ICustomObjects, IDisposable
+    public class ValuePolygon : ValueControl, ICustomObjects, IDisposable
     {
-        private Connector _valueConnector;
         private readonly List<ValueToPointCollection> _polygons = new List<ValueToPointCollection>();
         private string _points;
 
@@ -35,34 +33,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             }
         }
 
-        protected override void RegisterPort(Port port)
-        {
-            base.RegisterPort(port);
-            if (AssignedConnectors.Count < 1)
-                return;
-            _valueConnector = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
-            _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
-            ValueConnectionObjectsChanged(_valueConnector, EventArgs.Empty);
-        }
-
-        private void ValueConnectionObjectsChanged(object sender, EventArgs e)
+        protected override void ValueConnectionObjectsChanged(object sender, EventArgs e)
         {
             double? value = _valueConnector.Value;
             Points = value.HasValue ? _polygons.FirstOrDefault(p => p.Value == value.Value)?.Points : null;
-        }
-
-        public override Connector GetValueConnector()
-        {
-            return _valueConnector;
-        }
-
-        public void SetSerializeCompatiblity(SerializeVersion version)
-        {
-        }
-
-        public List<byte[]> SerializedObjects()
-        {
-            return new List<byte[]>();
         }
 
         /// <summary>
@@ -79,16 +53,6 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     Value = (double)SerializeSilverlight.Deserialize(version3, typeof(double), bytes[i]),
                     Points = (string)SerializeSilverlight.Deserialize(version3, typeof(string), bytes[i + 1])
                 });
-        }
-
-        public override void Dispose()
-        {
-            if (_valueConnector != null)
-            {
-                _valueConnector.ValueChanged -= ValueConnectionObjectsChanged;
-                _valueConnector = null;
-            }
-            base.Dispose();
         }
     }
 }

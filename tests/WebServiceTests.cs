@@ -99,6 +99,29 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void PlantListShowsThePlantsAndOpensTheTappedOne()
+        {
+            // The first plant's file has a pump, the second's none.
+            using (PortalService portal = Portal(Plant(CsId, 21, Created)))
+            {
+                portal.AddSystem(Plant(Guid.NewGuid(), 22, Created), VisualizationTests.Vvs());
+                Cache cache = Start(portal, "gast");
+                try
+                {
+                    AppTests.Until(AppTests.Shows<SystemsActivity>);
+                    Android.Widget.IListAdapter adapter = null;
+                    Host.Invoke(() => adapter = ((SystemsActivity)Host.Activities.Last()).ListAdapter);
+                    Assert.Equal(new[] { "Anlage 21", "Anlage 22" }, Enumerable.Range(0, adapter.Count).Select(i => adapter.GetItem(i).ToString()));
+
+                    Host.Execute("item 1");
+                    AppTests.Until(AppTests.Shows<MainActivity>);
+                    Assert.Empty(cache.VisualizationSchema.Functionblock.Visualizations[0].VisualizationItems);
+                }
+                finally { Stop(); }
+            }
+        }
+
+        [Fact]
         public void VisualizationLoadsThroughGetSchemaAndIsKeptInTheFileCache()
         {
             using (PortalService portal = Portal(Plant(CsId, 21, Created)))
@@ -137,7 +160,7 @@ namespace Lorralor.Assemble.Tests
                 {
                     AppTests.Until(AppTests.Shows<MainActivity>);
                     Port port = cache.VisualizationSchema.FindPort(VisualizationTests.FbGuid, 1);
-                    AppTests.Until(() => port.FindConnector(1).Value == 20.5);
+                    AppTests.Until(() => port.FindConnector(1).Value == 20.5 && port.FindConnector(2).ModusValues.ContainsKey(3));
                     Assert.Equal(20.5, port.FindConnector(1).Value);
                     Assert.Equal(7, port.FindConnector(2).ModusValues[3]);
                     Assert.Equal(2, cache.VisualizationSchema.FindFunctionblock(VisualizationTests.FbGuid).ModeKey);

@@ -32,6 +32,7 @@ namespace Android.App
         public Window Window { get; } = new Window();
         public ActionBar ActionBar { get; } = new ActionBar();
         public FragmentManager FragmentManager => new FragmentManager(this, fragments);
+        internal IEnumerable<Fragment> Fragments => fragments.Values;
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
         public string LocalClassName => GetType().FullName;
 
@@ -57,6 +58,17 @@ namespace Android.App
             if (Host.IsUiThread) action();
             else Host.Post(action);
         }
+    }
+
+    /// <summary>An activity that shows a list; the host clicks its entries.</summary>
+    public class ListActivity : Activity
+    {
+        public ListActivity() => ListView = new Android.Widget.ListView(this);
+
+        public Android.Widget.IListAdapter ListAdapter { get; set; }
+        public Android.Widget.ListView ListView { get; }
+
+        protected internal virtual void OnListItemClick(Android.Widget.ListView l, Android.Views.View v, int position, long id) { }
     }
 
     public abstract class Service : Context

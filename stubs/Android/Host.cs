@@ -2,13 +2,16 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Android.Content;
+using Android.Preferences;
 using Android.Runtime;
+using Android.Views;
 using Android.Webkit;
 
 namespace Android.App
@@ -128,6 +131,7 @@ namespace Android.App
                 activity.OnCreate(null);
                 activity.OnStart();
                 activity.OnResume();
+                Show(activity);
                 if (previous == null) return;
                 previous.OnStop();
                 previous.Stopped = true;
@@ -158,7 +162,16 @@ namespace Android.App
                 Activity top = Activities[index - 1];
                 if (top.Stopped) { top.Stopped = false; top.OnStart(); }
                 top.OnResume();
+                Show(top);
             }
+        }
+
+        /// <summary>Prints the activity that came to the front, and the entries of its list.</summary>
+        static void Show(Activity activity)
+        {
+            Console.WriteLine("Screen: " + activity.GetType().Name);
+            if (activity is ListActivity list && list.ListAdapter != null)
+                for (int i = 0; i < list.ListAdapter.Count; i++) Console.WriteLine("  " + i + ": " + list.ListAdapter.GetItem(i));
         }
 
         #endregion
@@ -231,6 +244,8 @@ namespace Android.App
         /// <summary>
         /// One command line of a run: "activity CLASS", "service CLASS|ACTION [ACTION]", "stopservice CLASS|ACTION",
         /// "broadcast ACTION", each with optional extras key=value (true/false and integers typed); "page"; "say PHRASE"; "quit".
+        /// The user on the front screen: "tap X Y", "back", "pick KEY VALUE" (a preference of the open settings, true/false or the
+        /// rest of the line), "js FUNCTION ARG..." (the page calls the interface "Android" of its WebView), "item N" (an entry of the list).
         /// Returns false on quit.
         /// </summary>
         public static bool Execute(string line)
@@ -269,9 +284,39 @@ namespace Android.App
                         }
                     });
                     break;
+                case "tap":
+                    float x = float.Parse(words[1], CultureInfo.InvariantCulture), y = float.Parse(words[2], CultureInfo.InvariantCulture);
+                    OnFront(front =>
+                    {
+                        front.DispatchTouchEvent(MotionEvent.Obtain(0, 0, MotionEventActions.Down, x, y, MetaKeyStates.None));
+                        front.DispatchTouchEvent(MotionEvent.Obtain(0, 80, MotionEventActions.Up, x, y, MetaKeyStates.None));
+                    });
+                    break;
+                case "back": OnFront(front => front.OnBackPressed()); break;
+                case "pick":
+                    string picked = line.Trim().Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries)[2].Trim();
+                    OnFront(front => front.Fragments.OfType<PreferenceFragment>().Select(f => f.FindPreference(words[1])).First(p => p != null)
+                        .Pick(bool.TryParse(picked, out bool on) ? (object)on : picked));
+                    break;
+                case "js":
+                    Java.Lang.Object android = null;
+                    OnFront(front => android = WebViews.Last(v => v.Context == front && v.JavascriptInterfaces.ContainsKey("Android")).JavascriptInterfaces["Android"]);
+                    android.GetType().GetMethods().First(m => m.GetCustomAttribute<Java.Interop.ExportAttribute>()?.Name == words[1]).Invoke(android, words.Skip(2).ToArray<object>());
+                    break;
+                case "item":
+                    int position = int.Parse(words[1]);
+                    OnFront(front => ((ListActivity)front).OnListItemClick(((ListActivity)front).ListView, null, position, position));
+                    break;
                 default: Console.WriteLine("host: unknown command " + words[0]); break;
             }
             return true;
+        }
+
+        /// <summary>Runs the user's action on the front activity once the UI thread has run what was posted before it (the screen is drawn).</summary>
+        static void OnFront(Action<Activity> action)
+        {
+            do Invoke(() => { }); while (queue.Count > 0);
+            Invoke(() => action(Activities.Last()));
         }
 
         /// <summary>Speaks a phrase to the speech recognition service.</summary>

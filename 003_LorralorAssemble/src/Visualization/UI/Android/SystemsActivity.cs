@@ -1,7 +1,9 @@
 using System.ComponentModel;
+using System.Linq;
 using Android.App;
 using Android.Content.PM;
 using Android.OS;
+using Android.Widget;
 using Lorralor.Assemble.Mobile.DataService;
 using Cache = com.visualisierung.mobil.Cache;
 
@@ -12,7 +14,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
     /// schema is set in the background, then the main screen opens.
     /// </summary>
     [Activity(ScreenOrientation = ScreenOrientation.Landscape)]
-    public class SystemsActivity : Activity
+    public class SystemsActivity : ListActivity
     {
         private BackgroundWorker backgroundWorkerSystemSwitch = new BackgroundWorker();
 
@@ -26,6 +28,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
             base.OnCreate(bundle);
             SetContentView(Resource.Layout.activity_systems);
+            ListAdapter = new ArrayAdapter<string>(this, global::Android.Resource.Layout.SimpleListItem1, Cache.GetInstance().Systems.Select(s => s.Name).ToList());
 
             backgroundWorkerSystemSwitch.DoWork += (sender, e) =>
             {
@@ -33,6 +36,11 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                 Connection.GetInstance().SetSchema(system.SystemID, system.LastChange);
             };
             backgroundWorkerSystemSwitch.RunWorkerCompleted += (sender, e) => StartActivity(typeof(MainActivity));
+        }
+
+        protected override void OnListItemClick(ListView l, global::Android.Views.View v, int position, long id)
+        {
+            SelectSystem(position);
         }
 
         /// <summary>

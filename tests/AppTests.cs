@@ -278,13 +278,9 @@ namespace Lorralor.Assemble.Tests
                 Until(Shows<SystemsActivity>);
                 Host.Execute("activity SettingsActivity");
                 Until(Shows<SettingsActivity>);
-                SettingsFragment settings = null;
-                Until(() => (settings = (SettingsFragment)Host.Activities.Last().FragmentManager.FindFragmentById(Resource.Id.frame_content)) != null);
-                void Pick(string key, object value) => Host.Invoke(() => settings.FindPreference(key).Pick(value));
-
-                Pick("lstConnectionType", "4");
-                Pick("swtKioskMode", true);
-                Pick("chkStartup", false);
+                Host.Execute("pick lstConnectionType 4");
+                Host.Execute("pick swtKioskMode true");
+                Host.Execute("pick chkStartup false");
                 Assert.False(cache.DirectConnection);
                 Assert.True(cache.KioskMode);
                 Assert.False(cache.CacheSystems);
@@ -293,11 +289,11 @@ namespace Lorralor.Assemble.Tests
                 Assert.True(stored.GetBoolean("swtKioskMode", false));
                 Assert.False(stored.GetBoolean("chkStartup", true));
 
-                Pick("prfSendUartSettings", true);
+                Host.Execute("pick prfSendUartSettings true");
                 Assert.True(cache.RuntimeActive);
                 Until(() => Framework.IsRunning);
                 Assert.True(Runs<RuntimeService>());
-                Pick("prfSendUartSettings", false);
+                Host.Execute("pick prfSendUartSettings false");
                 Until(() => !Runs<RuntimeService>() && !Framework.IsRunning, 30);
                 Assert.False(Framework.IsRunning);
                 Assert.False(stored.GetBoolean("prfSendUartSettings", true));
@@ -319,11 +315,7 @@ namespace Lorralor.Assemble.Tests
                 Host.Invoke(() => wakeLock = (Android.OS.PowerManager.WakeLock)typeof(ScreenOffActivity).GetField("wakeLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(standby));
                 Assert.True(wakeLock.IsHeld);
 
-                Host.Invoke(() =>
-                {
-                    standby.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, Android.Views.MotionEventActions.Down, 100, 100, Android.Views.MetaKeyStates.None));
-                    standby.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 80, Android.Views.MotionEventActions.Up, 101, 100, Android.Views.MetaKeyStates.None));
-                });
+                Host.Execute("tap 100 100");
                 Until(Shows<MainActivity>);
                 Assert.True(Shows<MainActivity>());
                 Assert.False(wakeLock.IsHeld);

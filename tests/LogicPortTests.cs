@@ -309,11 +309,6 @@ public class LogicPortTests
         }
     }
 
-    [Theory(Skip = "field initializer new CultureInfo(ce.zs(1204919885)): the hidden-string placeholder is no culture name, so the port cannot be created")]
-    [InlineData(PortTypes.Date)]
-    [InlineData(PortTypes.TimeRange)]
-    public void PortWithAHiddenCultureNameRuns(PortTypes type) => Stop(Run<PortBaseMfc>(type, 0, ""));
-
     [Fact]
     public void JalousieRunsToItsPositionByRunTimes()
     {

@@ -36,20 +36,8 @@ namespace Lorralor.Assemble.Tests
                     lock (Sent) Sent.Add(f);
                     byte[] data;
                     lock (_data) _data.TryGetValue(f[3] << 8 | f[4], out data);
-                    return Answer(f[3], data ?? new byte[0]);
+                    return TorvonixRS485Tests.Answer(1, f[3], data ?? new byte[0]);
                 });
-            }
-
-            // 'S' 0 address command data... checksum (big-endian byte sum)
-            static byte[] Answer(byte command, byte[] data)
-            {
-                var a = new List<byte> { 0x53, 0x00, 1, command };
-                a.AddRange(data);
-                int sum = 0;
-                foreach (byte x in a) sum += x;
-                a.Add((byte)(sum >> 8));
-                a.Add((byte)sum);
-                return a.ToArray();
             }
 
             public void Read(int command, params byte[] data) { ReadMode(command, 0, data); }

@@ -13,7 +13,7 @@ namespace Lorralor.Assemble.Tests
     public class TorvonixRS485Tests
     {
         // 'S' 0 address command data... checksum (big-endian byte sum)
-        static byte[] Answer(byte address, byte command, params byte[] data)
+        internal static byte[] Answer(byte address, byte command, params byte[] data)
         {
             var a = new List<byte> { 0x53, 0x00, address, command };
             a.AddRange(data);

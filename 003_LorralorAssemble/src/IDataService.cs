@@ -26,7 +26,7 @@ public interface IDataService {
     [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IDataService/GetMessages", ReplyAction="http://tempuri.org/IDataService/GetMessages")]
     Lorralor.Assemble.Mobile.DataService.Message[] GetMessages(string key, string userid, System.DateTime lastchange);
     
-    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IDataService/UpdateOnlineDate32", ReplyAction="http://tempuri.org/IDataService/UpdateOnlineDate32")]
+    [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IDataService/UpdateOnlineDate32", ReplyAction="http://tempuri.org/IDataService/UpdateOnlineDate32Response")]
     int UpdateOnlineDate32(string key, string userid, string csid);
     
     [System.ServiceModel.OperationContractAttribute(AsyncPattern=true, Action="http://tempuri.org/IDataService/IsAlive", ReplyAction="http://tempuri.org/IDataService/IsAliveResponse")]

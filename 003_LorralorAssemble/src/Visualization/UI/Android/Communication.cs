@@ -225,6 +225,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
                             LogMfc.Debug("watchdog now reconnect");
                             Connect(_client.IpAddress.ToString(), _client.Port, _client.RefreshInterval);
+                            _lastWatchdogChange = DateTime.Now;
                         }
                         finally
                         {
@@ -739,6 +740,8 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                     if (cache.VisualizationSchema.NewTime != cache.VisualizationSchema.Time || cache.VisualizationSchema.NewDate != cache.VisualizationSchema.Date)
                     {
                         DateTime dt = new DateTime(cache.VisualizationSchema.NewDate.Year, cache.VisualizationSchema.NewDate.Month, cache.VisualizationSchema.NewDate.Day, cache.VisualizationSchema.NewTime.Hour, cache.VisualizationSchema.NewTime.Minute, cache.VisualizationSchema.NewTime.Second);
+                        if (cache.VisualizationSchema.Version >= 16)
+                            dt = dt.ToUniversalTime();
                         package.Enqueue(new ConfigItem(0, ConfigProperties.NewDateTime, serializer.SerializeDateTime(dt),
                             cache.VisualizationSchema.ControlSystemId, unchecked(65535)));
                     }

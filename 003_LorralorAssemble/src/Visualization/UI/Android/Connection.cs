@@ -799,6 +799,11 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
         private void CallSetDataCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Helper.PostToUiThread(String.Format(Activity.Resources.GetString(Resource.String.communicationProblem)));
+            }
+
             writeConnectors.Clear();
         }
     }

@@ -36,7 +36,9 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
         static string GenerateMD5(string s)
         {
-            byte[] result = hashAlgo.ComputeHash(Encoding.UTF8.GetBytes(s));
+            byte[] result;
+            lock (hashAlgo)
+                result = hashAlgo.ComputeHash(Encoding.UTF8.GetBytes(s));
             char[] hashReturn = new char[32];
 
             for (int i = 0; i < 16; i++)

@@ -225,6 +225,9 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                     }
                     else
                     {
+                        XNamespace svgNamespace = "http://www.w3.org/2000/svg";
+                        foreach (var element in svg.DescendantsAndSelf().Where(e => e.Name.Namespace == XNamespace.None))
+                            element.Name = svgNamespace + element.Name.LocalName;
                         svg.Add(new XAttribute("xmlns", "http://www.w3.org/2000/svg"));
                     }
                     return svg.ToString();

@@ -243,6 +243,23 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void RuntimeServiceRestartedBySystemWithoutIntentRunsTheRuntime()
+        {
+            Folder("");
+            Host.Start(typeof(Cache).Assembly, false);
+            var service = new RuntimeService();
+            try
+            {
+                // A sticky service that the system killed is started again with no intent.
+                CommServerMFTCP before = Framework.Server;
+                Host.Invoke(() => { service.OnCreate(); service.OnStartCommand(null, 0, 1); });
+                Until(() => Framework.IsRunning && Framework.Server != before);
+                Assert.True(Framework.IsRunning);
+            }
+            finally { Host.Invoke(service.OnDestroy); Stop(); }
+        }
+
+        [Fact]
         public void BootStartsRuntimeAndAppAndTheBroadcastsSwitchRuntimeAndNotifications()
         {
             Folder("<boolean name=\"voice\" value=\"true\" /><boolean name=\"watchdog\" value=\"true\" /><boolean name=\"autostart\" value=\"true\" />" +

@@ -56,7 +56,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
-            if (intent.Action.Equals(ACTION_START_SERVICE))
+            if (intent == null || intent.Action.Equals(ACTION_START_SERVICE))
             {
                 // A START intent that arrives while the service is running is ignored. This keeps
                 // one runtime thread and one foreground notification.

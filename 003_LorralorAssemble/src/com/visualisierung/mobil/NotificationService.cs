@@ -15,7 +15,7 @@ namespace com.visualisierung.mobil
 
 		public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
 		{
-			if (intent.Action == ACTION_STOP)
+			if (intent != null && intent.Action == ACTION_STOP)
 				StopSelf();
 
 			return StartCommandResult.Sticky;

@@ -279,7 +279,8 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
             _prfIPPort.Enabled = Cache.GetInstance().KioskMode;
             _swtHideSystemUI.Enabled = Cache.GetInstance().KioskMode;
-            _swtEnableBluetooth.Enabled = Cache.GetInstance().KioskMode && Cache.GetInstance().IsRooted;
+            if (_swtEnableBluetooth != null)
+                _swtEnableBluetooth.Enabled = Cache.GetInstance().KioskMode && Cache.GetInstance().IsRooted;
             // The change is applied to the current window immediately, not just at the next start.
             if (Cache.GetInstance().KioskMode)
                 UIHelper.HideSystemUIWithoutBar(Activity.Window, Cache.GetInstance().IsRooted);

@@ -142,6 +142,8 @@ namespace Android.Speech.Tts
 
         public void SetLanguage(Java.Util.Locale loc) { }
 
+        public void Shutdown() { }
+
         public OperationResult Speak(string text, QueueMode queueMode, Bundle @params, string utteranceId)
         {
             Console.WriteLine("Speak: " + text);

@@ -29,6 +29,10 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
         private Intent speechIntent;
 
         private AudioManager audioManager;
+        /// <summary>
+        /// Below API 23 SetStreamMute requests add up, so it is only called when this state changes.
+        /// </summary>
+        private bool streamMuted = false;
         private Context context;
 
         private VoiceControlBase voiceControl;
@@ -118,6 +122,10 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
             audioManager = (AudioManager)context.GetSystemService(Context.AudioService);
 
             // Speach
+            if (tts != null)
+            {
+                tts.Shutdown();
+            }
             tts = new global::Android.Speech.Tts.TextToSpeech(context, this, "com.google.android.tts");
             tts.SetLanguage(Locale.Default);
 
@@ -240,7 +248,11 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
                 }
                 else
                 {
-                    audioManager.SetStreamMute(Stream.Music, mute);
+                    if (mute != streamMuted)
+                    {
+                        audioManager.SetStreamMute(Stream.Music, mute);
+                        streamMuted = mute;
+                    }
                 }
             }
             catch (System.Exception)

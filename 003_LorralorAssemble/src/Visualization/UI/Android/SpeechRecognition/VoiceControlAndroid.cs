@@ -41,6 +41,7 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
         /// </summary>
         private HashSet<string> audioBoolKeys = new HashSet<string>();
         private HashSet<SentenceGrammar> grammars = new HashSet<SentenceGrammar>();
+        private ToneGenerator beep;
 
         #endregion
 
@@ -176,7 +177,8 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
                 {
                     // Volume 100 is the ToneGenerator maximum. Any failure is ignored, so the text
                     // is still spoken.
-                    ToneGenerator beep = new ToneGenerator(Stream.Alarm, 100);
+                    if (beep == null)
+                        beep = new ToneGenerator(Stream.Alarm, 100);
                     beep.StartTone(Tone.CdmaAlertCallGuard, 200);
                 }
                 catch (System.Exception)

@@ -27,6 +27,10 @@ namespace Lorralor.Assemble.Visualization.UI.Android
 
         private Thread startThread;
 
+        private readonly object startThreadLock = new object();
+
+        private bool settingsRequested;
+
         /// <summary>
         /// The first worker fetches the plants. The second runs only when exactly one plant exists
         /// and sets its schema.
@@ -215,12 +219,16 @@ namespace Lorralor.Assemble.Visualization.UI.Android
         /// </summary>
         private void GoToSettingsActivity()
         {
+            settingsRequested = true;
             try
             {
-                if (startThread != null)
-                { 
-                    // Exceptions from aborting are ignored, so the settings still open.
-                    startThread.Abort();
+                lock (startThreadLock)
+                {
+                    if (startThread != null)
+                    { 
+                        // Exceptions from aborting are ignored, so the settings still open.
+                        startThread.Abort();
+                    }
                 }
             }
             catch (Exception)
@@ -310,13 +318,27 @@ namespace Lorralor.Assemble.Visualization.UI.Android
             startThread = Thread.CurrentThread;
 
             // Anwendung initial starten
-            GetSystems();
+            try
+            {
+                GetSystems();
+            }
+            finally
+            {
+                lock (startThreadLock)
+                {
+                    startThread = null;
+                }
+            }
         }
 
         private void RestartApplication(object _, RunWorkerCompletedEventArgs e)
         {
             // Exactly one plant skips the selection screen: its schema is set in the background,
             // then MainActivity opens. Zero or several plants open SystemsActivity.
+            if (settingsRequested)
+            {
+                return;
+            }
             if (Cache.GetInstance().Systems.Count == 1)
             {
                 backgroundWorkerSystemSwitch.RunWorkerAsync(Cache.GetInstance().Systems.First());
@@ -332,12 +354,26 @@ namespace Lorralor.Assemble.Visualization.UI.Android
         {
             startThread = Thread.CurrentThread;
             // Anwendung starten
-            SwitchSystem((RssSystem)e.Argument);
+            try
+            {
+                SwitchSystem((RssSystem)e.Argument);
+            }
+            finally
+            {
+                lock (startThreadLock)
+                {
+                    startThread = null;
+                }
+            }
         }
 
         private void StartApplication(object _, RunWorkerCompletedEventArgs e)
         {
             startThread = null;
+            if (settingsRequested)
+            {
+                return;
+            }
             StartActivity(typeof(MainActivity));
         }
         #endregion

@@ -539,9 +539,9 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                             // call. Both the port name and the module assignment are escaped for
                             // the JavaScript literal. "PLUME" is renamed to "COLLABORATION" before
                             // escaping.
-                            jsFunction += string.Format("window.CS.triggerPortViewClicked('{0}', '|{1}')", ToJsStringContent(s.Port.Name), ToJsStringContent(s.Port.ModulAssignment.Replace("PLUME", "COLLABORATION")));
+                            jsFunction += string.Format("window.CS.triggerPortViewClicked('{0}', '|{1}'); ", ToJsStringContent(s.Port.Name), ToJsStringContent(s.Port.ModulAssignment.Replace("PLUME", "COLLABORATION")));
                         }
-                        jsFunction += string.Format("window.CS.makeControlInteractive('{0}')", c.VisualizationItem.Key);
+                        jsFunction += string.Format("window.CS.makeControlInteractive('{0}'); ", c.VisualizationItem.Key);
                     }
                 }
 

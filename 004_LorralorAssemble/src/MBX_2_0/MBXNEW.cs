@@ -10,7 +10,7 @@ namespace MBX_2_0
     /// <summary>
     /// Payload bytes queued in send order. Protocol id 0 selects the simple framing, with a
     /// one-byte header and at most 128 payload bytes. Any other id selects the extended framing,
-    /// with a three-byte header and at most 16384 payload bytes.
+    /// with a three-byte header and at most 16383 payload bytes.
     /// </summary>
     public class MbxMessage : Queue<byte> 
     {
@@ -20,7 +20,7 @@ namespace MBX_2_0
         /// </summary>
         public static uint FRAGMENT_HEADER_BYTES = 1;
 
-        public static int MAX_LEN_EXTENDED_MESSAGE = 16384;
+        public static int MAX_LEN_EXTENDED_MESSAGE = 16383;
         public static int MAX_LEN_SIMPLE_MESSAGE = 128;
 
         public MbxMessage()

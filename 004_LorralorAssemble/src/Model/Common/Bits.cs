@@ -122,7 +122,7 @@ namespace Lorralor.Assemble.Model.Common
 
         public static byte Get2pos5(byte b1)
         {
-            return ((byte)((b1 & (byte)24) >> 3));
+            return ((byte)((b1 & (byte)48) >> 4));
         }
 
         public static byte Get5pos4(byte b1)

@@ -409,9 +409,8 @@ namespace Lorralor.Assemble.Model.Common {
                     if (s[i] < '0' || s[i] > '9') {
                         isConvertOK = false;
                     } else {
-                        // The cast keeps the low 16 bits, so values above 65535 wrap.
-                        result = (ushort)(result * 10);
-                        result = (ushort)(result + (ushort)(s[i] - '0'));
+                        result = checked((ushort)(result * 10));
+                        result = checked((ushort)(result + (ushort)(s[i] - '0')));
                     }
                 }
             }
@@ -429,8 +428,8 @@ namespace Lorralor.Assemble.Model.Common {
                     if (s[i] < '0' || s[i] > '9') {
                         isConvertOK = false;
                     } else {
-                        result = (byte)(result * 10);
-                        result = (byte)(result + (byte)(s[i] - '0'));
+                        result = checked((byte)(result * 10));
+                        result = checked((byte)(result + (byte)(s[i] - '0')));
                     }
                 }
             }
@@ -452,8 +451,8 @@ namespace Lorralor.Assemble.Model.Common {
                     if (s[realpos] < '0' || s[realpos] > '9') {
                         isConvertOK = false;
                     } else {
-                        result = (byte)(result * 10);
-                        result = (byte)(result + (byte)(s[realpos] - '0'));
+                        result = checked((byte)(result * 10));
+                        result = checked((byte)(result + (byte)(s[realpos] - '0')));
                     }
                 }
             }

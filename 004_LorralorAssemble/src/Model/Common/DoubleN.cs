@@ -341,7 +341,7 @@ namespace Lorralor.Assemble.Model.Common
 			if (HasValue)
 			{
 				if (_ValString == null)
-					return (double)obj == _Val;
+					return (obj is double) && ((double)obj == _Val);
 				else
 					return string.Equals(_ValString, obj.ToString());
 			}

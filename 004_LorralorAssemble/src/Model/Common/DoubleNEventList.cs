@@ -153,24 +153,48 @@ namespace Lorralor.Assemble.Model.Common
 		/// </summary>
 		public void RegisterEvent(int index)
 		{
-			if (_Events.ContainsKey(index))
-				_Events[index] += 1;
-			else
-				_Events.Add(index, 1);
+			MonitorExt.Enter(_ListLocker);
+			try
+			{
+				if (_Events.ContainsKey(index))
+					_Events[index] += 1;
+				else
+					_Events.Add(index, 1);
+			}
+			finally
+			{
+				Monitor.Exit(_ListLocker);
+			}
 		}
 		public void ClearEvents()
 		{
-			_Events.Clear();
+			MonitorExt.Enter(_ListLocker);
+			try
+			{
+				_Events.Clear();
+			}
+			finally
+			{
+				Monitor.Exit(_ListLocker);
+			}
 		}
 
 		public void UnregisterEvent(int index)
 		{
-			if (_Events.ContainsKey(index))
+			MonitorExt.Enter(_ListLocker);
+			try
 			{
-				if (_Events[index] > 1)
-					_Events[index] -= 1;
-				else
-					_Events.Remove(index);
+				if (_Events.ContainsKey(index))
+				{
+					if (_Events[index] > 1)
+						_Events[index] -= 1;
+					else
+						_Events.Remove(index);
+				}
+			}
+			finally
+			{
+				Monitor.Exit(_ListLocker);
 			}
 		}
 

@@ -270,9 +270,9 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         public ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
 
-            // Both value methods use _bacnetConnection without a null check, so Connect must have
-            // succeeded at least once before any port is read or written.
-            if (!_bacnetConnection.IsInitialize())
+            // Both value methods return an error result when no connection has been created or
+            // initialized yet, so Connect should succeed before any port is read or written.
+            if (_bacnetConnection == null || !_bacnetConnection.IsInitialize())
             {
                 return new ResultInfo(SystemMessageId.PortSetValueFailed, new string[] { "Connection not initialized" });
             }
@@ -364,7 +364,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         public ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
 
-            if (!_bacnetConnection.IsInitialize())
+            if (_bacnetConnection == null || !_bacnetConnection.IsInitialize())
             {
                 return new ResultInfo(SystemMessageId.PortGetValueFailed, new string[] { "Connection not initialized" });
             }

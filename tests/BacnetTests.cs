@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.Bacnet;
@@ -67,6 +68,23 @@ namespace Lorralor.Assemble.Tests
                 schema.Stop();
                 schema.DisconnectComPorts();
             }
+        }
+
+        // A port that has no BACnet object yet is numbered after the ids of the configured ones.
+        [Fact]
+        public void ANewObjectDoesNotTakeTheIdOfAConfiguredOne()
+        {
+            SchemaMfc schema = RunningSchema.New();
+            var fresh = schema.PortFactory.CreatePort(PortTypes.Parameter, schema.FunctionBlock, 65535);
+            fresh.VisibleBacnet = true;
+            var configured = schema.PortFactory.CreatePort(PortTypes.Parameter, schema.FunctionBlock, 65535);
+            configured.VisibleBacnet = true;
+            configured.BacnetConfig = new BacnetObjectConfig { ObjectType = BacnetObjectType.Analog_Value, ObjectID = 1 };
+            var objects = new Dictionary<ulong, PortBaseMfc>();
+            BacnetServer.ResetIds();
+            BacnetServer.CreateObjectList(schema.FunctionBlock, objects);
+            Assert.Equal(2, objects.Count);
+            Assert.Equal(2u, fresh.BacnetConfig.ObjectID);
         }
     }
 }

@@ -156,6 +156,11 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                     catch (Exception)
                     {
                     }
+                    if (m_bacnetClient != null)
+                    {
+                        m_bacnetClient.Close();
+                        m_bacnetClient = null;
+                    }
                 }
 
                 if (SetupCallbacks() == false)
@@ -364,7 +369,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
 
         public static void CreateObjectList(FunctionBlockMfc fb, Dictionary<ulong, PortBaseMfc> objectList)
         {
-            IList<PortBaseMfc> allPorts = fb.PortListMfc.Values.OrderBy(p => p.BacnetConfig != null).ToList<PortBaseMfc>();
+            IList<PortBaseMfc> allPorts = fb.PortListMfc.Values.OrderBy(p => p.BacnetConfig == null).ToList<PortBaseMfc>();
             if (fb.Schema.VersionNumber < 20)
             {
                 allPorts = fb.PortListMfc.Values;

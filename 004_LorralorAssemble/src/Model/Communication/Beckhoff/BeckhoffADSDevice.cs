@@ -275,10 +275,11 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
                         endIndex = endIndex + 1;
                     }
                 }
-                // Any partly filled byte is closed after each module, so the packing in the
-                // digital branch only follows an analog or impulse module.
+                // Any partly filled byte is closed after each module, so the next module starts
+                // on a new byte at bit 0.
                 if (pinIndex > 0)
                 {
+                    pinIndex = 0;
                     endIndex = endIndex + 1;
                 }
             }

@@ -299,7 +299,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                 // width used below or the following items land in the wrong place.
                 for (itemNo = 0; itemNo < itemCount; offset = offset + item.Size, itemNo++)
                 {
-                    item = items[itemNo + GetSubIndex(itemIndex, items)];
+                    item = items[itemIndex - itemCount + itemNo];
                     // The telegram grows by each item's Size before the value is written into the
                     // new space.
                     System.Array.Resize(ref telegramBytes, telegramBytes.Length + item.Size);
@@ -363,9 +363,15 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                             stringChars = System.Convert.ToString(item.PinValue).ToCharArray();
                             stringLength = stringChars.Length;
                             // A string short enough for FieldLength is padded to Size so a
-                            // terminator can be placed right after the text.
+                            // terminator can be placed right after the text; a longer one is cut
+                            // to FieldLength first.
                             if (stringChars.Length <= item.FieldLength)
                             {
+                                System.Array.Resize(ref stringChars, (int)item.Size);
+                            }
+                            else
+                            {
+                                stringLength = (int)item.FieldLength;
                                 System.Array.Resize(ref stringChars, (int)item.Size);
                             }
                             // The zero byte marks the end of the text for the receiver, which
@@ -401,6 +407,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                 socket.SendTo(telegramBytes, endPoint);
                 subIndex++;
             }
+            socket.Close();
         }
 
         /// <summary>
@@ -560,61 +567,60 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                                 // which sends 1 only for 100.
                                 if (System.Convert.ToBoolean(telegramBytes[dataOffset]))
                                 {
-                                    // Values are stored by itemNo, the position inside this
-                                    // telegram, while the type comes from items[itemIndex], the
-                                    // position in the whole list.
-                                    items[itemNo].PinValue = 100;
+                                    // Values are stored by itemIndex, the position in the whole
+                                    // list, where the type also comes from.
+                                    items[itemIndex].PinValue = 100;
                                 }
                                 else
                                 {
-                                    items[itemNo].PinValue = 0;
+                                    items[itemIndex].PinValue = 0;
                                 }
                                 dataOffset++;
                                 break;
                             case CodesysDataTypes.Byte:
-                                items[itemNo].PinValue = telegramBytes[dataOffset];
+                                items[itemIndex].PinValue = telegramBytes[dataOffset];
                                 dataOffset++;
                                 break;
                             case CodesysDataTypes.Word:
                                 // Words and unsigned values are assembled low byte first, the same
                                 // order BlockCopy used when sending.
-                                items[itemNo].PinValue = System.Convert.ToUInt16(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8));
+                                items[itemIndex].PinValue = System.Convert.ToUInt16(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8));
                                 dataOffset = dataOffset + 2;
                                 break;
                             case CodesysDataTypes.Dword:
-                                items[itemNo].PinValue = (uint)(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8) | telegramBytes[dataOffset + 2] << 16 | telegramBytes[dataOffset + 3] << 24);
+                                items[itemIndex].PinValue = (uint)(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8) | telegramBytes[dataOffset + 2] << 16 | telegramBytes[dataOffset + 3] << 24);
                                 dataOffset = dataOffset + 4;
                                 break;
                             case CodesysDataTypes.Sint:
-                                items[itemNo].PinValue = (sbyte)telegramBytes[dataOffset];
+                                items[itemIndex].PinValue = (sbyte)telegramBytes[dataOffset];
                                 dataOffset++;
                                 break;
                             case CodesysDataTypes.Usint:
-                                items[itemNo].PinValue = telegramBytes[dataOffset];
+                                items[itemIndex].PinValue = telegramBytes[dataOffset];
                                 dataOffset++;
                                 break;
                             case CodesysDataTypes.Int:
-                                items[itemNo].PinValue = System.BitConverter.ToInt16(telegramBytes, dataOffset);
+                                items[itemIndex].PinValue = System.BitConverter.ToInt16(telegramBytes, dataOffset);
                                 dataOffset = dataOffset + 2;
                                 break;
                             case CodesysDataTypes.Uint:
-                                items[itemNo].PinValue = System.Convert.ToUInt16(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8));
+                                items[itemIndex].PinValue = System.Convert.ToUInt16(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8));
                                 dataOffset = dataOffset + 2;
                                 break;
                             case CodesysDataTypes.Dint:
-                                items[itemNo].PinValue = System.BitConverter.ToInt32(telegramBytes, dataOffset);
+                                items[itemIndex].PinValue = System.BitConverter.ToInt32(telegramBytes, dataOffset);
                                 dataOffset = dataOffset + 4;
                                 break;
                             case CodesysDataTypes.Udint:
-                                items[itemNo].PinValue = (uint)(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8) | telegramBytes[dataOffset + 2] << 16 | telegramBytes[dataOffset + 3] << 24);
+                                items[itemIndex].PinValue = (uint)(telegramBytes[dataOffset] | (telegramBytes[dataOffset + 1] << 8) | telegramBytes[dataOffset + 2] << 16 | telegramBytes[dataOffset + 3] << 24);
                                 dataOffset = dataOffset + 4;
                                 break;
                             case CodesysDataTypes.Real:
-                                items[itemNo].PinValue = System.BitConverter.ToSingle(telegramBytes, dataOffset);
+                                items[itemIndex].PinValue = System.BitConverter.ToSingle(telegramBytes, dataOffset);
                                 dataOffset = dataOffset + 4;
                                 break;
                             case CodesysDataTypes.Lreal:
-                                items[itemNo].PinValue = System.BitConverter.ToDouble(telegramBytes, dataOffset);
+                                items[itemIndex].PinValue = System.BitConverter.ToDouble(telegramBytes, dataOffset);
                                 dataOffset = dataOffset + 8;
                                 break;
                             case CodesysDataTypes.String:
@@ -633,9 +639,9 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                                 stringVal = stringVal.Substring(0, stringLength);
                                 // String items carry numbers as text; a text that does not parse
                                 // is stored as double.MinValue.
-                                if (!ConvertMfc.TryParseAnyDouble(stringVal, out items[itemNo].PinValue))
+                                if (!ConvertMfc.TryParseAnyDouble(stringVal, out items[itemIndex].PinValue))
                                 {
-                                    items[itemNo].PinValue = double.MinValue;
+                                    items[itemIndex].PinValue = double.MinValue;
                                 }
                                 dataOffset = dataOffset + item.Size;
                                 break;

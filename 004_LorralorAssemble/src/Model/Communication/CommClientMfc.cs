@@ -32,6 +32,11 @@ namespace Lorralor.Assemble.Model.Communication
 		private bool isStarting;
 
 		/**
+		 * The flag to indicate that Stop has been called since the last Start.
+		 */
+		private volatile bool stopRequested;
+
+		/**
 		 * The Schema object.
 		 */
 		public SchemaMfc Schema;
@@ -215,6 +220,7 @@ namespace Lorralor.Assemble.Model.Communication
                 // isStarting is cleared in the finally block even if starting fails, and the
                 // online LED is switched on in either case.
                 isStarting = true;
+                stopRequested = false;
                 Schema.SendMessage2Online = true;
 
                 dataClient.Start();
@@ -286,6 +292,7 @@ namespace Lorralor.Assemble.Model.Communication
                 Schema.SendMessage2Online = false;
                 Schema.SendVisual2Online = false;
 
+                stopRequested = true;
                 dataClient.Stop();
 
 				// destroy the client config object
@@ -601,7 +608,12 @@ namespace Lorralor.Assemble.Model.Communication
                 {
                     LogMfc.Debug(@"SendToClient failed" + e.Message);
                     dataClient.Stop();
-                    dataClient.Start();
+                    if (!stopRequested)
+                    {
+                        dataClient.Start();
+                        if (stopRequested)
+                            dataClient.Stop();
+                    }
                 }
             }
             // When the loop ends, the client is stopped and the counters are reset, so a later

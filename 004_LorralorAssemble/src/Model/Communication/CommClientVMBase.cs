@@ -596,6 +596,9 @@ namespace Lorralor.Assemble.Model.Communication
             protected bool SendConfigData()
             {
                 bool result = true;
+                MonitorExt.Enter(SendLock);
+                try
+                {
                 if (_configBytesQueue.Count > 0)
                 {
                     if (Trace) LogMfc.Debug("SendConfigData");
@@ -612,6 +615,11 @@ namespace Lorralor.Assemble.Model.Communication
                             ClientReceive();
                         }
                     }
+                }
+                }
+                finally
+                {
+                    Monitor.Exit(SendLock);
                 }
                 return result;
             }

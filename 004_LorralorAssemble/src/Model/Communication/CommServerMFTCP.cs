@@ -78,12 +78,15 @@ namespace Lorralor.Assemble.Model.Communication
             set
             {
                 _trace = value;
-                for (var index = 0; index < _getCommonThread.Count; index++)
+                lock (this._getCommonThread)
                 {
-                    var thread = (MySocketThread)this._getCommonThread[index];
-                    if (thread != null)
+                    for (var index = 0; index < _getCommonThread.Count; index++)
                     {
-                        thread.Trace = value;
+                        var thread = (MySocketThread)this._getCommonThread[index];
+                        if (thread != null)
+                        {
+                            thread.Trace = value;
+                        }
                     }
                 }
             }
@@ -144,7 +147,10 @@ namespace Lorralor.Assemble.Model.Communication
                         MyServer = this
                     };
                     thread.MyThread = new Thread(thread.AcceptData);
-                    this._getCommonThread.Add(thread);
+                    lock (this._getCommonThread)
+                    {
+                        this._getCommonThread.Add(thread);
+                    }
                     thread.MyThread.Start();
                 }
                 catch (Exception ex)
@@ -185,7 +191,16 @@ namespace Lorralor.Assemble.Model.Communication
                 var index = 0;
                 while (index < _getCommonThread.Count && _getCommonThread.Count > 0)
                 {
-                    var tmp = (MySocketThread)this._getCommonThread[index];
+                    MySocketThread tmp;
+                    lock (this._getCommonThread)
+                    {
+                        if (index >= _getCommonThread.Count)
+                        {
+                            break;
+                        }
+
+                        tmp = (MySocketThread)this._getCommonThread[index];
+                    }
                     if (tmp == SchemaLoadClient)
                     {
                         LogMfc.Debug("Client : " + tmp.MyId + " does receive schema-load-message");
@@ -306,7 +321,10 @@ namespace Lorralor.Assemble.Model.Communication
         {
             try
             {
-                this._getCommonThread.Remove(myth);
+                lock (this._getCommonThread)
+                {
+                    this._getCommonThread.Remove(myth);
+                }
                 if (myth.IsVisualizing)
                 {
                     VisualOff();
@@ -342,11 +360,14 @@ namespace Lorralor.Assemble.Model.Communication
                 return;
             }
 
-            for (var index = 0; index < _getCommonThread.Count; index++)
+            lock (this._getCommonThread)
             {
-                if (((MySocketThread)this._getCommonThread[index]).IsVisualizing)
+                for (var index = 0; index < _getCommonThread.Count; index++)
                 {
-                    return;
+                    if (((MySocketThread)this._getCommonThread[index]).IsVisualizing)
+                    {
+                        return;
+                    }
                 }
             }
 
@@ -369,11 +390,14 @@ namespace Lorralor.Assemble.Model.Communication
                 return;
             }
 
-            for (var index = 0; index < _getCommonThread.Count; index++)
+            lock (this._getCommonThread)
             {
-                if (((MySocketThread)this._getCommonThread[index]).IsMessageing)
+                for (var index = 0; index < _getCommonThread.Count; index++)
                 {
-                    return;
+                    if (((MySocketThread)this._getCommonThread[index]).IsMessageing)
+                    {
+                        return;
+                    }
                 }
             }
 
@@ -390,7 +414,18 @@ namespace Lorralor.Assemble.Model.Communication
 
             while (_getCommonThread.Count > 0)
             {
-                ((MySocketThread)this._getCommonThread[0]).Close();
+                MySocketThread tmp;
+                lock (this._getCommonThread)
+                {
+                    if (_getCommonThread.Count == 0)
+                    {
+                        break;
+                    }
+
+                    tmp = (MySocketThread)this._getCommonThread[0];
+                }
+
+                tmp.Close();
             }
 
             if (Trace)
@@ -429,7 +464,16 @@ namespace Lorralor.Assemble.Model.Communication
             var i = 0;
             while (i < _getCommonThread.Count && _getCommonThread.Count > 0)
             {
-                var tmp = (MySocketThread)this._getCommonThread[i];
+                MySocketThread tmp;
+                lock (this._getCommonThread)
+                {
+                    if (i >= _getCommonThread.Count)
+                    {
+                        break;
+                    }
+
+                    tmp = (MySocketThread)this._getCommonThread[i];
+                }
                 if (tmp.IsNetClient)
                 {
                     tmp.Close();
@@ -454,6 +498,7 @@ namespace Lorralor.Assemble.Model.Communication
             long startTicks,
             string controlsystemID)
         {
+            lock (this._getCommonThread)
             for (var index = 0; index < _getCommonThread.Count; index++)
             {
                 var thread = (MySocketThread)this._getCommonThread[index];
@@ -510,6 +555,7 @@ namespace Lorralor.Assemble.Model.Communication
 
         public void Append2MessagePacks(ArrayList ml, MySocketThread currentThread, string controlsystemID)
         {
+            lock (this._getCommonThread)
             for (var index = 0; index < _getCommonThread.Count; index++)
             {
                 var thread = (MySocketThread)this._getCommonThread[index];

@@ -816,6 +816,18 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 						}
 						resultInfo = AnalyzeCustomMessage(customProtocolPortMfc);
 					}
+					else
+					{
+						foreach (CustomProtocolPortConfigItem item in customProtocolPortMfc.Config.Items)
+						{
+							if (item != null && item.IsOutput && item.Connector != null)
+							{
+								item.Connector.ChangeValue(NullReasons.PortFailed, DateTime.Now.Ticks);
+							}
+						}
+						customProtocolPortMfc.Current.Value = customProtocolPortMfc.Current.Min;
+						resultInfo = new ResultInfo(SystemMessageId.PortGetValueFailed, new string[]{_comInterface.DetailName}, true);
+					}
 				}
 				else
 				{

@@ -59,7 +59,16 @@ public class ConnectDaliRS232 : ConnectDaliBase
 		_serialPort.DataBits = _dataBits;
 		_serialPort.Parity = _parity;
 		_serialPort.StopBits = _stopBit;
-		_serialPort.Open();
+		try
+		{
+			_serialPort.Open();
+		}
+		catch
+		{
+			_serialPort.Dispose();
+			_serialPort = null;
+			throw;
+		}
 	}
 
 	public override bool IsOpen()

@@ -47,7 +47,7 @@ public class ConnectDaliTCP : ConnectDaliBase
 
 	public override bool IsOpen()
 	{
-		return _cmt.IsOpen();
+		return _cmt != null && _cmt.IsOpen();
 	}
 
 	public override void Disconnect()

@@ -363,7 +363,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
         }
 
@@ -393,7 +393,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
 
         }
@@ -530,7 +530,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
 
         }
@@ -672,7 +672,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
         }
 
@@ -721,7 +721,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
         }
         public virtual ResultInfo GetPortValue(BasicPortBaseMfc port)
@@ -878,7 +878,7 @@ namespace Lorralor.Assemble.Model.Communication.Dali
             }
             else
             {
-                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo.DetailName);
+                return new ResultInfo(SystemMessageId.CantConnect, DaliStrings.CantConnectToModulRelatedTo.zs() + _connectInfo?.DetailName);
             }
         }
 

@@ -213,7 +213,7 @@ namespace Lorralor.Assemble.Model.Communication.DundH
 
                 try
                 {
-                    System.Diagnostics.Process.Start("cmd.exe", "/c net stop kontakteinheten");
+                    System.Diagnostics.Process.Start("cmd.exe", "/c net stop " + QuoteArgument(mConnectInfo.GetStringSetting(InterfaceSettingIndex.Custom1)));
                     LogMfc.Debug($"Stoppa kontakteinheten");
                 }
                 catch (Exception ex)
@@ -347,7 +347,7 @@ namespace Lorralor.Assemble.Model.Communication.DundH
         /// <returns></returns>
         public ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!mConnected)
+            if (!mConnected && !mMustReConnect)
             {
                 return new ResultInfo(SystemMessageId.ComPortMissing, new[] { "Ingen anslutning" }, true);
             }
@@ -608,7 +608,7 @@ namespace Lorralor.Assemble.Model.Communication.DundH
                                     result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
                                     b2 = mCommand[4];
                                     a1 = 0x4a;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b3 = mCommand[4];
                                     if (result.CanContinue)
                                     {
@@ -631,10 +631,10 @@ namespace Lorralor.Assemble.Model.Communication.DundH
                                     result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
                                     b2 = mCommand[4];
                                     a1 = 0x4c;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b3 = mCommand[4];
                                     a1 = 0x4d;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b4 = mCommand[4];
                                     if (result.CanContinue)
                                     {
@@ -657,10 +657,10 @@ namespace Lorralor.Assemble.Model.Communication.DundH
                                     result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
                                     b2 = mCommand[4];
                                     a1 = 0x4f;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b3 = mCommand[4];
                                     a1 = 0x50;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b4 = mCommand[4];
                                     if (result.CanContinue)
                                     {
@@ -683,10 +683,10 @@ namespace Lorralor.Assemble.Model.Communication.DundH
                                     result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
                                     b2 = mCommand[4];
                                     a1 = 0x52;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b3 = mCommand[4];
                                     a1 = 0x53;
-                                    result = Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace);
+                                    result = ResultInfo.Add(result, Command((byte)port.MAddress, (byte)0x32, a1, b1, port.Trace));
                                     b4 = mCommand[4];
                                     if (result.CanContinue)
                                     {

@@ -381,9 +381,10 @@ namespace Lorralor.Assemble.Model.Communication.Eap
 
                 if (eApModulConfigType != ModulConfigTypes.OTHER)
                 {
-                    // Unlike SetPortConfig, this register does not subtract pinsDI, so reading and
-                    // writing use different offsets on modules with digital inputs.
-                    var ucRegister = (ushort)(GetModuleBaseRegister(port.Modul) + MODBUS_HR_CONF_XC_BASE + port.MAddress);
+                    // As in SetPortConfig, this register subtracts pinsDI, so reading and
+                    // writing use the same offsets on modules with digital inputs.
+                    GetEapModulPins(port.Modul.ModulType, out int pinsDO, out int fromDOPin, out int pinsAO, out int fromAOPin, out int pinsDI, out bool manualMode, out int minPWMPeriod, out bool isPhase, out int pulsePinOffset);
+                    var ucRegister = (ushort)(GetModuleBaseRegister(port.Modul) + MODBUS_HR_CONF_XC_BASE + port.MAddress - pinsDI);
                     if (port.PortType == PortTypes.Analog || port.PortType == PortTypes.FastDI)
                     {
                         var value = ReadHoldingRegister(ucRegister, port.Trace || Trace);

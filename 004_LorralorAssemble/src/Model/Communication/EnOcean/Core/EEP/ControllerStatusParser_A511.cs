@@ -9,15 +9,15 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
     public class ControllerStatusParser_A511 : RadioPacket4BSParser_A5, IEnoceanSetValue
 	{
 		/// <summary>
-		/// ExtendedLightingStatus_04 has the value 0x03, the same as BlindStatus_03, so the two
-		/// cannot be told apart by value.
+		/// ExtendedLightingStatus_04 has the value 0x04, distinct from BlindStatus_03, so the two
+		/// can be told apart by value.
 		/// </summary>
 		public enum DeviceTypes : byte
 		{
 			LightingController_01 = 0x01,
 			TemperatureControllerOutput_02 = 0x02,
 			BlindStatus_03 = 0x03,
-			ExtendedLightingStatus_04 = 0x03
+			ExtendedLightingStatus_04 = 0x04
 		}
 		private DeviceTypes deviceType;
 		private PortConnector outPos;

@@ -245,19 +245,19 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
                         }
                         break;
                     case Identifiers.SunPosition_07:
-                        // The sunEast output receives the 7-bit value from Db3 >> 1 in this
-                        // telegram, not an intensity. Bit 0 of Db3 is the day/night flag read
+                        // The sunElevation output receives the 7-bit value from Db3 >> 1 in this
+                        // telegram. Bit 0 of Db3 is the day/night flag read
                         // below.
-                        if (sunEast != null)
+                        if (sunElevation != null)
                         {
                             double tmpSunAzimuth = radioPacket4BS.Db3 >> 1;
                             // Values above the output's Max are reported as missing instead of
                             // being clamped.
-                            if (tmpSunAzimuth > sunEast.Max)
+                            if (tmpSunAzimuth > sunElevation.Max)
                             {
-                                sunEast.Value = (DoubleN)NullReasons.Missing;
+                                sunElevation.Value = (DoubleN)NullReasons.Missing;
                             }
-                            else sunEast.Value = tmpSunAzimuth;
+                            else sunElevation.Value = tmpSunAzimuth;
                         }
                         if (dayNight != null)
                         {

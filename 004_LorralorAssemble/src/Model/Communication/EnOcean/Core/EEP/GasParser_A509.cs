@@ -354,7 +354,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
 
 				case DeviceTypes.PureCO2_08:
 
-					connectorCO2.Value = MathMfc.RangeValue( radioPacket4BS.Db1, connectorCO2.Min, connectorCO2.Max, 0, 255, (int)connectorCO2.DecimalPlaces );
+					connectorCO2.Value = MathMfc.RangeValue( radioPacket4BS.Db2, connectorCO2.Min, connectorCO2.Max, 0, 255, (int)connectorCO2.DecimalPlaces );
 
 					break;
 			}

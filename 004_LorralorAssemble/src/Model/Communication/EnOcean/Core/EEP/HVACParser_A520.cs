@@ -106,7 +106,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
 
 		/// <summary>
 		/// outPos is stored as connectorTemp and written on every telegram of types 01 to 03.
-		/// multiOutputs is only mapped for types 01 and 12.
+		/// multiOutputs is mapped for types 01, 02, 03 and 12.
 		/// </summary>
 		public HVACParser_A520( DeviceTypes deviceType, PortConnector outPos, PortConnector[] multiOutputs )
 			: base( FunctionTypes.HVAC_20 )
@@ -117,6 +117,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
 			switch( deviceType )
 			{
 				case DeviceTypes.PoweredActuator_01:
+				case DeviceTypes.BasicActuator_02:
+				case DeviceTypes.LineActuator_03:
 					ParsePortDefinition01( multiOutputs );
 					break;
 

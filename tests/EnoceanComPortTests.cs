@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.EnOcean.Core.Address;
+using Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
@@ -53,6 +54,28 @@ namespace Lorralor.Assemble.Tests
             }
             port.SetModul(modul, modul.GetNextMAddress());
             return port;
+        }
+
+        [Fact]
+        public void LightTemperatureOccupancyTelegramFillsEachPortFromItsOwnByte()
+        {
+            var schema = RunningSchema.New();
+            var modul = new AnyModulMfc(schema) { ModulType = 105, Address = 1 };
+            schema.ModulesMfc.Add(modul);
+            var port = Port(schema, modul, EnoceanPortTypes.A50801, 0x01020307, EnoceanPortConnectorTypes.Occupancy,
+                EnoceanPortConnectorTypes.SupplyVoltage, EnoceanPortConnectorTypes.Illumination, EnoceanPortConnectorTypes.Temperature);
+            port.MultiOutputs[0].SetValueTypeOrLimits(PortConnectorValueTypes.Boolean, 0, 1, 0, true);
+            port.MultiOutputs[1].SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 5.1, 1, true);
+            port.MultiOutputs[2].SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 510, 0, true);
+            port.MultiOutputs[3].SetValueTypeOrLimits(PortConnectorValueTypes.Number, 0, 51, 1, true);
+            // A5-08-01: DB3 supply voltage, DB2 illumination, DB1 temperature, DB0 bit 3 = data telegram
+            var packet = new RadioPacket4BS(EnoceanId.FromUint(0x01020307), EnoceanRadioTypes.Radio4BS_A5, EnoceanId.MultiCast)
+            { Db3 = 0xFF, Db2 = 0x80, Db1 = 0x32, Db0 = 0x08 };
+            port.EEPParser.ParsePacket(packet);
+            Assert.Equal(5.1, port.MultiOutputs[1].Value.Value, 1);
+            Assert.Equal(256d, port.MultiOutputs[2].Value.Value);
+            Assert.Equal(10d, port.MultiOutputs[3].Value.Value, 1);
+            Assert.Equal(0d, port.MultiOutputs[0].Value.Value);
         }
 
         [Fact]

@@ -43,14 +43,14 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
 
         public override AnswerPacket ParsePacket(IParseData4 radioPacket4BS)
         {
-            // Voltage, illumination and temperature are all scaled from the same byte Db3, each
+            // Voltage, illumination and temperature are scaled from Db3, Db2 and Db1 respectively, each
             // over its own port's Min..Max over 0..255.
             voltage.Value = MathMfc.RangeValue(radioPacket4BS.Db3, voltage.Min, voltage.Max, 0.0, (byte.MaxValue), (int)voltage.DecimalPlaces);
-            illumination.Value = MathMfc.RangeValue(radioPacket4BS.Db3, illumination.Min, illumination.Max, 0.0, (byte.MaxValue), (int)illumination.DecimalPlaces);
-            temp.Value = MathMfc.RangeValue(radioPacket4BS.Db3, temp.Min, temp.Max, 0.0, (byte.MaxValue), (int)temp.DecimalPlaces);
-            // Binary ports only ever take Min or Max: occupancy follows bit 1 of Db1, the current
+            illumination.Value = MathMfc.RangeValue(radioPacket4BS.Db2, illumination.Min, illumination.Max, 0.0, (byte.MaxValue), (int)illumination.DecimalPlaces);
+            temp.Value = MathMfc.RangeValue(radioPacket4BS.Db1, temp.Min, temp.Max, 0.0, (byte.MaxValue), (int)temp.DecimalPlaces);
+            // Binary ports only ever take Min or Max: occupancy follows bit 0 of Db0, the current
             // port bit 1 of Db0.
-            occu.Value = Bits.IsBitSet(radioPacket4BS.Db1, 1) ? occu.Max : occu.Min;
+            occu.Value = Bits.IsBitSet(radioPacket4BS.Db0, 0) ? occu.Max : occu.Min;
             current.Value = Bits.IsBitSet(radioPacket4BS.Db0, 1) ? current.Max : current.Min;
 
             return null;

@@ -96,11 +96,11 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
                 case DeviceTypes.LightBlindERP2_04:
                     // ERP2 reports each button as its own bit, so several may be pressed at once.
                     simButtons = 1;
+                    // Here the flags are only collected; the shared step writes them to the
+                    // ports.
+                    setButtons = true;
                     if (nuState)
                     {
-                        // Here the flags are only collected; the shared step writes them to the
-                        // ports.
-                        setButtons = true;
                         // Bit 7 is the energy bow, bits 3..0 are BI, BO, AI and AO.
                         energyBowState = Bits.GetBool(dataByte, 7);
                         bBI = Bits.GetBool(dataByte, 3);

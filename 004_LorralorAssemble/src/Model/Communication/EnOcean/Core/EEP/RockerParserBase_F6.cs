@@ -9,8 +9,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
 
   /// <summary>
   /// Base for rocker switch parsers: each telegram clears all button flags, lets the subclass
-  /// decode them, then writes every bound port, so a port not pressed in this telegram always
-  /// returns to Min.
+  /// decode them, then, when the subclass sets setButtons, writes every bound button port, so a
+  /// port not pressed in this telegram returns to Min.
   /// </summary>
   public abstract class RockerParserBase_F6 : RadioPacketRPSParser_F6
   {
@@ -127,6 +127,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
       simButtons = 0;
       setButtons = false;
       ParseDeviceType(radioPacket.NuState);
+      if (setButtons)
+      {
       if (buttonAI != null) { buttonAI.Value = bAI ? buttonAI.Max : buttonAI.Min; }
       if (buttonAO != null) { buttonAO.Value = bAO ? buttonAO.Max : buttonAO.Min; }
       if (buttonBI != null) { buttonBI.Value = bBI ? buttonBI.Max : buttonBI.Min; }
@@ -135,6 +137,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
       if (buttonCO != null) { buttonCO.Value = bCO ? buttonCO.Max : buttonCO.Min; }
       if (buttonDI != null) { buttonDI.Value = bDI ? buttonDI.Max : buttonDI.Min; }
       if (buttonDO != null) { buttonDO.Value = bDO ? buttonDO.Max : buttonDO.Min; }
+      }
       if (energyBow != null)
       {
         if (energyBowState)
@@ -165,6 +168,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP
       if (!nuState)
       {
         // With nuState false no button flag is set, so all button ports go to Min.
+        setButtons = true;
         simButtons = ((dataByte & 0xE0) >> 5);
         return;
       }

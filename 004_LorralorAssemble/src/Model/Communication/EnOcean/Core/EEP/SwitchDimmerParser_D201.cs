@@ -1041,6 +1041,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.EEP {
 								break;
 							}
 						}
+					} else {
+						answer					= CreateQueryPacket();
 					}
 					return GetValueResultInfo();
 				}

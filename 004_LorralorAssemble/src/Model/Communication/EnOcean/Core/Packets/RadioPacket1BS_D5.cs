@@ -31,10 +31,11 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
         {
             // The IsData flag is written into bit 3 so the encoded byte matches the property.
             base.Db0 = Bits.SetBit(base.Db0, 3, base.IsData);
-            this.Payload.Data = new byte[]
+            base.UserData = new byte[]
             {
                 base.Db0
             };
+            base.FillData();
         }
     }
 }

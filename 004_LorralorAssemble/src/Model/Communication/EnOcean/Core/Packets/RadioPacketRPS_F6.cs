@@ -25,10 +25,11 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
 
         protected internal override void FillData()
         {
-            this.Payload.Data = new byte[]
+            base.UserData = new byte[]
             {
                 base.Db0
             };
+            base.FillData();
         }
     }
 }

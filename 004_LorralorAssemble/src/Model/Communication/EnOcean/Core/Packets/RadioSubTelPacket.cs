@@ -61,9 +61,9 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
             this.nextSa = this.Payload.GetOptionalShort(7);
             this.subTels = new List<SubTel>();
             // Entries start at offset 9 and take 3 bytes each. The loop's own increment plus the
-            // two inside advance by 3. An entry is read only while a byte follows it, so an entry
-            // ending exactly at the array end is dropped.
-            for (int i = 9; i + 3 < this.Payload.OptionalData.Length; i++)
+            // two inside advance by 3. An entry is read only while all 3 of its bytes are
+            // present, so an entry ending exactly at the array end is kept.
+            for (int i = 9; i + 3 <= this.Payload.OptionalData.Length; i++)
             {
                 SubTel subTel = new SubTel
                 {

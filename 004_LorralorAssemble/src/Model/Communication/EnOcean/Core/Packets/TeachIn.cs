@@ -53,9 +53,9 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
             Packet = request;
             // The function type is the top six bits of Db3, so it ranges 0..63.
             FunctionType = (byte)(request.Db3 >> 2);
-            // The device type is seven bits: the low two bits of Db3 become bits 5..4 and the top
-            // five bits of Db2 follow. For example, Db3=0x05 and Db2=0x28 give (1<<4)+5 = 0x15.
-            DeviceType = (byte)(((request.Db3 & 0x03) << 4) + (request.Db2 >> 3));
+            // The device type is seven bits: the low two bits of Db3 become bits 6..5 and the top
+            // five bits of Db2 follow. For example, Db3=0x05 and Db2=0x28 give (1<<5)+5 = 0x25.
+            DeviceType = (byte)(((request.Db3 & 0x03) << 5) + (request.Db2 >> 3));
             // The manufacturer id is eleven bits: the low three bits of Db2 are the high part and
             // Db1 the low byte. For example, Db2=0x2A and Db1=0x10 give 2*256+16 = 0x210.
             ManufacturerId = ((ushort)(request.Db1 + 256 * (request.Db2 & 0x07)));

@@ -232,9 +232,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
             else
             {
                 b0 = (byte)((byte)Request << 4);
-                // This stores ResponseExpected directly in bit 6, while ParseData reads that bit
-                // inverted, so the two directions do not mirror each other for this flag.
-                b0 = Bits.SetBit(b0, 6, ResponseExpected);
+                // Bit 6 is stored inverted, as ParseData reads it: clear means a response is expected.
+                b0 = Bits.SetBit(b0, 6, !ResponseExpected);
             }
 
             b0 = Bits.SetBit(b0, 7, BiDirectional);

@@ -19,7 +19,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Utils
 
         public ByteArray(byte[] array)
         {
-            _byteStream = new MemoryStream(array);
+            _byteStream = new MemoryStream(array.Length);
+            _byteStream.Write(array, 0, array.Length);
         }
 
         public static UInt32 GetUint(byte[] bytes, int ind)

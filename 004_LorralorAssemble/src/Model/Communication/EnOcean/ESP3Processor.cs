@@ -240,9 +240,18 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
         /// <returns></returns>
         public bool InitializeTeachIn(EnoceanPortMfc port2teachin, RssEventHandler callback)
         {
-            var result = TransmitSmackMessageToGateway(ESP3SmackPacket.WR_LEARNMODE(true, ESP3SmackPacket.SmackLearnMode.Simple, 60000));
-            if ((result != null) && (result.ReturnCode == ResponsePacket.ReturnCodes.Ok)) { if (Trace) { LogMfc.Debug("Smack Teachin Reset"); } return true; }
-            return false;
+            var wasListening = this.IsListening;
+            if (wasListening) { StopListen(); }
+            try
+            {
+                var result = TransmitSmackMessageToGateway(ESP3SmackPacket.WR_LEARNMODE(true, ESP3SmackPacket.SmackLearnMode.Simple, 60000));
+                if ((result != null) && (result.ReturnCode == ResponsePacket.ReturnCodes.Ok)) { if (Trace) { LogMfc.Debug("Smack Teachin Reset"); } return true; }
+                return false;
+            }
+            finally
+            {
+                if (wasListening) { StartListen(); }
+            }
         }
 
 
@@ -268,6 +277,10 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
         public bool SmackClearOne(EnoceanId senderid)
         {
             var result = true;
+            var wasListening = this.IsListening;
+            if (wasListening) { StopListen(); }
+            try
+            {
             // 255 means the sender is not in the local filter table. The mailbox deletion is then
             // skipped, but the reset below is still sent.
             var slot = GetChannel4SenderId(senderid);
@@ -302,6 +315,11 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
                 else { result = false; LogMfc.Debug("Smack Reset " + senderid + " ERROR:" + answer2?.ReturnCode.ToString()); }
 
             return result;
+            }
+            finally
+            {
+                if (wasListening) { StartListen(); }
+            }
         }
 
         

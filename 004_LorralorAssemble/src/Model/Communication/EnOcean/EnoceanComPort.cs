@@ -120,6 +120,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
             // again through InitializeModul, InitializePort or AddEnoceanPorts after every
             // explicit Connect.
             this._connectInfo = oConnectInfo;
+            Disconnect();
             elements.Clear();
             return internConnect();
         }

@@ -384,14 +384,21 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
                     input = ReceivePackage();
                     if (input != null)
                     {
-                        ProcessPackage(input);
+                        try
+                        {
+                            ProcessPackage(input);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogMfc.DebugExc("ProcessorBase_Process", ex);
+                        }
                     }
                 }
                 LogMfc.Debug("ProcessorBase.Run End");
             }
             catch (Exception e)
             {
-                // Any exception from ProcessPackage ends the receive thread; it is logged, not
+                // Any exception that escapes the loop ends the receive thread; it is logged, not
                 // rethrown.
                 LogMfc.DebugExc("ProcessorBase_Run", e);
             }

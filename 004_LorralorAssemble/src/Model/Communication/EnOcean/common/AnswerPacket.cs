@@ -349,9 +349,9 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.common
             else
             {
                 b0 = (byte)((byte)Request << 4);
-                // This writes bit 6 straight from ResponseExpected, while ParseData reads the bit
-                // inverted.
-                b0 = Common.Bits.SetBit(b0, 6, ResponseExpected);
+                // This writes bit 6 inverted from ResponseExpected, matching how ParseData reads the
+                // bit.
+                b0 = Common.Bits.SetBit(b0, 6, !ResponseExpected);
             }
             // Bit 7 is set last, so it takes precedence over any value shifted in above.
             b0 = Common.Bits.SetBit(b0, 7, BiDirectional);

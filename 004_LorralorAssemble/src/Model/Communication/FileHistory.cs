@@ -169,7 +169,9 @@ namespace Lorralor.Assemble.Model.Communication {
             for (int i = FIB_HistoryDirIndexBegin; i <= FIN_HistoryDirIndexNext; ++i) {
                 // The remaining files are renumbered so the oldest one becomes 0. Moves run in
                 // ascending order, so the target name is always lower than the source name.
-                File.Move(HistoryFileName(i), HistoryFileName(i - FIB_HistoryDirIndexBegin)); // Namen verschieben. 
+                if (File.Exists(HistoryFileName(i))) {
+                    File.Move(HistoryFileName(i), HistoryFileName(i - FIB_HistoryDirIndexBegin)); // Namen verschieben. 
+                }
             }
 
             FIN_HistoryDirIndexNext -= FIB_HistoryDirIndexBegin;
@@ -227,6 +229,7 @@ namespace Lorralor.Assemble.Model.Communication {
         /// <returns></returns>
         public bool Write(byte[] pack) {
             long timestamp = DateTime.Now.Ticks;
+            bool b = false;
             // The checkpoint file is recreated and the indexes are rescanned when the checkpoint
             // is missing. The Open call below requires that the file exists.
             if (File.Exists(storeLastPositionOfCommitedPacket_) == false) {
@@ -243,11 +246,11 @@ namespace Lorralor.Assemble.Model.Communication {
                 using (FileStream lastOpenPacketFile = File.Open(HistoryFileName(FIN_HistoryDirIndexNext), FileMode.Append, FileAccess.Write, FileShare.None)) {
                     long t1 = DateTime.Now.Ticks;
                     t2 = t1 - t2;
-                    bool b = InternalWriteFunction(pack, lastOpenPacketFile);
-                    // After a failed write, the index moves on and old files are deleted, but the
-                    // retry goes to the same open stream. The loop ends once begin reaches next.
+                    b = InternalWriteFunction(pack, lastOpenPacketFile);
+                    // After a failed write, the oldest file is deleted, and the retry goes to the
+                    // same open stream. The loop ends once begin reaches next.
                     while (!b && FIB_HistoryDirIndexBegin < FIN_HistoryDirIndexNext) {
-                        GotoNextFile(controlStream);
+                        DeleteOldestFile(controlStream);
                         t1 = DateTime.Now.Ticks;
                         b = InternalWriteFunction(pack, lastOpenPacketFile);
                     }
@@ -289,8 +292,8 @@ namespace Lorralor.Assemble.Model.Communication {
                 }
             }
 
-            // The result is true even when every write attempt failed.
-            return true;
+            // The result is false when every write attempt failed.
+            return b;
         }
 
         private long CalcHistoryFlushTime(long newValue) {

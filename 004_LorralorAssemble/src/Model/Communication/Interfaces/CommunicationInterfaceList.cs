@@ -80,7 +80,7 @@ public class CommunicationInterfaceList : ISerializableList
                 tmp[e] = this.Values[v];
             }
 
-            if (v > 0)
+            if (v >= 0)
             {
                 //cominterfaces er malum id. array list fele dewa thikse na.
                 tmp = null;

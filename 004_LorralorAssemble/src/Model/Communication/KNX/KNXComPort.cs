@@ -462,7 +462,7 @@ namespace Lorralor.Assemble.Model.Communication.KNX
                             LogMfc.Debug(element.zs(1204874508) + dateTime.ToString());
                         }
 
-                        kdrive_dpt_encode_dpt10(buffer, out size, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second);
+                        kdrive_dpt_encode_dpt10(buffer, out size, dateTime.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)dateTime.DayOfWeek, dateTime.Hour, dateTime.Minute, dateTime.Second);
 
                         resultInfo = this.setPortValue(port, buffer, size);
                         break;
@@ -520,7 +520,7 @@ namespace Lorralor.Assemble.Model.Communication.KNX
 
                         // The text is taken from the value's ToString output and passed as chars
                         // to the encoder.
-                        kdrive_dpt_encode_dpt16(buffer, out size, port.Current.Value.ToString().ToCharArray());
+                        kdrive_dpt_encode_dpt16(buffer, out size, (port.Current.Value.ToString() + "\0").ToCharArray());
 
                         resultInfo = this.setPortValue(port, buffer, size);
                         break;

@@ -110,6 +110,7 @@ namespace Lorralor.Assemble.Model.Communication
 
         public void Stop()
         {
+            MonitorExt.Enter2(_lock, _schema);
             try
             {
                 this._Started = false;
@@ -130,6 +131,10 @@ namespace Lorralor.Assemble.Model.Communication
             catch (Exception ex)
             {
                 MsgMfc.SendExceptionMessage(this._schema, "TimedCommandQueue.Stop.Exception", ex);
+            }
+            finally
+            {
+                Monitor.Exit(_lock);
             }
         }
         #endregion
@@ -275,9 +280,16 @@ namespace Lorralor.Assemble.Model.Communication
 
             if (i < _iCount)
             {
-                // This only moves the item toward the tail. It is enough here because
-                // On_change_ticks calls it only after a start time moves later or is clamped to
-                // now, and the For loop stops at the first later-or-equal neighbour.
+                // The item is first moved toward the head past later-starting neighbours, then
+                // toward the tail; each For loop stops at the first neighbour already in order.
+                for (int j = i - 1;
+                    j >= 0 && value.StartTicks < _commandItems[j].StartTicks;
+                    j--)
+                {
+                    _commandItems[i] = _commandItems[j];
+                    i = j;
+                }
+
                 for (int j = i + 1;
                     j < _iCount && value.StartTicks > _commandItems[j].StartTicks;
                     j++)

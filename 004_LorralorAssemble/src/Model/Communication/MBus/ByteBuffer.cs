@@ -56,7 +56,7 @@ namespace Lorralor.Assemble.Model.Communication.MBus
             b[3] = Get();
             for (int i = 0; i < 4; i++)
             {
-                returnValue |= (b[3-i] & 0xff) << (i << 3);
+                returnValue |= (b[i] & 0xff) << (i << 3);
             }
             return returnValue;
         }

@@ -67,5 +67,13 @@ namespace Lorralor.Assemble.Tests
             Assert.False(new LPDU(frame).Parse().CanContinue);
             Assert.Throws<IOException>(() => Decode(LongFrame(0x7A, 0x01, 0x13, 0x05)));
         }
+
+        [Fact]
+        public void CorruptedPayloadFailsTheChecksum()
+        {
+            byte[] frame = LongFrame(0x72, 0x01, 0x13, 0x05);
+            frame[frame.Length - 3]++;                    // a record byte changed on the line
+            Assert.False(new LPDU(frame).Parse().CanContinue);
+        }
     }
 }

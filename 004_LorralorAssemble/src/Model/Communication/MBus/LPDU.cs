@@ -116,6 +116,15 @@ namespace Lorralor.Assemble.Model.Communication.MBus
                     {
                         return new ResultInfo(SystemMessageId.ComPortCommandError, new string[] { "M-Bus Header Length is invalid" }, true);
                     }
+                    byte sum = 0;
+                    for (int i = 4; i < 4 + DataLength; i++)
+                    {
+                        sum = unchecked((byte)(sum + RecvData[i]));
+                    }
+                    if ((sum != RecvData[4 + DataLength]) || (RecvData[5 + DataLength] != MSG_END))
+                    {
+                        return new ResultInfo(SystemMessageId.ComPortCommandError, new string[] { "M-Bus Checksum or End byte is invalid" }, true);
+                    }
                     CField = RecvData[4];
                     AField = RecvData[5];
                     // L counts C, A and the user data. The APDU starts at the CI byte (index 6)

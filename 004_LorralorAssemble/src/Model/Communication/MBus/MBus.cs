@@ -387,13 +387,13 @@ namespace Lorralor.Assemble.Model.Communication.MBus
             // selected-meter address 0xFD.
             if (Util.GetAddrType(meterAddr) == 1)
             {
-                port.SendLongMessage(Util.GetAddress(meterAddr), 0x53, 0x32, iLen, iSubData);
+                port.SendLongMessage(Util.GetAddress(meterAddr), 0x53, 0x50, iLen, iSubData);
             }
             else
             {
                 if (port.SelectComponent(Util.GetAddress(meterAddr), 0xffff, 0xff, 0xff))
                 {
-                    port.SendLongMessage(0xfd, 0x53, 0x32, iLen, iSubData);
+                    port.SendLongMessage(0xfd, 0x53, 0x50, iLen, iSubData);
                 }
                 else
                 {

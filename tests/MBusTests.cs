@@ -75,5 +75,15 @@ namespace Lorralor.Assemble.Tests
             frame[frame.Length - 3]++;                    // a record byte changed on the line
             Assert.False(new LPDU(frame).Parse().CanContinue);
         }
+
+        [Fact]
+        public void RecordsAfterAnIdleFillerAreKept()
+        {
+            VariableDataResponse response = Decode(LongFrame(0x72,
+                0x01, 0x13, 0x05,                     // int8, volume 10^-3 m3
+                0x2F,                                 // idle filler
+                0x02, 0x65, 0xF6, 0xFF));             // int16, external temperature 10^-2 degC
+            Assert.Equal(2, response.GetVariableDataBlocks().Length);
+        }
     }
 }

@@ -79,6 +79,8 @@ namespace Lorralor.Assemble.Model.Communication.MBus {
 
             setStatus(status);
 
+            variableDataBlocks = new List<VariableDataBlock>();
+
         }
 
 
@@ -391,7 +393,7 @@ namespace Lorralor.Assemble.Model.Communication.MBus {
 
                 if (dib[0] == 0x2F) {
 
-                    break;
+                    continue;
 
                 }
 
@@ -533,13 +535,13 @@ namespace Lorralor.Assemble.Model.Communication.MBus {
 
                         else if (lvar >= 0xC0 && lvar <= 0xC9) {
 
-                            length = 2 * (lvar - 0xC0);
+                            length = lvar - 0xC0;
 
                         }
 
                         else if (lvar >= 0xD0 && lvar <= 0xD9) {
 
-                            length = 2 * (lvar - 0xD0);
+                            length = lvar - 0xD0;
 
                         }
 

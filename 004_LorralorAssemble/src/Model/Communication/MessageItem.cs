@@ -272,7 +272,7 @@ namespace Lorralor.Assemble.Model.Communication
 
                 }
 
-                else { _messageID= SystemMessageId.None; }
+                else { serializer.DeSerializeInt(stream); _messageID= SystemMessageId.None; }
 
                 int messageCount = (int)serializer.DeSerializeCount(stream);
 

@@ -405,14 +405,13 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                         bit_sum -= 2;
                     }
                     // One data byte is taken for every 8 coils requested, walking backwards from
-                    // the end of the frame. For example, count 16 adds the last two data bytes as
-                    // they stand.
+                    // the end of the frame. As in the frame, the first data byte holds the first
+                    // coils, so count 16 takes the last data byte as the high byte and the one
+                    // before it as the low byte.
                     i = 0;
-                    int bit = 1;
                     while (i < count)
                     {
-                        number += message[bit_sum];
-                        bit *= 256;
+                        number = number * 256 + message[bit_sum];
                         i += 8;
                         bit_sum--;
                     }
@@ -504,20 +503,20 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                     // decoded are thrown away.
                     if (count == -1)
                         return CreateMultiCommunicationError(config);//创建的是自定义类型，属于通讯上的不可达
-                    // The register gap is measured from the previous item's RegisterID. The index
-                    // then moves on by this item's own register count for each skipped address.
+                    // The register gap is measured from the last register of the previous item.
+                    // The index then moves on by one for each skipped address.
                     if (current_register != 0xFFFF)
                     {//非第一个参数
-                        // For example, with the previous item at register 10 and this item at 13
-                        // with a count of 2, the loop runs twice and value_sum grows by 4.
+                        // For example, with the previous item ending at register 10 and this item
+                        // at 13, the loop runs twice and value_sum grows by 2.
                         for (j = mpci.RegisterID - current_register - 1; j > 0; j--)
                         {
-                            value_sum += count;
+                            value_sum += 1;
                         }
                     }
-                    // Only RegisterID is remembered, not the end of the previous item. So a
-                    // 2-register item at 10 followed by an item at 12 counts register 11 as a gap.
-                    current_register = mpci.RegisterID;
+                    // The last register of this item is remembered. So a 2-register item at 10
+                    // followed by an item at 12 leaves no gap.
+                    current_register = (ushort)(mpci.RegisterID + count - 1);
                     var data = new ushort[count];
                     for (j = value_sum; j < value_sum + count; j++)
                     {
@@ -666,11 +665,10 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             switch (dataType)
             {
                 case DataTypes.Byte:
-                    // Byte readings use only the first register, shifted up by 8 bits. For
-                    // example, 0x0012 becomes 0x1200 = 4608. GetDataTypeRegisterCount has no entry
-                    // for Byte, so a Byte item inside a multi-read always turns the whole set into
-                    // communication errors.
-                    number = Values[0] << 8;
+                    // Byte readings use only the low byte of the first register. For example,
+                    // 0x0012 becomes 0x12 = 18. GetDataTypeRegisterCount counts one register for
+                    // Byte.
+                    number = Values[0] % 256;
                     break;
                 case DataTypes.Register://读寄存器
                     // The low byte goes first, then the high byte, so BitConverter on a
@@ -799,6 +797,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             // how many registers DecodeValue reads for each type.
             switch (dataType)
             {
+                case DataTypes.Byte:
                 case DataTypes.Register:
                     return 1;
                 case DataTypes.Integer:

@@ -109,6 +109,51 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // A read of one coil over RTU is answered with one data byte, a 6-byte frame.
+        [Fact]
+        public void ModbusRtuPortReadsACoil()
+        {
+            using (var pty = new PtyPair())
+            {
+                pty.Serve(b =>
+                {
+                    if (b.Length < 8 || b[1] != 1) return null;
+                    var frame = new byte[] { 1, 1, 1, 1, 0, 0 };
+                    byte[] crc = CRCHelper.CreateCRC(ref frame, 4);
+                    frame[4] = crc[0];
+                    frame[5] = crc[1];
+                    return frame;
+                });
+                SchemaMfc schema = RunningSchema.New();
+                var ci = new CommunicationInterface(schema);
+                ci.Type = CommunicationInterfaceTypes.ModbusRTU;
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+                pty.InDir(() =>
+                {
+                    IComPortMfc com = ci.ToComPort();
+                    try
+                    {
+                        Assert.True(com.Connect(ci).CanContinue);
+                        var modul = new AnyModulMfc(schema) { Address = 1, ComPort = com };
+                        var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
+                        mp.ModbusConfig.Create(1);
+                        mp.ModbusConfig.Items[0].RegisterID = 10;
+                        mp.ModbusConfig.Items[0].FunctionRead = ReadFunctions.F1_Read_Coil;
+                        mp.ConnectorCount = 1;
+                        mp.SetModul(modul, 0);
+
+                        Assert.True(mp.GetPortValue());
+                        Assert.Equal(1.0, mp.MultiInputs[0].Value.Value);
+                    }
+                    finally
+                    {
+                        com.Disconnect();
+                    }
+                });
+            }
+        }
+
         // A running schema with bus slave ports serves its Modbus slave (TCP 502, fixed by SchemaMfc);
         // a master writes register 101 into the receive port and reads the send port's register 5.
         [Fact]

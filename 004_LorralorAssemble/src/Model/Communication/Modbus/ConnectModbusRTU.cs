@@ -220,14 +220,16 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 BuildReadMessage(1, address, config.RegisterID, (byte)config.FunctionRead, config.Quantity);
 
                 ushort quantity = config.Quantity;
-                // For coil and input reads the receive loop is told quantity 1, so it stops after
-                // 1 * 2 + 5 = 7 bytes. That is one to two data bytes plus header and CRC, which
-                // covers up to 16 bits.
+                // For coil and input reads the answer length is computed from the request: header
+                // and CRC plus one data byte per started 8 bits.
                 if (config.FunctionRead == ReadFunctions.F1_Read_Coil || config.FunctionRead == ReadFunctions.F2_Read_Input)
                 {
-                    quantity = 1;
+                    SendMessageAndDecodeAnswer(trace);
                 }
-                SendMessageAndDecodeAnswer(trace, quantity);
+                else
+                {
+                    SendMessageAndDecodeAnswer(trace, quantity);
+                }
 
                 return DecodeValue(1, address, config);
             }
@@ -242,10 +244,12 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 ushort quantity = count;
                 if (function == ReadFunctions.F1_Read_Coil || function == ReadFunctions.F2_Read_Input)
                 {
-                    quantity = 1;
+                    SendMessageAndDecodeAnswer(trace);
                 }
-
-                SendMessageAndDecodeAnswer(trace, quantity);
+                else
+                {
+                    SendMessageAndDecodeAnswer(trace, quantity);
+                }
 
                 return DecodeValue(1, address, function, count, dataType, signed, order);
             }

@@ -80,6 +80,43 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // The slave holds registers 0..200 and refuses a write to 300 with an exception reply.
+        [Fact]
+        public void ModbusTcpPortReportsARefusedWrite()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            SchemaMfc schema = RunningSchema.New();
+            var slave = new ModbusSlaveTCP(1, port);
+            slave.Start(schema);
+            var ci = new CommunicationInterface(schema);
+            ci.Type = CommunicationInterfaceTypes.ModbusIP;
+            ci.Settings[(byte)InterfaceSettingIndex.IP] = "127.0.0.1";
+            ci.Settings[(byte)InterfaceSettingIndex.Port] = port.ToString();
+            IComPortMfc com = ci.ToComPort();
+            try
+            {
+                Assert.True(com.Connect(ci).CanContinue);
+                var modul = new AnyModulMfc(schema) { Address = 1, ComPort = com };
+                var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
+                mp.ModbusConfig.Create(1);
+                mp.ModbusConfig.Items[0].RegisterID = 300;
+                mp.ModbusConfig.Items[0].FunctionWrite = WriteFunctions.F6_Write_Single_Register;
+                mp.ConnectorCount = 1;
+                mp.SetModul(modul, 0);
+
+                mp.MultiInputs[0].Value = new DoubleN(5.0);
+                Assert.False(com.SetPortValue(mp, mp.MultiInputs[0]).CanContinue);
+            }
+            finally
+            {
+                com.Disconnect();
+                slave.Stop();
+            }
+        }
+
         [Fact]
         public void ModbusRtuPortWritesIntoTheSlaveAndReadsItBack()
         {

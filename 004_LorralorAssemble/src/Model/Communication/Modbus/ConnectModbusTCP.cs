@@ -547,9 +547,9 @@ namespace  Lorralor.Assemble.Model.Communication.Modbus
 				{
 					LogMfc.TraceBytes(_responce_message, _responce_message_length, ce.zs(1204854675));
 				}
-				// Success requires at least 6 bytes and a matching transaction identifier; the
-				// function code and any exception response are not checked here.
-				if (_responce_message_length >= 6 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1])
+				// Success requires at least 8 bytes, a matching transaction identifier and a
+				// function code without the exception bit set.
+				if (_responce_message_length >= 8 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1] && (_responce_message[7] & 0x80) == 0)
 				{
 					return true;
 				}
@@ -596,7 +596,7 @@ namespace  Lorralor.Assemble.Model.Communication.Modbus
 				{
 					LogMfc.TraceBytes(_responce_message, _responce_message_length, ce.zs(1204854675));
 				}
-				if (_responce_message_length >= 6 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1])
+				if (_responce_message_length >= 8 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1] && (_responce_message[7] & 0x80) == 0)
 				{
 					return true;
 				}
@@ -633,7 +633,7 @@ namespace  Lorralor.Assemble.Model.Communication.Modbus
 				{
 					LogMfc.TraceBytes(_responce_message, _responce_message_length, ce.zs(1204854675));
 				}
-				if (_responce_message_length >= 6 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1])
+				if (_responce_message_length >= 8 && _responce_message[0] == _message[0] && _responce_message[1] == _message[1] && (_responce_message[7] & 0x80) == 0)
 				{
 					return true;
 				}

@@ -522,7 +522,7 @@ namespace Lorralor.Assemble.Model.Communication.Eap
 
         public override ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen())
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 return new ResultInfo(SystemMessageId.PortSetValueFailed, new string[] { $"in EapModbus.SetPortValue" });
             }
@@ -822,7 +822,7 @@ namespace Lorralor.Assemble.Model.Communication.Eap
 
         public override ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen())
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 return new ResultInfo(SystemMessageId.PortGetValueFailed, new string[] { $"in EapModbus.GetPortValue" });
             }

@@ -267,9 +267,9 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
         public virtual ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            // This throws a NullReferenceException if Connect was never called, because _modbus is
-            // still null. The check is outside the try.
-            if (!_modbus.IsOpen())
+            // If Connect was never called, _modbus is still null and the port counts as not open.
+            // The check is outside the try.
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 return new ResultInfo(SystemMessageId.PortSetValueFailed, new string[] { "(FollowationConnected not open)" });
             }
@@ -394,7 +394,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
         public virtual ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen())
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 if (port.Trace)
                 {

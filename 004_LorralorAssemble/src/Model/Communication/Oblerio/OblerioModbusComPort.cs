@@ -409,7 +409,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         }
         public override ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen())
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 return new ResultInfo(SystemMessageId.PortSetValueFailed, new string[] { ComPortMessages.ClientNotOpen });
             }
@@ -489,7 +489,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         }
         public override ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen())
+            if (_modbus == null || !_modbus.IsOpen())
             {
                 return new ResultInfo(SystemMessageId.PortGetValueFailed, new string[] { ComPortMessages.ClientNotOpen });
             }

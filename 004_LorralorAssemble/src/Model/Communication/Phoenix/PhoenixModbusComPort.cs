@@ -662,7 +662,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     public override ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
     {
       // _modbus must not be null here; a null client throws before the try.
-      if (!_modbus.IsOpen())
+      if (_modbus == null || !_modbus.IsOpen())
         return new ResultInfo(SystemMessageId.PortSetValueFailed, new string[] { " not connected" });
 
       try
@@ -740,7 +740,7 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
     public override ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
     {
       // Needs an open client; a null _modbus throws before the try.
-      if (!_modbus.IsOpen())
+      if (_modbus == null || !_modbus.IsOpen())
         return new ResultInfo(SystemMessageId.PortGetValueFailed, new string[] { " not connected" });
 
       ResultInfo ret;

@@ -1227,7 +1227,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
         /// </summary>
         public override ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen()) { return new ResultInfo(SystemMessageId.PortSetValueFailed, Constants.FuMfcMaster6GetPortConfigOpen); }
+            if (_modbus == null || !_modbus.IsOpen()) { return new ResultInfo(SystemMessageId.PortSetValueFailed, Constants.FuMfcMaster6GetPortConfigOpen); }
             try
             {
                 if (port.Modul == null) { return new ResultInfo(SystemMessageId.ComPortMissing, Constants.SetPortModeModulMissing, true); }
@@ -1372,7 +1372,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
         /// </summary>
         public override ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
         {
-            if (!_modbus.IsOpen()) { return new ResultInfo(SystemMessageId.PortGetValueFailed, Constants.FuMfcMaster6GetPortConfigOpen); }
+            if (_modbus == null || !_modbus.IsOpen()) { return new ResultInfo(SystemMessageId.PortGetValueFailed, Constants.FuMfcMaster6GetPortConfigOpen); }
             if (port.Modul == null) { return new ResultInfo(SystemMessageId.ComPortMissing, Constants.SetPortModeModulMissing, true); }
             if (port.PortType == PortTypes.Modbus) { return base.GetPortValue(port, connector); }
             ResultInfo iResult = null;

@@ -237,19 +237,18 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             this._errorCount = 0;
             this._zeroReadCount = 0;
           }
+          // Retries every second for as long as the port will not reopen and _running stays true.
+          while (!flag && this._running)
+          {
+            LogMfc.Debug("Waiting for open...");
+            Thread.Sleep(1000);
+            flag = this.RestartPort("Restarting rcv");
+          }
           if (flag)
           {
             // Reads one byte at a time so each byte can be checked against the frame rules as soon
             // as it arrives.
             this._serialPort.BaseStream.BeginRead(this._readBuffer, 0, 1, new AsyncCallback(this.ReceiveCallback), (object) null);
-          }
-          else
-          {
-            LogMfc.Debug("Waiting for open...");
-            Thread.Sleep(1000);
-            // Retries every second by recursing, for as long as the port will not reopen and
-            // _running stays true.
-            this.BeginReceive();
           }
         }
         else
@@ -328,7 +327,13 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       catch (IOException ex)
       {
         LogMfc.Debug("Error in ReceiveCallback, iOEx.Message:");
-        this.ClearPort();
+        try
+        {
+          this.ClearPort();
+        }
+        catch (Exception)
+        {
+        }
         this._receivedCount = 0;
       }
       catch (Exception ex1)

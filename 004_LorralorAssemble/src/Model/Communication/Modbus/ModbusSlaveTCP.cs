@@ -435,6 +435,9 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                         if ((clientIpAddress != ipAddress))
                         {
                             tcpClient.Client.Disconnect(false);
+                            tcpClient.Close();
+                            if (bOpen)
+                                tcpListener.BeginAcceptTcpClient(AcceptTcpClient, null);
                             return;
                         }
                     }
@@ -449,6 +452,15 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 catch (Exception expn)
                 {
                     LogMfc.DebugExc("Modbus TCPhandler exception " + Port, expn);
+                    try
+                    {
+                        if (bOpen)
+                            tcpListener.BeginAcceptTcpClient(AcceptTcpClient, null);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMfc.DebugExc("Modbus TCPhandler Could not BeginAcceptTcpClient on port " + Port, ex);
+                    }
                     return;
                 }
 
@@ -535,6 +547,8 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                             return;
                         }
 
+                        nRead += tcpHandler._pending;
+                        tcpHandler._pending = 0;
                         NumberOfConnectedClients = NewClientConnected(tcpHandler);
 
                         var cur = 0;
@@ -575,8 +589,9 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                                 cur = start + message.length;
                                 // A length of at least 6 guarantees that the handlers can index
                                 // bytes[0] to bytes[5] without going out of range. A frame that is
-                                // too short, or that runs past the bytes read, is logged and not
-                                // dispatched, and cur has already moved past its declared length.
+                                // too short is logged and not dispatched, and cur has already moved
+                                // past its declared length. A frame that runs past the bytes read
+                                // is kept for the next read.
                                 if ((message.length >= 6) && (cur <= nRead))
                                 {
                                     var myData = new byte[message.length];
@@ -596,7 +611,17 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                                     }
                                     continue;
                                 }
+                                if ((message.length >= 6) && (message.length <= tcpHandler.Data.Length - 6))
+                                {
+                                    cur = start - 6;
+                                    break;
+                                }
                                 Lorralor.Assemble.Model.Compatibility.LogMfc.Debug("Not a modbus TCP packet received. read Bytes: " + nRead + "  index: " + cur + " messageLength: " + message.length);
+                            }
+                            if (cur < nRead)
+                            {
+                                tcpHandler._pending = nRead - cur;
+                                System.Buffer.BlockCopy(tcpHandler.Data, cur, tcpHandler.Data, 0, tcpHandler._pending);
                             }
                         }
                     }
@@ -615,7 +640,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                             return;
                         }
 
-                        tcpHandler.GetStream().BeginRead(tcpHandler.Data, 0, tcpHandler.Data.Length, ReadRequest, tcpHandler);
+                        tcpHandler.GetStream().BeginRead(tcpHandler.Data, tcpHandler._pending, tcpHandler.Data.Length - tcpHandler._pending, ReadRequest, tcpHandler);
                     }
                     catch(Exception ex)
                     {
@@ -635,7 +660,8 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 {
                     LogMfc.Debug("Close client ");
                 }
-
+                if (tcpHandler.GetTcpClient() != null)
+                    tcpHandler.GetTcpClient().Close();
             }
 
             /// <summary>
@@ -645,7 +671,10 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             {
                 try
                 {
-                    foreach (DataHandler c in dataQueue)
+                    DataHandler[] clients;
+                    lock (DataLockobj)
+                        clients = dataQueue.ToArray();
+                    foreach (DataHandler c in clients)
                     {
                         try
                         {
@@ -688,6 +717,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                 private readonly TcpClient _tcpClient;
                 private readonly byte[] _data;
                 private long tick;
+                internal int _pending;
 
                 public DataHandler(TcpClient tcpClient)
                 {

@@ -135,6 +135,10 @@ namespace Lorralor.Assemble.Model.Communication
 
         public NetSndClient FindByHostnameOrAdd(string strHostname, ushort port)
         {
+            if (port == 0)
+            {
+                port = 50000;
+            }
             MonitorExt.Enter2(DataUplock, Schema);
             try
             {
@@ -145,9 +149,6 @@ namespace Lorralor.Assemble.Model.Communication
                         return Values[i];
                     }
                 }
-				if(port==0) {
-					port=50000;
-				}
                 NetSndClient v = new NetSndClient(new ProcessDataOnline("NSC", Schema, strHostname, port), strHostname, port);
                 AddValue(v);
                 return v;

@@ -2201,7 +2201,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 MbxMessage myConfirmMessage = new MbxMessage((uint)pid);
                 myConfirmMessage.Enqueue(new byte[] { sequenceID, 0x00, 0x04, 0xa3, 0xff, 0x00, 0xff, 0xc3, 0x01, 0x00 });
                 result &= this._mailbox.SendData(myConfirmMessage);
-                return false;
+                return result;
             }
             return false;
         }
@@ -2263,7 +2263,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 {
                     return false;
                 }
-                this.SendConfigurationCommand(connector, KindOfControl.ControlTridonic, 0, value, deviceType, GetDaliAdressType(AddressType.ShortAddressCmd, addressDevice), 0x52, true);
+                return this.SendConfigurationCommand(connector, KindOfControl.ControlTridonic, 0, value, deviceType, GetDaliAdressType(AddressType.ShortAddressCmd, addressDevice), 0x52, true) != null;
             }
             return false;
         }

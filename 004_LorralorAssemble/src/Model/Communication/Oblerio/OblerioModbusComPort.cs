@@ -683,7 +683,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 faktor = 32760 / (connector.Max - connector.Min);
                 ret = ret / faktor + connector.Min;
             }
-            if (port.Modul.ModulType == (int)ModulTypes.Analog10_2Out)
+            else if (port.Modul.ModulType == (int)ModulTypes.Analog10_2Out)
             {
                 faktor = 32766 / (connector.Max - connector.Min);
                 ret = ret / faktor + connector.Min;
@@ -753,11 +753,13 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                     else if (val < (DoubleN)connector.Min)
                     {
                         val = (DoubleN)connector.Min;
+                        connector.SetValueFromPin(val, port.ReadBeforeWrite, true);
                         return;
                     }
                     else if (val > (DoubleN)connector.Max)
                     {
                         val = (DoubleN)connector.Max;
+                        connector.SetValueFromPin(val, port.ReadBeforeWrite, true);
                         return;
                     }
                 }
@@ -996,10 +998,12 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 else if (dValue < pcon.Min)
                 {
                     dValue = pcon.Min;
+                    pcon.SetValueFromPin((DoubleN)dValue, false);
                 }
                 else if (dValue > pcon.Max)
                 {
                     dValue = pcon.Max;
+                    pcon.SetValueFromPin((DoubleN)dValue, false);
                 }
             }
             else
@@ -1814,11 +1818,11 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             switch ((DaliPortType)port.ConfigType)
             {
                 case DaliPortType.Actor:
-                    // Four actors share a byte, so MAddress 6..9 and the rest of the eight-address
-                    // register block fall into the high byte.
-                    return (port.MAddress - 2) / 4 >= 1 ? 1 : 0;
+                    // Four actors share a byte, so MAddress 6..9 and the last four addresses of
+                    // every eight-address register block fall into the high byte.
+                    return ((port.MAddress - 2) / 4) % 2;
                 case DaliPortType.Group:
-                    return (port.MAddress - 66) / 4 >= 1 ? 1 : 0;
+                    return ((port.MAddress - 66) / 4) % 2;
                 case DaliPortType.Scene:
                     return (port.MAddress - 82) / 8 >= 1 ? 1 : 0;
                 default:

@@ -537,7 +537,10 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
 				using (StringReader stringReader = new StringReader(inputXml))
 				{
 					writeResponse = (WriteResponse)this.writeOpResultSerializer.Deserialize(stringReader);
-					nodesToArray(writeResponse.RItemList.Items);
+					if (writeResponse.RItemList != null)
+					{
+						nodesToArray(writeResponse.RItemList.Items);
+					}
 					stringReader.Close();
 				}
 				if (this.Trace)

@@ -752,7 +752,7 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
                 // like polled updates.
                 if (m_opcSM.CheckReplyResult(result, errors))
                 {
-                    ValueChanges(m_returnItems.Items);
+                    ValueChanges(m_returnItems?.Items);
                     return ResultInfo.OK;
                 }
                 else

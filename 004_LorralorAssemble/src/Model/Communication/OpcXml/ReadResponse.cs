@@ -20,6 +20,7 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml {
         public ReplyItemList RItemList;
         
         /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("Errors")]
         public OPCError[] Errors;
     }
 }

@@ -450,6 +450,7 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml {
         public string[] InvalidServerSubHandles;
         public SubscribePolledRefreshReplyItemList RItemList;
         
+        [System.Xml.Serialization.XmlElementAttribute("Errors")]
         public OPCError[] Errors;
     }
 

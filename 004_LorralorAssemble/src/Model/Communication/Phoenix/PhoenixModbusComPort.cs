@@ -822,9 +822,9 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
 
             if (sendHead != null && requestLen > 0)
             {
-              // A reply is accepted only when it is exactly 7 bytes long and echoes the device
+              // A reply is accepted only when it is exactly 8 bytes long and echoes the device
               // address and the write function.
-              int answerLen = 6 + 1;
+              int answerLen = 6 + 2;
               if (Trace)
                 LogMfc.Debug("Set Port: " + port.Name + " Value:" + connector.Value.Value + " Modul:" + mno.ToString() + " functionCode: " + answerLen.ToString() + " regiterAdd: " + myConfig.RegisterID.ToString("X4"));
 
@@ -850,11 +850,11 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
         }
 
       }
-      catch (Exception)
+      catch (Exception exc)
       {
-        // Exceptions only reset Current; result stays OK here because nothing ever sets it
-        // otherwise.
+        // Exceptions reset Current and are reported in result.
         SetConnectorValue(port.Current, 0, result);
+        result = new ResultInfo(exc, new string[] { "failed to set port " });
       }
       finally
       {

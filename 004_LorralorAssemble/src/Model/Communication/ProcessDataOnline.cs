@@ -320,6 +320,7 @@ namespace Lorralor.Assemble.Model.Communication
 				int i = 0;
 				for (int num = array.Length; i < num; i++)
 				{
+					retry = false;
 					if (ConnectToIP(array[i]))
 					{
 						return true;

@@ -75,9 +75,10 @@ namespace Lorralor.Assemble.Model.Communication.Raspberry
 		}
 
 		/// <summary>
-		/// Any bit set above the low 16 bits of the firmware value makes this true.
+		/// For an old-style firmware value, any bit set above the low 16 bits makes this true. For a
+		/// new-style value (bit 23 set), only the warranty bit (bit 25) does.
 		/// </summary>
-		public bool IsOverclocked => (Firmware & 0xFFFF0000L) != 0;
+		public bool IsOverclocked => (Firmware & 0x800000) != 0 ? (Firmware & 0x2000000) != 0 : (Firmware & 0xFFFF0000L) != 0;
 
 		public Model Model => _boardModel.Value;
 

@@ -27,10 +27,12 @@ namespace Lorralor.Assemble.Model.Communication.Raspberry.Timers
             set
             {
                 this.interval = value;
-                // Changing Interval while running calls Start, which sees started set, so the
-                // timer stops instead of applying the new interval.
+                // Changing Interval while running restarts the timer with the new interval.
                 if (started)
+                {
+                    Stop();
                     Start(TimeSpan.Zero);
+                }
             }
         }
 

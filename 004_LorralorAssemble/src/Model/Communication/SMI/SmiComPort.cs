@@ -98,9 +98,8 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                     StopBits stopBits = StopBits.One;
                     try
                     {
-                        // Without the setting this returns int.MinValue as the baud rate rather
-                        // than the 19200 default.
-                        baudRate = ci.GetIntSetting(InterfaceSettingIndex.BaudRate, int.MinValue);
+                        // Without the setting this keeps the 19200 default as the baud rate.
+                        baudRate = ci.GetIntSetting(InterfaceSettingIndex.BaudRate, baudRate);
                         parity = (Parity)Enum.Parse(typeof(Parity), ci.GetStringSetting(InterfaceSettingIndex.Parity), true);
                         stopBits = (StopBits)Enum.Parse(typeof(StopBits), ci.GetStringSetting(InterfaceSettingIndex.StopBits), true);
                     }
@@ -237,6 +236,15 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                 {
                     ret = ResultInfo.Add(ret, Disconnect());
                     ret = ResultInfo.Add(ret, OpenRawCOMConnectionAndCreateProcessors());
+                    for (int i = 0; i < 16; i++)
+                        if (aModul[i] != null)
+                        {
+                            AnyModulMfc m = aModul[i];
+                            UnInitializeModul(m);
+                            ret = ResultInfo.Add(ret, InitializeModul(m));
+                            if (Processor[i] != null)
+                                Processor[i].Trace = trace;
+                        }
                 }
                 else
                     ret = ResultInfo.OK;
@@ -379,9 +387,9 @@ namespace Lorralor.Assemble.Model.Communication.SMI
             // OK.
             if (IsSmiModul(modul) && modul.ConnectionObject.ID == ConnectInfo.ID)
             {
-                // The module is stored before the address check, so an address of 16 or more
-                // throws here.
-                aModul[modul.Address] = modul;
+                // The module is stored only when its address fits the 16-entry array.
+                if (modul.Address < 16)
+                    aModul[modul.Address] = modul;
                 // Without a connector the module is stored but no processor is created, so status
                 // updates for it are dropped.
                 if (connector != null && modul != null && modul.Address < 16)

@@ -421,7 +421,6 @@ namespace Lorralor.Assemble.Model.Communication.SMI
             byte motornr = MAddress2Motornr((byte)maddress);
             try
             {
-                SetMotorAction(motornr, action);
                 if (action == SmiMotorActions.StepUp)
                 {
                     int val = (int)parameter;
@@ -492,34 +491,35 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                     }
                     posVals2[motornr] = GetPosFrPercent(parameter);
                 }
+                SetMotorAction(motornr, action);
                 // An action type already waiting in the queue is not queued twice; the values
                 // stored above for this motor are picked up when that entry is processed.
                 if (!motorActionsQueue.Contains(action))
                 {
                     motorActionsQueue.Enqueue(action);
-                    // Actions are queued but not started while the processor is not initialized;
-                    // they stay in the queue until the next Action call after initialization.
-                    if (motorActionsQueue.Count > 0 && Initialized)
+                }
+                // Actions are queued but not started while the processor is not initialized;
+                // they stay in the queue until the next Action call after initialization.
+                if (motorActionsQueue.Count > 0 && Initialized)
+                {
+                    if (!aductionRunning)
                     {
-                        if (!aductionRunning)
+                        Task.Run(() => StartActionThread());
+                        // Waits up to 100 × 5 ms = 500 ms for the worker to set
+                        // aductionRunning, so a second Action does not start a second thread.
+                        int alarmCounter = 100;
+                        while (!aductionRunning && alarmCounter > 0)
                         {
-                            Task.Run(() => StartActionThread());
-                            // Waits up to 100 × 5 ms = 500 ms for the worker to set
-                            // aductionRunning, so a second Action does not start a second thread.
-                            int alarmCounter = 100;
-                            while (!aductionRunning && alarmCounter > 0)
-                            {
-                                alarmCounter -= 1;
-                                Thread.Sleep(5);
-                            }
-                            if (alarmCounter < 1 || !aductionRunning)
-                            {
-                                LogMfc.Debug(traceSmi + "StartActionThread could not be started!");
-                            }
-                            else if (Trace)
-                            {
-                                LogMfc.Debug(traceModul + "ACU RUN start: " + ((100 - alarmCounter) * 5).ToString() + "ms");
-                            }
+                            alarmCounter -= 1;
+                            Thread.Sleep(5);
+                        }
+                        if (alarmCounter < 1 || !aductionRunning)
+                        {
+                            LogMfc.Debug(traceSmi + "StartActionThread could not be started!");
+                        }
+                        else if (Trace)
+                        {
+                            LogMfc.Debug(traceModul + "ACU RUN start: " + ((100 - alarmCounter) * 5).ToString() + "ms");
                         }
                     }
                 }
@@ -527,12 +527,13 @@ namespace Lorralor.Assemble.Model.Communication.SMI
             catch (Exception ex)
             {
                 LogMfc.DebugExc(traceSmi + "G02-Action", ex);
+                return false;
             }
             finally
             {
                 Monitor.Exit(StartAnswerLock);
             }
-            // Always true: validation errors thrown above are caught and only logged.
+            // Validation errors thrown above are caught, logged and reported as false.
             return true;
         }
 
@@ -607,6 +608,14 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                     {
                         if (allMotorsReady || statusCallback == null)
                         {
+                            // The lock is held until the running flag is cleared in finally, so an
+                            // action queued meanwhile is either seen here or starts a new worker.
+                            Monitor.Enter(StartAnswerLock);
+                            if (motorActionsQueue.Count > 0)
+                            {
+                                Monitor.Exit(StartAnswerLock);
+                                continue;
+                            }
                             if (Trace)
                             {
                                 LogMfc.Debug(traceModul + "Stopped AditionThread");
@@ -914,6 +923,10 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                 // Clearing the flag in finally lets Stop, AutoAddressMotors and the next Action
                 // see the thread as ended even after an exception.
                 aductionRunning = false;
+                if (Monitor.IsEntered(StartAnswerLock))
+                {
+                    Monitor.Exit(StartAnswerLock);
+                }
             }
         }
 
@@ -1163,10 +1176,8 @@ namespace Lorralor.Assemble.Model.Communication.SMI
                 if (this.motorActions[hByte] == mAction)
                 {
                     this.actionCounter[hByte] -= reset4MotorVal;
-                    // Here the bit index is hByte (8..15), not c as in the other bitmask builders,
-                    // so SetBit is called with a position beyond the eight bits of a byte for
-                    // motors 9..16.
-                    motorError = Bits.SetBit(motorError, hByte, true);
+                    // As in the other bitmask builders, motors 9..16 use bit c of motorError.
+                    motorError = Bits.SetBit(motorError, c, true);
                 }
             }
         }

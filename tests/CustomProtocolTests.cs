@@ -111,6 +111,38 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // In slave mode over TCP the device sends by itself, here only after the first prefix waits
+        // (300 ms each) have passed without data.
+        [Fact]
+        public void TcpTelegramOfAQuietDeviceIsDecodedIntoThePortsItem()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var client = server.AcceptTcpClient())
+                    {
+                        Thread.Sleep(1000);
+                        client.GetStream().Write(Answer, 0, Answer.Length);
+                        Thread.Sleep(5000);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                CommunicationInterface ci = Interface(RunningSchema.New(), ((IPEndPoint)server.LocalEndpoint).Port, false);
+                ci.Settings[(byte)InterfaceSettingIndex.Custom1] = true;
+                Run(ci, () => { });
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
         [Fact]
         public void UdpTelegramOfADeviceIsDecodedIntoThePortsItem()
         {

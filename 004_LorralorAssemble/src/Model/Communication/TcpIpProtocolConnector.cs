@@ -261,6 +261,9 @@ namespace Lorralor.Assemble.Model.Communication
             catch (TimeoutException)
             {
             }
+            catch (System.IO.IOException ioEx) when (ioEx.InnerException is SocketException se && (se.SocketErrorCode == SocketError.TimedOut || se.SocketErrorCode == SocketError.WouldBlock))
+            {
+            }
             catch (Exception ex)
             {
                 // Any other failure counts an error and drops the connection, and the next write
@@ -421,6 +424,12 @@ namespace Lorralor.Assemble.Model.Communication
                 Thread.Sleep(timeout);
                 return false;
             }
+            catch (System.IO.IOException ioEx) when (ioEx.InnerException is SocketException se && (se.SocketErrorCode == SocketError.TimedOut || se.SocketErrorCode == SocketError.WouldBlock))
+            {
+                successRead = false;
+                Thread.Sleep(timeout);
+                return false;
+            }
             catch (Exception ex)
             {
                 // Non-timeout errors leave successRead true, so false marks only a timeout.
@@ -465,6 +474,12 @@ namespace Lorralor.Assemble.Model.Communication
                 }
             }
             catch (TimeoutException)
+            {
+                successRead = false;
+                Thread.Sleep(timeout);
+                return 0;
+            }
+            catch (System.IO.IOException ioEx) when (ioEx.InnerException is SocketException se && (se.SocketErrorCode == SocketError.TimedOut || se.SocketErrorCode == SocketError.WouldBlock))
             {
                 successRead = false;
                 Thread.Sleep(timeout);

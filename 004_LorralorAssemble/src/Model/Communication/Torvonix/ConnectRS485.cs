@@ -115,6 +115,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix {
                     _serialPort.BaseStream.Flush();
                 } catch (Exception ex) {
                     resultInfo = new ResultInfo(ex, "_serialPort.DiscardOutBuffer();, _serialPort.DiscardInBuffer();");
+                    ThreadManager.ExitRS485();
                     return resultInfo;
                 }
                 Thread.Sleep(10);
@@ -154,6 +155,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix {
                 } catch (Exception ex) {
                     resultInfo = SkipList(trace, iTimeout, resultInfo);
                     resultInfo = ResultInfo.Add(resultInfo, new ResultInfo(ex, " Return code: " + ResultCode.OtherErrorMessage));
+                    ThreadManager.ExitRS485();
                     return resultInfo;
                 }
 
@@ -163,9 +165,9 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix {
                     }
                     _serialPort.DiscardInBuffer();
                 } catch (Exception) {
+                    ThreadManager.ExitRS485();
                     return resultInfo;
                 }
-                // If an earlier catch returns, ExitRS485 is skipped.
                 ThreadManager.ExitRS485();
             } finally {
                 Monitor.Exit(LockObject);

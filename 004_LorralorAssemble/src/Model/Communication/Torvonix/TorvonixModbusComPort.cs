@@ -182,6 +182,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
         };
         private bool FAanouncedBroadcastRequest;
         private bool FStop;
+        private Thread FListenThread;
         /// <summary>
         /// This is a one-register payload of value 1 for the broadcast requests in Start,
         /// InitializeModul and the interrupt listener.
@@ -327,9 +328,14 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                     // FStop is true while listening, not while stopped. Start sets it true and
                     // Stop sets it false. The check above ensures only one listener thread is
                     // started while one is already running.
+                    if (FListenThread != null && FListenThread.IsAlive)
+                    {
+                        FListenThread.Join();
+                    }
                     FStop = true;
                     Thread iThread = new Thread(ListenIntterupt);
                     iThread.Name = Constants.FuMfcMaster6_InterruptsListen;
+                    FListenThread = iThread;
                     iThread.Start();
                 }
             }
@@ -1420,7 +1426,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             // example, MAddress 3 reads 0x044D + 4 = 0x0451, which is
                             // EA_3_VALUE1_SUM. MAddress must be at least 1, or the ushort offset
                             // wraps.
-                            iResult = GetPort(port, out iValue2, MODBUS_EA_1_VALUE1_SUM, (ushort)((port.MAddress-1) * 2), port.Current, 2, false, true);
+                            iResult = ResultInfo.Add(iResult, GetPort(port, out iValue2, MODBUS_EA_1_VALUE1_SUM, (ushort)((port.MAddress-1) * 2), port.Current, 2, false, true));
                             ImpulsPortMfc iImpulsPort1 = (ImpulsPortMfc)port;                            
                             iResult = SetPortValue(port.Current, iValue, iResult, port.ReadBeforeWrite, null); // IO-Value is set before gleams are manipulated
                             iImpulsPort1.Total_Impulse(iResult, iValue2);
@@ -1442,7 +1448,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             WmzPortMfc iWMZPort = (WmzPortMfc)port;
                             // --------------- Absolutwert ------------------
                             iResult = GetPort(port, out iValue, MODBUS_EA_BASIS_VALUE2, port.MAddress, port.Current, 1, false, true); //Wert aus EA-Memory/Register holen
-                            iResult = GetPort(port, out iValue2, MODBUS_EA_1_VALUE2_SUM, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true); //Wert aus EA-Memory/Register holen
+                            iResult = ResultInfo.Add(iResult, GetPort(port, out iValue2, MODBUS_EA_1_VALUE2_SUM, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true)); //Wert aus EA-Memory/Register holen
                             // If the current-value step fails, the totals are left untouched for
                             // this poll, so a communication error never changes the accumulated
                             // sum.
@@ -1511,7 +1517,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             iResult = GetPort(port, out iValue, MODBUS_EA_BASIS_VALUE1, port.MAddress, port.Current, 1, false, true); //Wert aus EA-Memory/Register holen
                             // EA_BASIS_VALUE1_SUM + 1 equals EA_1_VALUE1_SUM (0x044D), so the
                             // debit sum uses the same two-register layout as above.
-                            iResult = GetPort(port, out iValue2, MODBUS_EA_BASIS_VALUE1_SUM + 1, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true); //Wert aus EA-Memory/Register holen
+                            iResult = ResultInfo.Add(iResult, GetPort(port, out iValue2, MODBUS_EA_BASIS_VALUE1_SUM + 1, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true)); //Wert aus EA-Memory/Register holen
 
                             if (iWMZPort.Liter.Value.HasValue)
                             {
@@ -1715,7 +1721,7 @@ namespace Lorralor.Assemble.Model.Communication.Torvonix
                             break;
                         case (byte)AnalogPortType.ModbusDI_C2:
                             iResult = GetPort(port, out iValue, MODBUS_EA_BASIS_VALUE1, port.MAddress, port.Current, 1, false, true); //Wert aus EA-Memory/Register holen
-                            iResult = GetPort(port, out iValue2, MODBUS_EA_1_VALUE1_SUM, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true); //Wert aus EA-Memory/Register holen
+                            iResult = ResultInfo.Add(iResult, GetPort(port, out iValue2, MODBUS_EA_1_VALUE1_SUM, (ushort)((port.MAddress - 1) * 2), port.Current, 2, false, true)); //Wert aus EA-Memory/Register holen
                             AnalogPortMfc iAnalogPort = (AnalogPortMfc)port;
                             iResult = SetPortValue(port.Current, iValue, iResult, port.ReadBeforeWrite, null);
                             if (!iResult.CanContinue)

@@ -194,8 +194,8 @@ namespace Lorralor.Assemble.Model.Communication
                     // Binds locally to the controller's endpoint, so this only succeeds where that
                     // address is local to the device.
                     _udpClient.Client.Bind(_serverEP);
-                    // Starts the receive chain; each DataReceived call re-arms it, and a failed
-                    // EndReceive ends the chain until the next OpenConnection.
+                    // Starts the receive chain; each DataReceived call re-arms it while the
+                    // socket is open, including after a failed EndReceive.
                     _udpClient.BeginReceive(DataReceived, null);
                     _errors = 0;
                     return ResultInfo.OK;
@@ -204,6 +204,11 @@ namespace Lorralor.Assemble.Model.Communication
                 {
                     _errors++;
                     LogMfc.DebugExc("UdpProtoConnetor建立本地连接" + _serverEP.ToString() + "失败！重试次数" + _errors.ToString(), exc);
+                    if (_udpClient != null)
+                    {
+                        _udpClient.Close();
+                        _udpClient = null;
+                    }
                     
                     return new ResultInfo(exc, SystemMessageId.CantConnect, new String[] { "本地UDP端口" }, true);
                 }
@@ -261,6 +266,14 @@ namespace Lorralor.Assemble.Model.Communication
                         if (IsOpen())
                         {
                             LogMfc.DebugExc("从UdpProtoConnector接收数据失败", exc);
+                            try
+                            {
+                                _udpClient.BeginReceive(DataReceived, null);
+                            }
+                            catch (Exception exc2)
+                            {
+                                LogMfc.Debug("从UdpProtoConnector接收数据失败，" + exc2.Message);
+                            }
                         }
                         else
                         {

@@ -116,10 +116,13 @@ namespace Lorralor.Assemble.Model.Connect
                 if (_workThread != null)
                 {
                     // Waits up to 10 seconds. If the worker has not finished by then, the
-                    // reference is dropped anyway and the queue is cleared.
+                    // reference is kept so ReStart can abort it, and the queue is cleared.
                     Boolean downed = _workThread.Join(10000);
+                    if (downed)
+                    {
+                        _workThread = null;
+                    }
                 }
-                _workThread = null;
                 _queue.Clear();
                 if (_queue.Trace)
                 {

@@ -453,6 +453,7 @@ namespace Lorralor.Assemble.Model.Connect
 
             // change
             this.Sink = newSink;
+            this.SinkFBGuid = newSink.Port.FunctionBlock.Guid;
 
             // new sink connection
             Sink.ValueTypeChanged += new RssEventHandler(Init);

@@ -986,39 +986,43 @@ bool forceValueTypeApply)
                 if (mChangeInProgress == false)
                 {
                     mChangeInProgress = true;
-                    if (value != this.Value)
+                    try
                     {
-                        #region Setze Wert
-                        if (ModeProp.IsModeActive)
+                        if (value != this.Value)
                         {
-                            ModeProp.Value = value;
+                            #region Setze Wert
+                            if (ModeProp.IsModeActive)
+                            {
+                                ModeProp.Value = value;
+                            }
+                            else
+                            {
+                                ModePropDefault.Value = value;
+                            }
+                            this.LastModifiedTicks = lTicks;
+
+                            // An interval of 0 means history on every change, so it is sent right away
+                            // instead of waiting for GetHistory.
+                            if (mHistoryInterval == 0)
+                            {
+                                SendHistoryIfModified();
+                            }
+                            OnValueChanged();
+                            #endregion Setze Wert
                         }
                         else
                         {
-                            ModePropDefault.Value = value;
+                            if (SignalUnchangedValues)
+                            {
+                                this.LastModifiedTicks = lTicks;
+                            }
                         }
-                        this.LastModifiedTicks = lTicks;
-
-                        // An interval of 0 means history on every change, so it is sent right away
-                        // instead of waiting for GetHistory.
-                        if (mHistoryInterval == 0)
-                        {
-                            SendHistoryIfModified();
-                        }
-                        OnValueChanged();
-                        #endregion Setze Wert
                     }
-                    else
+                    finally
                     {
-                        if (SignalUnchangedValues)
-                        {
-                            this.LastModifiedTicks = lTicks;
-                        }
+                        // As in ChangeValue, the flag is cleared in a finally on every path.
+                        mChangeInProgress = false;
                     }
-                    // Unlike ChangeValue this reset is not in a finally, so an exception from
-                    // OnValueChanged or history leaves mChangeInProgress set and later calls
-                    // report recursion.
-                    mChangeInProgress = false;
                 }
                 else
                 {
@@ -1946,9 +1950,8 @@ bool forceValueTypeApply)
             else if (typ == FlagH)
             {
                 this.Send2Flash = false;
-                // Assigning through the property also recomputes the active history interval and
-                // may send history at once.
-                this.GetHistoryInterval1 = serializer.DeSerializeUint(stream);
+                // Recomputes the active history interval without sending history while loading.
+                this.SetHistoryIntervalFromFlash(serializer.DeSerializeUint(stream));
 
                 if (toScale)
                 {
@@ -1959,7 +1962,7 @@ bool forceValueTypeApply)
             else if (typ == FlagVH)
             {
                 this.Send2Flash = serializer.DeSerializeBool(stream);
-                this.GetHistoryInterval1 = serializer.DeSerializeUint(stream);
+                this.SetHistoryIntervalFromFlash(serializer.DeSerializeUint(stream));
                 if (toScale)
                 {
                     Scale = serializer.DeSerializeDouble(stream);

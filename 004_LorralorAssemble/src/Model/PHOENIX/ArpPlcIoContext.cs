@@ -196,7 +196,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                     {
                         if (Check8000)
                         {
-                            value = BitConverter.ToInt16(Get2BytesCheck8000(index, ref errorCode), 0);
+                            value = BitConverter.ToUInt16(Get2BytesCheck8000(index, ref errorCode), 0);
                         }
                         else
                         {
@@ -468,7 +468,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
 
         public double GetDouble(ref int errorCode, int index = 0)
         {
-            return BitConverter.ToDouble(GetDoubleBytes(ref errorCode, index), 0);
+            return BitConverter.ToSingle(GetDoubleBytes(ref errorCode, index), 0);
         }
 
         public byte[] GetDoubleBytes(ref int errorCode, int index = 0)
@@ -588,13 +588,13 @@ namespace Lorralor.Assemble.Model.PHOENIX
                 case ArpPlcDataTypes.DINT:
                 case ArpPlcDataTypes.UDINT:
                 case ArpPlcDataTypes.DWORD:
+                case ArpPlcDataTypes.TIME:
                     return 4;
                 case ArpPlcDataTypes.REAL:
                     return 6;
                 case ArpPlcDataTypes.LINT:
                 case ArpPlcDataTypes.ULINT:
                 case ArpPlcDataTypes.LWORD:
-                case ArpPlcDataTypes.TIME:
                 case ArpPlcDataTypes.LTIME:
                 case ArpPlcDataTypes.LDATE:
                 case ArpPlcDataTypes.LTOD:

@@ -69,12 +69,12 @@ namespace Lorralor.Assemble.Model.Ports
         public uint DelaySEC
         {
             get { return (uint)(m_DelayTime / 10000000); }
-            set { m_DelayTime = value * 10000000; AlignTimer(); }
+            set { m_DelayTime = value * 10000000L; AlignTimer(); }
         }
         public uint RuntimeSEC
         {
             get { return (uint)(m_RunTime / 10000000); }
-            set { m_RunTime = value * 10000000; AlignTimer(); }
+            set { m_RunTime = value * 10000000L; AlignTimer(); }
         }
         public event RssEventHandler StateChanged
         {

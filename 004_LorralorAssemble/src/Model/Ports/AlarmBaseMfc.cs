@@ -338,7 +338,7 @@ namespace Lorralor.Assemble.Model.Ports
                 {
                     Check();
                 }
-                else if (connector == pcInvers)
+                else if (connector == pcInvers || connector == pcMin || connector == pcMax || connector == pcHysterese)
                 {
                     Check();
                 }

@@ -178,7 +178,7 @@ namespace Lorralor.Assemble.Model.Ports
             Values = new AnyModulMfc[0];
         }
         /// <summary>
-        /// Replaces the contents with iCount fresh modules addressed 0 to iCount-1. Previous
+        /// Replaces the contents with iCount fresh modules addressed 1 to iCount. Previous
         /// modules are not disposed here.
         /// </summary>
         public void Create(int iCount)
@@ -187,7 +187,7 @@ namespace Lorralor.Assemble.Model.Ports
             for (int i = 0; i < iCount; i++)
             {
                 Values[i] = new AnyModulMfc(schema);
-                Values[i].Address = (ushort)i;
+                Values[i].Address = (ushort)(i + 1);
             }
         }
         #endregion

@@ -197,9 +197,8 @@ namespace Lorralor.Assemble.Model.Ports.Database
 			mPcTotalDelivery = new PortConnector(this, 17, true, false, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
 			mPcTotalDeliveryCom = new PortConnector(this, 18, false, true, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
 			mPcFreeConsCapacity = new PortConnector(this, 19, true, false, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
-			// This connector reuses number 19, the same as mPcFreeConsCapacity, even though
-			// Connectors.ConsumptionSetpoint is 20.
-			mPcConsSetpoint = new PortConnector(this, 19, false, true, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
+			// This connector uses number 20, matching Connectors.ConsumptionSetpoint.
+			mPcConsSetpoint = new PortConnector(this, 20, false, true, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
 			ConnectorList.Add(mPcConsDelivery);
 			ConnectorList.Add(mPcConsDeliveryCom);
 			ConnectorList.Add(mPcTotalCons);
@@ -258,7 +257,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
 				}
 				if (mPcConsSetpoint == null)
 				{
-					mPcConsSetpoint = new PortConnector(this, 19, false, true, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
+					mPcConsSetpoint = new PortConnector(this, 20, false, true, new PortConnectorValues(PortConnectorValueTypes.Integer, 3, -2147483648.0, 2147483647.0));
 					ConnectorList.Add(mPcConsSetpoint);
 				}
 				mPcConsDelivery.IsInput = true;

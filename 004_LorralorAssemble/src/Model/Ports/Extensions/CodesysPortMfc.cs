@@ -130,7 +130,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
          {
             // The port lock is always taken before the connection lock here and in
             // GetPortValue/SetPortValue; keep this order or the two can deadlock.
-            lock (Modul.ConnectionObject.LockObject)
+            lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
             {
                try
                {
@@ -170,7 +170,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
       {
          lock (LockObject)
          {
-            lock (Modul.ConnectionObject.LockObject)
+            lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
             {
                #region Check all
 
@@ -218,7 +218,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
       {
          lock (LockObject)
          {
-            lock (Modul.ConnectionObject.LockObject)
+            lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
             {
                #region Check all
 

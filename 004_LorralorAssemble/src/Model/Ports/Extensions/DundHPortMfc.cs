@@ -510,7 +510,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
     {
       lock (LockObject)
       {
-        lock (Modul.ConnectionObject.LockObject)
+        lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
         {
           try
           {
@@ -554,7 +554,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
     {
       lock (LockObject)
       {
-        lock (Modul.ConnectionObject.LockObject)
+        lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
         {
           if (!FreigabeEIC)
           {
@@ -563,7 +563,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
           // _isReading marks the read in progress and is cleared on both paths that reach the com
           // port check.
           _isReading = true;
-          if (Modul.ComPort != null)
+          if (Modul != null && Modul.ComPort != null)
           {
             ResultInfo result = Modul.ComPort.GetPortValue(this);
             // Current turns into the connection indicator: Min after a failed read, Max after a
@@ -601,7 +601,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
     {
       lock (LockObject)
       {
-        lock (Modul.ConnectionObject.LockObject)
+        lock (Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject)
         {
           bool valueIsOFF = FreigabeErr;
           return false;

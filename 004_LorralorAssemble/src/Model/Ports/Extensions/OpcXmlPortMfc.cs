@@ -228,7 +228,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
         public override void ConnectorValueChanged(PortConnector connector)
         {
-            MonitorExt.Enter2(Modul.ConnectionObject.LockObject, this);
+            MonitorExt.Enter2(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject, this);
             try
             {
                 try
@@ -258,7 +258,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             }
             finally
             {
-                Monitor.Exit(Modul.ConnectionObject.LockObject);
+                Monitor.Exit(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject);
             }
         }
 
@@ -307,7 +307,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         {
             // Called from ConnectorValueChanged, which already holds the lock, so the lock is
             // entered again by the same thread.
-            MonitorExt.Enter2(Modul.ConnectionObject.LockObject, this);
+            MonitorExt.Enter2(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject, this);
             try
             {
                 try
@@ -349,7 +349,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             }
             finally
             {
-                Monitor.Exit(Modul.ConnectionObject.LockObject);
+                Monitor.Exit(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject);
             }
         }
 

@@ -209,7 +209,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             // Every entry point takes the port lock and then the connection lock, and releases
             // them in reverse order. Keeping this order on all paths avoids lock inversion between
             // them.
-            MonitorExt.Enter2((object)Modul.ConnectionObject.LockObject, this);
+            MonitorExt.Enter2(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject, this);
             try 
             { 
                 base.ConnectorValueChanged(connector);
@@ -235,7 +235,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             }
             finally
             {
-                Monitor.Exit((object)Modul.ConnectionObject.LockObject);
+                Monitor.Exit(Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject);
                 Monitor.Exit((object)LockObject);
             } 
         }
@@ -246,6 +246,8 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         /// <returns>Result of the GetPortValue.TRUE if read value was sucessfull.</returns>
         public override bool GetPortValue()
         {
+            if (Modul == null)
+                return false;
             MonitorExt.Enter2((object)LockObject, this);
             MonitorExt.Enter2((object)Modul.ConnectionObject.LockObject, this);
             try
@@ -322,6 +324,8 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         /// <returns>TRUE:读取正常;FALSE:读取失败</returns>
         public override bool TimedGetValue()
         {
+            if (Modul == null)
+                return false;
             MonitorExt.Enter2((object)LockObject, this);
             MonitorExt.Enter2((object)Modul.ConnectionObject.LockObject, this);
             try

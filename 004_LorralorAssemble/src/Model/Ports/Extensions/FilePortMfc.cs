@@ -446,22 +446,22 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                         // ... Konfigurationsdaten holen
                         try
                         {
-                            // Each read overwrites currentValue, so Current reflects only the last
-                            // readable pin, not a combination of all of them. With no readable
-                            // pins it stays true.
-                            currentValue = _driver.GetPortConnectorValue( conn,
+                            // Each read is combined into currentValue, so Current is on only if
+                            // every readable pin was read. With no readable pins it stays true.
+                            bool pinRead = _driver.GetPortConnectorValue( conn,
                                                         _portConfig.Items[ i]);
+                            currentValue = currentValue && pinRead;
                             if( Trace)
                             {
                                 MsgMfc.SendTraceMessage( this, "File-InputChannel '" + 
                                                        _portConfig.Items[ i].Name +
-                                                       "' ; " + (currentValue ? "true" : "false"));
+                                                       "' ; " + (pinRead ? "true" : "false"));
                             }
                         }
                         catch( Exception ex)
                         {
-                            // A failed read forces false. A later successful pin in the loop can
-                            // still set it back to true.
+                            // A failed read forces false. A later successful pin in the loop
+                            // cannot set it back to true.
                             currentValue = false;
                             MsgMfc.SendCRException( this, ex);
                             MsgMfc.SendTraceMessage( this, "File-Channel '" + 

@@ -318,7 +318,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             MonitorExt.Enter2( LockObject, this);
             // Always take the port lock and then the connection lock. Taking them in the other
             // order elsewhere can deadlock.
-            MonitorExt.Enter2( Modul.ConnectionObject.LockObject, this);
+            MonitorExt.Enter2( Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject, this);
             try
             {
                 base.ConnectorValueChanged( connector);
@@ -338,7 +338,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             finally
             {
                 // Locks are released in the reverse order they were taken.
-                Monitor.Exit( Modul.ConnectionObject.LockObject);
+                Monitor.Exit( Modul != null ? (object)Modul.ConnectionObject.LockObject : LockObject);
                 Monitor.Exit( LockObject);
             } // end - lock
         } // end - public override void ConnectorValueChanged( PortConnector connector)

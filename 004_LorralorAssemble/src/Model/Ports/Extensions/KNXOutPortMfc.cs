@@ -215,7 +215,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			// Port lock first, then the connection lock; the finally block releases them in
 			// reverse order.
 			MonitorExt.Enter2(this.LockObject, this);
-			MonitorExt.Enter2(base.Modul.ConnectionObject.LockObject, this);
+			MonitorExt.Enter2(base.Modul != null ? (object)base.Modul.ConnectionObject.LockObject : this.LockObject, this);
 			try
 			{
 				base.ConnectorValueChanged(connector);
@@ -236,7 +236,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			}
 			finally
 			{
-				Monitor.Exit(base.Modul.ConnectionObject.LockObject);
+				Monitor.Exit(base.Modul != null ? (object)base.Modul.ConnectionObject.LockObject : this.LockObject);
 				Monitor.Exit(this.LockObject);
 			}
 		}

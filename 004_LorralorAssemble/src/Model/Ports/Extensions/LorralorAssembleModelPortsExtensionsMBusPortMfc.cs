@@ -362,6 +362,18 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             // reverse; GetPortValue and SetPortValue use the same order, so the nested
             // GetPortValue call below re-enters locks this thread already holds.
             MonitorExt.Enter2(LockObject, this);
+            if (this.Modul == null)
+            {
+                try
+                {
+                    base.ConnectorValueChanged(connector);
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(LockObject);
+                }
+                return;
+            }
             MonitorExt.Enter2(Modul.ConnectionObject.LockObject, this);
             try
             {
@@ -407,8 +419,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                     return false;
 
                 // _isReading blocks SetPortValue while a read is in progress. It is reset on both
-                // return paths below but not if the call throws, in which case later writes keep
-                // returning false.
+                // return paths below and also in the finally block if the call throws.
                 this._isReading = true;
                 //Request
                 if (Modul.ComPort != null)
@@ -439,6 +450,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             }
             finally
             {
+                this._isReading = false;
                 System.Threading.Monitor.Exit(this.Modul.ConnectionObject.LockObject);
                 System.Threading.Monitor.Exit(LockObject);
             }

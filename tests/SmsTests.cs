@@ -126,7 +126,7 @@ namespace Lorralor.Assemble.Tests
                 Assert.Equal(SemiOctets(Number), string.Concat(pdu.Skip(5).Take(6).Select(x => x.ToString("X2"))));
                 // PID, DCS 0 (7 bit), validity, length, text
                 Assert.Equal(0, pdu[12]);
-                Assert.Equal("Alarm 1_eol", Unpack7Bit(pdu, 15, pdu[14]));
+                Assert.Equal("Alarm 1", Unpack7Bit(pdu, 15, pdu[14]));
             });
         }
 

@@ -524,7 +524,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			{
 				// A template that asks for a slot beyond the number of inputs throws
 				// FormatException; the raw template is sent instead.
-				SmsOutput = string.Format(Message + "_eol", parameters);
+				SmsOutput = string.Format(Message, parameters);
 			}
 			catch (FormatException)
 			{
@@ -641,7 +641,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 										mulitPortConnector.ChangeValue((DoubleN)mulitPortConnector.Max, timeStamp);
 									}
 								}
-								else if (mulitPortConnector.ValueType == PortConnectorValueTypes.Number)
+								else if (mulitPortConnector.ValueType == PortConnectorValueTypes.Number || mulitPortConnector.ValueType == PortConnectorValueTypes.Unsigned)
 								{
 									// Number values are clamped into the connector's Min..Max
 									// range.

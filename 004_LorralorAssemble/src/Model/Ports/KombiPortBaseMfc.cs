@@ -125,6 +125,7 @@ namespace Lorralor.Assemble.Model.Ports {
         public Boolean GetPortKombiMode() {
             lock (LockObject) {
                 if (!this.CanChangeKombiMode) { return false; }
+                if ((this.Modul == null) || (this.Modul.ComPort == null)) { return false; }
                 // _isReading blocks SetPortKombiMode while the mode is being read, so a mode set
                 // triggered by the read is not sent back to the hardware.
                 this._isReading = true;

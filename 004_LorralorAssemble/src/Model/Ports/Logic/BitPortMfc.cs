@@ -171,6 +171,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
         /// </summary>
         private void onConnectorCountChanged(PortConnector connector) {
             lock (LockObject) {
+                if (!this.FreigabeEuI) { return; }
                 Int64 value = 0;
                 for (Int32 i = 0; i < this.BitNumbers.Length; i++) {
                     PortConnector pcValue = this.BitValues[i];

@@ -350,7 +350,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 bool transform = true;
 
                 if (Input.IsConnected || Current.IsConnected ||
-                                Empty.IsConnected ||
+                                Empty.IsConnected || Direct.IsConnected ||
                                 Min1.IsConnected || Max1.IsConnected ||
                                 Min2.IsConnected || Max2.IsConnected)
                 {

@@ -102,6 +102,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 // Replacing the nested block first removes all connectors and unhooks and disposes
                 // the previous block, so the old block's events no longer reach this port.
+                if (value == mSubFunctionBlock)
+                {
+                    return;
+                }
                 if (mSubFunctionBlock != null)
                 {
                     ConnectorList.RemoveAllConnectors();

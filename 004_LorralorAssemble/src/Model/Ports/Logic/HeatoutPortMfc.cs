@@ -77,9 +77,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         public HeatoutPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
 			: base(fb, iFBAddress, Ports.PortTypes.Heatout)
 		{
-            // A configuration change rebuilds the Status connector. Other code checks Status for
+            // A configuration change resets the Status connector in place. Other code checks Status for
             // null, since it is removed for old serialize versions.
-            ConfigChanged += CreateStatusConnector;
+            ConfigChanged += ResetStatusConnector;
 			Current = new PortConnector(this, 1, false, true, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
 			Current.CanChangeLimits = false;
 			AussenAktuell = new PortConnector(this, 11, true, false, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, -50.0, 200.0));
@@ -171,7 +171,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
         public override void Dispose()
 		{
-			ConfigChanged -= CreateStatusConnector;
+			ConfigChanged -= ResetStatusConnector;
 			DisposeConnector(ref AussenAktuell);
 			DisposeConnector(ref VorlaufMin);
 			DisposeConnector(ref EcoDiff);
@@ -209,6 +209,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		{
 			Status = new PortConnector(this, 29, false, true, new PortConnectorValues(PortConnectorValueTypes.Volume, 1, 0.0, 5.0));
 			Status.Value = (DoubleN)0.0;
+		}
+
+        private void ResetStatusConnector(object sender)
+		{
+			if (Status != null)
+			{
+				Status.Value = (DoubleN)0.0;
+			}
 		}
 
         public override void OnFreigabeChanged()

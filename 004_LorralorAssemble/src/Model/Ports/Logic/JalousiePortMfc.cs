@@ -676,6 +676,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         Current.Value = (DoubleN)100.0;
                     }
 
+                    if (LamellenPos.Value.HasValue == false)
+                    {
+                        LamellenPos.Value = (DoubleN)100.0;
+                    }
+
                     StartManualMoveUp();
                 }
                 else if (Current.Value.HasValue && (manualMoveUp == true))
@@ -715,6 +720,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (Current.Value.HasValue == false)
                     {
                         Current.Value = (DoubleN)0.0;
+                    }
+
+                    if (LamellenPos.Value.HasValue == false)
+                    {
+                        LamellenPos.Value = (DoubleN)0.0;
                     }
 
                     StartManualMoveDown();

@@ -264,7 +264,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 								StoreValue();
 								// A reset trigger held at Max is released after it has been
 								// applied, so it acts as a one-shot pulse.
-								if (_resetTrigger.Value.Value == _resetTrigger.Max)
+								if (_resetTrigger.Value.HasValue && _resetTrigger.Value.Value == _resetTrigger.Max)
 								{
 									_resetTrigger.Value = _resetTrigger.Min;
 								}
@@ -437,7 +437,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					// On re-enable, the baseline is recomputed as Current minus the stored output,
 					// so the delta carries on from where it stopped. For example, 1050 - 50 gives
 					// a baseline of 1000.
-					if (_outputIndex > 0 && Current.Value.HasValue && _outputs[_outputIndex].Value.HasValue)
+					if (_outputIndex >= 0 && Current.Value.HasValue && _outputs[_outputIndex].Value.HasValue)
 					{
 						_totStart.Value = Current.Value - _outputs[_outputIndex].Value;
 					}

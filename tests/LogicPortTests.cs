@@ -280,6 +280,16 @@ public class LogicPortTests
     public void PluginCallsItsFunction() => Check<PluginPortMfc>(PortTypes.Plugin, 1, "32<2 33<3", 1, 5.0,
         p => Assert.True(p.ConnectorGenerator(typeof(AddPlugin).GUID, "Add")));
 
+    [System.Runtime.InteropServices.Guid("0b7e5d2c-8f41-4a63-b2d9-5e1c7a3f6d84")]
+    public class DivPlugin
+    {
+        public double Div(double a, double b, out double rest) { rest = a % b; return Math.Floor(a / b); }
+    }
+
+    [Fact]
+    public void PluginSetsItsOutParameter() => Check<PluginPortMfc>(PortTypes.Plugin, 1, "32<7 33<3", 34, 1.0,
+        p => Assert.True(p.ConnectorGenerator(typeof(DivPlugin).GUID, "Div")));
+
     [Fact]
     public void RoomiWithoutItsSensorsShowsMissingFiles() => Check<PortBaseMfc>(PortTypes.Roomi, 0, "", 11, NullReasons.PathOrFileNotExisting, p => p.GetValueInterval = 1);
 

@@ -217,9 +217,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     for (int i = 0; i < _paramInfos.Length; i++)
                     {
                         ParameterInfo paramInfo = _paramInfos[i];
-                        // A by-ref parameter type ends the binding with false.
-                        if (paramInfo.ParameterType.IsByRef) return false;
-                        if (!SetConnectorOfType(MultiCons[i], paramInfo.ParameterType, !paramInfo.IsOut, paramInfo.IsOut)) return false;
+                        // A by-ref parameter type that is not an out parameter ends the binding with false.
+                        if (paramInfo.ParameterType.IsByRef && !paramInfo.IsOut) return false;
+                        if (!SetConnectorOfType(MultiCons[i], paramInfo.IsOut && paramInfo.ParameterType.IsByRef ? paramInfo.ParameterType.GetElementType() : paramInfo.ParameterType, !paramInfo.IsOut, paramInfo.IsOut)) return false;
                     }
                 }
             }
@@ -476,6 +476,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // The return value goes to Current. When the method returns null or is void,
                     // Current becomes NotApplicable.
                     ConvertAndSet(computeResult, _resultType, Current);
+                    // Out parameters come back in _innerParams and go to their output connectors.
+                    for (int i = 0; i < _paramInfos.Length; i++)
+                        if (_paramInfos[i].IsOut) ConvertAndSet(_innerParams[_paramInfos[i].Position], _paramInfos[i].ParameterType.GetElementType(), MultiCons[i]);
                 }
                 catch (Exception ex)
                 {

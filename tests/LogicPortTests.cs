@@ -104,6 +104,7 @@ public class LogicPortTests
     [InlineData(PortTypes.PID, 0, "11=1 12=0 13=0 14=20 22=10 1<10", 15, 8.0)]
     [InlineData(PortTypes.Valve, 0, "11=1 12=0 13=0 14<20 1<10,11", 15, 9.0)]
     [InlineData(PortTypes.Priority, 0, "11=10 12=10 64=80 32<60 1<70", 16, 1.0)]
+    [InlineData(PortTypes.Priority, 0, "64=80 32<60 1<70,0", 48, 0.0)]
     [InlineData(PortTypes.Mixing2, 0, "11=10 12=1 18=1 14<50 1<20,20", 15, 100.0)]
     [InlineData(PortTypes.Cascade2, 0, "14=60 32> 1<50,49", 32, 100.0)]
     [InlineData(PortTypes.Licht, 0, "1=100 11=500 25=50 19=25 20=0 17=0.1 13<1", 15, 100.0)]

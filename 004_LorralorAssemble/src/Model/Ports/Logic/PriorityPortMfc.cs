@@ -403,12 +403,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             finally
             {
-                // Init runs even if the cancel throws, but only when not already stopped, so
-                // Active and the outputs are left as they are in STOPPED.
-                if (logicState != LogicStates.STOPPED)
-                {
-                    PriorityPortMfcInit();
-                }
+                // Init runs even if the cancel throws, also when already stopped, so Active and
+                // the outputs are cleared in STOPPED too.
+                PriorityPortMfcInit();
             }
         }
 
@@ -439,6 +436,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             this.Flushing.Value = this.Flushing.Min;
             this.Waiting.Value = this.Waiting.Min;
             cmdEnabled = GetEnableValue();
+            ResetRequestValue();
             this.selected = -1;
 
             if (Trace)

@@ -402,9 +402,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             if (DelayTime.Value.HasValue)
             {
-                // The fractional part of DelayTime is cut off by the cast, so 2.7 seconds gives
-                // 20000000 ticks.
-                delayQueue.DelayTicks = (long)DelayTime.Value.Value * 10000000L;
+                // DelayTime is in seconds, so 2.7 seconds gives 27000000 ticks.
+                delayQueue.DelayTicks = (long)(DelayTime.Value.Value * 10000000L);
             }
             else
             {

@@ -152,9 +152,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             DeltaTime.AlternateValueTypes = new PortConnectorValueTypes[1] { PortConnectorValueTypes.Number };
             DeltaTime.Value = 60.0; // Mindesmittelzeit
             DeltaTime.Send2Flash = true;
-            // The window is kept in ticks; the seconds are cut to whole seconds first, so 60.0
-            // gives 600000000 ticks.
-            avegrageDynamicInterwal = (long)TimeSpan.TicksPerSecond * (long)(double)DeltaTime.Value;
+            // The window is kept in ticks, so 60.0 seconds give 600000000 ticks.
+            avegrageDynamicInterwal = (long)(TimeSpan.TicksPerSecond * (double)DeltaTime.Value);
 
 
             Reset = new PortConnector(this, (byte)Connectors.Reset, false, false, PortConnectorValueTypes.Bool);
@@ -391,7 +390,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             if (DeltaTime.Value.HasValue)
             {
-                avegrageDynamicInterwal = (long)TimeSpan.TicksPerSecond * (long)(double)DeltaTime.Value;
+                avegrageDynamicInterwal = (long)(TimeSpan.TicksPerSecond * (double)DeltaTime.Value);
             }
             else
             {

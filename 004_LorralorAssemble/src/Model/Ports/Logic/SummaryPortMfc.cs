@@ -251,7 +251,7 @@ public class SummaryPortMfc : LogicPortBaseMfc, ITimedGetValue, ISerializeMfc, I
         {
             // DeltaTime is in seconds, and one tick is 100 ns. For example, 60 s gives 600,000,000
             // ticks.
-            windowTicks = (long)(double)DeltaTime.Value * 10000000L;
+            windowTicks = (long)((double)DeltaTime.Value * 10000000L);
         }
         else
         {

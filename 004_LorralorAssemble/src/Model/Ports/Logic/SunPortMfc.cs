@@ -482,8 +482,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
         private void ippoMaxAngabe(DateTime zeit) {
             double tgl, tgd, c, t0;
             
-            // .Hours drops the minutes, so an offset of +5:30 gives a StdBias of 75 degrees.
-            int StdBias = FunctionBlock.Schema.SchemaTimeZone.GetUtcOffset(zeit).Hours * 15;
+            // TotalHours keeps the minutes, so an offset of +5:30 gives a StdBias of 82.5 degrees.
+            double StdBias = FunctionBlock.Schema.SchemaTimeZone.GetUtcOffset(zeit).TotalHours * 15;
             breitengrad = gradToRad(FunctionBlock.Schema.Latitude);
             
             tgl = zeitgleichung(zeit.DayOfYear, StdBias);
@@ -528,9 +528,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic {
             return Math.Sin(breitengrad) * Math.Sin(delta);
         }
         #endregion
-        #region zeitgleichung(int n, int StdBias)
+        #region zeitgleichung(int n, double StdBias)
 
-        private double zeitgleichung(int n, int StdBias) {
+        private double zeitgleichung(int n, double StdBias) {
             double e, g;
             // The equation of time in minutes, plus 4 minutes for each degree of longitude away
             // from the zone meridian.

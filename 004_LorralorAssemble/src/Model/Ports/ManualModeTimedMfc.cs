@@ -84,6 +84,7 @@ namespace Lorralor.Assemble.Model.Ports
                 if (!isActive)
                 {
                     // Reset to Min so that activating never starts in manual mode.
+                    SetManualModeSwitch(false);
                     ManualMode.Value = ManualMode.Min;
                     port.ConnectorList.Add(ManualMode);
                     isActive = true;

@@ -188,10 +188,10 @@ namespace Lorralor.Assemble.Model.Ports
             {
                 if (!FindRange(dInput))
                     return NullReasons.Standard;
-                // Step conversion: the result is the left point's Y, rounded, and is cached with
-                // the pair. Example: points (0,10) and (5,20) with input 3 give 10.
-                m_result = MathMfc.Round(m_scale1.Y, iDecimalPlaces);
             }
+            // Step conversion: the result is the left point's Y, rounded, and is stored in
+            // m_result. Example: points (0,10) and (5,20) with input 3 give 10.
+            m_result = MathMfc.Round(m_scale1.Y, iDecimalPlaces);
             return m_result;
         }
 
@@ -269,29 +269,36 @@ namespace Lorralor.Assemble.Model.Ports
             var crossProduct = Values.Skip(1).Select((x, i) => (x.X - Values[i].X) * (pointY - Values[i].Y) - (x.Y - Values[i].Y) * (pointX - Values[i].X));
 
             // Each cross product gives the side of one edge, between consecutive points, on which
-            // the point lies. The closing edge from the last point back to the first is not
-            // included.
+            // the point lies. The closing edge from the last point back to the first is tested
+            // after the loop.
             var enumerator = crossProduct.GetEnumerator();
 
             // point lies on a border line
             if (crossProduct.Any(cp => cp == 0))
                 return true;
 
-            // Read before the first MoveNext, so this is the enumerator's value before it starts,
-            // not the first product.
-            double firstCorner = enumerator.Current;
+            // Read after the first MoveNext, so this is the first product.
             enumerator.MoveNext();
+            double firstCorner = enumerator.Current;
 
             //loop over all corners on polygon
             do
             {
-                //if negative, point is not in polygon
-                if (enumerator.Current - firstCorner < 0)
+                //if signs differ, point is not in polygon
+                if (enumerator.Current * firstCorner < 0)
                     return false;
 
                 firstCorner = enumerator.Current;
             }
             while (enumerator.MoveNext());
+
+            if (Values.Length > 0)
+            {
+                var last = Values[Values.Length - 1];
+                double closing = (Values[0].X - last.X) * (pointY - last.Y) - (Values[0].Y - last.Y) * (pointX - last.X);
+                if (closing * firstCorner < 0)
+                    return false;
+            }
 
             return true;
         }

@@ -80,6 +80,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
         private double _time1, _time2, _time3, _temp1, _temp2, _temp3;
 
+        private double _lastSampleSeconds;
+
         private DateTime _endPositionBlockedUntil = DateTime.MinValue;
 
         private int _moveCount;
@@ -694,12 +696,14 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
         private void AddSample(long ticks, double value)
         {
-            _time1 = _time2;
-            _time2 = _time3;
-            // _time3 is not a timestamp: it becomes the current time in seconds minus the previous
-            // _time3, so the three slots hold these derived values rather than absolute sample
-            // times.
-            _time3 = ticks / 10000000.0 - _time3;
+            // The three slots hold sample times in seconds relative to the newest sample, so
+            // _time3 is always 0 and the older slots are shifted back by the elapsed time.
+            var nowSeconds = ticks / 10000000.0;
+            var elapsed = nowSeconds - _lastSampleSeconds;
+            _lastSampleSeconds = nowSeconds;
+            _time1 = _time2 - elapsed;
+            _time2 = _time3 - elapsed;
+            _time3 = 0;
             _temp1 = _temp2;
             _temp2 = _temp3;
             _temp3 = value;
@@ -1492,8 +1496,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
         /// <summary>
         /// The end of a move step switches the outputs off, marks the valve as waiting and queues
-        /// the measurement delay. That delay runs without becoming _activeCommand, so during it
-        /// _activeCommand stays null.
+        /// the measurement delay. That delay runs as _activeCommand.
         /// </summary>
         private ResultInfo OnMoveCommand(object state)
         {
@@ -1520,7 +1523,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
                 StopOutputs();
                 SetPosition(Values.ON_WAITING);
-                FunctionBlock.Schema.CommandQueue.EnqueueWithDelay(_measureCommand);
+                StartCommand(_measureCommand);
                 return ResultInfo.OK;
             }
         }

@@ -44,6 +44,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     private double _value0;
     private double _value1;
     private double _value2;
+    private double _timeBase;
 
     private int _lastValueCounter;
     private int _callAsInitSetCounter;
@@ -429,8 +430,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     }
 
     /// <summary>
-    /// Used by the Abs sequence: keeps driving in the current direction, re-queued every three
-    /// Laufzeit periods, until Abs turns off or the port stops; then the end reached is recorded.
+    /// Used by the Abs sequence: reverses the drive direction, re-queued every three Laufzeit
+    /// periods, until Abs turns off or the port stops; then the end reached is recorded.
     /// </summary>
     private ResultInfo ToPositionDelayTimedCommandProcess(object oParam)
     {
@@ -922,14 +923,17 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
     /// <summary>
     /// Shifts the three-sample window by one. Ticks are 100 ns units, so dividing by 10,000,000
-    /// gives seconds; e.g. 600,000,000 ticks become 60.0 s before the previous _time2 is
-    /// subtracted.
+    /// gives seconds; e.g. 600,000,000 ticks become 60.0 s before the time of the first sample
+    /// since InitCalcValue is subtracted.
     /// </summary>
     private void NewPositionValue(long ticks, double position)
     {
+      if (this._cycleCounter == 0)
+        this._timeBase = ticks / 10000000.0;
+
       this._time0 = this._time1;
       this._time1 = this._time2;
-      this._time2 = ticks / 10000000.0 - this._time2;
+      this._time2 = ticks / 10000000.0 - this._timeBase;
 
       this._value0 = this._value1;
       this._value1 = this._value2;
@@ -1834,7 +1838,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
 
         this.ToStop();
         this.CurrentPosition_ChangeTo(Values.ON_WAITING);
-        FunctionBlock.Schema.CommandQueue.EnqueueWithDelay(this._toLeftCommand);
+        this.StartTimedCommand(this._toLeftCommand);
 
         return ResultInfo.OK;
       }

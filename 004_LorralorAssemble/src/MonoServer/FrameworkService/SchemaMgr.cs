@@ -162,7 +162,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
                 else if (File.Exists("Temp/assemble.exe"))
                 {
                     string Version = GetShortVersionNumber();
-                    File.WriteAllText("Temp/assemble.exe", Version);
+                    File.WriteAllText("Temp/assemble.version", Version);
 
                     Process P2 = Process.Start("chmod", "u+x Temp/rm");
                     try

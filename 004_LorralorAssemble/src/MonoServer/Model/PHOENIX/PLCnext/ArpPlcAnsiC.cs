@@ -356,7 +356,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 		}
 		public static void ReadBytes(IntPtr buffer, int offset, int valueSize, byte[] toBuffer)
 		{
-			Marshal.Copy(buffer, toBuffer, offset, valueSize);
+			Marshal.Copy(IntPtr.Add(buffer, offset), toBuffer, 0, valueSize);
 		}
 		#endregion
 	}

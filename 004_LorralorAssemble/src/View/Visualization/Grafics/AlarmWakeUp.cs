@@ -76,7 +76,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
         {
             lock (synkIteration)
             {
-                if (!ignoreIteration)
+                if (!ignoreIteration && countAlarm > 0)
                 {
                     countAlarm--;
                 }
@@ -148,7 +148,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics
                 }
                 catch (System.Exception)
                 {
-
+                    Thread.Sleep(500);
                 }
             }
             // Stop the flash

@@ -128,6 +128,15 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void PhasePumpWhoseConnectorIsNotOnItsPortShowsNoValue()
+        {
+            Schema schema = LinkHelper.OpenVisualization(Vvs());
+            var pump = new PhasePump { AssignedConnectors = new List<byte> { 3 } };
+            pump.Port = schema.FindPort(FbGuid, 1);
+            Assert.Same(pump.NoValueColor, pump.IsActive);
+        }
+
+        [Fact]
         public void ControlIndicatorShowsTheValueOfItsMode()
         {
             // version, text display, mode indexing, mode index 2, manual control

@@ -36,6 +36,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     return;
 
 			con = port.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[0]);
+			if (con == null)
+				return;
 			con.ValueChanged += WPSLCtl_ValueChanged;
 			// Applies the current value at once, since ValueChanged only fires on later changes.
 			this.OnValueChanged(con.Value);

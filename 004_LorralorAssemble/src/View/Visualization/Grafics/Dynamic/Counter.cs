@@ -39,6 +39,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
 
 			con1 = port.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[0]);
+			if (con1 == null)
+				return;
 			con1.ValueChanged += Connector1_ValueChanged;
 
 			// With a single assigned connector the first one is subscribed but neither value is
@@ -47,6 +49,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 				return;
 
 			con2 = port.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[1]);
+			if (con2 == null)
+				return;
 			con2.ValueChanged += Connector2_ValueChanged;
 
 			// Both values are pushed once here because ValueChanged only reports later changes.

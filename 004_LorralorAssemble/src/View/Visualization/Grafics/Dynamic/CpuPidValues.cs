@@ -69,18 +69,24 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
 
 			con1 = iBPort.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[0]);
+			if (con1 == null)
+				return;
 			con1.ValueChanged += Connector1_ValueChanged;
 
             if (AssignedConnectors.Count <2)
                 return;
 
 			con2 = iBPort.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[1]);
+			if (con2 == null)
+				return;
 			con2.ValueChanged += Connector2_ValueChanged;
 
 			// A third connector is optional; without it OnDecothermieModeChanged always falls back
 			// to the no-value color.
 			if (AssignedConnectors.Count > 2) {
 				con3 = iBPort.Connectors.SingleOrDefault (c => c.ConId == this.AssignedConnectors [2]);
+				if (con3 == null)
+					return;
 				con3.ValueChanged += Connector3_ValueChanged;
 			}
 

@@ -49,6 +49,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 				return;
 
 			con1 = port.Connectors.SingleOrDefault(c => c.ConId == this.AssignedConnectors[0]);
+			if (con1 == null)
+				return;
 			con1.ValueChanged += Connector1_ValueChanged;
 
 			this.OnValueChanged(con1.Value);

@@ -67,9 +67,13 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
 
-            // SingleOrDefault returns null when no connector on the port matches, and the next
-            // line then throws; it also throws if two connectors share the id.
+            // SingleOrDefault returns null when no connector on the port matches, and this port
+            // is then skipped; it throws if two connectors share the id.
             this.valueConnector = c.Connectors.SingleOrDefault(this.IsAssignedConnector);
+            if (this.valueConnector == null)
+            {
+                return;
+            }
             // Subscribed here and removed in Dispose; registering the same port twice would
             // subscribe twice.
             this.valueConnector.ValueChanged += this.OnValueChanged;

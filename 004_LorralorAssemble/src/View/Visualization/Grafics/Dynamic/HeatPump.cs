@@ -58,8 +58,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
 
-            // A missing matching connector leaves null here and the subscription below throws.
+            // A missing matching connector leaves null here and this port is skipped.
             this.valueConnector = c.Connectors.SingleOrDefault(this.IsAssignedConnector);
+            if (this.valueConnector == null)
+            {
+                return;
+            }
             this.valueConnector.ValueChanged += this.OnValueChanged;
             // Sets the colour at once instead of waiting for the first change event.
             this.UpdateState(this.valueConnector.Value);

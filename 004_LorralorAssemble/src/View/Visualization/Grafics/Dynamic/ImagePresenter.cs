@@ -78,6 +78,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             }
 
             this.valueConnector = c.Connectors.SingleOrDefault(this.IsAssignedConnector);
+            if (this.valueConnector == null)
+            {
+                return;
+            }
             this.valueConnector.ValueChanged += this.OnValueChanged;
             // Passes both the current and the new connector value; DirectValue decides which one
             // is used.

@@ -60,8 +60,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
 
-            // No matching connector leaves null, and the subscription on the next line throws.
+            // No matching connector leaves null, and this port is skipped.
             this.valueConnector = c.Connectors.SingleOrDefault(this.IsAssignedConnector);
+            if (this.valueConnector == null)
+            {
+                return;
+            }
             this.valueConnector.ValueChanged += this.OnValueChanged;
             this.UpdateState(this.valueConnector.Value);
             this.OnPropertyChanged(NotifyProperties.IsValidForSimulation);

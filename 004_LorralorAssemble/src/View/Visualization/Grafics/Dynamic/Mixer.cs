@@ -179,6 +179,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             }
 
             this.valueConnector = c.Connectors.SingleOrDefault(this.IsAssignedConnector);
+            if (this.valueConnector == null)
+            {
+                return;
+            }
             this.valueConnector.ValueChanged += this.OnValueChanged;
 
             // The direction always comes from connector id 2, whatever connectors are assigned. If

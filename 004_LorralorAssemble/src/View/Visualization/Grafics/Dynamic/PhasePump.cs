@@ -58,8 +58,13 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
             // SingleOrDefault throws if two connectors share the assigned ConId. If none matches,
-            // it returns null and the subscription on the next line fails.
-            _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+            // it returns null and this port is skipped.
+            var connector = c.Connectors.SingleOrDefault(EvaluatePort);
+            if (connector == null)
+            {
+                return;
+            }
+            _valueConnector = connector;
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             // The current value is applied right away, so colour and animation are correct before
             // the first change event arrives.

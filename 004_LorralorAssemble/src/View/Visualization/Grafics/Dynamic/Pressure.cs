@@ -78,6 +78,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
             _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+            if (_valueConnector == null)
+            {
+                return;
+            }
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             ValueConnectionObjectsChanged(_valueConnector.Value);
             OnPropertyChanged("IsVisible");

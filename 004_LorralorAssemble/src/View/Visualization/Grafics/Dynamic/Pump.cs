@@ -59,8 +59,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
             // SingleOrDefault throws if two connectors share the assigned ConId. If none matches,
-            // it returns null and the subscription on the next line fails.
+            // it returns null and this port is skipped.
             _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+            if (_valueConnector == null)
+            {
+                return;
+            }
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             // The current value is applied right away, so colour and animation are correct before
             // the first change event arrives.

@@ -44,8 +44,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
             // SingleOrDefault throws on a duplicate ConId, and a missing match gives null, which
-            // fails on the next line.
+            // skips this port.
             _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+            if (_valueConnector == null)
+            {
+                return;
+            }
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             ValueConnectionObjectsChanged(_valueConnector.Value);
             OnPropertyChanged("IsVisible");

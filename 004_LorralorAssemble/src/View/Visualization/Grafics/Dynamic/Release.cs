@@ -51,6 +51,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 return;
             }
             _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+            if (_valueConnector == null)
+            {
+                return;
+            }
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
 
             if (_valueConnector.Value.HasValue)

@@ -45,8 +45,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     return;
                 }
                 // SingleOrDefault throws on a duplicate ConId, and a missing match gives null,
-                // which fails on the next line.
+                // which skips this port.
                 _valueConnector = c.Connectors.SingleOrDefault(EvaluatePortTwo);
+                if (_valueConnector == null)
+                {
+                    return;
+                }
                 _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             }
             else
@@ -57,6 +61,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     return;
                 }
                 _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+                if (_valueConnector == null)
+                {
+                    return;
+                }
                 _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             }
             // The current value is applied right away, so the text is correct before the first
@@ -170,8 +178,12 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     return;
                 }
                 // SingleOrDefault throws on a duplicate ConId, and a missing match gives null,
-                // which fails on the next line.
+                // which skips this port.
                 _valueConnector = c.Connectors.SingleOrDefault(EvaluatePortTwo);
+                if (_valueConnector == null)
+                {
+                    return;
+                }
                 _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             }
             else
@@ -182,6 +194,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                     return;
                 }
                 _valueConnector = c.Connectors.SingleOrDefault(EvaluatePort);
+                if (_valueConnector == null)
+                {
+                    return;
+                }
                 _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             }
             ValueConnectionObjectsChanged(_valueConnector.Value);

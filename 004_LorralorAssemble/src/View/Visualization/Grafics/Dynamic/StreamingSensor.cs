@@ -78,6 +78,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             // NoValueColor.
             if (AssignedConnectors.Count < 1) return;
             this.valueConnector = c.Connectors.SingleOrDefault(i => i.ConId == AssignedConnectors[0]);
+            if (this.valueConnector == null) return;
             this.valueConnector.ValueChanged += EngConnectorValueChanged;
             // Applies the current value at once, so the colour is right before the first change
             // event arrives.

@@ -48,6 +48,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             // unset.
             if (AssignedConnectors.Count < 1) return;
             this.valueConnector = c.Connectors.SingleOrDefault(i => i.ConId == AssignedConnectors[0]);
+            if (this.valueConnector == null) return;
             this.valueConnector.ValueChanged += EngConnectorValueChanged;
             // Picks the image for the current value right away instead of waiting for the first
             // change.

@@ -107,9 +107,11 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             if (AssignedConnectors.Count < 1)
                 return;
 
-            // SingleOrDefault returns null when no connector matches, and the next line then
-            // throws; more than one match throws here.
+            // SingleOrDefault returns null when no connector matches, and this port is then
+            // skipped; more than one match throws here.
             _value1 = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
+            if (_value1 == null)
+                return;
 
             _value1.ValueChanged += value_ValueChanged;
             // Apply the current value once so the widget is right before the first change event.

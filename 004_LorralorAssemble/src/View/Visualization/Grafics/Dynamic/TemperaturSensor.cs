@@ -33,8 +33,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             if (AssignedConnectors.Count < 1)
                 return;
 
-            // Null when no assigned connector matches, which makes the subscription below throw.
+            // Null when no assigned connector matches, which skips this port.
             _value1 = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
+            if (_value1 == null)
+                return;
 
             _value1.ValueChanged += value_ValueChanged;
             // Show the current reading immediately rather than waiting for a change.

@@ -31,9 +31,10 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             if (AssignedConnectors.Count < 1)
                 return;
 
-            // Null when the assigned id is not on this port, which makes the subscription below
-            // throw.
+            // Null when the assigned id is not on this port, which skips this port.
             _value1 = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
+            if (_value1 == null)
+                return;
 
             _value1.ValueChanged += value_ValueChanged;
             // Colour from the current value at once, before any change event fires.

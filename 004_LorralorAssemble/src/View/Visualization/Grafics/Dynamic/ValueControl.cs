@@ -26,6 +26,8 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
             if (AssignedConnectors.Count < 1)
                 return;
             _valueConnector = port.Connectors.SingleOrDefault(c => c.ConId == AssignedConnectors[0]);
+            if (_valueConnector == null)
+                return;
             _valueConnector.ValueChanged += ValueConnectionObjectsChanged;
             ValueConnectionObjectsChanged(_valueConnector, EventArgs.Empty);
         }

@@ -81,7 +81,7 @@ namespace Lorralor.Assemble.ViewModel.Common
 
         public static bool IsIpAddress(this string ipString)
         {
-            Regex r = new Regex(@"^([0-2][0-5][0-5]|[01]?[0-9]?[0-9]).([0-2][0-5][0-5]|[01]?[0-9]?[0-9]).([0-2][0-5][0-5]|[01]?[0-9]?[0-9]).([0-2][0-5][0-5]|[01]?[0-9]?[0-9])+$");
+            Regex r = new Regex(@"^(25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])\.(25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])\.(25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])\.(25[0-5]|2[0-4][0-9]|[01]?[0-9]?[0-9])$");
             if (r.IsMatch(ipString)) return true;
             else return false;
         }
@@ -115,12 +115,12 @@ namespace Lorralor.Assemble.ViewModel.Common
             /// remove
             if (Count < List.Count) { List.RemoveRange(Count, List.Count - Count); }
 
-            // Count does not change inside the loop, so every added entry is either the same
-            // CloneValue reference or a clone. For a T that is not ICloneable, the clone branch
+            // The entry added at index iCurrent is the CloneValue reference and every other
+            // added entry is a clone. For a T that is not ICloneable, the clone branch
             // throws InvalidCastException.
             while (Count > List.Count)
             {
-                if (Count == iCurrent) { List.Add(CloneValue); }
+                if (List.Count == iCurrent) { List.Add(CloneValue); }
                 else { List.Add((T)((ICloneable)CloneValue).Clone()); }
             }
 
@@ -210,6 +210,8 @@ namespace Lorralor.Assemble.ViewModel.Common
                             if (!CompareChanges(iter1.Current, iter2.Current))
                                 return false;
                         }
+                        if (iter2.MoveNext())
+                            return false;
                     }
                     else if (value1 is ValueType)
                     {
@@ -341,14 +343,14 @@ namespace Lorralor.Assemble.ViewModel.Common
                         {
                             if (iToD > 5)
                             {
-                                dtBase = dtBase.AddDays(iWT - iToD);
+                                dtBase = dtBase.AddDays(8 - iToD);
                             }
                         }
                         else // (iWT == 9)
                         {
                             if (iToD < 6)
                             {
-                                dtBase = dtBase.AddDays(iWT + 7 - iToD);
+                                dtBase = dtBase.AddDays(6 - iToD);
                             }
                         }
                         break;
@@ -367,12 +369,12 @@ namespace Lorralor.Assemble.ViewModel.Common
                         break;
                 }
 
-                dtFrom = new DateTime(dtBase.Year, dtBase.Month, dtBase.Day, iFromHH, iFromMM, 0);
+                dtFrom = new DateTime(dtBase.Year, dtBase.Month, dtBase.Day, 0, iFromMM, 0).AddHours(iFromHH);
                 if (iToHH < iFromHH || (iToHH == iFromHH && iToMM < iFromMM))
                 {
                     dtBase = dtBase.AddDays(1);
                 }
-                dtTo = new DateTime(dtBase.Year, dtBase.Month, dtBase.Day, iToHH, iToMM, 0);
+                dtTo = new DateTime(dtBase.Year, dtBase.Month, dtBase.Day, 0, iToMM, 0).AddHours(iToHH);
                 return true;
             }
 

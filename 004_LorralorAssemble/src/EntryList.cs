@@ -4,30 +4,30 @@ using System.IO.Ports;
 
 internal class EntryList
 {
-  protected List<bt> m_entries = new List<bt>();
+  protected List<ListEntry> m_entries = new List<ListEntry>();
 
   protected EntryList()
   {
   }
 
   /// <summary>
-  /// Returns the position of the last entry whose hao() is non-zero, or -1 when the list is empty
-  /// or none qualify.
+  /// Returns the position of the last entry whose GetActive() is non-zero, or -1 when the list is
+  /// empty or none qualify.
   /// </summary>
   public int GetLastActiveIndex()
   {
     int lastIndex = -1;
     int index = 0;
-    foreach (bt entry in m_entries)
+    foreach (ListEntry entry in m_entries)
     {
-      if (((ah)(object) entry).hao() != 0 && lastIndex < index)
+      if (entry.GetActive() != 0 && lastIndex < index)
         lastIndex = index;
       ++index;
     }
     return lastIndex;
   }
 
-  public bt GetEntry(int index)
+  public ListEntry GetEntry(int index)
   {
     return m_entries[index];
   }

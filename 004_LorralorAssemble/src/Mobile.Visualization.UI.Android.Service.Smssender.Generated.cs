@@ -1,4 +1,4 @@
-internal delegate void SmsMessageHandler(MBX_2_0.MbxEnumerations.enmDirection direction, cj message);
+internal delegate void SmsMessageHandler(MBX_2_0.MbxEnumerations.enmDirection direction, SmsMessage message);
 
 /// <summary>
 /// The numbers are passed on as stored-message status codes, so they must not be renumbered.

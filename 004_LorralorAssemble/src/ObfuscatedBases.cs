@@ -1,17 +1,17 @@
 using System.Collections.Generic;
 
-// Global base classes that the obfuscator left only as names (EntryList, LengthPrefixedFrame,
-// SmsMessageHandler); members as their users call them.
+// Global classes that the obfuscator left only as names, named by what their users (EntryList,
+// LengthPrefixedFrame, SmsMessageHandler) do with them; members as their users call them.
 
 /// <summary>
-/// An entry that tells by hao() whether it is active (non-zero).
+/// An entry that tells by GetActive() whether it is active (non-zero).
 /// </summary>
-internal abstract class ah
+internal abstract class EntryBase
 {
-  public abstract int hao();
+  public abstract int GetActive();
 }
 
-internal abstract class bt : ah
+internal abstract class ListEntry : EntryBase
 {
 }
 
@@ -19,7 +19,7 @@ internal abstract class bt : ah
 /// A received frame: the derived class says when the bytes form a whole frame and how long its
 /// payload is; the payload is queued byte by byte, the protocol id kept apart.
 /// </summary>
-internal abstract class bu
+internal abstract class ReceivedFrame
 {
   protected readonly Queue<byte> m_payload = new Queue<byte>();
 
@@ -30,16 +30,16 @@ internal abstract class bu
     m_payload.Enqueue(value);
   }
 
-  public abstract int __n1dd7d946a198232f8946d7e5(List<byte> pui01dataList);
+  public abstract int GetPayloadLength(List<byte> pui01dataList);
 
-  public abstract bool __n9fe19936945c8f75e8110dbd(List<byte> pui01dataList);
+  public abstract bool IsComplete(List<byte> pui01dataList);
 
-  public abstract bool __nb159d59cfb33f1c1bc86cb15(List<byte> pui01dataList);
+  public abstract bool ReadPayload(List<byte> pui01dataList);
 }
 
 /// <summary>
 /// A short message handed to SmsMessageHandler.
 /// </summary>
-internal class cj
+internal class SmsMessage
 {
 }

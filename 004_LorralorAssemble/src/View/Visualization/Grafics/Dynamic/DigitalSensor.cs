@@ -18,7 +18,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 		private bool invert;
 		private bool _reversedState;
 		private Connector con1;
-		private df blinker;
+		private Blinker blinker;
 		private double? iWBlinkValue;
 		private bool _wakeUpDisplay;
 		private SVGBrushes _blinkColor = new SVGSolidColorBrush((byte)255, (byte)165, (byte)0);
@@ -32,7 +32,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 			: base(ce.zs(1204968438))
 		{
 			this.IsActive = this.NoValueColor;
-			blinker = new df (this);
+			blinker = new Blinker (this);
 			invert = true;
 			this.IsManualControlEnabled = true;
 		}
@@ -67,9 +67,9 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 		{
 			// The blinker sees every value first; while it reports blinking the lamp color is left
 			// to it.
-			blinker.acw(iWValue);
+			blinker.SetValue(iWValue);
 
-			if (this.blinker.acw())
+			if (this.blinker.IsBlinking())
 				return;
 			
 			if (iWValue.HasValue)
@@ -263,7 +263,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
 				con1.ValueChanged -= Connector1_ValueChanged;
 				con1= null;
 			}
-			blinker.hbj ();
+			blinker.Stop ();
 			
 			base.Dispose();
 		}

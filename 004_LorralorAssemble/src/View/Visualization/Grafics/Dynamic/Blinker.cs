@@ -7,7 +7,7 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
     /// every Interval seconds between BlinkColor and the colour shown before; WakeUpDisplay raises
     /// an alarm wake-up while it blinks.
     /// </summary>
-    internal class df
+    internal class Blinker
     {
         private readonly IBlinkControl _control;
         private readonly object _lock = new object();
@@ -16,25 +16,25 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
         private bool _blinkOn;
         private bool _wakeUp;
 
-        public df(IBlinkControl control)
+        public Blinker(IBlinkControl control)
         {
             _control = control;
         }
 
-        public void acw(double? value)
+        public void SetValue(double? value)
         {
             if (value.HasValue && _control.BlinkValue.HasValue && value.Value == _control.BlinkValue.Value)
                 Start();
             else
-                hbj();
+                Stop();
         }
 
-        public bool acw()
+        public bool IsBlinking()
         {
             return _timer != null;
         }
 
-        public void hbj()
+        public void Stop()
         {
             lock (_lock)
             {

@@ -70,7 +70,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		public Cascade2PortMfc(FunctionBlockMfc fb,ushort iFBAddress):
 				base(fb,iFBAddress,PortTypes.Cascade2)
 			{
-				ConnData2_Cn = new fx[0];
+				ConnData2_Cn = new ValveConnector[0];
 				ConnData1_Cn = new PortConnector[0];
 				OverTime = DateTime.MinValue;
 				BelowTime = DateTime.MinValue;
@@ -170,7 +170,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			{
 				// Stopping the schema forces every valve to update its state with one shared
 				// timestamp.
-				Cascade2PortMfc.fx pc = (Cascade2PortMfc.fx)(object)ConnData2_Cn[i];
+				ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 				pc.ModifyState(dt);
 			}
 
@@ -200,12 +200,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			     i < ConnData2_Cn.Length;
 			     i++)
 			{
-				Cascade2PortMfc.fx pc = (Cascade2PortMfc.fx)(object)ConnData2_Cn[i];
+				ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 				connectorInitialize(ConnData1_Cn[i],pc);
 			}
 		}
 
-		private void connectorInitialize(PortConnector conn,fx pc)
+		private void connectorInitialize(PortConnector conn,ValveConnector pc)
 		{
 			// Each valve reads its running total from Port1 and the shared minimum on and off
 			// times from Port2 and Port3.
@@ -239,7 +239,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					// Valve outputs use connector indices from MultiVentils upward, and total on
 					// times use indices from TotalOnTimes upward. Both ranges must stay below each
 					// other's base and any other connector index.
-					Cascade2PortMfc.fx pc = new Cascade2PortMfc.fx(this,(byte)((int)Connectors.MultiVentils+index),
+					ValveConnector pc = new ValveConnector(this,(byte)((int)Connectors.MultiVentils+index),
 							false,true,
 							new PortConnectorValues(PortConnectorValueTypes.Boolean,(byte)0,0.0,100.0));
 
@@ -257,7 +257,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					conn.Send2Flash = true;
 					// Total-time connectors are created after the valve at the same index, because
 					// each one is bound to that valve as Port1.
-					connectorInitialize(conn,(fx)ConnData2_Cn[index]);
+					connectorInitialize(conn,(ValveConnector)ConnData2_Cn[index]);
 					return conn;
 				});
 		}
@@ -280,7 +280,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					     i < ConnData2_Cn.Length;
 					     i++)
 					{
-						Cascade2PortMfc.fx pc = (Cascade2PortMfc.fx)(object)ConnData2_Cn[i];
+						ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 						pc.Port1.Value = 0.0;
 					}
 				}
@@ -312,7 +312,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					{
 						for (int i = 0;i < ConnData2_Cn.Length; i++)
 						{
-							fx pc = (fx)ConnData2_Cn[i];
+							ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 							pc.resetTime = DateTime.Now;
 							pc.Port1.Value = 0.0;
 						}
@@ -342,7 +342,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			     i < ConnData2_Cn.Length;
 			     i++)
 			{
-				Cascade2PortMfc.fx pc = (Cascade2PortMfc.fx)(object)ConnData2_Cn[i];
+				ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 				pc.lastOnTime = DateTime.MinValue;
 				// Valves are treated as having just turned off, so the minimum off time applies
 				// before their first start.
@@ -392,7 +392,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				     i < ConnData2_Cn.Length;
 				     i++)
 				{
-					Cascade2PortMfc.fx pc = (Cascade2PortMfc.fx)(object)ConnData2_Cn[i];
+					ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 					pc.ModifyState(DateTime.Now);
 				}
 			}
@@ -629,7 +629,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		private ResultInfo sourceCurrentChanged(DateTime curTime)
 		{
 			//Sets Ventil Values
-			fx [] activeValves= new fx[ConnData2_Cn.Length];
+			ValveConnector [] activeValves= new ValveConnector[ConnData2_Cn.Length];
 			this.OnCount = 0;
 			this.OffCount = 0;
 			this.OnOffCount = 0;
@@ -637,7 +637,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 			for(int i=0;i < ConnData2_Cn.Length; i++)
 			{
-				fx valve = (Cascade2PortMfc.fx)ConnData2_Cn[i];
+				ValveConnector valve = (ValveConnector)ConnData2_Cn[i];
 
 				// Valves whose downstream port has no release are skipped for switching. If such a
 				// valve is still on, it is switched off.
@@ -790,7 +790,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 						}
 					}
 
-					fx pC = activeValves[activeTime];
+					ValveConnector pC = activeValves[activeTime];
 
 					// A valve is switched on only if it is off-locked. Restarting the over-time
 					// clock then requires another full interval before the next valve can start.
@@ -819,7 +819,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 						inactiveTime = OnCount-1;
 					}
 
-					fx pC = activeValves[inactiveTime];
+					ValveConnector pC = activeValves[inactiveTime];
 					// A valve is switched off only when it is on-locked. Clearing BelowTime then
 					// enforces a full below interval between successive switch-offs.
 					if (pC.isOnLocked)
@@ -846,7 +846,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				     i < OnOffCount;
 				     i++)
 				{
-					fx pc = activeValves[i];
+					ValveConnector pc = activeValves[i];
 					if (pc.nextCalcTime != null)
 					{
 						if( (l == null)
@@ -871,8 +871,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			// It needs at least two candidates.
 			if (ConfigType == 0 && OnOffCount > 1)
 			{
-				fx bigger = activeValves[0];
-				fx smaller = activeValves[OnOffCount-1];
+				ValveConnector bigger = activeValves[0];
+				ValveConnector smaller = activeValves[OnOffCount-1];
 
 				if ( bigger.isOffLocked && smaller.isOnLocked)
 				{
@@ -893,7 +893,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			return ResultInfo.OK;
 		}
 
-		private bool isValveActive(fx newValve,fx oldValve)
+		private bool isValveActive(ValveConnector newValve,ValveConnector oldValve)
 		{
 			if (newValve.isOffLocked)
 			{
@@ -931,7 +931,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					     i < ConnData2_Cn.Length;
 					     i++)
 					{
-						fx pc = (fx)ConnData2_Cn[i];
+						ValveConnector pc = (ValveConnector)ConnData2_Cn[i];
 
 						pc.ModifyState(cur);
 					}
@@ -972,7 +972,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		}
 
 		// Internal Classes
-		private sealed partial class fx:PortConnector
+		private sealed partial class ValveConnector:PortConnector
 		{
 			//Fields
 			public PortConnector Port1;
@@ -1004,7 +1004,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			public DateTime resetTime = DateTime.MinValue;
 
 			//Constructor
-			public fx(PortBaseMfc parent,byte index,
+			public ValveConnector(PortBaseMfc parent,byte index,
 				bool output,
 				bool isConfig,
 				PortConnectorValues pcv):

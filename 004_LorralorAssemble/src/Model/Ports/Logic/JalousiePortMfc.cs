@@ -19,7 +19,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         /// Internal state of the movement sequence. INIT means the position is not yet known; WAIT
         /// and MWAIT are pauses timed by the watchdog.
         /// </summary>
-        private enum fz : byte
+        private enum JalousieState : byte
         {
             INIT = 1, //0x01
             STOP,     //0x02
@@ -88,7 +88,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         public PortConnector[] ConnectorsRemoved;
 
         private TraceLockObject lock_object;
-        private fz jalousieState;
+        private JalousieState jalousieState;
         private string tskName;
         private TimerMfc Watchdog;
         /// <summary>
@@ -412,7 +412,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             ExternalSetting = false;
             SettingsAdjusted = false;
-            jalousieState = fz.INIT;
+            jalousieState = JalousieState.INIT;
             MoveDown.Value = (DoubleN)MoveDown.Min;
             MoveUp.Value = (DoubleN)MoveUp.Min;
             lockPos = true;
@@ -459,7 +459,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             finally
             {
-                if (jalousieState != fz.INIT)
+                if (jalousieState != JalousieState.INIT)
                 {
                     ClearAll();
                 }
@@ -473,9 +473,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         private void RunNextStep()
         {
             StopAll();
-            if (jalousieState == fz.INIT)
+            if (jalousieState == JalousieState.INIT)
             {
-                SetJalousieState(fz.WAIT, WaitTimer + 1000);
+                SetJalousieState(JalousieState.WAIT, WaitTimer + 1000);
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this,
@@ -856,7 +856,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             bool stop = false;
 
-            if ((WdTimeout > 0) && (jalousieState != fz.STOP))
+            if ((WdTimeout > 0) && (jalousieState != JalousieState.STOP))
             {
                 if (DateTime.Now.Ticks > WdTimeout)
                 {
@@ -1151,14 +1151,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 switch (jalousieState)
                 {
-                    case fz.STOP:
+                    case JalousieState.STOP:
                         MsgMfc.SendTraceMessage(this, "Watchdog expired and state=STOP");
                         break;
 
                     // A WAIT or MWAIT pause has ended, so planning starts again from STOP.
-                    case fz.WAIT:
-                    case fz.MWAIT:
-                        jalousieState = fz.STOP;
+                    case JalousieState.WAIT:
+                    case JalousieState.MWAIT:
+                        jalousieState = JalousieState.STOP;
                         if (CalculateNextJalousieState(Active[0]))
                         {
                             OnNeutralStepFound();
@@ -1212,17 +1212,17 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             switch (jalousieState)
             {
-                case fz.STOP:
-                case fz.MWAIT:
+                case JalousieState.STOP:
+                case JalousieState.MWAIT:
                     SetTargetPosition(false, false);
                     break;
 
-                case fz.DOWN:
+                case JalousieState.DOWN:
                     SetNewInit(); //Position erreicht
                     SetTargetPosition(true, false);
                     break;
 
-                case fz.UP:
+                case JalousieState.UP:
                     LogLearningTime(); //Position erreicht
                     SetTargetPosition(false, true);
                     break;
@@ -1315,7 +1315,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             if (WaitTimer > 0)
             {
                 StopManualMove();
-                SetJalousieState(fz.WAIT, WaitTimer);
+                SetJalousieState(JalousieState.WAIT, WaitTimer);
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this, "STOP fehlgeschlagen => New Init after: " + WaitTimer);
@@ -1323,7 +1323,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             else
             {
-                jalousieState = fz.STOP;
+                jalousieState = JalousieState.STOP;
                 if (CalculateNextJalousieState(Active[0]))
                 {
                     StopManualMove();
@@ -1352,7 +1352,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             if (w > 0)
             {
-                SetJalousieState(fz.MWAIT, w);
+                SetJalousieState(JalousieState.MWAIT, w);
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this, "WD-Neu gesetzt. WaitTimeS=" + w);
@@ -1360,7 +1360,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             else
             {
-                jalousieState = fz.STOP;
+                jalousieState = JalousieState.STOP;
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this, "Watchdog STOP: No Wait Remaining");
@@ -1507,7 +1507,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 StopLoopManualMoveUp();
                 StartManualMoveDown();
-                SetJalousieState(fz.DOWN, wdUsed);
+                SetJalousieState(JalousieState.DOWN, wdUsed);
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this, String.Format(
@@ -1519,7 +1519,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 // Nothing to run (all steps 0 ms). The slice is booked and the next one planned
                 // without starting the timer.
-                jalousieState = fz.DOWN;
+                jalousieState = JalousieState.DOWN;
                 SetNewInit();
                 if (CalculateNextJalousieState(Active[0]))
                 {
@@ -1591,7 +1591,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 StopLoopManualMoveDown();
                 StartManualMoveUp();
-                SetJalousieState(fz.UP, wdUsed);
+                SetJalousieState(JalousieState.UP, wdUsed);
                 if (Trace)
                 {
                     MsgMfc.SendTraceMessage(this, String.Format(
@@ -1601,7 +1601,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
             else
             {
-                jalousieState = fz.UP;
+                jalousieState = JalousieState.UP;
                 LogLearningTime();
                 if (CalculateNextJalousieState(Active[0]))
                 {
@@ -1618,7 +1618,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         /// The watchdog fires after ms milliseconds to end the slice. WdTimeout adds a 10 s margin
         /// for OnNextStep to catch a callback that did not come.
         /// </summary>
-        private void SetJalousieState(fz s, long ms)
+        private void SetJalousieState(JalousieState s, long ms)
         {
             jalousieState = s;
             Watchdog.Name = s.ToString() + " _";

@@ -278,7 +278,7 @@ namespace MBX_2_0
         /// </summary>
         internal bool StartNextSend(MBX_2_0.MbxMessage Message)
         {
-            if (m_imManager.Config.WindowSize <= MBX_2_0.def.MIN_WINDOW_SIZE)
+            if (m_imManager.Config.WindowSize <= MBX_2_0.MbxConstants.MIN_WINDOW_SIZE)
             {
                 return false;
             }

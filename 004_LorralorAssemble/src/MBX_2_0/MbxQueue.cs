@@ -8,7 +8,7 @@ namespace MBX_2_0
     /// </summary>
     public delegate void MessageDataTransferExchangeEventHandler(MbxEnumerations.enmDirection direction, MbxCopyOfData data);
 
-    public static class def
+    public static class MbxConstants
     {
         /// <summary>
         /// A window of this size holds only the frame byte, so it must be larger to carry data.

@@ -11,37 +11,37 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "0.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public class SubscribeCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
-        private SubscribeResponse cex;
-        internal SubscribeCompletedEventArgs(SubscribeResponse c, System.Exception d, bool e, object f) : 
-                base(d, e, f) {
-            this.cex = c;
+        private SubscribeResponse response;
+        internal SubscribeCompletedEventArgs(SubscribeResponse response, System.Exception error, bool cancelled, object userState) : 
+                base(error, cancelled, userState) {
+            this.response = response;
         }
         
         public ReplyBase Result {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cex.Result;
+                return this.response.Result;
             }
         }
         
         public SubscribeReplyItemList RItemList {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cex.RItemList;
+                return this.response.RItemList;
             }
         }
         
         public OPCError[] Errors {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cex.Errors;
+                return this.response.Errors;
             }
         }
         
         public string ServerSubHandle {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cex.ServerSubHandle;
+                return this.response.ServerSubHandle;
             }
         }
     }
@@ -387,27 +387,27 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("wsdl", "0.0.0.0")]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     public class SubscriptionPolledRefreshCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
-        private SubscriptionPolledRefreshResponse cez;
-        internal SubscriptionPolledRefreshCompletedEventArgs(SubscriptionPolledRefreshResponse c, System.Exception d, bool e, object f) : 
-                base(d, e, f) {
-            this.cez = c;
+        private SubscriptionPolledRefreshResponse response;
+        internal SubscriptionPolledRefreshCompletedEventArgs(SubscriptionPolledRefreshResponse response, System.Exception error, bool cancelled, object userState) : 
+                base(error, cancelled, userState) {
+            this.response = response;
         }
-        private static string[] cfa = new string[0];
+        private static string[] noHandles = new string[0];
         public ReplyBase Result {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cez.Result;
+                return this.response.Result;
             }
         }
         
         public string[] InvalidServerSubHandles {
             get {
                 this.RaiseExceptionIfNecessary();
-                if ((this.cez.InvalidServerSubHandles == null)) {
-                    return cfa;
+                if ((this.response.InvalidServerSubHandles == null)) {
+                    return noHandles;
                 }
                 else {
-                    return this.cez.InvalidServerSubHandles;
+                    return this.response.InvalidServerSubHandles;
                 }
             }
         }
@@ -415,21 +415,21 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml {
         public SubscribePolledRefreshReplyItemList RItemList {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cez.RItemList;
+                return this.response.RItemList;
             }
         }
         
         public OPCError[] Errors {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cez.Errors;
+                return this.response.Errors;
             }
         }
         
         public bool DataBufferOverflow {
             get {
                 this.RaiseExceptionIfNecessary();
-                return this.cez.DataBufferOverflow;
+                return this.response.DataBufferOverflow;
             }
         }
     }

@@ -10,7 +10,7 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces;
 /// </summary>
 public class CommunicationInterfaceList : ISerializableList
 {
-    private SchemaMfc brl;
+    private SchemaMfc schema;
 
     public CommunicationInterface[] Values;
 
@@ -20,7 +20,7 @@ public class CommunicationInterfaceList : ISerializableList
     /// </summary>
     public CommunicationInterfaceList(SchemaMfc schema)
     {
-        this.brl = schema;
+        this.schema = schema;
         Values = new CommunicationInterface[0];
     }
 
@@ -65,8 +65,8 @@ public class CommunicationInterfaceList : ISerializableList
     {
         if (!noNewID)
         {
-            cominterface.ID = this.brl.NextInterfaceId;
-            this.brl.NextInterfaceId++;
+            cominterface.ID = this.schema.NextInterfaceId;
+            this.schema.NextInterfaceId++;
 
             int v, e;
             CommunicationInterface[] tmp = new CommunicationInterface[this.Values.Length + 1];
@@ -239,7 +239,7 @@ public class CommunicationInterfaceList : ISerializableList
         this.Values = new CommunicationInterface[iCount];
         for (int i = 0; i < iCount; i++)
         {
-            this.Values[i] = new CommunicationInterface(brl);
+            this.Values[i] = new CommunicationInterface(schema);
         }
     }
 }

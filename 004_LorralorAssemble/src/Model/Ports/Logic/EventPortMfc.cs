@@ -40,7 +40,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         /// Version byte written ahead of the base data; DeSerialize accepts only this value.
         /// </summary>
         private byte SerializerVersion = 1;
-        private EventTimerBase ety;
+        private EventTimerBase eventTimer;
 
         public PortConnector Input;
 
@@ -59,27 +59,27 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             // The timer shares the Current and Input connectors, so it must be built after both
             // exist.
-            ety = new EventTimerBase(Current, Input);
+            eventTimer = new EventTimerBase(Current, Input);
         }
 
         public override void SchemaStarted()
         {
             base.SchemaStarted();
 
-            ety.SchemaStarted();
+            eventTimer.SchemaStarted();
         }
 
         public override void SchemaStopping()
         {
             base.SchemaStopping();
 
-            ety.SchemaStopping();
+            eventTimer.SchemaStopping();
         }
 
         public override void Dispose()
         {
-            ety.Dispose();
-            ety = null;
+            eventTimer.Dispose();
+            eventTimer = null;
 
             DisposeConnector(ref Input);
 
@@ -115,7 +115,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
 
             // Runs on both paths, so the timer is reset whether or not the base reset ran.
-            ety.ResetValues(complete);
+            eventTimer.ResetValues(complete);
         }
 
         public override bool GetPortValue()
@@ -126,7 +126,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 return false;
             }
 
-            ety.GetLaufzeit();
+            eventTimer.GetLaufzeit();
 
             return true;
         }
@@ -144,7 +144,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 base.ConnectorValueChanged(connector);
 
-                ety.ConnectorValueChanged(connector);
+                eventTimer.ConnectorValueChanged(connector);
             }
             catch (Exception exj)
             {
@@ -163,7 +163,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 base.OnFreigabeChanged();
 
-                ety.OnFreigabeChanged();
+                eventTimer.OnFreigabeChanged();
             }
             finally
             {
@@ -177,7 +177,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 return;
             }
-            ety.ComputeResult();
+            eventTimer.ComputeResult();
         }
 
         #region ISerialize Members

@@ -24,7 +24,7 @@ namespace Lorralor.Assemble.Model.Connect
         public bool CbOffSinkChecked;
         public DoubleN LastValue;
 
-        private byte ded = 1;
+        private byte version = 1;
 
         public PortConnectionValues()
         {
@@ -54,7 +54,7 @@ namespace Lorralor.Assemble.Model.Connect
         public void Serialize(SerializeMfc serializer, Stream stream)
         {
             // The header byte is written as 1, the only value DeSerialize accepts.
-            stream.WriteByte(ded);
+            stream.WriteByte(version);
 
             EmptyValue.Serialize(serializer, stream);
             FromMinValue.Serialize(serializer, stream);

@@ -7,7 +7,7 @@ namespace Lorralor.Assemble.Model.Common
         /// <summary>
         /// Shared static field, so concurrent calls overwrite each other's result list.
         /// </summary>
-        private static ArrayList air;
+        private static ArrayList bins;
 
         /// <summary>
         /// Packs items into bins of BinSize, each item costing its Size plus ItemPrefixLength. Each
@@ -16,12 +16,12 @@ namespace Lorralor.Assemble.Model.Common
         /// </summary>
         public static ArrayList CreateBins(ISizedObject[] Elements, int BinSize, int ItemPrefixLength, bool Decreasing)
         {
-            air = new ArrayList();
+            bins = new ArrayList();
 
             if (Elements == null)
             {
-                air.Add(new ISizedObject[0]);
-                return air;
+                bins.Add(new ISizedObject[0]);
+                return bins;
             }
 
             ISizedObject[] A = new ISizedObject[Elements.Length];
@@ -59,7 +59,7 @@ namespace Lorralor.Assemble.Model.Common
                 }
             }
 
-            air.Add(new ArrayList());
+            bins.Add(new ArrayList());
 
             for (k = 0; k < A.Length; k++)
             {
@@ -70,12 +70,12 @@ namespace Lorralor.Assemble.Model.Common
                 // with prefix 2 give a load of 34.
                 for (l = 0; l <= m; l++)
                 {
-                    q = ((ArrayList)air[l]).Count;
+                    q = ((ArrayList)bins[l]).Count;
                     i = 0;
 
                     for (n = 0; n < q; n++)
                     {
-                        i += ((ISizedObject)((ArrayList)air[l])[n]).Size + ItemPrefixLength;
+                        i += ((ISizedObject)((ArrayList)bins[l])[n]).Size + ItemPrefixLength;
                     }
 
                     // Strict p < i keeps the earliest bin among equally full ones. An item larger
@@ -89,15 +89,15 @@ namespace Lorralor.Assemble.Model.Common
 
                 if (r == -1)
                 {
-                    air.Add(new ArrayList());
+                    bins.Add(new ArrayList());
                     m += 1;
-                    ArrayList alTemp = (ArrayList)air[m];
+                    ArrayList alTemp = (ArrayList)bins[m];
                     q = 0;
                     alTemp.Add(A[k]);
                 }
                 else
                 {
-                    ArrayList alTemp = (ArrayList)air[r];
+                    ArrayList alTemp = (ArrayList)bins[r];
 
                     q = alTemp.Count;
                     alTemp.Add(A[k]);
@@ -106,7 +106,7 @@ namespace Lorralor.Assemble.Model.Common
 
             for (j = 0; j <= m; j++)
             {
-                ArrayList alTemp = (ArrayList)air[j];
+                ArrayList alTemp = (ArrayList)bins[j];
 
                 // Zero-size items are dropped only after packing, so their prefix length still
                 // counted toward the bin loads during placement.
@@ -118,10 +118,10 @@ namespace Lorralor.Assemble.Model.Common
                     }
                 }
 
-                air[j] = (ISizedObject[])alTemp.ToArray(typeof(ISizedObject));
+                bins[j] = (ISizedObject[])alTemp.ToArray(typeof(ISizedObject));
             }
 
-            return air;
+            return bins;
         }
     }
 }

@@ -52,28 +52,25 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     public void SendValue(int registerID, PortConnector connector)
     {
-      double? nullable1 = connector.Value.ToNullableDouble();
-      ushort? nullable4 = new ushort?();
-      if (nullable1.HasValue)
+      double? value = connector.Value.ToNullableDouble();
+      ushort? registerValue = new ushort?();
+      if (value.HasValue)
       {
         for (int index = 0; index < connector.DecimalPlaces; ++index)
         {
-          double? nullable2 = nullable1;
-          double num = 10.0;
-          double? nullable3 = nullable2.HasValue ? new double?(nullable2.GetValueOrDefault() * num) : new double?();
-          nullable1 = nullable3;
+          double? previous = value;
+          value = previous.HasValue ? new double?(previous.GetValueOrDefault() * 10.0) : new double?();
         }
-        double num1 = 0.0;
         // Negative values are cast through short so they wrap into 16-bit two's complement rather
         // than going straight to ushort.
-        if (nullable1.GetValueOrDefault() < num1 & nullable1.HasValue)
-          nullable4 = new ushort?((ushort) (short) nullable1.Value);
+        if (value.GetValueOrDefault() < 0.0 & value.HasValue)
+          registerValue = new ushort?((ushort) (short) value.Value);
         else
-          nullable4 = new ushort?((ushort) nullable1.Value);
+          registerValue = new ushort?((ushort) value.Value);
       }
       if (registerID < 0 || registerID >= this._registers.Length)
         return;
-      this._registers[registerID] = nullable4;
+      this._registers[registerID] = registerValue;
     }
 
     protected byte[] AnswerRead_Register(int[] msg, int functionCode)
@@ -88,62 +85,62 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     protected byte[] AnswerRead_Register(int[] msg, int functionCode, bool tcpFormat)
     {
-      int length1 = 0;
-      int num2 = msg[4] << 8 | msg[5];
+      int highByteIndex = 0;
+      int registerCount = msg[4] << 8 | msg[5];
       // Quantity N gives 3 header bytes, 2N data bytes and 2 CRC bytes. For example, N=2 gives 9
       // bytes.
-      int length3 = 2 * num2 + 5;
+      int responseLength = 2 * registerCount + 5;
       if (tcpFormat)
-        length3 -= 2;
-      byte[] numArray1 = new byte[length3];
-      numArray1[0] = (byte) this._slaveAddress;
-      numArray1[1] = (byte) functionCode;
-      numArray1[2] = Convert.ToByte(2 * num2);
-      int index = msg[2] << 8 | msg[3];
-      int num3 = 0;
+        responseLength -= 2;
+      byte[] response = new byte[responseLength];
+      response[0] = (byte) this._slaveAddress;
+      response[1] = (byte) functionCode;
+      response[2] = Convert.ToByte(2 * registerCount);
+      int startRegister = msg[2] << 8 | msg[3];
+      int copied = 0;
       // A range past the table gets no reply in RTU format. Only TCP format answers with an
       // exception.
-      if (index + num2 > this._registers.Length)
+      if (startRegister + registerCount > this._registers.Length)
       {
         if (this._registers.Length == 0)
         {
           if (tcpFormat)
-            return this.AnswerException((int) numArray1[0], (int) numArray1[1], (byte) 1);
-          return (byte[]) null;
+            return this.AnswerException(response[0], response[1], 1);
+          return null;
         }
         if (tcpFormat)
-          return this.AnswerException((int) numArray1[0], (int) numArray1[1], (byte) 2);
-        return (byte[]) null;
+          return this.AnswerException(response[0], response[1], 2);
+        return null;
       }
-      int length4;
-      for (length4 = 0; length4 < num2; ++length4)
+      int offset;
+      for (offset = 0; offset < registerCount; ++offset)
       {
         // One unset register in the range turns the whole reply into exception 2, in both formats.
-        if (!this._registers[index + length4].HasValue)
-          return this.AnswerException((int) numArray1[0], (int) numArray1[1], (byte) 2);
-        // Because num3 grows in step with length4, this equals 3 + 2*length4, which places each
+        if (!this._registers[startRegister + offset].HasValue)
+          return this.AnswerException(response[0], response[1], 2);
+        // Because copied grows in step with offset, this equals 3 + 2*offset, which places each
         // register's two bytes one after another.
-        length1 = length4 + num3 + 3;
-        int num4 = length1 + 1;
-        byte[] numArray2 = numArray1;
-        int index1 = length1;
-        ushort? nullable1 = this._registers[index + length4];
-        int? nullable2 = !nullable1.HasValue ? new int?() : new int?(nullable1.GetValueOrDefault() >> 8 & (int) byte.MaxValue);
-        numArray2[index1] = Convert.ToByte(nullable2.Value);
-        byte[] numArray3 = numArray1;
-        int index2 = num4;
-        ushort? nullable3 = this._registers[index + length4];
-        int? nullable4 = !nullable3.HasValue ? new int?() : new int?(nullable3.GetValueOrDefault() & (int) byte.MaxValue);
-        numArray3[index2] = Convert.ToByte(nullable4.Value);
-        ++num3;
+        highByteIndex = offset + copied + 3;
+        int lowByteIndex = highByteIndex + 1;
+        byte[] numArray2 = response;
+        int index1 = highByteIndex;
+        ushort? nullable1 = this._registers[startRegister + offset];
+        int? highByte = !nullable1.HasValue ? new int?() : new int?(nullable1.GetValueOrDefault() >> 8 & byte.MaxValue);
+        numArray2[index1] = Convert.ToByte(highByte.Value);
+        byte[] numArray3 = response;
+        int index2 = lowByteIndex;
+        ushort? nullable3 = this._registers[startRegister + offset];
+        int? lowByte = !nullable3.HasValue ? new int?() : new int?(nullable3.GetValueOrDefault() & byte.MaxValue);
+        numArray3[index2] = Convert.ToByte(lowByte.Value);
+        ++copied;
       }
       if (!tcpFormat)
       {
-        byte[] numArray2 = CRCHelper.CreateCRC(ref numArray1, length3 - 2);
-        numArray1[length3 - 2] = numArray2[0];
-        numArray1[length3 - 1] = numArray2[1];
+        byte[] crc = CRCHelper.CreateCRC(ref response, responseLength - 2);
+        response[responseLength - 2] = crc[0];
+        response[responseLength - 1] = crc[1];
       }
-      return numArray1;
+      return response;
     }
 
     protected byte[] AnswerWrite_Single_Registers(int[] msg)
@@ -157,9 +154,9 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     protected byte[] AnswerWrite_Single_Registers(int[] msg, bool tcpFormat)
     {
-      byte[] numArray1;
+      byte[] response;
       if (tcpFormat)
-        numArray1 = new byte[6]
+        response = new byte[6]
         {
           Convert.ToByte(msg[0]),
           Convert.ToByte(msg[1]),
@@ -169,7 +166,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
           Convert.ToByte(msg[5])
         };
       else
-        numArray1 = new byte[8]
+        response = new byte[8]
         {
           Convert.ToByte(msg[0]),
           Convert.ToByte(msg[1]),
@@ -180,55 +177,55 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
           Convert.ToByte(msg[6]),
           Convert.ToByte(msg[7])
         };
-      int index1 = msg[2] << 8 | msg[3];
-      if (index1 + 1 > this._registers.Length)
+      int register = msg[2] << 8 | msg[3];
+      if (register + 1 > this._registers.Length)
       {
         if (this._registers.Length == 0)
         {
           if (tcpFormat)
-            return this.AnswerException((int) numArray1[0], (int) numArray1[1], (byte) 1);
-          return (byte[]) null;
+            return this.AnswerException(response[0], response[1], 1);
+          return null;
         }
         if (tcpFormat)
-          return this.AnswerException((int) numArray1[0], (int) numArray1[1], (byte) 2);
-        return (byte[]) null;
+          return this.AnswerException(response[0], response[1], 2);
+        return null;
       }
       // The value word is stored raw. It is read as signed only when it is passed to the port.
-      ushort num1 = Convert.ToUInt16(msg[4] << 8 | msg[5]);
-      this._registers[index1] = new ushort?(num1);
-      uint index2 = 0;
-      if (this._registerPortMapping.ContainsKey(index1))
-        index2 = this._registerPortMapping[index1];
-      // GetNext moves index2 forward. Saving the cursor below lets repeated writes to the same
+      ushort rawValue = Convert.ToUInt16(msg[4] << 8 | msg[5]);
+      this._registers[register] = new ushort?(rawValue);
+      uint cursor = 0;
+      if (this._registerPortMapping.ContainsKey(register))
+        cursor = this._registerPortMapping[register];
+      // GetNext moves cursor forward. Saving the cursor below lets repeated writes to the same
       // register reach the next port each time.
-      BusSlaveRcvPortMfc current = this._schema.BusSlaveRcvPorts.GetNext(index1, ref index2);
+      BusSlaveRcvPortMfc current = this._schema.BusSlaveRcvPorts.GetNext(register, ref cursor);
       if (current != null)
       {
-        if (this._registerPortMapping.ContainsKey(index1))
-          this._registerPortMapping[index1] = index2;
+        if (this._registerPortMapping.ContainsKey(register))
+          this._registerPortMapping[register] = cursor;
         else
-          this._registerPortMapping.Add(index1, index2);
+          this._registerPortMapping.Add(register, cursor);
         // The raw word is read as signed 16-bit and divided by 10 once per decimal place. For
         // example, 0xFFF1 with 1 place gives -1.5.
-        double num2 = (double) (short) num1;
-        int index3 = 0;
-        while (index3 < current.Current.DecimalPlaces)
+        double value = (short) rawValue;
+        int place = 0;
+        while (place < current.Current.DecimalPlaces)
         {
-          ++index3;
-          num2 /= 10.0;
+          ++place;
+          value /= 10.0;
         }
         if (current.Trace)
-          MsgMfc.SendTraceMessage((object) this._schema, "Value: " + num2.ToString() + " - Command: " + num1.ToString() + " - Port: " + current.Name + " - RegisterPortMappingIndex: " + index2.ToString());
+          MsgMfc.SendTraceMessage(this._schema, "Value: " + value.ToString() + " - Command: " + rawValue.ToString() + " - Port: " + current.Name + " - RegisterPortMappingIndex: " + cursor.ToString());
         if (current.FreigabeEuI)
         {
           // Writing the same value again calls ResendHartValue, so a repeated command still takes
           // effect even though the value did not change.
-          if (current.Current.Value == (DoubleN) num2)
+          if (current.Current.Value == (DoubleN) value)
             current.ResendHartValue();
-          current.Current.Value = (DoubleN) num2;
+          current.Current.Value = (DoubleN) value;
         }
       }
-      return numArray1;
+      return response;
     }
 
     protected byte[] AnswerWrite_Multiple_Registers(int[] msg)
@@ -242,77 +239,77 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     protected byte[] AnswerWrite_Multiple_Registers(int[] msg, bool tcpFormat)
     {
-      byte[] numArray;
+      byte[] response;
       if (tcpFormat)
-        numArray = new byte[6];
+        response = new byte[6];
       else
-        numArray = new byte[8];
+        response = new byte[8];
       for (int index = 0; index < 6; ++index)
-        numArray[index] = Convert.ToByte(msg[index]);
+        response[index] = Convert.ToByte(msg[index]);
       if (!tcpFormat)
       {
         // The CRC is computed before validation, so an exception path still has the address and
         // function bytes in the buffer.
-        byte[] numArray2 = CRCHelper.CreateCRC(ref numArray, 6);
-        numArray[6] = numArray2[0];
-        numArray[7] = numArray2[1];
+        byte[] crc = CRCHelper.CreateCRC(ref response, 6);
+        response[6] = crc[0];
+        response[7] = crc[1];
       }
-      int value = msg[2] << 8 | msg[3];
-      int length = msg[4] << 8 | msg[5];
-      if (value + 1 > this._registers.Length || value + length > this._registers.Length)
+      int startRegister = msg[2] << 8 | msg[3];
+      int registerCount = msg[4] << 8 | msg[5];
+      if (startRegister + 1 > this._registers.Length || startRegister + registerCount > this._registers.Length)
       {
         if (this._registers.Length == 0)
         {
           if (tcpFormat)
-            return this.AnswerException((int) numArray[0], (int) numArray[1], (byte) 1);
-          return (byte[]) null;
+            return this.AnswerException(response[0], response[1], 1);
+          return null;
         }
         if (tcpFormat)
-          return this.AnswerException((int) numArray[0], (int) numArray[1], (byte) 2);
-        return (byte[]) null;
+          return this.AnswerException(response[0], response[1], 2);
+        return null;
       }
       // The data words start at offset 7, after the byte-count byte. The message has to be long
       // enough to hold 2 bytes per register.
-      if (length < 0 || msg.Length < 7 + 2 * length)
+      if (registerCount < 0 || msg.Length < 7 + 2 * registerCount)
       {
         if (tcpFormat)
-          return this.AnswerException((int) numArray[0], (int) numArray[1], (byte) 3);
-        return (byte[]) null;
+          return this.AnswerException(response[0], response[1], 3);
+        return null;
       }
-      int num1 = 7;
-      for (int index1 = value; index1 < value + length; ++index1)
+      int dataIndex = 7;
+      for (int register = startRegister; register < startRegister + registerCount; ++register)
       {
-        ushort num2 = Convert.ToUInt16(msg[num1] << 8 | msg[num1 + 1]);
-        num1 += 2;
-        this._registers[index1] = new ushort?(num2);
-        uint index2 = 0;
-        if (this._registerPortMapping.ContainsKey(index1))
-          index2 = this._registerPortMapping[index1];
-        BusSlaveRcvPortMfc current = this._schema.BusSlaveRcvPorts.GetNext(index1, ref index2);
+        ushort rawValue = Convert.ToUInt16(msg[dataIndex] << 8 | msg[dataIndex + 1]);
+        dataIndex += 2;
+        this._registers[register] = new ushort?(rawValue);
+        uint cursor = 0;
+        if (this._registerPortMapping.ContainsKey(register))
+          cursor = this._registerPortMapping[register];
+        BusSlaveRcvPortMfc current = this._schema.BusSlaveRcvPorts.GetNext(register, ref cursor);
         if (current != null)
         {
-          if (this._registerPortMapping.ContainsKey(index1))
-            this._registerPortMapping[index1] = index2;
+          if (this._registerPortMapping.ContainsKey(register))
+            this._registerPortMapping[register] = cursor;
           else
-            this._registerPortMapping.Add(index1, index2);
-          double num3 = (double) (short) num2;
-          int index3 = 0;
-          while (index3 < current.Current.DecimalPlaces)
+            this._registerPortMapping.Add(register, cursor);
+          double value = (short) rawValue;
+          int place = 0;
+          while (place < current.Current.DecimalPlaces)
           {
-            ++index3;
-            num3 /= 10.0;
+            ++place;
+            value /= 10.0;
           }
           if (current.Trace)
-            MsgMfc.SendTraceMessage((object) this._schema, "Value: " + num3.ToString() + " - Command: " + num2.ToString() + " - Port: " + current.Name + " - RegisterPortMappingIndex: " + index2.ToString());
+            MsgMfc.SendTraceMessage(this._schema, "Value: " + value.ToString() + " - Command: " + rawValue.ToString() + " - Port: " + current.Name + " - RegisterPortMappingIndex: " + cursor.ToString());
           if (current.FreigabeEuI)
           {
-            if (current.Current.Value == (DoubleN) num3)
+            if (current.Current.Value == (DoubleN) value)
               current.ResendHartValue();
-            current.Current.Value = (DoubleN) num3;
+            current.Current.Value = (DoubleN) value;
           }
         }
       }
-      return numArray;
+      return response;
     }
 
     /// <summary>
@@ -325,7 +322,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       {
         this.Stop();
         this._registerPortMapping.Clear();
-        this._schema = (SchemaMfc) null;
+        this._schema = null;
       }
       catch (Exception ex)
       {

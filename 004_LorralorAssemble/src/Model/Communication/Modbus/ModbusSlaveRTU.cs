@@ -145,7 +145,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
     public override void Start(SchemaMfc schema)
     {
-      MonitorExt.Enter((object) this._lock);
+      MonitorExt.Enter(this._lock);
       try
       {
         this._schema = schema;
@@ -181,13 +181,13 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       }
       finally
       {
-        Monitor.Exit((object) this._lock);
+        Monitor.Exit(this._lock);
       }
     }
 
     public override void Stop()
     {
-      MonitorExt.Enter((object) this._lock);
+      MonitorExt.Enter(this._lock);
       try
       {
         LogMfc.Debug("ModbusSlaveRTU " + this._serialPort.PortName + " stopping");
@@ -200,7 +200,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       }
       finally
       {
-        Monitor.Exit((object) this._lock);
+        Monitor.Exit(this._lock);
       }
     }
 
@@ -213,7 +213,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       if (this._serialPort.IsOpen)
         this._serialPort.Close();
       this._serialPort.Dispose();
-      this._serialPort = (SerialPort) null;
+      this._serialPort = null;
     }
 
     public override bool IsRunning()
@@ -229,26 +229,26 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       {
         if (this._running)
         {
-          bool flag = true;
+          bool portOpen = true;
           if (!this._serialPort.IsOpen)
           {
             // A closed port is reopened, and the error and zero-read counters are reset.
-            flag = this.RestartPort("Restarting rcv");
+            portOpen = this.RestartPort("Restarting rcv");
             this._errorCount = 0;
             this._zeroReadCount = 0;
           }
           // Retries every second for as long as the port will not reopen and _running stays true.
-          while (!flag && this._running)
+          while (!portOpen && this._running)
           {
             LogMfc.Debug("Waiting for open...");
             Thread.Sleep(1000);
-            flag = this.RestartPort("Restarting rcv");
+            portOpen = this.RestartPort("Restarting rcv");
           }
-          if (flag)
+          if (portOpen)
           {
             // Reads one byte at a time so each byte can be checked against the frame rules as soon
             // as it arrives.
-            this._serialPort.BaseStream.BeginRead(this._readBuffer, 0, 1, new AsyncCallback(this.ReceiveCallback), (object) null);
+            this._serialPort.BaseStream.BeginRead(this._readBuffer, 0, 1, new AsyncCallback(this.ReceiveCallback), null);
           }
         }
         else
@@ -276,23 +276,23 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
     private void ReceiveCallback(IAsyncResult result)
     {
-      int aqq = 0;
+      int bytesRead = 0;
       try
       {
-        aqq = this._serialPort.BaseStream.EndRead(result);
+        bytesRead = this._serialPort.BaseStream.EndRead(result);
         // Each byte is appended at _receivedCount. Both buffers are 256 bytes, and a frame longer
         // than 210 bytes is discarded before that limit is reached.
-        Buffer.BlockCopy((Array) this._readBuffer, 0, (Array) this._messageBuffer, this._receivedCount, aqq);
-        this._receivedCount += aqq;
+        Buffer.BlockCopy(this._readBuffer, 0, this._messageBuffer, this._receivedCount, bytesRead);
+        this._receivedCount += bytesRead;
         if (this.Trace)
-          LogMfc.Debug("Bytes read: " + aqq.ToString() + " / rcvCount2: " + this._receivedCount.ToString());
-        if (aqq == 0)
+          LogMfc.Debug("Bytes read: " + bytesRead.ToString() + " / rcvCount2: " + this._receivedCount.ToString());
+        if (bytesRead == 0)
           ++this._zeroReadCount;
         else
           this._zeroReadCount = 0;
         // The frame is kept only while byte 0 matches this slave and byte 1 is function 3, 4, 6 or
         // 16. Any other byte resets the buffer so the next byte is tried as a frame start.
-        if (this._receivedCount > 0 && (int) this._messageBuffer[0] == this._slaveAddress)
+        if (this._receivedCount > 0 && this._messageBuffer[0] == this._slaveAddress)
         {
           if (this._receivedCount > 1 && this.IsSupportedFunctionCode(this._messageBuffer[1]))
           {
@@ -344,7 +344,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
           string str = string.Empty;
           for (int index = 0; index < this._readBuffer.Length; ++index)
             str = str + " " + this._readBuffer[index].ToString();
-          LogMfc.Debug("bytesRead:" + aqq.ToString() + ", rcv Length: " + this._readBuffer.Length.ToString() + " content : " + str);
+          LogMfc.Debug("bytesRead:" + bytesRead.ToString() + ", rcv Length: " + this._readBuffer.Length.ToString() + " content : " + str);
           this.ClearPort();
           this._receivedCount = 0;
         }
@@ -374,8 +374,8 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       {
         if (this.Trace)
           str = str + this._messageBuffer[index].ToString() + " ";
-        this._readBuffer[index] = (byte) 0;
-        this._messageBuffer[index] = (byte) 0;
+        this._readBuffer[index] = 0;
+        this._messageBuffer[index] = 0;
       }
       this._receivedCount = 0;
       if (!this.Trace)
@@ -389,7 +389,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     private bool IsSupportedFunctionCode(byte functionCode)
     {
-      if (functionCode == (byte) 3 || functionCode == (byte) 4 || (functionCode == (byte) 6 || functionCode == (byte) 16))
+      if (functionCode == 3 || functionCode == 4 || (functionCode == 6 || functionCode == 16))
         return true;
       return false;
     }
@@ -423,13 +423,13 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
     /// </summary>
     private void WriteAnswer()
     {
-      MonitorExt.Enter((object) this._lock);
+      MonitorExt.Enter(this._lock);
       try
       {
         try
         {
-          int slaveAddress = (int) this._messageBuffer[0];
-          int msgException = (int) this._messageBuffer[1];
+          int slaveAddress = this._messageBuffer[0];
+          int functionCode = this._messageBuffer[1];
           if (this.Trace)
           {
             string str = string.Empty;
@@ -440,8 +440,8 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
           if (slaveAddress == this._slaveAddress && CRCHelper.CheckCRC(ref this._messageBuffer, this._receivedCount))
           {
             // The optional AnswerDelay in ms gives the master time to switch to receiving.
-            if (this.AnswerDelay > (ushort) 0)
-              Thread.Sleep((int) this.AnswerDelay);
+            if (this.AnswerDelay > 0)
+              Thread.Sleep(this.AnswerDelay);
             if (this.ManualRTS)
             {
               this._serialPort.DtrEnable = true;
@@ -449,84 +449,84 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
             }
             // The default of 1 byte is used for the RTS hold-time calculation when nothing was
             // sent.
-            int num1 = 1;
+            int bytesSent = 1;
             try
             {
-              switch (msgException)
+              switch (functionCode)
               {
                 case 3:
                 case 4:
                   int[] msg1 = new int[8];
                   msg1[0] = slaveAddress;
-                  msg1[1] = msgException;
-                  msg1[2] = (int) this._messageBuffer[2];
-                  msg1[3] = (int) this._messageBuffer[3];
-                  msg1[4] = (int) this._messageBuffer[4];
-                  msg1[5] = (int) this._messageBuffer[5];
-                  msg1[6] = (int) this._messageBuffer[6];
-                  msg1[7] = (int) this._messageBuffer[7];
+                  msg1[1] = functionCode;
+                  msg1[2] = this._messageBuffer[2];
+                  msg1[3] = this._messageBuffer[3];
+                  msg1[4] = this._messageBuffer[4];
+                  msg1[5] = this._messageBuffer[5];
+                  msg1[6] = this._messageBuffer[6];
+                  msg1[7] = this._messageBuffer[7];
                   int[] msg2 = msg1;
                   if (msg2[0] != this._slaveAddress)
                     break;
-                  byte[] numArray1 = this.AnswerRead_Register(msg2, msgException);
-                  if (numArray1 == null || numArray1.Length == 0)
+                  byte[] readAnswer = this.AnswerRead_Register(msg2, functionCode);
+                  if (readAnswer == null || readAnswer.Length == 0)
                     break;
                   if (this.Trace)
                   {
                     string str = string.Empty;
-                    for (int index = 0; index < numArray1.Length; ++index)
-                      str = str + numArray1[index].ToString() + " ";
+                    for (int index = 0; index < readAnswer.Length; ++index)
+                      str = str + readAnswer[index].ToString() + " ";
                     LogMfc.Debug("bytesSent [" + str);
                   }
-                  this._serialPort.Write(numArray1, 0, numArray1.Length);
-                  num1 = numArray1.Length;
+                  this._serialPort.Write(readAnswer, 0, readAnswer.Length);
+                  bytesSent = readAnswer.Length;
                   break;
                 case 6:
                   int[] msg3 = new int[8];
                   msg3[0] = slaveAddress;
-                  msg3[1] = msgException;
-                  msg3[2] = (int) this._messageBuffer[2];
-                  msg3[3] = (int) this._messageBuffer[3];
-                  msg3[4] = (int) this._messageBuffer[4];
-                  msg3[5] = (int) this._messageBuffer[5];
-                  msg3[6] = (int) this._messageBuffer[6];
-                  msg3[7] = (int) this._messageBuffer[7];
+                  msg3[1] = functionCode;
+                  msg3[2] = this._messageBuffer[2];
+                  msg3[3] = this._messageBuffer[3];
+                  msg3[4] = this._messageBuffer[4];
+                  msg3[5] = this._messageBuffer[5];
+                  msg3[6] = this._messageBuffer[6];
+                  msg3[7] = this._messageBuffer[7];
                   int[] msg4 = msg3;
                   if (msg4[0] != this._slaveAddress)
                     break;
-                  byte[] numArray2 = this.AnswerWrite_Single_Registers(msg4);
-                  if (numArray2 == null || numArray2.Length == 0)
+                  byte[] singleAnswer = this.AnswerWrite_Single_Registers(msg4);
+                  if (singleAnswer == null || singleAnswer.Length == 0)
                     break;
                   if (this.Trace)
                   {
                     string str = string.Empty;
-                    for (int index = 0; index < numArray2.Length; ++index)
-                      str = str + numArray2[index].ToString() + " ";
+                    for (int index = 0; index < singleAnswer.Length; ++index)
+                      str = str + singleAnswer[index].ToString() + " ";
                     LogMfc.Debug("bytesSent [" + str);
                   }
-                  this._serialPort.Write(numArray2, 0, numArray2.Length);
-                  num1 = numArray2.Length;
+                  this._serialPort.Write(singleAnswer, 0, singleAnswer.Length);
+                  bytesSent = singleAnswer.Length;
                   break;
                 case 16:
                   // Function 16 has a variable length, so the whole received frame is copied
                   // rather than just 8 bytes.
-                  int[] numArray3 = new int[this._receivedCount];
-                  for (int index = 0; index < numArray3.Length; ++index)
-                    numArray3[index] = (int) this._messageBuffer[index];
-                  if (numArray3[0] == this._slaveAddress)
+                  int[] multipleRequest = new int[this._receivedCount];
+                  for (int index = 0; index < multipleRequest.Length; ++index)
+                    multipleRequest[index] = this._messageBuffer[index];
+                  if (multipleRequest[0] == this._slaveAddress)
                   {
-                    byte[] numArray4 = this.AnswerWrite_Multiple_Registers(numArray3);
-                    if (numArray4 != null && numArray4.Length != 0)
+                    byte[] multipleAnswer = this.AnswerWrite_Multiple_Registers(multipleRequest);
+                    if (multipleAnswer != null && multipleAnswer.Length != 0)
                     {
                       if (this.Trace)
                       {
                         string str = string.Empty;
-                        for (int index = 0; index < numArray4.Length; ++index)
-                          str = str + numArray4[index].ToString() + " ";
+                        for (int index = 0; index < multipleAnswer.Length; ++index)
+                          str = str + multipleAnswer[index].ToString() + " ";
                         LogMfc.Debug("bytesSent [" + str);
                       }
-                      this._serialPort.Write(numArray4, 0, numArray4.Length);
-                      num1 = numArray4.Length;
+                      this._serialPort.Write(multipleAnswer, 0, multipleAnswer.Length);
+                      bytesSent = multipleAnswer.Length;
                     }
                   }
                   break;
@@ -537,25 +537,25 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
               this._serialPort.BaseStream.Flush();
               if (this.ManualRTS)
               {
-                // num2 is the time for one 10-bit character in ms. For example, at 9600 baud it is
+                // charTime is the time for one 10-bit character in ms. For example, at 9600 baud it is
                 // about 1.04 ms, so a 9-byte reply holds RTS for about 9.4 ms plus a margin capped
                 // at 10 ms.
-                double num2 = 10000.0 / (double) this._serialPort.BaudRate;
-                double num3 = (double) num1 * num2;
-                double num4 = 50.0 * num2;
-                if (num4 > 10.0)
-                  num4 = 10.0;
+                double charTime = 10000.0 / this._serialPort.BaudRate;
+                double sendTime = bytesSent * charTime;
+                double margin = 50.0 * charTime;
+                if (margin > 10.0)
+                  margin = 10.0;
                 // Short replies whose margin would be over 9 ms get a 4 ms margin instead, or 1 ms
                 // above 50000 baud.
-                if (num1 < 11 && num4 > 9.0)
+                if (bytesSent < 11 && margin > 9.0)
                 {
-                  num4 = 4.0;
+                  margin = 4.0;
                   if (this._serialPort.BaudRate > 50000)
-                    num4 = 1.0;
+                    margin = 1.0;
                 }
                 // RTS and DTR drop only after the last byte should have left the line, so the tail
                 // of the reply is not cut off.
-                Thread.Sleep((int) (num3 + num4) + 1);
+                Thread.Sleep((int) (sendTime + margin) + 1);
                 this._serialPort.DtrEnable = false;
                 this._serialPort.RtsEnable = false;
               }
@@ -583,10 +583,10 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       {
         for (int index = 0; index < this._readBuffer.Length; ++index)
         {
-          this._readBuffer[index] = (byte) 0;
-          this._messageBuffer[index] = (byte) 0;
+          this._readBuffer[index] = 0;
+          this._messageBuffer[index] = 0;
         }
-        Monitor.Exit((object) this._lock);
+        Monitor.Exit(this._lock);
       }
     }
 
@@ -610,9 +610,9 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
       buffer[0] = Convert.ToByte(msgExceptionSlave);
       buffer[1] = Convert.ToByte(msgExceptioncode + 128);
       buffer[2] = ExceptionCode;
-      byte[] numArray = CRCHelper.CreateCRC(ref buffer, length - 2);
-      buffer[length - 2] = numArray[0];
-      buffer[length - 1] = numArray[1];
+      byte[] crc = CRCHelper.CreateCRC(ref buffer, length - 2);
+      buffer[length - 2] = crc[0];
+      buffer[length - 1] = crc[1];
       if (this._serialPort.BytesToRead > 0)
       {
         string str = this._serialPort.ReadExisting();

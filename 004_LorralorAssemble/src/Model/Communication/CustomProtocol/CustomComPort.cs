@@ -106,14 +106,14 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 			}
 			else
 			{
-				ResultInfo resultInfo1 = _customBus.Connect();
+				ResultInfo connectResult = _customBus.Connect();
 				// Listening only starts in slave mode and only after a connect result that allows
 				// continuing.
-				if ((!resultInfo1.CanContinue ? false : _isSlaveMode))
+				if ((!connectResult.CanContinue ? false : _isSlaveMode))
 				{
 					_customBus.StartListen();
 				}
-				resultInfo = resultInfo1;
+				resultInfo = connectResult;
 			}
 			return resultInfo;
 		}
@@ -225,7 +225,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 		{
 			// The address is cut from the answer at the position and length configured on the
 			// first registered port.
-			byte[] addressBytes = ArrayExt.CopyFromByteArray(recMessageAnswer, (int)Address.StartPos, (int)Address.Quantity);
+			byte[] addressBytes = ArrayExt.CopyFromByteArray(recMessageAnswer, Address.StartPos, Address.Quantity);
 			address = 0;
 			try
 			{
@@ -282,19 +282,19 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 					string str = System.Text.Encoding.ASCII.GetString(recMessageAnswer);
 					if (byteOrder == ByteOrders.StringHex)
 					{
-						uint num;
-						parsed = ConvertExt.TryParseHexUInt(str, out num);
+						uint hexValue;
+						parsed = ConvertExt.TryParseHexUInt(str, out hexValue);
 						// Runs even when parsing fails; the parsed flag below then overwrites this
 						// value.
-						doubleN = Convert.ToDouble(num);
+						doubleN = Convert.ToDouble(hexValue);
 					}
 					else if (byteOrder == ByteOrders.StringDecimal)
 					{
-						double num1;
-						parsed = double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out num1);
+						double decimalValue;
+						parsed = double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out decimalValue);
 						if (parsed)
 						{
-							doubleN = num1;
+							doubleN = decimalValue;
 						}
 					}
 					else
@@ -605,10 +605,10 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 			}
 			// Running shift added to each item's StartPos: variable-length strings earlier in the
 			// telegram push later fields back by their real length.
-			int num = 0;
+			int shift = 0;
 			// Write position for extra bytes read past the fixed answer length while a delimited
 			// string grows.
-			int num1 = oPort.MessageAnswerLength;
+			int writePos = oPort.MessageAnswerLength;
 			ResultInfo resultInfo = ResultInfo.OK;
 			for (int i = 0; i < oPort.Config.Items.Length; i++)
 			{
@@ -619,79 +619,79 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 					{
 						if (customProtocolPortConfigItem.Connector != null)
 						{
-							DoubleN valueFromSingleByte;
+							DoubleN value;
 							if (customProtocolPortConfigItem.ByteOrder == ByteOrders.StringAsciiDelimited)
 							{
-								int num2 = customProtocolPortConfigItem.StartPos + num;
-								valueFromSingleByte = new DoubleN(string.Empty);
-								int num3 = num2;
+								int pos = customProtocolPortConfigItem.StartPos + shift;
+								value = new DoubleN(string.Empty);
+								int start = pos;
 								// Reads one more byte per step until the separator is seen, the
 								// buffer ends or a read fails.
-								while (num2 < _messageAnswer.Length && _messageAnswer[num2] != oPort.Seperator && num1 + 1 <= _messageAnswer.Length && _customBus.ReadBytes(_messageAnswer, num1, 1))
+								while (pos < _messageAnswer.Length && _messageAnswer[pos] != oPort.Seperator && writePos + 1 <= _messageAnswer.Length && _customBus.ReadBytes(_messageAnswer, writePos, 1))
 								{
-									num1++;
-									num2++;
+									writePos++;
+									pos++;
 								}
-								int num4 = num2 - num3;
-								if (num4 > 0)
+								int length = pos - start;
+								if (length > 0)
 								{
-									string str = System.Text.Encoding.ASCII.GetString(_messageAnswer, num3, num4).Trim();
-									valueFromSingleByte = new DoubleN(str);
+									string str = System.Text.Encoding.ASCII.GetString(_messageAnswer, start, length).Trim();
+									value = new DoubleN(str);
 								}
-								num = num + num4;
+								shift = shift + length;
 							}
 							else if (customProtocolPortConfigItem.ByteOrder == ByteOrders.StringUnicodeNT)
 							{
-								int num5 = customProtocolPortConfigItem.StartPos + num;
-								valueFromSingleByte = new DoubleN(string.Empty);
-								int num6 = num5;
+								int pos = customProtocolPortConfigItem.StartPos + shift;
+								value = new DoubleN(string.Empty);
+								int start = pos;
 								// Same for UTF-16: reads two bytes per step until a 00 00
 								// terminator.
-								while (num5 + 1 < _messageAnswer.Length && (_messageAnswer[num5] != 0 || _messageAnswer[num5 + 1] != 0) && num1 + 2 <= _messageAnswer.Length && _customBus.ReadBytes(_messageAnswer, num1, 2))
+								while (pos + 1 < _messageAnswer.Length && (_messageAnswer[pos] != 0 || _messageAnswer[pos + 1] != 0) && writePos + 2 <= _messageAnswer.Length && _customBus.ReadBytes(_messageAnswer, writePos, 2))
 								{
-									num1 += 2;
-									num5 += 2;
+									writePos += 2;
+									pos += 2;
 								}
-								int num7 = num5 - num6;
-								if (num7 > 0)
+								int length = pos - start;
+								if (length > 0)
 								{
-									string str1 = System.Text.Encoding.Unicode.GetString(_messageAnswer, num6, num7).Trim();
-									valueFromSingleByte = new DoubleN(str1);
+									string str = System.Text.Encoding.Unicode.GetString(_messageAnswer, start, length).Trim();
+									value = new DoubleN(str);
 								}
-								num = num + num7;
+								shift = shift + length;
 							}
 							else if (customProtocolPortConfigItem.ByteOrder == ByteOrders.BoolBytes)
 							{
 								// A single byte is compared with the item's Min and Max codes and
 								// mapped to the connector's Min or Max; any other byte has no
 								// value.
-								int num8 = _messageAnswer[customProtocolPortConfigItem.StartPos + num];
-								if (num8 == (int)customProtocolPortConfigItem.Min)
+								int code = _messageAnswer[customProtocolPortConfigItem.StartPos + shift];
+								if (code == (int)customProtocolPortConfigItem.Min)
 								{
-									valueFromSingleByte = customProtocolPortConfigItem.Connector.Min;
+									value = customProtocolPortConfigItem.Connector.Min;
 								}
-								else if (num8 == (int)customProtocolPortConfigItem.Max)
+								else if (code == (int)customProtocolPortConfigItem.Max)
 								{
-									valueFromSingleByte = customProtocolPortConfigItem.Connector.Max;
+									value = customProtocolPortConfigItem.Connector.Max;
 								}
 								else
 								{
-									valueFromSingleByte = NullReasons.ValueNotFetchable;
+									value = NullReasons.ValueNotFetchable;
 								}
 							}
 							else
 							{
-								byte[] arrayForSending = ArrayExt.CopyFromByteArray(_messageAnswer, customProtocolPortConfigItem.StartPos + num, (int)customProtocolPortConfigItem.Quantity);
-								valueFromSingleByte = GetValueFromSingleByte(arrayForSending, customProtocolPortConfigItem.ByteOrder, customProtocolPortConfigItem.Connector.Min < 0d);
+								byte[] itemBytes = ArrayExt.CopyFromByteArray(_messageAnswer, customProtocolPortConfigItem.StartPos + shift, customProtocolPortConfigItem.Quantity);
+								value = GetValueFromSingleByte(itemBytes, customProtocolPortConfigItem.ByteOrder, customProtocolPortConfigItem.Connector.Min < 0d);
 
-								if (valueFromSingleByte.HasValue && !valueFromSingleByte.IsString)
+								if (value.HasValue && !value.IsString)
 								{
 									// Only numeric values are scaled; for example raw 235 with
 									// divisor 10 gives 23.5.
-									valueFromSingleByte = valueFromSingleByte.Value / customProtocolPortConfigItem.Divisor;
+									value = value.Value / customProtocolPortConfigItem.Divisor;
 								}
 							}
-							resultInfo = ResultInfo.Add(resultInfo, GiveValueToConnector(customProtocolPortConfigItem.Connector, valueFromSingleByte));
+							resultInfo = ResultInfo.Add(resultInfo, GiveValueToConnector(customProtocolPortConfigItem.Connector, value));
 						}
 					}
 				}
@@ -725,19 +725,19 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 		    {
 		        try
 		        {
-		            ulong num;
+		            ulong address;
 		            // Only a found telegram whose address decodes is routed; telegrams for unknown
 		            // addresses are logged and dropped.
 		            if (this._customBus.ReadMessage(this._messageSearchPattern, this._readLength, this._messageAnswer) &&
-		                    this.GetValueFromAscii(this._messageAnswer, out num).CanContinue)
+		                    this.GetValueFromAscii(this._messageAnswer, out address).CanContinue)
 		            {
-		                if (this._portDict.ContainsKey(num))
+		                if (this._portDict.ContainsKey(address))
 		                {
-		                    this.AnalyzeCustomMessage(this._portDict[num]);
+		                    this.AnalyzeCustomMessage(this._portDict[address]);
 		                }
 		                else
 		                {
-		                    LogMfc.Debug(obf.zs(1204821824) + num.ToString());
+		                    LogMfc.Debug(obf.zs(1204821824) + address.ToString());
 		                }
 		            }
 		        }
@@ -797,22 +797,22 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 					{
 						return new ResultInfo(SystemMessageId.ComPortCommandError, new string[]{obf.zs(1204821767)}, true);
 					}
-					byte[] numArray1 = customProtocolPortMfc._messageAnswerManager.GetArrayForSending();
+					byte[] answerPattern = customProtocolPortMfc._messageAnswerManager.GetArrayForSending();
 					// The buffer only grows, never shrinks, so a long answer from one port stays
 					// usable for later ones.
 					if (_messageAnswer.Length < customProtocolPortMfc.MessageAnswerLength)
 					{
 						this._messageAnswer = new byte[customProtocolPortMfc.MessageAnswerLength];
 					}
-					if (_customBus.ReadMessage(numArray1, customProtocolPortMfc.MessageAnswerLength, this._messageAnswer))
+					if (_customBus.ReadMessage(answerPattern, customProtocolPortMfc.MessageAnswerLength, this._messageAnswer))
 					{
-						ulong num;
-						resultInfo = GetValueFromAscii(this._messageAnswer, out num);
+						ulong address;
+						resultInfo = GetValueFromAscii(this._messageAnswer, out address);
 						// A differing address is only logged; the answer is still decoded for the
 						// polled port.
-						if ((!resultInfo.CanContinue ? false : port.Modul.Address != num))
+						if ((!resultInfo.CanContinue ? false : port.Modul.Address != address))
 						{
-							LogMfc.Debug(obf.zs(1204821798) + port.Modul.Address.ToString() + obf.zs(1204821188) + num.ToString());
+							LogMfc.Debug(obf.zs(1204821798) + port.Modul.Address.ToString() + obf.zs(1204821188) + address.ToString());
 						}
 						resultInfo = AnalyzeCustomMessage(customProtocolPortMfc);
 					}

@@ -306,7 +306,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                 {
                     LogMfc.Debug("Monitor.Enter()");
                 }
-                var s1 = p.SmsOutput;
+                var content = p.SmsOutput;
                 // The pending text is cleared before sending, so it is not resent on a later call
                 // even if this one fails.
                 p.SmsOutput = string.Empty;
@@ -315,19 +315,19 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                 // number order, with an empty slot for each success.
                 for (var i = 0; i < p.PhoneNumbers.Length; i++)
                 {
-                    var s3 = Send(p.PhoneNumbers[i], s1);
-                    if (s3 != "") bFailed = true;
+                    var reason = Send(p.PhoneNumbers[i], content);
+                    if (reason != "") bFailed = true;
                     if (i > 0) sb.Append(';');
-                    sb.Append(s3);
+                    sb.Append(reason);
                 }
                 if (bFailed)
                 {
                     // Any failed number resets the modem setup so the next call reinitializes it.
                     _modemFlag = 0;
                     this._connector.Disconnect();
-                    LogMfc.Debug("Send Failed:" + sb.ToString() + ";This Time:" + p.PhoneNumber + ";SmsContent:" + s1 + ";");
+                    LogMfc.Debug("Send Failed:" + sb.ToString() + ";This Time:" + p.PhoneNumber + ";SmsContent:" + content + ";");
 
-                    MsgMfc.SendMessage(p, SystemMessageId.PortSetValueFailed, new[] { sb.ToString(), s1, p.PhoneNumber.Value.ToString() });
+                    MsgMfc.SendMessage(p, SystemMessageId.PortSetValueFailed, new[] { sb.ToString(), content, p.PhoneNumber.Value.ToString() });
 
                 }
                 else
@@ -335,7 +335,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                     if (Trace)
                     {
                         LogMfc.Debug("Send OK!" + ";This Time:" + p.PhoneNumber +
-                            ";SmsContent:" + s1 + ";");
+                            ";SmsContent:" + content + ";");
                     }
                 }
             }
@@ -368,7 +368,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             MonitorExt.Enter2(p.LockObject, p);
             MonitorExt.Enter2(this._connectInfo.LockObject, p);
             SMS sms;
-            var s3 = string.Empty;
+            var reason = string.Empty;
             try
             {
                 if (Trace)
@@ -378,21 +378,21 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                 var list = new List<SMS>();
                 // Unread messages are listed only if listing read ones succeeded; both go into one
                 // list so Merge can join parts across the two.
-                s3 = this.ReadSmsEx(list, SmsMessageStatus.ReceivedRead);
-                if (s3 == "") s3 = this.ReadSmsEx(list, SmsMessageStatus.ReceivedUnread);
+                reason = this.ReadSmsEx(list, SmsMessageStatus.ReceivedRead);
+                if (reason == "") reason = this.ReadSmsEx(list, SmsMessageStatus.ReceivedUnread);
                 // 60000000 ticks are 6 seconds, so the cutoff is 600 seconds: messages older than
                 // ten minutes are deleted instead of processed.
-                var num1 = (DateTime.Now.Ticks - 60000000L * 100L);
-                var num2 = p.LastMessageReceivedTicks;
-                var num3 = num2;
+                var cutoff = (DateTime.Now.Ticks - 60000000L * 100L);
+                var lastReceived = p.LastMessageReceivedTicks;
+                var newest = lastReceived;
                 for (var i = 0; i < list.Count; i++)
                 {
                     sms = list[i];
-                    if (sms.Time.Ticks < num1)
+                    if (sms.Time.Ticks < cutoff)
                     {
-                        var s4 = Delete(sms);
+                        var deleteReason = Delete(sms);
 
-                        if (s4 == "")
+                        if (deleteReason == "")
                         {
                             if (Trace)
                             {
@@ -401,7 +401,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                         }
                         else
                         {
-                            LogMfc.Debug("Delete Failed:" + s4 + ": " + sms.ToString());
+                            LogMfc.Debug("Delete Failed:" + deleteReason + ": " + sms.ToString());
                         }
                     }
                     else
@@ -409,7 +409,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                         // Messages not newer than the last processed time are skipped, so a
                         // message is acted on at most once even though it stays stored until it
                         // ages out.
-                        if (sms.Time.Ticks <= num2)
+                        if (sms.Time.Ticks <= lastReceived)
                         {
                             if (Trace)
                             {
@@ -417,35 +417,35 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                             }
                             continue;
                         }
-                        var flag1 = false;
+                        var knownSender = false;
                         for (var j = 0; j < p.PhoneNumbers.Length; j++)
                         {
                             // Only an exact match with a configured number is accepted; no
                             // normalization of the sender's format is done.
                             if (sms.Sender.Number == p.PhoneNumbers[j])
                             {
-                                flag1 = true;
+                                knownSender = true;
                             }
                         }
 
-                        if (flag1)
+                        if (knownSender)
                         {
-                            var aa1 = sms.Text.ToUpper().Split(SmsPortMfc.SplitCommandChars);
-                            foreach (var s5 in aa1)
+                            var commands = sms.Text.ToUpper().Split(SmsPortMfc.SplitCommandChars);
+                            foreach (var command in commands)
                             {
-                                var aa2 = s5.Split(SmsPortMfc.SplitValueChars);
+                                var nameAndValue = command.Split(SmsPortMfc.SplitValueChars);
                                 // Each command part must split into exactly one name and one
                                 // numeric value; other parts are ignored without notice.
-                                if (aa2.Length == 2 && ConvertMfc.TryParseAnyDouble(aa2[1], out var d))
+                                if (nameAndValue.Length == 2 && ConvertMfc.TryParseAnyDouble(nameAndValue[1], out var d))
                                 {
-                                    p.HandleInputMessageCommand(aa2[0], d, sms.Time.Ticks);
+                                    p.HandleInputMessageCommand(nameAndValue[0], d, sms.Time.Ticks);
                                 }
                             }
                             // The newest accepted time is stored only after the loop, so messages
                             // from unknown senders never move the cutoff forward.
-                            if (sms.Time.Ticks > num3)
+                            if (sms.Time.Ticks > newest)
                             {
-                                num3 = sms.Time.Ticks;
+                                newest = sms.Time.Ticks;
                             }
                         }
                         else if (Trace)
@@ -454,8 +454,8 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                         }
                     }
                 }
-                p.LastMessageReceivedTicks = num3;
-                if (s3 == "")
+                p.LastMessageReceivedTicks = newest;
+                if (reason == "")
                 {
                     if (Trace)
                     {
@@ -470,16 +470,16 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                     _modemFlag = 0;
                     this._connector.Disconnect();
 
-                    LogMfc.Debug("Receive Failed with " + s3 + " ,Port:" + p.Name);
+                    LogMfc.Debug("Receive Failed with " + reason + " ,Port:" + p.Name);
 
-                    MsgMfc.SendMessage(p, SystemMessageId.PortGetValueFailed, new[] { s3 });
+                    MsgMfc.SendMessage(p, SystemMessageId.PortGetValueFailed, new[] { reason });
                 }
                 return;
             }
             catch (Exception ex)
             {
                 LogMfc.DebugExc("Receive Failed", ex);
-                MsgMfc.SendMessage(p, SystemMessageId.PortGetValueFailed, new[] { ex.Message, s3 });
+                MsgMfc.SendMessage(p, SystemMessageId.PortGetValueFailed, new[] { ex.Message, reason });
 
                 return;
             }
@@ -505,47 +505,47 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             {
                 // In mode 2 the number and text are sent as UCS2 hex, matching the AT+CSCS="UCS2"
                 // set during initialization; a "+" is always put before the number.
-                var s = "AT+CMGS=\"" + ConvertMfc.UnicodeStr2HexStr(("+" + phoneNumber)) + "\"";
-                if (!ReadData(s, _commandSleepTime, out var aa1))
+                var command = "AT+CMGS=\"" + ConvertMfc.UnicodeStr2HexStr(("+" + phoneNumber)) + "\"";
+                if (!ReadData(command, _commandSleepTime, out var reply))
                 {
                     return "Set Receiver";
                 }
                 // Char 26 (Ctrl-Z) ends the message body and the trailing carriage return follows
                 // it, since ReadData adds its own "\r" after this.
-                s = ConvertMfc.UnicodeStr2HexStr(content) + char.ConvertFromUtf32(26) + "\r";
-                if (!ReadData(s, _sendTimeout, out aa1))
+                command = ConvertMfc.UnicodeStr2HexStr(content) + char.ConvertFromUtf32(26) + "\r";
+                if (!ReadData(command, _sendTimeout, out reply))
                 {
                     return "Sending";
                 }
-                if (aa1.EndsWith("\r\nOK\r\n"))
+                if (reply.EndsWith("\r\nOK\r\n"))
                 {
                     return "";
                 }
-                return "Reply: " + aa1;
+                return "Reply: " + reply;
             }
             if (_modemFlag == 1)
             {
-                var aa3 = new SmsPdu(new SmsAddress(phoneNumber), content);
+                var pdu = new SmsPdu(new SmsAddress(phoneNumber), content);
                 // The length in AT+CMGW counts PDU octets without the leading SMSC octet: a
                 // 40-character hex PDU gives (40 - 2) / 2 = 19.
-                var s2 = "AT+CMGW=" + ((aa3.PduString.Length - 2) / 2) + "\r" + aa3.PduString + char.ConvertFromUtf32(26);
+                var command = "AT+CMGW=" + ((pdu.PduString.Length - 2) / 2) + "\r" + pdu.PduString + char.ConvertFromUtf32(26);
                 // The result of ReadData is ignored here; the reply endings decide success.
-                ReadData(s2, _sendTimeout, out var aa1);
-                if (aa1.EndsWith("\r\nOK\r\n"))
+                ReadData(command, _sendTimeout, out var reply);
+                if (reply.EndsWith("\r\nOK\r\n"))
                 {
                     return "";
                 }
                 // On a "> ERROR" ending one more reply is read, and only an OK in that second
                 // reply counts as sent.
-                if (aa1.EndsWith("\r\n> ERROR\r\n"))
+                if (reply.EndsWith("\r\n> ERROR\r\n"))
                 {
-                    aa1 = ReadData3(_sendTimeout);
-                    if (aa1.EndsWith("\r\nOK\r\n"))
+                    reply = ReadData3(_sendTimeout);
+                    if (reply.EndsWith("\r\nOK\r\n"))
                     {
                         return "";
                     }
                 }
-                return "Reply: " + aa1;
+                return "Reply: " + reply;
             }
             return "SMS Device Wrong";
         }
@@ -556,42 +556,42 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             {
                 return "SMS Device Wrong";
             }
-            var s0 = "CMGR";
-            string aa1;
-            if ((!_isTypeDataEx) && (!ReadData("AT+" + s0 + "\"", _sendTimeout, out aa1)))
+            var storage = "CMGR";
+            string reply;
+            if ((!_isTypeDataEx) && (!ReadData("AT+" + storage + "\"", _sendTimeout, out reply)))
             {
-                return "Reply: " + s0;
+                return "Reply: " + storage;
             }
             if (_modemFlag == 1)
             {
-                if (!ReadData("AT+CMGL=" + ((int)type), _sendTimeout, out aa1))
+                if (!ReadData("AT+CMGL=" + ((int)type), _sendTimeout, out reply))
                 {
                     return "PDU Mode:" + type;
                 }
-                var aa3 = aa1.Split('\r');
+                var lines = reply.Split('\r');
                 // The last two split pieces are skipped because the listing ends with the OK line;
                 // k + 1 is the PDU line after each header, which is then consumed.
-                for (var k = 0; k < aa3.Length - 2; k++)
+                for (var k = 0; k < lines.Length - 2; k++)
                 {
                     try
                     {
                         // "CMGR: " is 6 characters, so n + 6 points to the message index.
-                        var n = aa3[k].ToUpper().IndexOf(s0 + ": ");
+                        var n = lines[k].ToUpper().IndexOf(storage + ": ");
                         if (n >= 0)
                         {
-                            var aa4 = aa3[k].Substring(n + 6).Split(',', '\r');
-                            if (int.TryParse(aa4[0], out int aS))
+                            var fields = lines[k].Substring(n + 6).Split(',', '\r');
+                            if (int.TryParse(fields[0], out int index))
                             {
-                                var s1 = aa3[k + 1];
+                                var pdu = lines[k + 1];
                                 // Leading characters below '0', such as the newline left by
                                 // splitting on '\r', are trimmed from the PDU line.
-                                while ((s1.Length > 0) && (s1[0] < '0'))
-                                    s1 = s1.Substring(1);
-                                allSms.Add(new SMS(s1, new SmsMemoryIndex(s0, aS)));
+                                while ((pdu.Length > 0) && (pdu[0] < '0'))
+                                    pdu = pdu.Substring(1);
+                                allSms.Add(new SMS(pdu, new SmsMemoryIndex(storage, index)));
                             }
                             else
                             {
-                                LogMfc.Debug("SMS Wrong Number:" + aa4[0]);
+                                LogMfc.Debug("SMS Wrong Number:" + fields[0]);
                             }
                             k++;
                         }
@@ -606,16 +606,16 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             {
 
                // Unmatched message types fall back to "REC UNREAD".
-               string s3=type switch 
+               string status=type switch 
                        { SmsMessageStatus.All => "ALL",SmsMessageStatus.ReceivedRead => "REC READ",SmsMessageStatus.StoredSent => "STO SENT",SmsMessageStatus.StoredUnsent => "STO UNSENT",_ => "REC UNREAD"}; 
                  
-                if (!ReadData("AT+CMGL=\"" + s3 + "\"", _commandSleepTime, out aa1))
+                if (!ReadData("AT+CMGL=\"" + status + "\"", _commandSleepTime, out reply))
                 {
                     return "Text Mode:" + type;
                 }
                 try
                 {
-                    var m = SmsDataString.Match(aa1);
+                    var m = SmsDataString.Match(reply);
 
                     while (m.Success)
                     {
@@ -633,7 +633,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
                                         ConvertMfc.HexStr2UnicodeStr(m.Groups[3].Value),
                                         scts,
                                         ConvertMfc.HexStr2UnicodeStr(m.Groups[6].Value),
-                                        new SmsMemoryIndex(s0, index)));
+                                        new SmsMemoryIndex(storage, index)));
                                 }
                                 else
                                 {
@@ -697,24 +697,24 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 
         private string Delete(SMS sms)
         {
-            var s1 = "";
+            var reason = "";
             // Every stored part of a merged message is deleted; the last failure reason wins, and
             // an empty result means all succeeded.
             for (var i = 0; i < sms.Locations.Count; i++)
             {
-                if (_isTypeDataEx || ReadData("AT+" + sms.Locations[i].Storage + "\"", _commandSleepTime, out var aa1))
+                if (_isTypeDataEx || ReadData("AT+" + sms.Locations[i].Storage + "\"", _commandSleepTime, out var reply))
                 {
-                    if (!ReadData("AT+CMGD=" + sms.Locations[i].Index, _commandSleepTime, out aa1))
+                    if (!ReadData("AT+CMGD=" + sms.Locations[i].Index, _commandSleepTime, out reply))
                     {
-                        s1 = "Reply: " + sms.Locations[i].Index;
+                        reason = "Reply: " + sms.Locations[i].Index;
                     }
                 }
                 else
                 {
-                    s1 = "Reply: " + sms.Locations[i].Storage;
+                    reason = "Reply: " + sms.Locations[i].Storage;
                 }
             }
-            return s1;
+            return reason;
         }
 
 
@@ -730,8 +730,8 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             {
                 // A carriage return ends every command; an empty sendData sends just "\r", which
                 // is how earlier replies are collected without a new command.
-                byte[] aa1 = Encoding.ASCII.GetBytes(sendData + '\r');
-                _serialPortConnector.SerialPort.BaseStream.Write(aa1, 0, aa1.Length);
+                byte[] data = Encoding.ASCII.GetBytes(sendData + '\r');
+                _serialPortConnector.SerialPort.BaseStream.Write(data, 0, data.Length);
             }
             if (timeOut > 0)
             {
@@ -754,36 +754,36 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
         {
             var sb = new StringBuilder();
             _serialPortConnector.SerialPort.ReadTimeout = timeOut;
-            var s1 = string.Empty;
-            int c1;
+            var tail = string.Empty;
+            int nextByte;
             do
             {
                 try
                 {
-                    c1 = -1;
-                    for (var i = timeOut; (c1 == -1) && (i > 0); i -= 10)
+                    nextByte = -1;
+                    for (var i = timeOut; (nextByte == -1) && (i > 0); i -= 10)
                     {
                         // ReadByte is polled in 10 ms steps until it yields a byte or the timeout
                         // budget runs out, so a quiet line ends the reply after roughly timeOut
                         // milliseconds; a timeOut of zero or less skips the loop and ends the
                         // reply at once.
-                        c1 = _serialPortConnector.ReadByte();
+                        nextByte = _serialPortConnector.ReadByte();
                         Thread.Sleep(10);
                     }
-                    if (c1 != -1)
+                    if (nextByte != -1)
                     {
-                        var s2 = (char)c1;
-                        sb.Append(s2);
-                        s1 += s2;
+                        var ch = (char)nextByte;
+                        sb.Append(ch);
+                        tail += ch;
                     }
                     // Only the last 10 characters are kept for the terminator test, which is
                     // enough for the longest terminator and keeps the check cheap on long
                     // listings.
-                    if (s1.Length > 10)
+                    if (tail.Length > 10)
                     {
-                        s1 = s1.Substring(s1.Length - 10, 10);
+                        tail = tail.Substring(tail.Length - 10, 10);
                     }
-                    if (c1 == -1)
+                    if (nextByte == -1)
                     {
                         LogMfc.Debug("TimeOut:" + sb.ToString());
                         if (Trace)
@@ -807,7 +807,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
 
                     return sb.ToString();
                 }
-            } while (!s1.EndsWith("\r\nOK\r\n") && (!s1.EndsWith("\r\n> ERROR\r\n") && (!s1.EndsWith("> "))));
+            } while (!tail.EndsWith("\r\nOK\r\n") && (!tail.EndsWith("\r\n> ERROR\r\n") && (!tail.EndsWith("> "))));
             if (Trace)
             {
                 LogMfc.Debug("End Reply:" + sb.ToString());

@@ -41,68 +41,68 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 
 		public FileConnectionDriver()
 		{
-			readTimer = new TimerMfc(OnReadTimeout, (object)null);
+			readTimer = new TimerMfc(OnReadTimeout, null);
 		}
 
 		public bool GetPortConnectorValue(PortConnector connector, FilePinHandle iopath)
 		{
-			DoubleN val = (DoubleN)NullReasons.ReadError;
+			DoubleN value = (DoubleN)NullReasons.ReadError;
 			bool result = false;
 			if (iopath.MultiConfig == MultiPinConfig.GPIO || iopath.MultiConfig == MultiPinConfig.Boolean)
 			{
-				bool? val2 = ReadGpio(iopath);
-				if (val2.HasValue)
+				bool? gpioState = ReadGpio(iopath);
+				if (gpioState.HasValue)
 				{
 					// A GPIO reading maps only to the connector bounds: true gives Max, false
 					// gives Min.
-					val = (DoubleN)(val2.Value ? connector.Max : connector.Min);
+					value = (DoubleN)(gpioState.Value ? connector.Max : connector.Min);
 				}
-				result = val2.HasValue;
+				result = gpioState.HasValue;
 			}
 			else
 			{
 				// Boolean connectors ask for the raw, unscaled value so that the comparison with
 				// iopath.Limit uses pin units.
-				DoubleN val3 = ReadPin(iopath, connector.ValueType != PortConnectorValueTypes.Boolean);
-				if (val3.HasValue)
+				DoubleN reading = ReadPin(iopath, connector.ValueType != PortConnectorValueTypes.Boolean);
+				if (reading.HasValue)
 				{
 					switch (connector.ValueType)
 					{
 					case PortConnectorValueTypes.Number:
-						if (val3.Value < connector.Min)
+						if (reading.Value < connector.Min)
 						{
-							val = (DoubleN)connector.Min;
+							value = (DoubleN)connector.Min;
 						}
-						else if (val3.Value > connector.Max)
+						else if (reading.Value > connector.Max)
 						{
-							val = (DoubleN)connector.Max;
+							value = (DoubleN)connector.Max;
 						}
 						else
 						{
-							val = (DoubleN)val3.Value;
+							value = (DoubleN)reading.Value;
 						}
 						result = true;
 						break;
 					case PortConnectorValueTypes.Boolean:
 						// A raw value equal to Limit counts as high.
-						if (val3.Value < iopath.Limit)
+						if (reading.Value < iopath.Limit)
 						{
-							val = (DoubleN)connector.Min;
+							value = (DoubleN)connector.Min;
 						}
 						else
 						{
-							val = (DoubleN)connector.Max;
+							value = (DoubleN)connector.Max;
 						}
 						result = true;
 						break;
 					case PortConnectorValueTypes.String:
-						if (val3.IsString)
+						if (reading.IsString)
 						{
-							val = val3;
+							value = reading;
 						}
 						else
 						{
-							val = new DoubleN(val3.ToString());
+							value = new DoubleN(reading.ToString());
 						}
 						result = true;
 						break;
@@ -113,11 +113,11 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			// which also receives the read-error marker when the read fails.
 			if (connector.ValueType == PortConnectorValueTypes.String)
 			{
-				connector.Value = val;
+				connector.Value = value;
 			}
 			else
 			{
-				connector.SetValueFromPin(val, false, connector.IsInput);
+				connector.SetValueFromPin(value, false, connector.IsInput);
 			}
 			return result;
 		}
@@ -135,13 +135,13 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				{
 					// The percentage divides by the range but does not subtract Min first, so it
 					// matches Value only when Min is 0: with Min = 0, Max = 255 and Value = 51,
-					// num = 20.
-					double num = connector.Value.Value * (double)100 / (connector.Max - connector.Min);
+					// percent = 20.
+					double percent = connector.Value.Value * 100 / (connector.Max - connector.Min);
 					if (Trace)
 					{
-						LogMfc.Debug("PWM " + iopath.Name + " rawvalue=" + connector.Value.Value.ToString() + " Percent=" + num.ToString());
+						LogMfc.Debug("PWM " + iopath.Name + " rawvalue=" + connector.Value.Value.ToString() + " Percent=" + percent.ToString());
 					}
-					WritePin(iopath, num);
+					WritePin(iopath, percent);
 				}
 				else if (iopath.MultiConfig == MultiPinConfig.String)
 				{
@@ -172,13 +172,13 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				}
 				// Paths whose last separator lies before index 2 are treated as having no usable
 				// directory, and allocation stops without opening anything.
-				int num = iopath.PinPath1.LastIndexOf(Path.DirectorySeparatorChar);
-				if (num < 2)
+				int separatorIndex = iopath.PinPath1.LastIndexOf(Path.DirectorySeparatorChar);
+				if (separatorIndex < 2)
 				{
 					return;
 				}
-				string text = iopath.PinPath1.Substring(0, num);
-				if (Directory.Exists(text))
+				string directory = iopath.PinPath1.Substring(0, separatorIndex);
+				if (Directory.Exists(directory))
 				{
 					// PinMax is passed as the duty value, so right after allocation the duty cycle
 					// equals the period.
@@ -205,7 +205,7 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				}
 				else if (traceEnabled)
 				{
-					LogMfc.Debug("Error Open Stream fail, dir not found path=" + text);
+					LogMfc.Debug("Error Open Stream fail, dir not found path=" + directory);
 				}
 			}
 			else
@@ -261,15 +261,15 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				{
 					try
 					{
-						FileStream val = new FileStream(handle.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
+						FileStream stream = new FileStream(handle.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
 						try
 						{
 							handle.PinStream1IsWriteOnly = true;
-							val.Close();
+							stream.Close();
 						}
 						finally
 						{
-							((IDisposable)val)?.Dispose();
+							((IDisposable)stream)?.Dispose();
 						}
 					}
 					catch (Exception ex2)
@@ -295,13 +295,13 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 
 		private FileStream OpenStream(string path, bool read)
 		{
-			int num = path.LastIndexOf(Path.DirectorySeparatorChar);
-			if (num < 2)
+			int separatorIndex = path.LastIndexOf(Path.DirectorySeparatorChar);
+			if (separatorIndex < 2)
 			{
 				return null;
 			}
-			string path2 = path.Substring(0, num);
-			if (Directory.Exists(path2))
+			string directory = path.Substring(0, separatorIndex);
+			if (Directory.Exists(directory))
 			{
 				if (read)
 				{
@@ -311,7 +311,7 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			}
 			if (traceEnabled)
 			{
-				LogMfc.Debug("Error AllocatePin dir not found =" + path2);
+				LogMfc.Debug("Error AllocatePin dir not found =" + directory);
 			}
 			return null;
 		}
@@ -334,14 +334,14 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				}
 				return false;
 			}
-			DateTime utcNow = DateTime.UtcNow;
-			bool? flag = default(bool?);
+			DateTime start = DateTime.UtcNow;
+			bool? state = default(bool?);
 			int ellapsedMs = 0;
-			SleepAndReadGpio(sleepMS, iopath, utcNow, out flag, out ellapsedMs);
+			SleepAndReadGpio(sleepMS, iopath, start, out state, out ellapsedMs);
 			// The loop exits only on a definite read that equals waitForUp; null reads count as
 			// not yet reached. The first read always happens after one sleep, even if the pin is
 			// already at the wanted level.
-			while (!flag.HasValue || flag != waitForUp)
+			while (!state.HasValue || state != waitForUp)
 			{
 				// breakNow is passed by reference so another thread can end the wait; it is
 				// checked only between polls, so a stop can take up to sleepMS plus one read.
@@ -361,7 +361,7 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 					}
 					return false;
 				}
-				SleepAndReadGpio(sleepMS, iopath, utcNow, out flag, out ellapsedMs);
+				SleepAndReadGpio(sleepMS, iopath, start, out state, out ellapsedMs);
 			}
 			return true;
 		}
@@ -465,15 +465,15 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			{
 				if (iopath.PinStream1IsWriteOnly)
 				{
-					FileStream val = new FileStream(iopath.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
+					FileStream stream = new FileStream(iopath.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
 					try
 					{
-						WriteGpioValue(val, value);
-						val.Close();
+						WriteGpioValue(stream, value);
+						stream.Close();
 					}
 					finally
 					{
-						((IDisposable)val)?.Dispose();
+						((IDisposable)stream)?.Dispose();
 					}
 				}
 				else if (iopath.PinStream1 != null)
@@ -565,58 +565,57 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			}
 			try
 			{
-				double num = 0.0;
+				double pinValue = 0.0;
 				if (iopath.MultiConfig == MultiPinConfig.PWM)
 				{
-					// value is a percentage of PinMax: with PinMax = 20000 and value = 25, num =
-					// 5000.
-					num = (double)iopath.PinMax * value / 100.0;
+					// value is a percentage of PinMax: with PinMax = 20000 and value = 25,
+					// pinValue = 5000.
+					pinValue = iopath.PinMax * value / 100.0;
 					if (traceEnabled)
 					{
-						LogMfc.Debug("WritePin PWMvalue=" + num.ToString() + " = pinmax=" + iopath.PinMax.ToString() + " * value=" + value.ToString() + " / " + iopath.ToString());
+						LogMfc.Debug("WritePin PWMvalue=" + pinValue.ToString() + " = pinmax=" + iopath.PinMax.ToString() + " * value=" + value.ToString() + " / " + iopath.ToString());
 					}
 				}
 				else if (iopath.ScaleList != null)
 				{
-					double? num2 = iopath.ScaleList.ConvertLineY(value, iopath.DecimalPlaces);
-					if (!num2.HasValue)
+					double? scaled = iopath.ScaleList.ConvertLineY(value, iopath.DecimalPlaces);
+					if (!scaled.HasValue)
 					{
 						return;
 					}
 					if (traceEnabled)
 					{
-						LogMfc.Debug("Write value Scalelist " + iopath.ToString() + " Value=" + value.ToString() + "  convToPinValue=" + num2.ToString());
+						LogMfc.Debug("Write value Scalelist " + iopath.ToString() + " Value=" + value.ToString() + "  convToPinValue=" + scaled.ToString());
 					}
-					num = num2.Value;
+					pinValue = scaled.Value;
 				}
 				else if (iopath.Scale.HasValue)
 				{
-					num = value * iopath.Scale.Value;
+					pinValue = value * iopath.Scale.Value;
 					if (traceEnabled)
 					{
-						LogMfc.Debug("WritePin " + num.ToString() + " = value=" + value.ToString() + " * scale=" + iopath.Scale.Value.ToString() + " / " + iopath.ToString());
+						LogMfc.Debug("WritePin " + pinValue.ToString() + " = value=" + value.ToString() + " * scale=" + iopath.Scale.Value.ToString() + " / " + iopath.ToString());
 					}
 				}
 				else
 				{
-					num = value;
+					pinValue = value;
 					if (traceEnabled)
 					{
-						LogMfc.Debug("WritePin rawvalue=" + num.ToString() + " / " + iopath.ToString());
+						LogMfc.Debug("WritePin rawvalue=" + pinValue.ToString() + " / " + iopath.ToString());
 					}
 				}
-				if (num < iopath.PinMin)
+				if (pinValue < iopath.PinMin)
 				{
-					num = iopath.PinMin;
+					pinValue = iopath.PinMin;
 				}
-				else if (num > iopath.PinMax)
+				else if (pinValue > iopath.PinMax)
 				{
-					num = iopath.PinMax;
+					pinValue = iopath.PinMax;
 				}
 				// The cast to long truncates toward zero, so 12.9 is written as "12" and -0.5 as
 				// "0".
-				string text = ((long)num).ToString();
-				WriteString(iopath, text);
+				WriteString(iopath, ((long)pinValue).ToString());
 			}
 			catch (Exception ex)
 			{
@@ -637,15 +636,15 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			{
 				if (handle.PinStream1IsWriteOnly)
 				{
-					FileStream val = new FileStream(handle.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
+					FileStream stream = new FileStream(handle.PinPath1, openMode, FileAccess.Write, FileShare.ReadWrite);
 					try
 					{
-						WriteStreamText(val, value);
-						val.Close();
+						WriteStreamText(stream, value);
+						stream.Close();
 					}
 					finally
 					{
-						((IDisposable)val)?.Dispose();
+						((IDisposable)stream)?.Dispose();
 					}
 				}
 				else if (handle.PinStream1 != null)
@@ -680,7 +679,7 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				// to one byte, so only single-byte characters come through unchanged.
 				if (stream.Length != value.Length)
 				{
-					stream.SetLength((long)value.Length);
+					stream.SetLength(value.Length);
 				}
 				stream.Flush();
 			}
@@ -705,12 +704,12 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			try
 			{
 				LockStream(iopath.PinStream1);
-				int num = iopath.PinStream1.ReadByte();
+				int byteRead = iopath.PinStream1.ReadByte();
 				// ReadByte returns -1 at end of stream; that value, and any byte other than '0' or
 				// '1', gives null.
-				if (num > 0)
+				if (byteRead > 0)
 				{
-					switch ((char)num)
+					switch ((char)byteRead)
 					{
 					case '0':
 						result = false;
@@ -787,61 +786,61 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			}
 			try
 			{
-				StringBuilder val = new StringBuilder();
-				ReadStreamText(pinPath.PinStream1, val);
-				string text = val.ToString();
+				StringBuilder builder = new StringBuilder();
+				ReadStreamText(pinPath.PinStream1, builder);
+				string text = builder.ToString();
 				switch (pinPath.MultiConfig)
 				{
 				case MultiPinConfig.Single:
 				{
-					double result = default(double);
-					DoubleN val2 = (DoubleN)0.0;
-					if (text.Length > 0 && ConvertMfc.TryParseAnyDouble(text, out result))
+					double rawValue = default(double);
+					DoubleN value = (DoubleN)0.0;
+					if (text.Length > 0 && ConvertMfc.TryParseAnyDouble(text, out rawValue))
 					{
 						if (scale)
 						{
 							if (pinPath.ScaleList != null)
 							{
-								if (result > pinPath.PinMax)
+								if (rawValue > pinPath.PinMax)
 								{
-									result = pinPath.PinMax;
+									rawValue = pinPath.PinMax;
 								}
-								else if (result < pinPath.PinMin)
+								else if (rawValue < pinPath.PinMin)
 								{
-									result = pinPath.PinMin;
+									rawValue = pinPath.PinMin;
 								}
-								val2 = pinPath.ScaleList.ConvertLine(result);
+								value = pinPath.ScaleList.ConvertLine(rawValue);
 								if (traceEnabled)
 								{
-									LogMfc.Debug("Pinconvert " + pinPath.ToString() + " converted=" + val2.ToString() + " value=" + result.ToString());
+									LogMfc.Debug("Pinconvert " + pinPath.ToString() + " converted=" + value.ToString() + " value=" + rawValue.ToString());
 								}
 							}
 							else if (pinPath.Scale.HasValue)
 							{
-								val2 = (DoubleN)(result / pinPath.Scale.Value);
+								value = (DoubleN)(rawValue / pinPath.Scale.Value);
 								if (traceEnabled)
 								{
-									LogMfc.Debug("PinRead " + val2.ToString() + " rawvalue=" + result.ToString() + " / pin.scale=" + pinPath.Scale.Value.ToString());
+									LogMfc.Debug("PinRead " + value.ToString() + " rawvalue=" + rawValue.ToString() + " / pin.scale=" + pinPath.Scale.Value.ToString());
 								}
 							}
 							else
 							{
-								val2 = (DoubleN)result;
+								value = (DoubleN)rawValue;
 								if (traceEnabled)
 								{
-									LogMfc.Debug("PinRead " + val2.ToString());
+									LogMfc.Debug("PinRead " + value.ToString());
 								}
 							}
 						}
 						else
 						{
-							val2 = (DoubleN)result;
+							value = (DoubleN)rawValue;
 							if (traceEnabled)
 							{
-								LogMfc.Debug("PinRead " + pinPath.ToString() + " =" + val2.ToString());
+								LogMfc.Debug("PinRead " + pinPath.ToString() + " =" + value.ToString());
 							}
 						}
-						return val2;
+						return value;
 					}
 					if (traceEnabled)
 					{
@@ -851,40 +850,40 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				}
 				case MultiPinConfig.PT1000:
 				{
-					double result4 = 0.0;
-					double result3 = 0.0;
-					val.Clear();
-					ReadStreamText(pinPath.PinStream2, val);
-					string text2 = val.ToString();
+					double firstValue = 0.0;
+					double secondValue = 0.0;
+					builder.Clear();
+					ReadStreamText(pinPath.PinStream2, builder);
+					string secondText = builder.ToString();
 					if (traceEnabled)
 					{
-						LogMfc.Debug("PinRead " + text + " #2=" + text2);
+						LogMfc.Debug("PinRead " + text + " #2=" + secondText);
 					}
 					// The first text is parsed with ConvertMfc.TryParseAnyDouble but the second
 					// with double.TryParse, so the two files may accept different number formats.
-					if (text.Length > 0 && ConvertMfc.TryParseAnyDouble(text, out result4) && text2.Length > 0 && double.TryParse(text2, out result3))
+					if (text.Length > 0 && ConvertMfc.TryParseAnyDouble(text, out firstValue) && secondText.Length > 0 && double.TryParse(secondText, out secondValue))
 					{
 						// A second reading of 1.0 or less leaves the loop with no value and the
 						// read reports failure, which also keeps the division from using zero.
-						if (result3 > 1.0)
+						if (secondValue > 1.0)
 						{
-							// With result4 = 1000 and result3 = 1100, num = 1000 and num2 = 0, so
-							// the polynomial gives 0; a raw ratio above that gives a positive
-							// result.
-							double num = result4 * 1100.0 / result3;
-							double num2 = num / 1000.0 - 1.0;
-							double num3 = num2 * (255.8723 + num2 * (9.6 + num2 * 0.878));
+							// With firstValue = 1000 and secondValue = 1100, resistance = 1000 and
+							// deviation = 0, so the polynomial gives 0; a raw ratio above that gives
+							// a positive result.
+							double resistance = firstValue * 1100.0 / secondValue;
+							double deviation = resistance / 1000.0 - 1.0;
+							double temperature = deviation * (255.8723 + deviation * (9.6 + deviation * 0.878));
 							if (traceEnabled)
 							{
-								LogMfc.Debug("PinRead " + text + " #2=" + text2 + " = (" + num.ToString() + " / 1000 - 1" + num2.ToString() + " => r=" + num3.ToString());
+								LogMfc.Debug("PinRead " + text + " #2=" + secondText + " = (" + resistance.ToString() + " / 1000 - 1" + deviation.ToString() + " => r=" + temperature.ToString());
 							}
-							return (DoubleN)num3;
+							return (DoubleN)temperature;
 						}
 						break;
 					}
 					if (traceEnabled)
 					{
-						LogMfc.Debug("PinRead convert error=" + text + " <> " + text2);
+						LogMfc.Debug("PinRead convert error=" + text + " <> " + secondText);
 					}
 					break;
 				}
@@ -915,8 +914,8 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 				LockStream(stream);
 				// One read of at most 200 bytes; longer content is cut off. readBuffer is shared
 				// by every call, so reads on one driver instance must not run at the same time.
-				int num = stream.Read(readBuffer, 0, 200);
-				for (int i = 0; i < num; i++)
+				int bytesRead = stream.Read(readBuffer, 0, 200);
+				for (int i = 0; i < bytesRead; i++)
 				{
 					buffer.Append((char)readBuffer[i]);
 				}
@@ -945,8 +944,7 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 
 		private void WriteFileEntry(string dev, string pathEntry, string value)
 		{
-			string text = Path.Combine(dev, pathEntry);
-			WriteFileEntry(text, value);
+			WriteFileEntry(Path.Combine(dev, pathEntry), value);
 		}
 
 		private void WriteFileEntry(string stream1Path, string value)
@@ -957,14 +955,14 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 			}
 			try
 			{
-				FileStream val = new FileStream(stream1Path, openMode, FileAccess.ReadWrite, FileShare.ReadWrite);
+				FileStream stream = new FileStream(stream1Path, openMode, FileAccess.ReadWrite, FileShare.ReadWrite);
 				try
 				{
-					WriteStreamText(val, value);
+					WriteStreamText(stream, value);
 				}
 				finally
 				{
-					((IDisposable)val)?.Dispose();
+					((IDisposable)stream)?.Dispose();
 				}
 			}
 			catch (Exception ex)
@@ -983,24 +981,24 @@ namespace Lorralor.Assemble.Model.Communication.Linux
 		private void ResolveGpioPath(FilePinHandle handle)
 		{
 			// Builds a name such as gpio17 for Gpio = 17.
-			string item = string.Format("gpio{0}", new object[1] { handle.Gpio });
-			string text = Path.Combine(GpioRoot, item);
-			if (!Directory.Exists(text))
+			string name = string.Format("gpio{0}", new object[1] { handle.Gpio });
+			string path = Path.Combine(GpioRoot, name);
+			if (!Directory.Exists(path))
 			{
 				string[] directories = Directory.GetDirectories(GpioRoot);
-				foreach (string text2 in directories)
+				foreach (string directory in directories)
 				{
 					// When gpioN does not exist, the first directory whose name starts with
 					// gpioN_gpio is used instead; if none matches, the path stays at gpioN and the
 					// later open fails.
-					if (text2.StartsWith(text + "_gpio"))
+					if (directory.StartsWith(path + "_gpio"))
 					{
-						text = text2;
+						path = directory;
 						break;
 					}
 				}
 			}
-			handle.PinPath1 = Path.Combine(text, "value");
+			handle.PinPath1 = Path.Combine(path, "value");
 			if (traceEnabled)
 			{
 				LogMfc.Debug("Anschluss=" + handle.Gpio.ToString() + " path=" + handle.PinPath1);

@@ -14,42 +14,42 @@ public static class GroupAddressFormatter
     /// </summary>
     public static int ConvertToHex(string groupAddress)
     {
-        int flag = -1;
-        int num = groupAddress.IndexOf("/");
-        if (num == -1)
+        int address = -1;
+        int firstSlash = groupAddress.IndexOf("/");
+        if (firstSlash == -1)
         {
             // A single number is taken over the whole ushort range, including 0.
-            if (Common.ConvertExt.TryParseUshort(groupAddress, out var result2))
+            if (Common.ConvertExt.TryParseUshort(groupAddress, out var number))
             {
-                flag = result2;
+                address = number;
             }
         }
         else
         {
-            int num2 = groupAddress.IndexOf("/", num + 1);
-            if (num2 == -1)
+            int secondSlash = groupAddress.IndexOf("/", firstSlash + 1);
+            if (secondSlash == -1)
             {
-                string s = groupAddress.Substring(0, num);
-                string text = groupAddress.Substring(num + 1);
+                string mainText = groupAddress.Substring(0, firstSlash);
+                string subText = groupAddress.Substring(firstSlash + 1);
                 // With main 0, the sub part must be at least 1, so "0/0" yields -1.
-                if (Common.ConvertExt.TryParseUshort(s, out var result3) && result3 >= 0 && result3 <= 31 && Common.ConvertExt.TryParseUshort(text, out var result6) && ((result6 >= 1 && result3 == 0) || (result6 >= 0 && result3 > 0)) && result6 <= 2047)
+                if (Common.ConvertExt.TryParseUshort(mainText, out var main) && main >= 0 && main <= 31 && Common.ConvertExt.TryParseUshort(subText, out var sub) && ((sub >= 1 && main == 0) || (sub >= 0 && main > 0)) && sub <= 2047)
                 {
-                    flag = result3 * 2048 + result6;
+                    address = main * 2048 + sub;
                 }
             }
             else
             {
-                string text2 = groupAddress.Substring(0, num);
-                string s = groupAddress.Substring(num + 1, num2 - (num + 1));
-                string s2 = groupAddress.Substring(num2 + 1);
+                string mainText = groupAddress.Substring(0, firstSlash);
+                string middleText = groupAddress.Substring(firstSlash + 1, secondSlash - (firstSlash + 1));
+                string subText = groupAddress.Substring(secondSlash + 1);
                 // With main and middle both 0, sub must be at least 1, so "0/0/0" yields -1.
-                if (Common.ConvertExt.TryParseUshort(text2, out var result4) && result4 >= 0 && result4 <= 31 && Common.ConvertExt.TryParseUshort(s, out var result5) && result5 >= 0 && result5 <= 7 && Common.ConvertExt.TryParseUshort(s2, out var result7) && ((result7 >= 1 && result4 == 0 && result5 == 0) || (result7 >= 0 && (result4 > 0 || result5 > 0))) && result7 <= 255)
+                if (Common.ConvertExt.TryParseUshort(mainText, out var main) && main >= 0 && main <= 31 && Common.ConvertExt.TryParseUshort(middleText, out var middle) && middle >= 0 && middle <= 7 && Common.ConvertExt.TryParseUshort(subText, out var sub) && ((sub >= 1 && main == 0 && middle == 0) || (sub >= 0 && (main > 0 || middle > 0))) && sub <= 255)
                 {
-                    flag = result4 * 2048 + result5 * 256 + result7;
+                    address = main * 2048 + middle * 256 + sub;
                 }
             }
         }
-        return flag;
+        return address;
     }
 
     /// <summary>
@@ -58,32 +58,32 @@ public static class GroupAddressFormatter
     /// </summary>
     public static bool IsValid(string groupAddress)
     {
-        int num = groupAddress.IndexOf("/");
-        if (num == -1)
+        int firstSlash = groupAddress.IndexOf("/");
+        if (firstSlash == -1)
         {
-            if (Common.ConvertExt.TryParseUshort(groupAddress, out var result) && result > 0)
+            if (Common.ConvertExt.TryParseUshort(groupAddress, out var number) && number > 0)
             {
                 return true;
             }
         }
         else
         {
-            int num2 = groupAddress.IndexOf("/", num + 1);
-            if (num2 == -1)
+            int secondSlash = groupAddress.IndexOf("/", firstSlash + 1);
+            if (secondSlash == -1)
             {
-                string s = groupAddress.Substring(0, num);
-                string text = groupAddress.Substring(num + 1);
-                if (Common.ConvertExt.TryParseUshort(s, out var result5) && result5 >= 0 && result5 <= 31 && Common.ConvertExt.TryParseUshort(text, out var result8) && ((result8 >= 1 && result5 == 0) || (result8 >= 0 && result5 > 0)) && result8 <= 2047 && (result5 > 0 || result8 > 0))
+                string mainText = groupAddress.Substring(0, firstSlash);
+                string subText = groupAddress.Substring(firstSlash + 1);
+                if (Common.ConvertExt.TryParseUshort(mainText, out var main) && main >= 0 && main <= 31 && Common.ConvertExt.TryParseUshort(subText, out var sub) && ((sub >= 1 && main == 0) || (sub >= 0 && main > 0)) && sub <= 2047 && (main > 0 || sub > 0))
                 {
                     return true;
                 }
             }
             else
             {
-                string s2 = groupAddress.Substring(0, num);
-                string s3 = groupAddress.Substring(num + 1, num2 - (num + 1));
-                string s4 = groupAddress.Substring(num2 + 1);
-                if (Common.ConvertExt.TryParseUshort(s2, out var result2) && result2 >= 0 && result2 <= 31 && Common.ConvertExt.TryParseUshort(s3, out var result4) && result4 >= 0 && result4 <= 7 && Common.ConvertExt.TryParseUshort(s4, out var result6) && ((result6 >= 1 && result2 == 0 && result4 == 0) || (result6 >= 0 && (result2 > 0 || result4 > 0))) && result6 <= 255 && (result2 > 0 || result6 > 0 || result4 > 0))
+                string mainText = groupAddress.Substring(0, firstSlash);
+                string middleText = groupAddress.Substring(firstSlash + 1, secondSlash - (firstSlash + 1));
+                string subText = groupAddress.Substring(secondSlash + 1);
+                if (Common.ConvertExt.TryParseUshort(mainText, out var main) && main >= 0 && main <= 31 && Common.ConvertExt.TryParseUshort(middleText, out var middle) && middle >= 0 && middle <= 7 && Common.ConvertExt.TryParseUshort(subText, out var sub) && ((sub >= 1 && main == 0 && middle == 0) || (sub >= 0 && (main > 0 || middle > 0))) && sub <= 255 && (main > 0 || sub > 0 || middle > 0))
                 {
                     return true;
                 }

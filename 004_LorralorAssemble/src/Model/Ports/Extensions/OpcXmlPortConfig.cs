@@ -29,17 +29,17 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         /// </summary>
         public OpcXmlPortConfigItem GetItemByConIndex(int conIndex, out int subIndex)
         {
-            int num = 0;
-            int num2 = 0;
+            int itemEnd = 0;
+            int itemStart = 0;
             for (int i = 0; i < Items.Length; i++)
             {
-                num += Items[i].ItemCount;
-                if (num > conIndex)
+                itemEnd += Items[i].ItemCount;
+                if (itemEnd > conIndex)
                 {
-                    subIndex = conIndex - num2;
+                    subIndex = conIndex - itemStart;
                     return Items[i];
                 }
-                num2 = num;
+                itemStart = itemEnd;
             }
             subIndex = 0;
             return null;
@@ -52,24 +52,24 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         /// </summary>
         public List<OpcItemConnector> GetAllReadConnectors(PortConnector[] multiInputs)
         {
-            int num2;
-            int num3;
+            int index;
+            int itemIndex;
             OpcXmlPortConfigItem opcXmlPortConfigItem;
             List<OpcItemConnector> list = new List<OpcItemConnector>(Items.Length);
-            int num = 0;
-            for (num3 = 0; num3 < Items.Length; num3++)
+            int offset = 0;
+            for (itemIndex = 0; itemIndex < Items.Length; itemIndex++)
             {
-                opcXmlPortConfigItem = Items[num3];
+                opcXmlPortConfigItem = Items[itemIndex];
                 if (opcXmlPortConfigItem.ItemCount > 0 && opcXmlPortConfigItem.IsOutput)
                 {
-                    PortConnector[] array = new PortConnector[opcXmlPortConfigItem.ItemCount];
-                    for (num2 = 0; num2 < opcXmlPortConfigItem.ItemCount; num2++)
+                    PortConnector[] connectors = new PortConnector[opcXmlPortConfigItem.ItemCount];
+                    for (index = 0; index < opcXmlPortConfigItem.ItemCount; index++)
                     {
-                        array[num2] = multiInputs[num2 + num];
+                        connectors[index] = multiInputs[index + offset];
                     }
-                    list.Add(new OpcItemConnector(opcXmlPortConfigItem, array));
+                    list.Add(new OpcItemConnector(opcXmlPortConfigItem, connectors));
                 }
-                num += opcXmlPortConfigItem.ItemCount;
+                offset += opcXmlPortConfigItem.ItemCount;
             }
             return list;
         }

@@ -223,7 +223,7 @@ namespace Lorralor.Assemble.Model.Communication
 				Thread.Sleep(1);
 				DateTime now = DateTime.Now;
 				LogMfc.Debug(now.ToString() + flashmap.Get(1204846166));
-				bool flag = false;
+				bool serverIPReceived = false;
 				if (piGreetingMsg.Length == 0L)
 				{
 					SerializeMfc serializeMfc = new SerializeMfc(true);
@@ -233,13 +233,13 @@ namespace Lorralor.Assemble.Model.Communication
 				ProcessType(MessageType.ServerIPRequest, piGreetingMsg.ToArray(), String.Empty);
 				// Short-circuit order: the payload is decoded only when the response type is
 				// ServerIPData.
-				flag = ResponseType == MessageType.ServerIPData && DeserializeServerIPData();
+				serverIPReceived = ResponseType == MessageType.ServerIPData && DeserializeServerIPData();
 				// A ping while stopped must not leave a socket open.
 				if (!IsRunning)
 				{
 					CloseSocket();
 				}
-				if (flag)
+				if (serverIPReceived)
 				{
 					now = DateTime.Now;
 					LogMfc.Debug(now.ToString() + flashmap.Get(1204846096));
@@ -310,18 +310,18 @@ namespace Lorralor.Assemble.Model.Communication
 			}
 			catch (Exception)
 			{
-				IPAddress[] array = HostNameConvert();
-				if (array == null || array.Length < 1)
+				IPAddress[] addresses = HostNameConvert();
+				if (addresses == null || addresses.Length < 1)
 				{
 					LogMfc.Debug(flashmap.Get(1204905793) + hostname);
 					return false;
 				}
 				retry = false;
 				int i = 0;
-				for (int num = array.Length; i < num; i++)
+				for (int count = addresses.Length; i < count; i++)
 				{
 					retry = false;
-					if (ConnectToIP(array[i]))
+					if (ConnectToIP(addresses[i]))
 					{
 						return true;
 					}
@@ -385,14 +385,14 @@ namespace Lorralor.Assemble.Model.Communication
 		private Socket ConnectSocket()
 		{
 			Socket socket = null;
-			bool flag = false;
+			bool connected = false;
 			try
 			{
 				// Only IPv4 sockets are created, so a resolved IPv6 address will fail to connect.
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, true);
 				socket.Connect(remoteEP);
-				flag = true;
+				connected = true;
 			}
 			catch (SocketException ex)
 			{
@@ -407,9 +407,9 @@ namespace Lorralor.Assemble.Model.Communication
 				socket = null;
 			}
 			// Written on both success and failure, and read later by IsAvailable.
-			retryConnection = flag;
+			retryConnection = connected;
 			DateTime now;
-			if (flag)
+			if (connected)
 			{
 				if (Trace || glbSchema.Trace)
 				{
@@ -504,12 +504,12 @@ namespace Lorralor.Assemble.Model.Communication
 						}
 						else if (SendMessageToServer(type, data))
 						{
-							byte[] array = ReceiveServerResponse();
+							byte[] response = ReceiveServerResponse();
 							// An empty reply means receive or framing failed, and the socket is
 							// already closed by then.
-							if (array.Length != 0)
+							if (response.Length != 0)
 							{
-								DecodeResponse(array);
+								DecodeResponse(response);
 								if (Trace || glbSchema.Trace)
 								{
 									LogMfc.Debug(String.Concat(flashmap.Get(1204905890) + hostname + flashmap.Get(1204904619), ResponseType.ToString()));
@@ -569,13 +569,13 @@ namespace Lorralor.Assemble.Model.Communication
 							{
 								LogMfc.Debug(String.Concat(flashmap.Get(1204905890) + hostname + flashmap.Get(1204904448)));
 							}
-							byte[] array = processStatistic.Read();
-							if (SendMessageToServer(MessageType.StatisticData, array))
+							byte[] record = processStatistic.Read();
+							if (SendMessageToServer(MessageType.StatisticData, record))
 							{
-								byte[] array2 = ReceiveServerResponse();
-								if (array2.Length != 0)
+								byte[] response = ReceiveServerResponse();
+								if (response.Length != 0)
 								{
-									DecodeResponse(array2);
+									DecodeResponse(response);
 									if (ResponseType == MessageType.DataReceivedOk)
 									{
 										processStatistic.Commit();
@@ -700,8 +700,8 @@ namespace Lorralor.Assemble.Model.Communication
 				}
 				if (clientSocket != null)
 				{
-					byte[] array = EncryptDataIfPossible(data);
-					result = ApplicationLayerTransmitionControl.SendPrefix(clientSocket, (byte)type, ref array);
+					byte[] encrypted = EncryptDataIfPossible(data);
+					result = ApplicationLayerTransmitionControl.SendPrefix(clientSocket, (byte)type, ref encrypted);
 				}
 			}
 			catch (Exception ex)
@@ -715,27 +715,27 @@ namespace Lorralor.Assemble.Model.Communication
 
 		private byte[] ReceiveServerResponse()
 		{
-			byte[] array = ReceiveFromSocket(clientSocket);
-			if (array.Length != 0)
+			byte[] buffer = ReceiveFromSocket(clientSocket);
+			if (buffer.Length != 0)
 			{
 				try
 				{
 					// Keeps reading and appending until a whole framed message is buffered. An
 					// empty read in the middle of a frame counts as a lost link.
-					while (!ApplicationLayerTransmitionControl.IsIntegratedDataWaiting(array))
+					while (!ApplicationLayerTransmitionControl.IsIntegratedDataWaiting(buffer))
 					{
 						if (Trace || glbSchema.Trace)
 						{
 							LogMfc.Debug(String.Concat(DateTime.Now.ToString(), flashmap.Get(1204905364) + hostname + flashmap.Get(1204904055)));
 						}
-						byte[] array2 = ReceiveFromSocket(clientSocket);
-						if (array2.Length == 0)
+						byte[] chunk = ReceiveFromSocket(clientSocket);
+						if (chunk.Length == 0)
 						{
 							throw new InvalidOperationException(hostname + flashmap.Get(1204903953));
 						}
-						array = ArrayExt.AddByteArrays(array, array2);
+						buffer = ArrayExt.AddByteArrays(buffer, chunk);
 					}
-					return ApplicationLayerTransmitionControl.ExtractIntegratedDataFromBuffer(ref array);
+					return ApplicationLayerTransmitionControl.ExtractIntegratedDataFromBuffer(ref buffer);
 				}
 				catch (Exception ex)
 				{
@@ -748,13 +748,13 @@ namespace Lorralor.Assemble.Model.Communication
 
 		private byte[] ReceiveFromSocket(Socket clientSocket)
 		{
-			byte[] array;
-			string text = SocketMfc.Receive(clientSocket, socketReceiveTimeout, out array);
-			if (text == String.Empty)
+			byte[] data;
+			string error = SocketMfc.Receive(clientSocket, socketReceiveTimeout, out data);
+			if (error == String.Empty)
 			{
 				if (Trace || glbSchema.Trace)
 				{
-					LogMfc.Debug(String.Concat(flashmap.Get(1204905890) + hostname + flashmap.Get(1204836055) + array.Length.ToString(), flashmap.Get(1204903991)));
+					LogMfc.Debug(String.Concat(flashmap.Get(1204905890) + hostname + flashmap.Get(1204836055) + data.Length.ToString(), flashmap.Get(1204903991)));
 				}
 			}
 			else
@@ -762,10 +762,10 @@ namespace Lorralor.Assemble.Model.Communication
 				CloseSocket();
 				if (Trace || glbSchema.Trace)
 				{
-					MsgMfc.SendMessage(glbSchema, SystemMessageId.ReceiveDataFailed, new string[] { flashmap.Get(1204905065) + hostname, text }, true);
+					MsgMfc.SendMessage(glbSchema, SystemMessageId.ReceiveDataFailed, new string[] { flashmap.Get(1204905065) + hostname, error }, true);
 				}
 			}
-			return array;
+			return data;
 		}
 
 		private bool DeserializeComVersion()
@@ -775,14 +775,14 @@ namespace Lorralor.Assemble.Model.Communication
 			ThreadManager.Wait4Single();
 			try
 			{
-				uint num = 0u;
+				uint version = 0u;
 				using (MemoryStream memoryStream = new MemoryStream(ResponseValue))
 				{
-					num = serialize.DeSerializeCount(memoryStream);
+					version = serialize.DeSerializeCount(memoryStream);
 				}
-				if (!SetUseVersion(num))
+				if (!SetUseVersion(version))
 				{
-					MsgMfc.SendMessage(glbSchema, SystemMessageId.InvalidVersionReceived, new string[] { num.ToString() + flashmap.Get(1204836055) + hostname });
+					MsgMfc.SendMessage(glbSchema, SystemMessageId.InvalidVersionReceived, new string[] { version.ToString() + flashmap.Get(1204836055) + hostname });
 					ClrUseVersion();
 					return false;
 				}
@@ -804,18 +804,18 @@ namespace Lorralor.Assemble.Model.Communication
 			ThreadManager.Wait4Single();
 			try
 			{
-				string text = String.Empty;
+				string serverHostname = String.Empty;
 				using (MemoryStream memoryStream = new MemoryStream(ResponseValue))
 				{
-					text = serialize.DeSerializeString(memoryStream);
+					serverHostname = serialize.DeSerializeString(memoryStream);
 				}
 				// A new server address is stored in the schema, queued for flash and announced. An
 				// empty or unchanged value is still a success.
-				if (!StringExt.IsNullOrEmpty(text) && glbSchema.ClientHostname != text)
+				if (!StringExt.IsNullOrEmpty(serverHostname) && glbSchema.ClientHostname != serverHostname)
 				{
-					glbSchema.ClientHostname = text;
-					glbSchema.FlashConfigPack.Enqueue(new ConfigItem(0, ConfigProperties.ClientHostname, serialize.SerializeString(text), glbSchema.ControlSystemGuid, ushort.MaxValue));
-					MsgMfc.SendMessage(glbSchema, SystemMessageId.Changed, new string[] { ConfigProperties.ClientHostname.ToString(), text });
+					glbSchema.ClientHostname = serverHostname;
+					glbSchema.FlashConfigPack.Enqueue(new ConfigItem(0, ConfigProperties.ClientHostname, serialize.SerializeString(serverHostname), glbSchema.ControlSystemGuid, ushort.MaxValue));
+					MsgMfc.SendMessage(glbSchema, SystemMessageId.Changed, new string[] { ConfigProperties.ClientHostname.ToString(), serverHostname });
 				}
 				return true;
 			}

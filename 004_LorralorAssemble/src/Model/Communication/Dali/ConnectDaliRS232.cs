@@ -125,19 +125,19 @@ public class ConnectDaliRS232 : ConnectDaliBase
 			_serialPort.BaseStream.Write(_command, 0, _command.Length);
 			if (trace)
 			{
-				string text = string.Empty;
+				string commandText = string.Empty;
 				for (int i = 0; i < _command.Length; i++)
 				{
-					text = text + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _command[i]);
+					commandText = commandText + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _command[i]);
 				}
-				LogMfc.Debug(ce.zs(1204821488) + text);
+				LogMfc.Debug(ce.zs(1204821488) + commandText);
 			}
 			// The pause gives the device time to answer before reading starts; the reads then rely
 			// on ReadTimeout.
 			Thread.Sleep(_sleep);
 			_result2 = new byte[1];
-			int num = 5;
-			while (_serialInputHead < num && _serialPort.BaseStream.Read(_result2, 0, 1) != 0)
+			int replyLength = 5;
+			while (_serialInputHead < replyLength && _serialPort.BaseStream.Read(_result2, 0, 1) != 0)
 			{
 				// Zero bytes before the first nonzero byte are skipped, so leading padding never
 				// fills slot 0.
@@ -149,25 +149,25 @@ public class ConnectDaliRS232 : ConnectDaliBase
 			}
 			if (trace)
 			{
-				string text2 = string.Empty;
+				string replyText = string.Empty;
 				for (int j = 0; j < _serialInputHead; j++)
 				{
-					text2 = text2 + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _result[j]);
+					replyText = replyText + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _result[j]);
 				}
-				LogMfc.Debug(ce.zs(1204819686) + text2);
+				LogMfc.Debug(ce.zs(1204819686) + replyText);
 			}
 			// The low three bits of the first reply byte give the answer length: 2 means one byte
 			// in slot 3, 3 means two bytes, 4 means three bytes.
-			byte b = 0;
-			b = Bits.SetBit(b, 0, Bits.IsBitSet(_result[0], 0));
-			b = Bits.SetBit(b, 1, Bits.IsBitSet(_result[0], 1));
-			b = Bits.SetBit(b, 2, Bits.IsBitSet(_result[0], 2));
+			byte answerType = 0;
+			answerType = Bits.SetBit(answerType, 0, Bits.IsBitSet(_result[0], 0));
+			answerType = Bits.SetBit(answerType, 1, Bits.IsBitSet(_result[0], 1));
+			answerType = Bits.SetBit(answerType, 2, Bits.IsBitSet(_result[0], 2));
 			DoubleN result;
-			if (b == 2)
+			if (answerType == 2)
 			{
 				result = (double)_result[3];
 			}
-			else if (b == 3)
+			else if (answerType == 3)
 			{
 				// Slots 2 and 3 form a little-endian ushort, for example 0x34 and 0x12 give 0x1234
 				// = 4660.
@@ -177,7 +177,7 @@ public class ConnectDaliRS232 : ConnectDaliBase
 			{
 				// Three bytes, for example 01 02 03, give 0x030201 = 197121; any other type code
 				// means no answer.
-				result = ((b != 4) ? ((DoubleN)NullReasons.EDaliAnswerMissing) : ((double)BitConverter.ToUInt32(new byte[4] { _result[1], _result[2], _result[3], 0 }, 0)));
+				result = ((answerType != 4) ? ((DoubleN)NullReasons.EDaliAnswerMissing) : ((double)BitConverter.ToUInt32(new byte[4] { _result[1], _result[2], _result[3], 0 }, 0)));
 			}
 			return result;
 		}
@@ -212,17 +212,17 @@ public class ConnectDaliRS232 : ConnectDaliBase
 			_serialPort.BaseStream.Write(_command, 0, _command.Length);
 			if (trace)
 			{
-				string text = string.Empty;
+				string commandText = string.Empty;
 				for (int i = 0; i < _command.Length; i++)
 				{
-					text = text + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _command[i]);
+					commandText = commandText + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _command[i]);
 				}
-				LogMfc.Debug(ce.zs(1204821488) + text);
+				LogMfc.Debug(ce.zs(1204821488) + commandText);
 			}
 			Thread.Sleep(_sleep);
 			_result2 = new byte[1];
-			int num = 5;
-			while (_serialInputHead < num && _serialPort.BaseStream.Read(_result2, 0, 1) != 0)
+			int replyLength = 5;
+			while (_serialInputHead < replyLength && _serialPort.BaseStream.Read(_result2, 0, 1) != 0)
 			{
 				if (_serialInputHead != 0 || _result2[0] != 0)
 				{
@@ -232,18 +232,18 @@ public class ConnectDaliRS232 : ConnectDaliBase
 			}
 			if (trace)
 			{
-				string text2 = string.Empty;
+				string replyText = string.Empty;
 				for (int j = 0; j < _serialInputHead; j++)
 				{
-					text2 = text2 + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _result[j]);
+					replyText = replyText + ce.zs(1204836055) + string.Format(ce.zs(1204821445), _result[j]);
 				}
-				LogMfc.Debug(ce.zs(1204821406) + text2);
+				LogMfc.Debug(ce.zs(1204821406) + replyText);
 			}
 			// Any answer type above 1 means the device returned data instead of a plain
 			// acknowledge.
-			bool flag = Bits.SetBit(Bits.SetBit(Bits.SetBit((byte)0, 0, Bits.IsBitSet(_result[0], 0)), 1, Bits.IsBitSet(_result[0], 1)), 2, Bits.IsBitSet(_result[0], 2)) > 1;
+			bool hasData = Bits.SetBit(Bits.SetBit(Bits.SetBit((byte)0, 0, Bits.IsBitSet(_result[0], 0)), 1, Bits.IsBitSet(_result[0], 1)), 2, Bits.IsBitSet(_result[0], 2)) > 1;
 			// A write counts only when all five bytes arrived and the type is 0 or 1.
-			if (_serialInputHead == 5 && !flag)
+			if (_serialInputHead == 5 && !hasData)
 			{
 				return true;
 			}
@@ -278,12 +278,12 @@ public class ConnectDaliRS232 : ConnectDaliBase
 
 	private byte calCheckSum(byte[] data, int len)
 	{
-		byte b = 0;
+		byte checksum = 0;
 		for (int i = 0; i < len; i++)
 		{
 			// For example 3 ^ 0xFF ^ 0x00 ^ 0x05 gives 0xF9.
-			b = (byte)(b ^ data[i]);
+			checksum = (byte)(checksum ^ data[i]);
 		}
-		return b;
+		return checksum;
 	}
 }

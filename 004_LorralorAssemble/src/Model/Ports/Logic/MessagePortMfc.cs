@@ -149,12 +149,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				{
 					// State 1 means Current is at Min, state 2 means it is not, and 0 means no
 					// value seen yet. A message is sent only on a change between two known states.
-					byte b = (Current.Value.Value == Current.Min) ? (byte)1 : (byte)2;
-					if (_lastState != b && _lastState != 0)
+					byte state = (Current.Value.Value == Current.Min) ? (byte)1 : (byte)2;
+					if (_lastState != state && _lastState != 0)
 					{
 						SendStateMessage();
 					}
-					_lastState = b;
+					_lastState = state;
 				}
 			}
 			catch (Exception ex)
@@ -177,12 +177,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				{
 					// Runs on the command queue; it repeats the immediate-path comparison under
 					// the same lock.
-					byte b = (Current.Value.Value == Current.Min) ? (byte)1 : (byte)2;
-					if (_lastState != b && _lastState != 0)
+					byte state = (Current.Value.Value == Current.Min) ? (byte)1 : (byte)2;
+					if (_lastState != state && _lastState != 0)
 					{
 						SendStateMessage();
 					}
-					_lastState = b;
+					_lastState = state;
 				}
 			}
 			catch (Exception ex)
@@ -276,34 +276,34 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			// Each entry joins the values of all sources wired to that input with ";", using
 			// invariant culture so that decimals read the same on every device; unwired inputs
 			// give an empty string.
-			string[] array = new string[_inputs.Length];
+			string[] values = new string[_inputs.Length];
 			for (int i = 0; i < _inputs.Length; i++)
 			{
-				array[i] = string.Empty;
+				values[i] = string.Empty;
 				if (_inputs[i].SinkConnectionsCount > 0)
 				{
 					PortConnectionMfcList sinkConnectionList = _inputs[i].SinkConnectionList;
-					int num = sinkConnectionList.Count;
-					int num2 = 0;
-					while (num2 < num)
+					int count = sinkConnectionList.Count;
+					int index = 0;
+					while (index < count)
 					{
-						if (num2 > 0)
+						if (index > 0)
 						{
-							array[i] += ";";
+							values[i] += ";";
 						}
-						array[i] += sinkConnectionList.Value(num2).Source.Value.ToString(CultureInfo.InvariantCulture);
-						num2++;
+						values[i] += sinkConnectionList.Value(index).Source.Value.ToString(CultureInfo.InvariantCulture);
+						index++;
 					}
 				}
 			}
 			// The same message can go to both the offline queue and the online queue.
 			if (FunctionBlock.Schema.SendMessage2Offline || FunctionBlock.Schema.SendPortMessage2Offline)
 			{
-				FunctionBlock.Packs.OfflineMessagePack.Enqueue(id, FunctionBlock.Guid, FBAddress, array);
+				FunctionBlock.Packs.OfflineMessagePack.Enqueue(id, FunctionBlock.Guid, FBAddress, values);
 			}
 			if (FunctionBlock.Schema.SendMessage2Online)
 			{
-				FunctionBlock.Packs.OnlineMessagePack.Enqueue(id, FunctionBlock.Guid, FBAddress, array);
+				FunctionBlock.Packs.OnlineMessagePack.Enqueue(id, FunctionBlock.Guid, FBAddress, values);
 			}
 		}
 
@@ -349,12 +349,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		{
 			// Version 1 has no stored mode byte and defaults to Both; version 2 reads the mode
 			// after the base data. Any other version throws.
-			byte b = (byte)stream.ReadByte();
-			if (b != 1)
+			byte version = (byte)stream.ReadByte();
+			if (version != 1)
 			{
-				if (b != 2)
+				if (version != 2)
 				{
-					throw new NotSupportedException("FBX Version: " + b.ToString());
+					throw new NotSupportedException("FBX Version: " + version.ToString());
 				}
 				base.DeSerialize(serializer, stream);
 				CurrentPortMode = (MessagePortModes)((byte)stream.ReadByte());

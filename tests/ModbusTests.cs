@@ -24,6 +24,18 @@ namespace Lorralor.Assemble.Tests
     public class ModbusTests
     {
         // Item 0 writes register 150 (F6), item 1 reads it back (F3); the slave has not set it yet.
+        // A Modbus port of module 1 on com with one item, which set configures before the port takes the module.
+        static ModbusPortMfc OneItemPort(SchemaMfc schema, IComPortMfc com, Action<ModbusPortConfigItem> set)
+        {
+            var modul = new AnyModulMfc(schema) { Address = 1, ComPort = com };
+            var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
+            mp.ModbusConfig.Create(1);
+            set(mp.ModbusConfig.Items[0]);
+            mp.ConnectorCount = 1;
+            mp.SetModul(modul, 0);
+            return mp;
+        }
+
         static void WriteAndReadBack(SchemaMfc schema, CommunicationInterface ci)
         {
             IComPortMfc com = ci.ToComPort();
@@ -99,13 +111,7 @@ namespace Lorralor.Assemble.Tests
             try
             {
                 Assert.True(com.Connect(ci).CanContinue);
-                var modul = new AnyModulMfc(schema) { Address = 1, ComPort = com };
-                var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
-                mp.ModbusConfig.Create(1);
-                mp.ModbusConfig.Items[0].RegisterID = 300;
-                mp.ModbusConfig.Items[0].FunctionWrite = WriteFunctions.F6_Write_Single_Register;
-                mp.ConnectorCount = 1;
-                mp.SetModul(modul, 0);
+                ModbusPortMfc mp = OneItemPort(schema, com, item => { item.RegisterID = 300; item.FunctionWrite = WriteFunctions.F6_Write_Single_Register; });
 
                 mp.MultiInputs[0].Value = new DoubleN(5.0);
                 Assert.False(com.SetPortValue(mp, mp.MultiInputs[0]).CanContinue);
@@ -172,13 +178,7 @@ namespace Lorralor.Assemble.Tests
                     try
                     {
                         Assert.True(com.Connect(ci).CanContinue);
-                        var modul = new AnyModulMfc(schema) { Address = 1, ComPort = com };
-                        var mp = (ModbusPortMfc)schema.PortFactory.CreatePort(PortTypes.Modbus, schema.FunctionBlock, 65535);
-                        mp.ModbusConfig.Create(1);
-                        mp.ModbusConfig.Items[0].RegisterID = 10;
-                        mp.ModbusConfig.Items[0].FunctionRead = ReadFunctions.F1_Read_Coil;
-                        mp.ConnectorCount = 1;
-                        mp.SetModul(modul, 0);
+                        ModbusPortMfc mp = OneItemPort(schema, com, item => { item.RegisterID = 10; item.FunctionRead = ReadFunctions.F1_Read_Coil; });
 
                         Assert.True(mp.GetPortValue());
                         Assert.Equal(1.0, mp.MultiInputs[0].Value.Value);

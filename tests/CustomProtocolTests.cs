@@ -143,6 +143,36 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        class IdleReader : ISlaveModeReader
+        {
+            public void SlaveModeReader() { Thread.Sleep(10); }
+        }
+
+        // A listener whose thread gets to run late, as on a busy host.
+        class LateBus : ConnectCustomEthernet
+        {
+            public LateBus(CommunicationInterface ci) : base(ci) { }
+            public override void Run() { Thread.Sleep(200); base.Run(); }
+        }
+
+        // A reconnect stops the listener right after starting it, before its thread has run.
+        [Fact]
+        public void ListenerStoppedRightAfterItsStartEnds()
+        {
+            var bus = new LateBus(Interface(RunningSchema.New(), 0, true)) { SlaveModeReader = new IdleReader() };
+            try
+            {
+                bus.StartListen();
+                bus.StopListen();
+                Thread.Sleep(500);
+                Assert.False(bus.IsListening);
+            }
+            finally
+            {
+                bus.StopListen();
+            }
+        }
+
         [Fact]
         public void UdpTelegramOfADeviceIsDecodedIntoThePortsItem()
         {

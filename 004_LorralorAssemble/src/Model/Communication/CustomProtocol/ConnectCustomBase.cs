@@ -134,6 +134,9 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
         {
             if (_listenThread == null)
             {
+                // Set before the thread starts, so a StopListen that comes before Run takes the
+                // lock is not undone by Run.
+                _listening = true;
                 _listenThread = new Thread(Run);
                 _listenThread.Name = Other.zs.Daq(3);
                 _listenThread.Start();
@@ -161,7 +164,6 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             MonitorExt.Enter(_listenLock);
             try
             {
-                _listening = true;
                 LogMfc.Debug(Other.zs.Daq(5));
                 while (_listening)
                 {
@@ -175,8 +177,10 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol
             }
             finally
             {
-                _listenThread = null;
+                // Cleared before _listenThread, so a StartListen that follows cannot have its
+                // flag reset here.
                 _listening = false;
+                _listenThread = null;
                 Monitor.Exit(_listenLock);
             }
         }

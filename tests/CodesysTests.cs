@@ -36,6 +36,26 @@ namespace Lorralor.Assemble.Tests
             return port;
         }
 
+        // A config of the same length with other items, as a config pack brings it.
+        [Fact]
+        public void NewConfigOfTheSameLengthGivesTheConnectorsItsLimitsAndDirection()
+        {
+            SchemaMfc schema = RunningSchema.New();
+            var modul = new AnyModulMfc(schema) { ModulType = (ushort)ModulTypes.Codesys, Address = 5 };
+            CodesysPortMfc port = AddPort(schema, modul, true, 0);
+            var config = new CodesysPortConfig();
+            config.Create(1);
+            config.Items[0].DataType = CodesysDataTypes.Int;
+            config.Items[0].Min = -50;
+            config.Items[0].Max = 50;
+            config.Items[0].IsOutput = true;
+
+            port.LoadConfig(schema.Serializer.Serialize(config));
+
+            Assert.Equal(new object[] { 50.0, false, true },
+                new object[] { port.MultiInputs[0].Max, port.MultiInputs[0].IsInput, port.MultiInputs[0].IsOutput });
+        }
+
         [Fact]
         public void NetworkVariableSentByOnePortIsReceivedByTheOther()
         {

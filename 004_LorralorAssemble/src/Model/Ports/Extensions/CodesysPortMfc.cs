@@ -310,10 +310,18 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
       private void UpdateConnectorCount()
       {
-         // Setting the count fires ConnectorCountChanged only when it differs, so loading a config
-         // of the same length keeps the existing connectors and their old config items;
-         // UpdateConnectors refreshes limits only from those items.
+         // Setting the count fires ConnectorCountChanged only when it differs, and even then the
+         // existing connectors are kept, so each kept connector is given its new config item, its
+         // direction and, through UpdateConnectors, its type and limits.
          ConnectorCount = (ushort)_config.Array.Length;
+         for (int i = 0; i < MultiInputs.Length; i++)
+         {
+            MultiConnector c = (MultiConnector)MultiInputs[i];
+            c.ConfigItem = _config.Items[i];
+            c.IsInput = c.ConfigItem.IsInput;
+            c.IsOutput = c.ConfigItem.IsOutput;
+         }
+         UpdateConnectors();
       }
 
       public void UpdateConnectors()
@@ -383,7 +391,8 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             throw new NotSupportedException("DeSerialize, unsupported version:" + i);
       }
       /// <summary>
-      /// Keeps a reference to the config item it was built from so later limit updates can read it.
+      /// Keeps a reference to its config item (the one it was built from, or the one a later config
+      /// gives it) so later limit updates can read it.
       /// </summary>
       internal sealed class MultiConnector : PortConnector
       {
@@ -404,6 +413,10 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             get
             {
                return _configItem;
+            }
+            set
+            {
+               _configItem = value;
             }
          }
       }

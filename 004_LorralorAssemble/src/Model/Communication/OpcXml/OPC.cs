@@ -282,6 +282,7 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
 		private OpcWebServiceClient subscribeOpClient;
 		private OpcWebServiceClient subscriptionPolledRefreshOpClient;
 		private OpcWebServiceClient subscriptionCancelOpClient;
+		private DateTime subscriptionPolledRefreshStart;
 		private List<string> nodes;
 		/// <summary>
 		/// XmlSerializer construction is expensive, so each serializer is built once per Service
@@ -955,6 +956,9 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
 				// As with SubscribeAsync, no timeout is set here, and failures before the call
 				// starts are only logged, so SubscriptionPolledRefreshCompleted is not raised for
 				// them.
+				// Taken before the request is sent so the completion's early-response check can
+				// measure the full round trip.
+				this.subscriptionPolledRefreshStart = DateTime.Now;
 				this.subscriptionPolledRefreshOpClient.BeginInvokeService(new AsyncCallback(this.OnsubscriptionPolledRefresh));
 			}
 			catch (Exception e)
@@ -1034,11 +1038,12 @@ namespace Lorralor.Assemble.Model.Communication.OpcXml
 										{
 											subscriptionPolledRefreshResponse.InvalidServerSubHandles = Service.noInvalidServerSubHandles;
 										}
-										// Unlike the blocking call, this has no elapsed-time
-										// check. Every reply with no invalid handles and no item
-										// list sleeps one second on the callback thread and is
-										// marked commFault before the event is raised.
-										if (subscriptionPolledRefreshResponse.InvalidServerSubHandles.Length < 1 && subscriptionPolledRefreshResponse.RItemList == null)
+										// Same early-response guard as the blocking call: a
+										// reply with no invalid handles and no item list that
+										// arrived within one second of sending sleeps one second
+										// on the callback thread and is marked commFault before
+										// the event is raised.
+										if (subscriptionPolledRefreshResponse.InvalidServerSubHandles.Length < 1 && subscriptionPolledRefreshResponse.RItemList == null && DateTime.Now < this.subscriptionPolledRefreshStart.AddSeconds(1.0))
 										{
                                             Lorralor.Assemble.Model.Compatibility.LogMfc.Debug("SubscriptionPolledRefresh: Early Response, delaying 1 sec");
 											Thread.Sleep(1000);

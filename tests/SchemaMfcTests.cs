@@ -112,5 +112,22 @@ namespace Lorralor.Assemble.Tests
             Assert.Equal(1, schema.FlashConfigPack.Count);
             Assert.False(reboot || restart || slave);
         }
+
+        [Fact]
+        public void ConfigPackRemoveDropsOnlyAnItemItHolds()
+        {
+            var serializer = new SerializeMfc(true);
+            var pack = new ConfigPack();
+            var host = new ConfigItem(0, ConfigProperties.CsIDENT, serializer.SerializeString("10.0.0.9"), "cs-1", ushort.MaxValue);
+            var port = new ConfigItem(0, ConfigProperties.ClientPort, serializer.SerializeUshort(50001), "cs-1", ushort.MaxValue);
+            pack.Enqueue(host);
+            pack.Enqueue(port);
+
+            pack.Remove(host);
+            pack.Remove(host);
+
+            Assert.Equal(1, pack.Count);
+            Assert.Same(port, pack.Peek());
+        }
     }
 }

@@ -65,26 +65,25 @@ namespace Lorralor.Assemble.Model.Communication
 			MonitorExt.Enter(this);
 			try
 			{
-				for (var i = _iPeek; i < _iCount; i++)
+				for (var i = _iPeek; i < _iTail; i++)
 				{
 					if (ItemArray[i] == item)
 					{
 						ItemArray[i] = null;
 
-						// Reads ItemArray[j + 1] up to index _iCount, so the array needs at least
-						// one slot past the count.
-						for (var j = i; j < _iCount; j++)
+						// Reads ItemArray[j + 1] up to index _iTail, so the array needs at least
+						// one slot past the tail.
+						for (var j = i; j < _iTail; j++)
 						{
 							ItemArray[j] = ItemArray[j + 1];
 						}
 
+						// Count and tail shrink only when the item was found in the queue.
+						_iCount--;
+						_iTail--;
 						break;
 					}
 				}
-
-				// Count and tail are decremented even when the item was not found in the queue.
-				_iCount--;
-				_iTail--;
 			}
 			finally
 			{

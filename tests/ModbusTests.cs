@@ -191,6 +191,53 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // A one-coil write over RTU carries one data byte with the coil in its low bit, then the CRC.
+        [Fact]
+        public void ModbusRtuPortWritesACoil()
+        {
+            using (var pty = new PtyPair())
+            {
+                byte[] sent = null;
+                pty.Serve(b =>
+                {
+                    if (b.Length < 8 || b[1] != 15) return null;
+                    sent = b;
+                    var frame = new byte[] { 1, 15, 0, 10, 0, 1, 0, 0 };
+                    byte[] crc = CRCHelper.CreateCRC(ref frame, 6);
+                    frame[6] = crc[0];
+                    frame[7] = crc[1];
+                    return frame;
+                });
+                SchemaMfc schema = RunningSchema.New();
+                var ci = new CommunicationInterface(schema);
+                ci.Type = CommunicationInterfaceTypes.ModbusRTU;
+                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+                pty.InDir(() =>
+                {
+                    IComPortMfc com = ci.ToComPort();
+                    try
+                    {
+                        Assert.True(com.Connect(ci).CanContinue);
+                        ModbusPortMfc mp = OneItemPort(schema, com, item => { item.RegisterID = 10; item.FunctionWrite = WriteFunctions.F15_Force_Multiple_Coils; });
+
+                        mp.MultiInputs[0].Value = new DoubleN(1.0);
+                        com.SetPortValue(mp, mp.MultiInputs[0]);
+                        Assert.True(PtyPair.WaitFor(() => sent != null));
+                        var frame = new byte[] { 1, 15, 0, 10, 0, 1, 1, 1, 0, 0 };
+                        byte[] crc = CRCHelper.CreateCRC(ref frame, 8);
+                        frame[8] = crc[0];
+                        frame[9] = crc[1];
+                        Assert.Equal(frame, sent);
+                    }
+                    finally
+                    {
+                        com.Disconnect();
+                    }
+                });
+            }
+        }
+
         // A running schema with bus slave ports serves its Modbus slave (TCP 502, fixed by SchemaMfc);
         // a master writes register 101 into the receive port and reads the send port's register 5.
         [Fact]

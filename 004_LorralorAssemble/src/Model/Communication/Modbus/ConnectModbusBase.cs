@@ -917,7 +917,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                     break;
                 case WriteFunctions.F15_Force_Multiple_Coils:
                     // Only the first two entries carry data, filled from the bytes of the 16-bit
-                    // value. The frame bytes are then overwritten below.
+                    // value. The data bytes of a TCP or RTU frame are then overwritten below.
                     values = new ushort[16];
                     byte[] buffer = null;
                     if (config.Signed)
@@ -928,25 +928,27 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
                     values[1] = buffer[1];
                     message = new byte[MODBUS_MAX_BUFFER_LENGTH];
                     writeMessageLength = ModbusStack_BuildWriteMultipleRequest(message, MODBUS_MAX_BUFFER_LENGTH, address, (byte)WriteFunctions.F15_Force_Multiple_Coils, config.RegisterID, values, config.Quantity);
-                    // The data bytes sit at fixed offsets in the built frame. For TCP, that is 7
-                    // header bytes plus function, start, quantity and byte count, which puts the
-                    // data at byte 13. For other types the data starts at byte 7. The two bytes
-                    // are stored high then low.
+                    // The data bytes follow the function, start, quantity and byte count. For TCP,
+                    // that is after 7 header bytes, which puts the data at byte 13. For RTU the
+                    // data starts at byte 7. As in a coil read, the low byte holds the first 8
+                    // coils, and the frame has a second data byte only for more than 8 coils. The
+                    // ASCII frame is text and keeps the bytes the stack built.
                     if (type == (byte)ModbusTypes.TCP)
                     {
-                        message[13] = buffer[1];
-                        message[14] = buffer[0];
+                        message[13] = buffer[0];
+                        if (config.Quantity > 8)
+                            message[14] = buffer[1];
                     }
-                    else
+                    else if (type == (byte)ModbusTypes.RTU)
                     {
-                        message[7] = buffer[1];
-                        message[8] = buffer[0];
+                        message[7] = buffer[0];
+                        if (config.Quantity > 8)
+                            message[8] = buffer[1];
                         // After the data bytes are changed, the CRC is computed again over the
-                        // frame minus its last two bytes and written to bytes 9 and 10. This
-                        // assumes an 11-byte frame.
+                        // frame minus its last two bytes and written to those two bytes.
                         var buffer1 = CRCHelper.CreateCRC(ref message, (int)writeMessageLength - 2);
-                        message[9] = buffer1[0];
-                        message[10] = buffer1[1];
+                        message[writeMessageLength - 2] = buffer1[0];
+                        message[writeMessageLength - 1] = buffer1[1];
                     }
                     break;
                 case WriteFunctions.F16_Write_Multiple_Registers:

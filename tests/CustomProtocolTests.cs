@@ -176,12 +176,29 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void UdpTelegramOfADeviceIsDecodedIntoThePortsItem()
         {
-            // the connector binds the configured endpoint and listens there
+            // the connector binds the configured port and listens there
             var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             probe.Close();
             using (var device = new UdpClient())
                 Run(Interface(RunningSchema.New(), port, true), () =>
+                {
+                    for (int i = 0; i < 10; i++, Thread.Sleep(100))
+                        device.Send(Answer, Answer.Length, new IPEndPoint(IPAddress.Loopback, port));
+                });
+        }
+
+        // A device on another host sends to the configured port of this one.
+        [Fact]
+        public void UdpTelegramOfARemoteDeviceIsDecodedIntoThePortsItem()
+        {
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            probe.Close();
+            CommunicationInterface ci = Interface(RunningSchema.New(), port, true);
+            ci.Settings[(byte)InterfaceSettingIndex.IP] = "192.0.2.1";
+            using (var device = new UdpClient())
+                Run(ci, () =>
                 {
                     for (int i = 0; i < 10; i++, Thread.Sleep(100))
                         device.Send(Answer, Answer.Length, new IPEndPoint(IPAddress.Loopback, port));

@@ -62,7 +62,7 @@ namespace Lorralor.Assemble.Model.Communication
         #region 构造函数/初始化连接
 
         /// <summary>
-        /// The endpoint is used both as the local bind address and as the send target.
+        /// The endpoint is the send target; its port is also the local port that is bound.
         /// </summary>
         public UdpProtocolConnector(IPAddress target, int port)
         {
@@ -191,9 +191,9 @@ namespace Lorralor.Assemble.Model.Communication
                 try
                 {
                     _udpClient = new UdpClient();
-                    // Binds locally to the controller's endpoint, so this only succeeds where that
-                    // address is local to the device.
-                    _udpClient.Client.Bind(_serverEP);
+                    // Binds the controller's port on every local address, so the controller's
+                    // datagrams to that port arrive wherever the controller is.
+                    _udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, _serverEP.Port));
                     // Starts the receive chain; each DataReceived call re-arms it while the
                     // socket is open, including after a failed EndReceive.
                     _udpClient.BeginReceive(DataReceived, null);

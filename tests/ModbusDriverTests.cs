@@ -169,6 +169,31 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // Axioline 0..10 V input module: its raw full scale is 10000, as on the write side.
+        [Fact]
+        public void PhoenixModbusScalesAnAnalogInputByItsModulesFullScale()
+        {
+            using (var slave = new RegisterSlave().Listen())
+            {
+                CommunicationInterface ci;
+                AnyModulMfc modul;
+                SchemaMfc schema = Schema(CommunicationInterfaceTypes.PhoenixModbus, slave.Port, out ci, out modul);
+                modul.ModulType = (ushort)ModulTypes.PhoenixAXLSEAI4U010;
+                modul.HWSerie = HWSeries.PhoenixAxioline;
+                modul.Options = ModulSettings.IsAnalog;
+                modul.PinCount = 4;
+                modul.FirmwareID = 100; // none of the ModulModelf kinds (MR is 0)
+                var input = (AnalogPortMfc)schema.PortFactory.CreatePort(PortTypes.Analog, schema.FunctionBlock, 65535);
+                input.SetModul(modul, 2);
+                slave[8001] = 5000;
+                Run(schema, () =>
+                {
+                    RunningSchema.WaitFor(() => modul.ComPort.GetPortValue(input).CanContinue && input.Current.Value.HasValue, 5);
+                    Assert.Equal(5.0, input.Current.Value.Value);
+                });
+            }
+        }
+
         // Oblerio process image: inputs polled from register 0, outputs written (and read back) from
         // 512; a Modbus port's items address both through their Oblerio registers.
         [Fact]

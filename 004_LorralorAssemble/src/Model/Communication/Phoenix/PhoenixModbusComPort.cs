@@ -1529,14 +1529,14 @@ namespace Lorralor.Assemble.Model.Communication.Phoenix
       }
       else if (port.Modul.Options.HasFlag(Lorralor.Assemble.Model.Modules.ModulSettings.IsAnalog))
       {
-        if (port.Modul.ModulType == (ushort)ModulTypes.MOXAMB3100)
+        if (port.Modul.ModulType == (ushort)ModulTypes.PhoenixAXLSEAO4I420)
         {
-          // Inverse of the write scaling. Example: 30000 with Min 0 and Max 10 maps raw 15000 to
-          // 5.
+          // Inverse of the write scaling, with the same full scale per module type. Example:
+          // 16000 with Min 0 and Max 10 maps raw 8000 to 5.
           double multi = 16000 / (connector.Max - connector.Min);
           value = (value / (DoubleN)multi) + connector.Min;
         }
-        else if (port.Modul.ModulType == (ushort)ModulTypes.MOXAMB3114)
+        else if (port.Modul.ModulType != (ushort)ModulTypes.PhoenixAXLFAI2AO2)
         {
           double multi = 10000 / (connector.Max - connector.Min);
           value = (value / (DoubleN)multi) + connector.Min;

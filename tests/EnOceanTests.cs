@@ -86,6 +86,14 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void ContactTelegramBuiltForSendingIsADataTelegram()
+        {
+            var packet = new RadioPacket1BS_D5(EnoceanId.FromUint(0x0181B744), EnoceanId.MultiCast) { Db0 = 0x01 };
+            byte[] t = packet.ToBytes();
+            Assert.Equal(Telegram(new byte[] { 0xD5, 0x09, 0x01, 0x81, 0xB7, 0x44, 0x00 }, new byte[] { 0x03, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00 }), t);
+        }
+
+        [Fact]
         public void CorruptedTelegramFailsItsCrc()
         {
             bool h, p;

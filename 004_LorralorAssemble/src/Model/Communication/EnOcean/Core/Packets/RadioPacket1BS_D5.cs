@@ -14,6 +14,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
 
         public RadioPacket1BS_D5(EnoceanId senderId, EnoceanId destinationId) : base(senderId, EnoceanRadioTypes.Radio1BS_D5, destinationId)
         {
+            // Packets built for sending are data telegrams, so bit 3 of Db0 is set when filled.
+            base.IsData = true;
         }
 
         /// <summary>

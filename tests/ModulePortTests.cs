@@ -49,6 +49,28 @@ public class ModulePortTests
         }
     }
 
+    // The relay's module was taken out of the schema, so the loaded port has none.
+    [Fact]
+    public void RelaisWithoutItsModuleRunsForItsRuntime()
+    {
+        RelaisPortMfc relais = Run<RelaisPortMfc>(PortTypes.Relais, (ushort)ModulTypes.TorvonixRelais, p =>
+        {
+            p.DelaySEC = 1;
+            p.RuntimeSEC = 1;
+            p.FunctionBlock.Schema.ModulesMfc.Remove(p.Modul);
+        });
+        Assert.Null(relais.Modul);
+        try
+        {
+            RunningSchema.WaitFor(() => relais.Current.Value == (DoubleN)100.0, 5);
+            RunningSchema.WaitFor(() => relais.Current.Value == (DoubleN)0.0, 5);
+        }
+        finally
+        {
+            LogicPortTests.Stop(relais);
+        }
+    }
+
     [Fact]
     public void TimeRelaisSwitchesOnAfterItsDelayAndKeepsAManualValue()
     {

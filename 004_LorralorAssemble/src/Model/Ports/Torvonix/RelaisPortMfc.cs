@@ -414,9 +414,9 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
             lock (LockObject)
             {
                 // Takes the port lock first and then the module connection lock; other ports use
-                // the same order, and reversing it risks a deadlock. Needs a module: a port
-                // without one would fail here with a null reference.
-                lock (this.Modul.ConnectionObject.LockObject)
+                // the same order, and reversing it risks a deadlock. A port without a module
+                // takes its own lock again instead.
+                lock (this.Modul != null ? (object)this.Modul.ConnectionObject.LockObject : LockObject)
                 {
                     try
                     {

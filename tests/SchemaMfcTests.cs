@@ -68,6 +68,31 @@ namespace Lorralor.Assemble.Tests
             Assert.False(copy.IsRunning);
         }
 
+        [Theory]
+        [InlineData("")]
+        [InlineData("no-such-block")]
+        public void ConnectionToAMissingBlockIsLeftOutOnLoad(string sinkGuid)
+        {
+            SchemaMfc schema = RunningSchema.New();
+            FunctionBlockMfc fb = schema.FunctionBlock;
+            fb.NewGuid();
+            var parameter = (ParameterPortMfc)schema.PortFactory.CreatePort(PortTypes.Parameter, fb, 65535);
+            var boolean = (BooleanPortMfc)schema.PortFactory.CreatePort(PortTypes.Boolean, fb, 65535);
+            parameter.Current.SetValueTypeAndInitialLimits(PortConnectorValueTypes.Boolean, true);
+            var kept = (BooleanPortMfc)schema.PortFactory.CreatePort(PortTypes.Boolean, fb, 65535);
+            new PortConnectionMfc(fb, parameter.Current, boolean.Value1, new PortConnectionValues()).SinkFBGuid = sinkGuid;
+            new PortConnectionMfc(fb, parameter.Current, kept.Value1, new PortConnectionValues());
+
+            var serializer = new SerializeMfc(true);
+            var stream = new MemoryStream();
+            schema.Serialize(serializer, stream);
+            SchemaMfc copy = RunningSchema.New();
+            copy.DeSerialize(serializer, new MemoryStream(stream.ToArray()));
+
+            Assert.Equal(1, copy.FunctionBlock.PortConnectionList.Connections.Count);
+            Assert.Equal(kept.FBAddress, copy.FunctionBlock.PortConnectionList.Connections.Value(0).SinkFBAddress);
+        }
+
         [Fact]
         public void TimedCommandRunsAfterItsDelayAndRepeats()
         {

@@ -790,12 +790,16 @@ namespace Lorralor.Assemble.Model.Connect
                 this.SinkFBAddress = (UInt16)serializer.DeSerializeCount(stream);
                 this.SinkPortConID = (byte)stream.ReadByte();
 
-                // Ports are looked up by the stored addresses and connector IDs read above.
-                PortBaseMfc portSource = fbSource.FindFBAddress(this._sourceFBAddress);
-                PortBaseMfc portSink = fbSink.FindFBAddress(this._sinkFBAddress);
+                // Ports are looked up by the stored addresses and connector IDs read above. If a
+                // block is missing, the connection is left unlinked, as the constructor does.
+                if (fbSource != null && fbSink != null)
+                {
+                    PortBaseMfc portSource = fbSource.FindFBAddress(this._sourceFBAddress);
+                    PortBaseMfc portSink = fbSink.FindFBAddress(this._sinkFBAddress);
 
-                Source = portSource.FindConnector(this._sourcePortConID);
-                Sink = portSink.FindConnector(this._sinkPortConID);
+                    Source = portSource.FindConnector(this._sourcePortConID);
+                    Sink = portSink.FindConnector(this._sinkPortConID);
+                }
             }
 
             // After loading, mode 0 is the current value set and the list is cut back to one
@@ -804,7 +808,10 @@ namespace Lorralor.Assemble.Model.Connect
             this._modeProps.AdjustCountNew(1);
 
             AdjustStatics();
-            Init(!serializer.COPYMODE);
+            if (Source != null && Sink != null)
+            {
+                Init(!serializer.COPYMODE);
+            }
         }
 
         #endregion

@@ -217,10 +217,12 @@ public class LogicPortTests
         }
     }
 
-    [Fact]
-    public void LocalHistorySendsItsSourcesOnTrigger()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(2)]
+    public void LocalHistorySendsItsSourcesOnTrigger(ushort multiIos)
     {
-        PortBaseMfc port = Run<PortBaseMfc>(PortTypes.History, 0, "1<5 12<100", p => p.FunctionBlock.Schema.SendHistory2Online = true);
+        PortBaseMfc port = Run<PortBaseMfc>(PortTypes.History, 0, "1<5 12<100", p => { p.FunctionBlock.Schema.SendHistory2Online = true; p.ConnectorCount = multiIos; });
         try
         {
             DataPack pack = port.FunctionBlock.Packs.OnlineHistoryPack;

@@ -101,9 +101,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 }
                 else
                 {
-                    // During schema load a configured port gets its multi-IO connectors back from
-                    // the saved count, so Current is taken off the list here.
-                    if (FunctionBlock.Schema.IsLoading && value > 0)
+                    // During schema load a remote port gets its multi-IO connectors back from the
+                    // saved count, so Current is taken off the list here. Local and LiveData ports
+                    // keep Current beside their multi-IO connectors.
+                    if (FunctionBlock.Schema.IsLoading && value > 0 &&
+                        (ConfigType == (byte)HistoryPortTypes.RemoteIn || ConfigType == (byte)HistoryPortTypes.RemoteOut))
                     {
                         ConnectorList.Remove(Current);
                     }

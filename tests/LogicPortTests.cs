@@ -338,6 +338,30 @@ public class LogicPortTests
         }
     }
 
+    // The position is set by hand (as the visualization sets it) while the slat angle is still unknown; a manual move
+    // to that position picks no slat target.
+    [Fact]
+    public void JalousieSentToItsOwnPositionWithUnknownSlatsReportsNoException()
+    {
+        PortBaseMfc port = Run<PortBaseMfc>(PortTypes.Jalousie, 0, "14=1 15=1 17=0", p => p.FunctionBlock.Schema.SendMessage2Online = true);
+        try
+        {
+            Thread.Sleep(1200);
+            port.Current.Value = 50.0;
+            port.FindConnector(48).Value = 50.0;
+            Idle();
+            MessagePack pack = port.FunctionBlock.Packs.OnlineMessagePack;
+            for (MessageItem m = pack.Dequeue(); m != null; m = pack.Dequeue())
+            {
+                Assert.NotEqual(ResultTypes.ERROR, m.ResultType);
+            }
+        }
+        finally
+        {
+            Stop(port);
+        }
+    }
+
     [Fact]
     public void ScaleInterpolatesItsList() => Check<ScalePortMfc>(PortTypes.Scale, 0, "11<2.5", 1, 25.0,
         p => { p.ScaleList.InsertNew(new ScaleValue(0, 0)); p.ScaleList.InsertNew(new ScaleValue(10, 100)); });

@@ -1111,7 +1111,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 }
             }
 
-            return jalLearning || (TargetLam != ((int)LamellenPos.Value.Value));
+            // Slats whose angle is still unknown and that got no target here do not count as away.
+            return jalLearning || (LamellenPos.Value.HasValue && TargetLam != ((int)LamellenPos.Value.Value));
         }
 
         private void UseCurrentMove2Pos(ref bool loop, ref int target, ref int lamellenPos)

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Communication.Oblerio;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
@@ -62,6 +63,71 @@ namespace Lorralor.Assemble.Tests
                 ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
                 ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
                 Run(ci, pty.InDir, () => levelSent, 200);
+            }
+        }
+
+        // the SRC board's answer to DALI query id: 99 len ~len, type 2, size, id, status 0x11 (answered, no collision),
+        // the byte, checksum (255 minus the low byte of the sum before it)
+        static byte[] SrcAnswer(byte id, byte data)
+        {
+            var f = new byte[] { 0x99, 9, 0xF6, 2, 1, id, 0x11, data, 0 };
+            int sum = 0;
+            for (int i = 0; i < 8; i++) sum += f[i];
+            f[8] = (byte)(255 - sum);
+            return f;
+        }
+
+        // the SRC board's DALI port on COM1 of pty, with the actor port at module address 7
+        static OblerioSrcDaliComPort SrcPort(PtyPair pty, out DaliPortMfc port)
+        {
+            var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.OblerioSRCDali };
+            ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+            ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
+            ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+            ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
+            ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
+            ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+            var modul = new AnyModulMfc(ci.Schema) { Address = 0 };
+            modul.ConnectionObject = ci;
+            port = (DaliPortMfc)ci.Schema.PortFactory.CreatePort(PortTypes.OblerioDali, ci.Schema.FunctionBlock, 65535);
+            port.ConfigType = (byte)DaliPortType.Actor;
+            port.SetModul(modul, 7);
+            var com = new OblerioSrcDaliComPort();
+            pty.InDir(() => com.Connect(ci));
+            com.InitializeModul(modul);
+            return com;
+        }
+
+        [Fact]
+        public void SrcQueryIsAnsweredAgainAfterThePortWasClosedAndReopened()
+        {
+            using (var pty = new PtyPair())
+            {
+                byte level = 200;
+                // a chunk read off the line may hold several frames; the query is a type 3 frame with lead byte 5
+                pty.Serve(b =>
+                {
+                    for (int i = 0; i + 6 < b.Length && b[i + 1] > 0; i += b[i + 1])
+                        if (b[i + 3] == 3 && b[i + 6] == 5) return SrcAnswer(b[i + 5], level);
+                    return null;
+                });
+                var com = SrcPort(pty, out DaliPortMfc port);
+                try
+                {
+                    com.GetPortValue(port, port.State);
+                    Assert.True(port.State.Value == 200);
+                    com.Disconnect();
+                    // the receive loop ends within its read timeout once the port is closed
+                    Thread.Sleep(2500);
+                    level = 100;
+                    // the query reopens the port
+                    pty.InDir(() => com.GetPortValue(port, port.State));
+                    Assert.True(port.State.Value == 100);
+                }
+                finally
+                {
+                    com.Disconnect();
+                }
             }
         }
 

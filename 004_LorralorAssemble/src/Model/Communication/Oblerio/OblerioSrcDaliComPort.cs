@@ -41,6 +41,11 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         private IProtocolConnector protocolConnector;
 
         /// <summary>
+        /// The receive thread
+        /// </summary>
+        private Thread receiveThread;
+
+        /// <summary>
         /// The modul
         /// </summary>
         private AnyModulMfc modul;
@@ -204,7 +209,8 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
 
                     // The receive thread has to be running before the system commands go out, so
                     // their answers are read off the line.
-                    new Thread(new ThreadStart(MainLoop)).Start();
+                    this.receiveThread = new Thread(new ThreadStart(MainLoop));
+                    this.receiveThread.Start();
                     // These sends use no connector, so they never take a slot in the transaction
                     // table.
                     setAllFree();
@@ -228,8 +234,8 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         private void MainLoop()
         {
             // This loop is the only reader of the serial line. It stops as soon as the connector
-            // is replaced by null or closed, so reconnecting needs a new Connect call to start
-            // another reader.
+            // is replaced by null or closed; ReConnect starts another reader once the port is open
+            // again.
             while (ProtocolConnector != null && ProtocolConnector.IsOpen())
             {
                 try
@@ -1142,6 +1148,13 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             // The result of Connect is ignored. This always returns OK.
             if (ProtocolConnector != null && !ProtocolConnector.IsOpen())
                 ProtocolConnector.Connect();
+            // The receive loop has ended if the port was closed, so a new one is started once the
+            // port is open again.
+            if (ProtocolConnector != null && ProtocolConnector.IsOpen() && this.receiveThread != null && !this.receiveThread.IsAlive)
+            {
+                this.receiveThread = new Thread(new ThreadStart(MainLoop));
+                this.receiveThread.Start();
+            }
             return ResultInfo.OK;
         }
 

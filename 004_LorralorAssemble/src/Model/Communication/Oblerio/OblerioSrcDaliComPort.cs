@@ -986,7 +986,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         private bool sendDaliCommand(DaliCommand command, bool trace)
         {
             // Payload: a lead byte, 0x01, the bit width 0x10 (16), then the two DALI frame bytes.
-            return this.sendCommand(OblerioDaliProtocolTypes.DWR, 0x00, new byte[5] { 0x01, 0x01, 0x10, command.DaliMid, command.DaliLow }, trace);
+            return this.sendCommand(OblerioDaliProtocolTypes.DWR, 0x00, new byte[5] { 0x01, 0x01, 0x10, command.DaliMid, command.DaliLow }, trace, out _);
         }
 
         /// <summary>
@@ -999,11 +999,12 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         {
             LogMfc.Debug("sendDaliCommand " + GetPortInfo(connector));
             // The lead byte is 0x05 here, where the fire-and-forget variant uses 0x01.
-            if (this.sendCommand(OblerioDaliProtocolTypes.DWR, 0x00, new byte[5] { 0x05, 0x01, 0x10, command.DaliMid, command.DaliLow }, connector.Port.Trace, connector))
+            byte transaction;
+            if (this.sendCommand(OblerioDaliProtocolTypes.DWR, 0x00, new byte[5] { 0x05, 0x01, 0x10, command.DaliMid, command.DaliLow }, connector.Port.Trace, out transaction, connector))
             {
-                // This reads the shared transaction ID again after sending. It matches the slot
-                // used for this request only while no other send has moved the ID in between.
-                int index = OblerioTransactionID - 128;
+                // The slot is the one of this request's own transaction ID, even when another
+                // send has moved the shared ID on since.
+                int index = transaction - 128;
                 int timeout = 100;
                 if (trace)
                     LogMfc.Debug($"sendDaliCommand ({GetPortInfo(connector)}) idx:{index}");
@@ -1032,9 +1033,10 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         /// <param name="action">The action.</param>
         /// <param name="Data">The data.</param>
         /// <param name="trace">trace</param>
+        /// <param name="transaction">The transaction ID this packet was sent with.</param>
         /// <param name="connector">The connector.</param>
         /// <returns></returns>
-        private bool sendCommand(OblerioDaliProtocolTypes type, byte action, byte[] Data, bool trace, PortConnector connector = null)
+        private bool sendCommand(OblerioDaliProtocolTypes type, byte action, byte[] Data, bool trace, out byte transaction, PortConnector connector = null)
         {
             // IDs run from 0x81 up to 0xFF, then wrap to 0x80, so only 128 requests can be in
             // flight before a slot is reused.
@@ -1042,8 +1044,9 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 this.OblerioTransactionID = 0x80;
             else
                 this.OblerioTransactionID++;
+            transaction = this.OblerioTransactionID;
             byte[] arrData;
-            int index = OblerioTransactionID - 0x80;
+            int index = transaction - 0x80;
             if (index < 0 || index > portIndices.Length)
                 LogMfc.Debug($"Wrong index {index}");
             else
@@ -1081,7 +1084,7 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
                 arrData[4] = (byte)Data.Length;
             else
                 arrData[4] = action;
-            arrData[5] = this.OblerioTransactionID;
+            arrData[5] = transaction;
             if (Data.Length != 0)
                 Data.CopyTo(arrData, 6);
 
@@ -1094,9 +1097,9 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
             // The write may take up to 1000 ms.
             flag = this.ProtocolConnector.WriteTimed(arrData, 1000);
             if (flag)
-                LogMfc.TraceBytes(arrData, arrData.Length, $"Write {GetPortInfo(connector)} id={this.OblerioTransactionID} Type={action:X2}");
+                LogMfc.TraceBytes(arrData, arrData.Length, $"Write {GetPortInfo(connector)} id={transaction} Type={action:X2}");
             else
-                LogMfc.TraceBytes(arrData, arrData.Length, $"Write FAILED! {GetPortInfo(connector)} id={this.OblerioTransactionID} Type={action:X2}");
+                LogMfc.TraceBytes(arrData, arrData.Length, $"Write FAILED! {GetPortInfo(connector)} id={transaction} Type={action:X2}");
             return flag;
         }
         #endregion
@@ -1184,9 +1187,9 @@ namespace Lorralor.Assemble.Model.Communication.Oblerio
         /// </summary>
         private void setAllFree()
         {
-            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x04, new byte[1] { 0x01 }, false);
-            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x05, emptyData, false);
-            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x03, emptyData, false);
+            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x04, new byte[1] { 0x01 }, false, out _);
+            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x05, emptyData, false, out _);
+            this.sendCommand(OblerioDaliProtocolTypes.SYS, 0x03, emptyData, false, out _);
         }
 
         /// <summary>

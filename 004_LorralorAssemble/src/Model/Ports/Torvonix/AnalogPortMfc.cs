@@ -110,7 +110,7 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
     {
       lock (LockObject)
       {
-        lock (this.Modul.ConnectionObject.LockObject)
+        lock (this.Modul != null ? (object)this.Modul.ConnectionObject.LockObject : LockObject)
         {
           try
           {

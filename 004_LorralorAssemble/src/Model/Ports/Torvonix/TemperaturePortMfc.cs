@@ -235,8 +235,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
             lock (LockObject)
             {
                 // Port lock first, then module connection lock; this order must match the other
-                // ports. Needs a module: a port without one would fail here with a null reference.
-                lock (this.Modul.ConnectionObject.LockObject)
+                // ports. A port without a module takes its own lock again instead.
+                lock (this.Modul != null ? (object)this.Modul.ConnectionObject.LockObject : LockObject)
                 {
                     try
                     {

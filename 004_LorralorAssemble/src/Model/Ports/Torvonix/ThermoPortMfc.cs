@@ -145,8 +145,8 @@ namespace Lorralor.Assemble.Model.Ports.Torvonix
       lock (LockObject)
       {
         // Port lock first, then module connection lock, in the same order as the other ports.
-        // Needs a module: a port without one would fail here with a null reference.
-        lock (this.Modul.ConnectionObject.LockObject)
+        // A port without a module takes its own lock again instead.
+        lock (this.Modul != null ? (object)this.Modul.ConnectionObject.LockObject : LockObject)
         {
           try
           {

@@ -160,9 +160,9 @@ namespace Lorralor.Assemble.Tests
         }
 
         // The runtime runs the plant; the app, set to reach it directly, is started by the host.
-        static Cache StartPlant(out ParameterPortMfc port)
+        static Cache StartPlant(out ParameterPortMfc port, string prefs = Direct)
         {
-            Folder(Direct);
+            Folder(prefs);
             byte[] schema = Schema(out FunctionBlockMfc fb, out ParameterPortMfc parameter);
             StartRuntime(schema, Vvs(fb.Guid, parameter.FBAddress));
             port = (ParameterPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(parameter.FBAddress);
@@ -179,6 +179,19 @@ namespace Lorralor.Assemble.Tests
                 Until(Shows<MainActivity>);
                 Assert.True(Shows<MainActivity>());
                 Assert.Equal("Anlage", cache.Systems.Single().Name);
+                Assert.Equal(CsId, cache.VisualizationSchema.ControlSystemId);
+            }
+            finally { Stop(); }
+        }
+
+        [Fact]
+        public void WithoutKeptPlantsTheSplashLoadsThePlantAgainForTheMainScreen()
+        {
+            Cache cache = StartPlant(out _, Direct.Replace("value=\"true\"", "value=\"false\""));
+            try
+            {
+                Until(Shows<MainActivity>);
+                Assert.False(cache.CacheSystems);
                 Assert.Equal(CsId, cache.VisualizationSchema.ControlSystemId);
             }
             finally { Stop(); }

@@ -516,6 +516,17 @@ namespace Lorralor.Assemble.Visualization.UI.Android
                         }
                     }
 
+                    // A removed schema is loaded again, from the saved file or the runtime.
+                    if (schema == null && Connect())
+                    {
+                        while (!this.connected)
+                        {
+                            Thread.Sleep(200);
+                        }
+
+                        Cache.GetInstance().Schemas.TryGetValue(systemID, out schema);
+                    }
+
                     if (schema != null)
                     {
                         schema.Initialize();

@@ -423,12 +423,10 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
 
                     string tmp_results = results.GetStringArrayList(SpeechRecognizer.ResultsRecognition)[0];
 
-                    // Speak waits while TextToSpeech is speaking, so listening restarts only after
-                    // the answer has been spoken.
                     SpeakBack(tmp_results);
 
-                    // Restart the speech
-                    StartListening();
+                    // Restart the speech once the answer has been spoken
+                    StartListeningAfterSpeaking();
                 }
                 catch (System.Exception) // Catch a fatal error
                 {
@@ -486,12 +484,22 @@ namespace Lorralor.Assemble.Visualization.UI.Android.SpeechRecognition
                 {
                     tts.Speak(text, QueueMode.Flush, null);
                 }
+            }
+        }
 
-                // Polls every 100 ms and blocks the calling thread until speaking ends.
-                while (tts.IsSpeaking)
-                {
-                    System.Threading.Thread.Sleep(100);
-                }
+        /// <summary>
+        /// Checks every 100 ms, without blocking the main thread, whether TextToSpeech still speaks,
+        /// and starts listening once it has ended.
+        /// </summary>
+        private void StartListeningAfterSpeaking()
+        {
+            if (tts.IsSpeaking)
+            {
+                delayhandler.PostDelayed(new Java.Lang.Runnable(StartListeningAfterSpeaking), 100);
+            }
+            else
+            {
+                StartListening();
             }
         }
 

@@ -179,6 +179,13 @@ namespace Lorralor.Assemble.Tests
         }
 
         [Fact]
+        public void StreamingSensorKeepsItsUpdateInterval()
+        {
+            var sensor = Show<StreamingSensor>(GraficsContentTypes.StreamingSensor, 5);
+            Assert.Equal(B(5), sensor.SerializedObjects()[0]);
+        }
+
+        [Fact]
         public void CounterIsActiveWhileItHasAValue()
         {
             // Its texts use formats from the hidden string table, so only the colour is checked.

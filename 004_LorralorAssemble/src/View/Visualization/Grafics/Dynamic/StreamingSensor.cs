@@ -60,8 +60,9 @@ namespace Lorralor.Assemble.View.Visualization.Grafics.Dynamic
                 this.versionCode = 1;
                 return;
             }
-            // Element 0 is read as the version; only the rest is handed to the base control.
-            this.versionCode = DeserializeVersion(ref isVersion3, bytes[0]);
+            // Element 0 is the update interval, as SerializedObjects writes it; only the rest is
+            // handed to the base control.
+            this._upDateInterval = DeserializeVersion(ref isVersion3, bytes[0]);
             base.DeserializeObjects(isVersion3, bytes.Skip(1).ToList());
         }
         #endregion ICustomObjectsInterface

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication.Interfaces;
@@ -5,6 +6,7 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
+using Lorralor.Assemble.ViewModel.Common;
 using Xunit;
 
 namespace Lorralor.Assemble.Tests
@@ -59,6 +61,13 @@ namespace Lorralor.Assemble.Tests
                         Assert.Contains(frames, f => f[2] == 0x05);
                 });
             }
+        }
+
+        [Fact]
+        public void SwitchSettingsSplitIntoTheirSingleFlags()
+        {
+            Enum settings = DundHPortMfc.DILG1Values.Lueftungszeitbegrenzung | DundHPortMfc.DILG1Values.SpeicherbetriebZu;
+            Assert.Equal(new Enum[] { DundHPortMfc.DILG1Values.Lueftungszeitbegrenzung, DundHPortMfc.DILG1Values.SpeicherbetriebZu }, settings.GetIndividualFlags());
         }
     }
 }

@@ -130,7 +130,7 @@ namespace Lorralor.Assemble.ViewModel.Common
 
        
         /// <summary>
-        /// Uses only members named for 0, 1, 2, … and stops at the first integer without a name.
+        /// Uses only the members named for 0 and for a single bit (1, 2, 4, …).
         /// </summary>
         public static IEnumerable<Enum> GetIndividualFlags(this Enum value)
         {
@@ -170,15 +170,16 @@ namespace Lorralor.Assemble.ViewModel.Common
 
         private static IEnumerable<Enum> GetFlags(Type enumType)
         {
-            uint i = 0;
+            ulong i = 0;
             while (true)
             {
                 string name = Enum.GetName(enumType, i);
-                if (name == null)
+                if (name != null)
+                    yield return (Enum)Enum.Parse(enumType, name);
+                // Probes 0, then each bit from the lowest to the highest of the 64.
+                if (i == 1UL << 63)
                     yield break;
-                yield return (Enum)Enum.Parse(enumType, name);
-                // Throws OverflowException instead of wrapping past uint.MaxValue.
-                checked { ++i; }
+                i = i == 0 ? 1 : i << 1;
             }
         }
     }

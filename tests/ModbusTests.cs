@@ -152,41 +152,49 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // An RTU frame with its last two bytes set to the CRC of the bytes before them.
+        static byte[] WithCrc(params byte[] frame)
+        {
+            byte[] crc = CRCHelper.CreateCRC(ref frame, frame.Length - 2);
+            frame[frame.Length - 2] = crc[0];
+            frame[frame.Length - 1] = crc[1];
+            return frame;
+        }
+
+        // A one-item Modbus port (set configures its item) on an RTU interface connected to COM1 of pty.
+        static void OnRtuPort(PtyPair pty, Action<ModbusPortConfigItem> set, Action<IComPortMfc, ModbusPortMfc> check)
+        {
+            SchemaMfc schema = RunningSchema.New();
+            var ci = new CommunicationInterface(schema);
+            ci.Type = CommunicationInterfaceTypes.ModbusRTU;
+            ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+            ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+            pty.InDir(() =>
+            {
+                IComPortMfc com = ci.ToComPort();
+                try
+                {
+                    Assert.True(com.Connect(ci).CanContinue);
+                    check(com, OneItemPort(schema, com, set));
+                }
+                finally
+                {
+                    com.Disconnect();
+                }
+            });
+        }
+
         // A read of one coil over RTU is answered with one data byte, a 6-byte frame.
         [Fact]
         public void ModbusRtuPortReadsACoil()
         {
             using (var pty = new PtyPair())
             {
-                pty.Serve(b =>
+                pty.Serve(b => b.Length < 8 || b[1] != 1 ? null : WithCrc(1, 1, 1, 1, 0, 0));
+                OnRtuPort(pty, item => { item.RegisterID = 10; item.FunctionRead = ReadFunctions.F1_Read_Coil; }, (com, mp) =>
                 {
-                    if (b.Length < 8 || b[1] != 1) return null;
-                    var frame = new byte[] { 1, 1, 1, 1, 0, 0 };
-                    byte[] crc = CRCHelper.CreateCRC(ref frame, 4);
-                    frame[4] = crc[0];
-                    frame[5] = crc[1];
-                    return frame;
-                });
-                SchemaMfc schema = RunningSchema.New();
-                var ci = new CommunicationInterface(schema);
-                ci.Type = CommunicationInterfaceTypes.ModbusRTU;
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
-                pty.InDir(() =>
-                {
-                    IComPortMfc com = ci.ToComPort();
-                    try
-                    {
-                        Assert.True(com.Connect(ci).CanContinue);
-                        ModbusPortMfc mp = OneItemPort(schema, com, item => { item.RegisterID = 10; item.FunctionRead = ReadFunctions.F1_Read_Coil; });
-
-                        Assert.True(mp.GetPortValue());
-                        Assert.Equal(1.0, mp.MultiInputs[0].Value.Value);
-                    }
-                    finally
-                    {
-                        com.Disconnect();
-                    }
+                    Assert.True(mp.GetPortValue());
+                    Assert.Equal(1.0, mp.MultiInputs[0].Value.Value);
                 });
             }
         }
@@ -202,38 +210,14 @@ namespace Lorralor.Assemble.Tests
                 {
                     if (b.Length < 8 || b[1] != 15) return null;
                     sent = b;
-                    var frame = new byte[] { 1, 15, 0, 10, 0, 1, 0, 0 };
-                    byte[] crc = CRCHelper.CreateCRC(ref frame, 6);
-                    frame[6] = crc[0];
-                    frame[7] = crc[1];
-                    return frame;
+                    return WithCrc(1, 15, 0, 10, 0, 1, 0, 0);
                 });
-                SchemaMfc schema = RunningSchema.New();
-                var ci = new CommunicationInterface(schema);
-                ci.Type = CommunicationInterfaceTypes.ModbusRTU;
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
-                pty.InDir(() =>
+                OnRtuPort(pty, item => { item.RegisterID = 10; item.FunctionWrite = WriteFunctions.F15_Force_Multiple_Coils; }, (com, mp) =>
                 {
-                    IComPortMfc com = ci.ToComPort();
-                    try
-                    {
-                        Assert.True(com.Connect(ci).CanContinue);
-                        ModbusPortMfc mp = OneItemPort(schema, com, item => { item.RegisterID = 10; item.FunctionWrite = WriteFunctions.F15_Force_Multiple_Coils; });
-
-                        mp.MultiInputs[0].Value = new DoubleN(1.0);
-                        com.SetPortValue(mp, mp.MultiInputs[0]);
-                        Assert.True(PtyPair.WaitFor(() => sent != null));
-                        var frame = new byte[] { 1, 15, 0, 10, 0, 1, 1, 1, 0, 0 };
-                        byte[] crc = CRCHelper.CreateCRC(ref frame, 8);
-                        frame[8] = crc[0];
-                        frame[9] = crc[1];
-                        Assert.Equal(frame, sent);
-                    }
-                    finally
-                    {
-                        com.Disconnect();
-                    }
+                    mp.MultiInputs[0].Value = new DoubleN(1.0);
+                    com.SetPortValue(mp, mp.MultiInputs[0]);
+                    Assert.True(PtyPair.WaitFor(() => sent != null));
+                    Assert.Equal(WithCrc(1, 15, 0, 10, 0, 1, 1, 1, 0, 0), sent);
                 });
             }
         }

@@ -173,13 +173,18 @@ namespace Lorralor.Assemble.Tests
             }
         }
 
+        // a UDP port of this host that nothing listens on
+        static int FreeUdpPort()
+        {
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
         [Fact]
         public void UdpTelegramOfADeviceIsDecodedIntoThePortsItem()
         {
             // the connector binds the configured port and listens there
-            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            probe.Close();
+            int port = FreeUdpPort();
             using (var device = new UdpClient())
                 Run(Interface(RunningSchema.New(), port, true), () =>
                 {
@@ -192,9 +197,7 @@ namespace Lorralor.Assemble.Tests
         [Fact]
         public void UdpTelegramOfARemoteDeviceIsDecodedIntoThePortsItem()
         {
-            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            int port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            probe.Close();
+            int port = FreeUdpPort();
             CommunicationInterface ci = Interface(RunningSchema.New(), port, true);
             ci.Settings[(byte)InterfaceSettingIndex.IP] = "192.0.2.1";
             using (var device = new UdpClient())

@@ -40,6 +40,19 @@ namespace Lorralor.Assemble.Tests
             });
         }
 
+        // an interface of type on COM1 at 9600 baud, 8N1, with 1 s send and receive timeouts
+        static CommunicationInterface Serial(CommunicationInterfaceTypes type)
+        {
+            var ci = new CommunicationInterface(RunningSchema.New()) { Type = type };
+            ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
+            ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
+            ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
+            ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
+            ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
+            ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+            return ci;
+        }
+
         [Fact]
         public void Rs232LevelGoesOutAsDaliCommandAndTheQueryAnswerComesBack()
         {
@@ -53,15 +66,9 @@ namespace Lorralor.Assemble.Tests
                     if (b[2] == Mid && b[3] == Level50) levelSent = true;
                     return b[2] == QueryMid && b[3] == QueryActualLevel ? new byte[] { 2, 0, 0, 200, 0 } : new byte[] { 1, 0, 0, 0, 0 };
                 });
-                var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.DaliRS232 };
-                ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-                ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
-                ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
-                ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
+                var ci = Serial(CommunicationInterfaceTypes.DaliRS232);
                 ci.Settings[(byte)InterfaceSettingIndex.DataBits] = 8;
                 ci.Settings[(byte)InterfaceSettingIndex.SleepTime] = 50;
-                ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
-                ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
                 Run(ci, pty.InDir, () => levelSent, 200);
             }
         }
@@ -80,13 +87,7 @@ namespace Lorralor.Assemble.Tests
         // the SRC board's DALI port on COM1 of pty, with the actor port at module address 7
         static OblerioSrcDaliComPort SrcPort(PtyPair pty, out DaliPortMfc port)
         {
-            var ci = new CommunicationInterface(RunningSchema.New()) { Type = CommunicationInterfaceTypes.OblerioSRCDali };
-            ci.Settings[(byte)InterfaceSettingIndex.COM] = "1";
-            ci.Settings[(byte)InterfaceSettingIndex.BaudRate] = 9600;
-            ci.Settings[(byte)InterfaceSettingIndex.Parity] = "None";
-            ci.Settings[(byte)InterfaceSettingIndex.StopBits] = "One";
-            ci.Settings[(byte)InterfaceSettingIndex.SendTimeout] = 1000;
-            ci.Settings[(byte)InterfaceSettingIndex.ReceiveTimeout] = 1000;
+            var ci = Serial(CommunicationInterfaceTypes.OblerioSRCDali);
             var modul = new AnyModulMfc(ci.Schema) { Address = 0 };
             modul.ConnectionObject = ci;
             port = (DaliPortMfc)ci.Schema.PortFactory.CreatePort(PortTypes.OblerioDali, ci.Schema.FunctionBlock, 65535);
